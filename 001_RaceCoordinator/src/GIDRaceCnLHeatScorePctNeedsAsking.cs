@@ -1,0 +1,26 @@
+namespace RaceCoordinator {
+
+    internal class GIDRaceCnLHeatScorePctNeedsAsking : GIDIDialogNeedsAsking {
+
+        #region Member Variables
+
+        private bool needsAsking_;
+
+        private RaceConfig model_;
+        #endregion
+        #region Constructors
+        public GIDRaceCnLHeatScorePctNeedsAsking(RaceConfig model, bool needsAsking) {
+            model_ = model;
+            needsAsking_ = needsAsking;
+        }
+        #endregion
+
+        #region Public Methods
+
+        public bool NeedsAsking() {
+            return needsAsking_ && model_.OverallScore;
+        }
+        #endregion
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace RaceCoordinator
+{
+public interface IElementFinder
+   {
+   object FindElementByName(string name);
+   }
+}

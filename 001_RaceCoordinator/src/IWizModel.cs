@@ -1,0 +1,7 @@
+namespace RaceCoordinator
+{
+public interface IWIZModel
+{
+bool Create();
+}
+}

@@ -1,0 +1,95 @@
+using System;
+using System.Runtime.InteropServices;
+using System.ComponentModel;      //used for Win32Exception
+using System.Windows;             //used for exception message
+
+namespace RaceCoordinator
+{
+    [Serializable()]
+    public class RaceTimer
+    {
+        [DllImport("Kernel32.dll")]
+        private static extern bool QueryPerformanceCounter(
+           out long lpPerformanceCount);
+
+        [DllImport("Kernel32.dll")]
+        private static extern bool QueryPerformanceFrequency(
+           out long lpFrequency);
+
+        private long freq;        
+        private long startTime;   
+        private double curTime;
+
+        private bool started;
+        private bool paused;
+
+        public RaceTimer()
+        {
+            if (!QueryPerformanceFrequency(out freq))
+            { throw new Win32Exception(); }
+            started = false;
+            paused = false;
+            Stop();
+        }
+
+        public void Start()
+        {
+            if(!paused)
+            {
+                curTime = 0.0;                
+            }
+            paused = false;
+            QueryPerformanceCounter(out startTime);
+            started = true;
+        }
+
+        public void Stop()
+        {
+            curTime = 0.0;
+            started = false;
+            paused = false;
+        }
+
+        public void Pause()
+        {
+            long end;
+            QueryPerformanceCounter(out end);
+            curTime += GetDeltaTime(startTime, end);
+            started = false;
+            paused = true;
+        }
+
+        private double GetDeltaTime(long start, long end)
+        {
+            return (double)(end - start) / (double)freq;
+        }
+
+        public double Time
+        {
+            get
+            {
+                if (started)
+                {
+                    long endTime;
+                    QueryPerformanceCounter(out endTime);
+                    double dTime = curTime + GetDeltaTime(startTime, endTime);
+                    startTime = endTime;
+                    curTime = 0.0;
+
+                    return dTime;
+                }
+                return 0.0;
+            }          
+        }
+
+        public bool IsStarted
+        {
+            get { return started; }
+        }
+
+        public bool IsPaused
+        {
+            get { return paused; }
+        }
+    }
+}

@@ -1,0 +1,753 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+
+namespace RaceCoordinator
+{
+    /// <summary>
+    /// Interaction logic for Window3.xaml
+    /// </summary>
+    /// 
+    public partial class ManageRace : Window
+    {
+        private string GetCustomHeatsString()
+        {
+            // This produces a JSON string with file URIs enclosed in tildes (~),
+            // since the Json parser doesn't seem to handle single quotes.
+            string retVal = "[";
+            for (int i = 0; i < CustomRotationList.Items.Count; i++)
+            {
+                if (i != 0)
+                    retVal += ",";
+
+                retVal += "~" + CustomRotationList.Items[i]?.ToString() + "~";
+            }
+
+            retVal += "]";
+            retVal = retVal.Replace("\\", "/"); // The parser thinks of "\" as an escape char..
+            return retVal;
+        }
+
+
+        private string GetCalloutJSON(string configKey, DataSet callouts)
+        {
+            GIDAudioValidator validator = new GIDAudioValidator(startDir_);
+
+            string retVal = "[";
+            for (int i = 0; i < callouts.Tables[0].Rows.Count; i++)
+            {
+                if (i != 0)
+                    retVal += ",";
+
+                string uri = Database.RowKeyToString(callouts.Tables[0].Rows[i], "Uri");
+                if (!validator.Validate(configKey, uri))
+                {
+                    return null;
+                }
+
+                retVal += "{";
+                retVal += "~uri~:";
+                retVal += "~" + uri + "~";
+                retVal += ",";
+                retVal += "~time~:";
+                retVal += Database.RowKeyToDouble(callouts.Tables[0].Rows[i], "Time").ToString();
+                retVal += "}";
+            }
+            retVal += "]";
+            return retVal;
+        }
+
+        private void UpdateCB(object sender, RoutedEventArgs e)
+        {
+            int idx = RaceListBox.SelectedIndex;
+
+            if (idx < 0)
+            {
+                System.Windows.Forms.MessageBox.Show("Please select a race to update", "Selection Error",
+                    System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                return;
+            }
+
+            int lapCount;
+            int time;
+
+            double qualifyPenaltySeconds;
+            double qualifyPenaltyLaps;
+
+            double finishPenaltySeconds;
+            double finishPenaltyLaps;
+
+            double maxThrottleLoss;
+            double fuelEmptyMilliliters;
+
+            int partialBreakout;
+            
+            int finish_after_leader_laps;
+            long track_id;
+
+            int min_rest_mins;
+            int soft_min_rest_mins;
+
+            double drift_lap_weight;
+
+            double enter_weight;
+            double corner_speed;
+
+            if (!ValidateParameters(out lapCount, out time, 
+                out qualifyPenaltySeconds, out qualifyPenaltyLaps, out finishPenaltySeconds, out finishPenaltyLaps,
+                out partialBreakout, out finish_after_leader_laps, out track_id, out min_rest_mins, out soft_min_rest_mins, 
+                out drift_lap_weight, out corner_speed, out enter_weight,
+                out int heatLapCount, out int groupMaxGroups, out int groupMinSize, out int groupMaxSize,
+                out maxThrottleLoss,
+                out int stepUpCount, out int qualifyTopCount, out int qualifyMinLaps, out int teamSize,
+                out double analogPcntShutoff, out double analogOffset, out fuelEmptyMilliliters, out double analogMinSeconds,
+                out double analogFuelCapacity, out double analogRefuelRate, out double analogExponent, out double forceResyncGapPercent,
+                out int hideHeatResults, out int hideAllPoints, out int speedyMerge,
+                out double digitalEmptyMilliliters, out double digitalFuelUsage, out double digitalFuelExponent, out double digitalFuelCapacity,
+                out double digitalRefuelRate, out double digitalFuelOffset, out double blackFlagPitSeconds, out double falseStartPitSeconds,
+                out int cautionLapsStay, out int cautionLapsGo,
+                out double throttleBlackFlagSeconds, out double throttleBlackFlagOffset, out double throttleBlackFlagPct,
+                out double blackFlagPartialRace, out double speedyPcntOfMax, out double speedyFormationSeconds, out double speedyDurationLimit,
+                out int speedyEnableBehavior, out int speedyHardFails, out int speedyDurationEnabled, out int speedyDurationGrace,
+                out int speedyLeaderMovingWindow, out int speedyLeaderMovingWindowGrace, out int speedyResetWindowsAfterCrossing,
+                out int speedyMinWindowPct))            
+            {
+                return;
+            }
+
+            if (Database.RowKeyToLong(availableRacesSet_.Tables[0].Rows[idx], "TrackId") != track_id)
+            {
+                System.Windows.Forms.MessageBox.Show("Unable to change the track a race uses", "Parameter Error",
+                    System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+            }
+
+            int AnyOutstading = 0;
+            int AllOutstanding = 0;
+            int TrackComplete = 0;
+            int LeaderComplete = 0;
+            if (AllowFinish.SelectedIndex == 1)
+            {
+                AnyOutstading = 1;
+            }
+            else if (AllowFinish.SelectedIndex == 2)
+            {
+                AnyOutstading = 1;
+                LeaderComplete = 1;
+            }
+            else if (AllowFinish.SelectedIndex == 3)
+            {
+                AnyOutstading = 1;
+                AllOutstanding = 1;
+            }
+            else if (AllowFinish.SelectedIndex == 4)
+            {
+                TrackComplete = 1;
+            }
+
+            int hotStart = 0;
+            if (HotStart.IsChecked == true)
+                hotStart = 1;
+
+            int startBehind = 0;
+            if (StartBehind.IsChecked == true)
+                startBehind = 1;
+
+            int startCurrent = 0;
+            if (StartCurrent.IsChecked == true)
+                startCurrent = 1;
+
+            int addGhostCars = 0;
+            if (AddGhostCars.IsChecked == true)
+                addGhostCars = 1;
+
+            int AnyTies = 0;
+            int SplitTies = 0;
+            int SpeedyTies = 0;
+            if (HeatRanking.SelectedIndex == 0)
+                AnyTies = 1;
+            else if (HeatRanking.SelectedIndex == 1)
+                SplitTies = 1;
+            else
+                SpeedyTies = 1;
+
+            int usePoints = 0;
+            if (UsePoints.IsChecked == true)
+                usePoints = 1;
+
+            int accumulate = 0;
+            if (Accumulate.IsChecked == true)
+                accumulate = 1;
+
+            int stepUp = 0;
+            if (StepUp.IsChecked == true)
+                stepUp = 1;
+
+            int reverseHeats = 0;
+            if (ReverseHeats.IsChecked == true)
+                reverseHeats = 1;
+
+            int qualifyLaps = 0;
+            int qualifyTime = 0;
+            if (TimeLimit.IsChecked == true)
+            {
+                qualifyLaps = 0;
+                qualifyTime = time;
+            }
+            else
+            {
+                qualifyLaps = lapCount;
+                qualifyTime = 0;
+            }
+
+            int groupUseGroups = 0;
+            int groupBalance = 0;
+            int groupEmpty = 0;
+            int groupForceMultiple = 0;
+            int groupRotateHeats = 0;
+            if (GroupUseGroups.IsChecked == true)
+                groupUseGroups = 1;
+
+            if (GroupBalance.IsChecked == true)
+                groupBalance = 1;
+
+            if (GroupEmpty.IsChecked == true)
+                groupEmpty = 1;
+
+            if (GroupForceMultiple.IsChecked == true)
+                groupForceMultiple = 1;
+
+            if (GroupRotateHeats.IsChecked == true)
+                groupRotateHeats = 1;
+
+            int useTeams = 0;
+            int teamScoring = 0;
+            if (UseTeams.IsChecked == true)
+                useTeams = 1;
+
+            string autoStartCalloutsString = GetCalloutJSON("Autostart Callout", calloutSet_);
+            if (autoStartCalloutsString == null)
+            {
+                string errText = Localization.Get("GID_RAudioInvalidCharError", "GID_RAudioInvalidCharError");
+                string errTitle = Localization.Get("GID_DialogParameterError", "GID_DialogParameterError");
+                System.Windows.Forms.MessageBox.Show(errText, errTitle,
+                                                                          System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                return;
+            }
+
+            string heatCalloutsString = GetCalloutJSON("Heat Callout", heatCalloutSet_);
+            if (heatCalloutsString == null)
+            {
+                string errText = Localization.Get("GID_RAudioInvalidCharError", "GID_RAudioInvalidCharError");
+                string errTitle = Localization.Get("GID_DialogParameterError", "GID_DialogParameterError");
+                System.Windows.Forms.MessageBox.Show(errText, errTitle,
+                                                                          System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                return;
+            }
+
+            int fuelingUseAnalog = 0;
+            int fuelingAnalogTranferExcess = 0;
+            int fuelingAnalogEndRace = 0;
+            FuelCurveType fuelingAnalogType;
+            if (FuelAnalogUse.IsChecked == true)
+                fuelingUseAnalog = 1;
+            if (FuelAnalogReset.IsChecked == true)
+                fuelingAnalogTranferExcess = 1;
+            if (FuelAnalogEndRace.IsChecked == true)
+                fuelingAnalogEndRace = 1;
+           
+            fuelingAnalogType = (FuelCurveType)AnalogFuelCurveType.SelectedIndex;
+            
+            int fuelingDigitalTranferExcess = 0;
+            int fuelingDigitalEndRace = 0;
+            int fuelingUseDigital = 0;
+            FuelCurveType fuelingDigitalType = FuelCurveType.Linear;
+            if (FuelDigtalUse.IsChecked == true)
+                fuelingUseDigital = 1;
+            if (FuelDigtalReset.IsChecked == true)
+                fuelingDigitalTranferExcess = 1;
+            if (FuelDigtalEndRace.IsChecked == true)
+                fuelingDigitalEndRace = 1;
+            if (FuelDigtalQuadratic.IsChecked == true)
+                fuelingDigitalType = FuelCurveType.Quadratic;
+            else if (FuelDigtalCubic.IsChecked == true)
+                fuelingDigitalType = FuelCurveType.Cubic;
+
+            int pitAnywhere = 0;
+            if (PitAnywhere.IsChecked == true)
+                pitAnywhere = 1;
+
+            int onePointPerDriver = 0;
+            if (OneBonusPerDriver.IsChecked == true)
+                onePointPerDriver = 1;
+
+            int seasonOnePointPerDriver = 0;
+            if (SeasonOneBonusPerDriver.IsChecked == true)
+                seasonOnePointPerDriver = 1;
+
+            int adjustDriftLaps = 0;
+            if (AdjustDriftLaps.IsChecked == true)
+                adjustDriftLaps = 1;
+
+            int customBlackFlagType = BlackFlagType.SelectedIndex;
+            int customFalseStartBlackFlagType = FSBlackFlagType.SelectedIndex;
+            int BlackFlagRacingYellow = BlackFlagAutoControlRacingYellow.IsChecked == true ? 1 : 0;
+
+            long raceId = Database.RowKeyToLong(availableRacesSet_.Tables[0].Rows[idx], "RaceId");
+
+            Cursor = System.Windows.Input.Cursors.Wait;
+            if (!db_.UpdateRace(raceId, RaceName.Text, GetRotationType(),
+                GetCustomHeatsString(), CustomSequenceText.Text,
+                heatLapCount, RaceFilter.Items[RaceFilter.SelectedIndex] as string,
+                AnyTies, SplitTies, SpeedyTies,
+                accumulate, usePoints, enter_weight, stepUp, Points.Text,
+                stepUpCount, qualifyTopCount, qualifyMinLaps,
+                qualifyLaps, qualifyTime,
+                AnyOutstading, AllOutstanding, LeaderComplete, TrackComplete,
+                qualifyPenaltySeconds, qualifyPenaltyLaps, partialBreakout, finish_after_leader_laps,
+                (int)(AutoAdvanceWarmup.Value ?? 0), (int)(AutoStartWarmup.Value ?? 0),
+                RaceDayXAMLPath.Text, RaceStartXAMLPath.Text, min_rest_mins, drift_lap_weight, RaceRestartXAMLPath.Text, soft_min_rest_mins, corner_speed,
+                hotStart, FalseStartRestart.IsChecked == true? 1:0, startBehind, startCurrent,
+                finishPenaltySeconds, finishPenaltyLaps,
+                groupUseGroups, groupMaxGroups, groupMinSize,
+                groupBalance, groupEmpty, 
+                groupForceMultiple, groupRotateHeats,
+                groupMaxSize, 
+                raceModel_.PerfSelfUpURI, raceModel_.PerfSelfEvenURI, raceModel_.PerfSelfDownURI,
+                raceModel_.PerfHeatUpURI, raceModel_.PerfHeatEvenURI, raceModel_.PerfHeatDownURI,
+                raceModel_.PerfTrackUpURI, raceModel_.PerfTrackEvenURI, raceModel_.PerfTrackDownURI,
+                raceModel_.DriftLapURI,
+                maxThrottleLoss, autoStartCalloutsString, heatCalloutsString, 
+                raceModel_.RedStartFlagImage, raceModel_.YellowStartFlagImage, raceModel_.GreenStartFlagImage,
+                raceModel_.RedFlagImage, raceModel_.BlackFlagImage, raceModel_.YellowFlagImage, raceModel_.GreenFlagImage,
+                raceModel_.AutoRestartFlagImage, raceModel_.WhiteFlagImage, raceModel_.CheckeredFlagImage,
+                PracticeBestLapAudioPrefix.Text, PracticeLapAudio.Text, TrackAudioStartPrefix.Text,
+                TrackHeatOverAudioPath.Text, TrackRaceOverAudioPath.Text, TrackYellowFlagAudioPath.Text,
+                useTeams, teamSize, teamScoring,
+                fuelingUseAnalog, fuelingAnalogType,
+                fuelingAnalogTranferExcess, analogFuelCapacity, analogRefuelRate, fuelingAnalogEndRace,
+                fuelEmptyMilliliters, analogMinSeconds, analogExponent, analogPcntShutoff, analogOffset,
+                raceModel_.FuelIndicatorPrefixURI, raceModel_.XamlShowImages? 1:0, raceModel_.XamlSortHeats? 1:0,
+                (int)(RepeatHeatCount.Value ?? 0),
+                onePointPerDriver,
+                forceResyncGapPercent,
+                SeasonPoints.Text, SeasonHeatPoints.Text, hideHeatResults, hideAllPoints,
+                speedyMerge, seasonOnePointPerDriver, adjustDriftLaps,
+                fuelingUseDigital, fuelingDigitalType, fuelingDigitalTranferExcess, digitalFuelCapacity, digitalRefuelRate,
+                fuelingDigitalEndRace, digitalFuelUsage, digitalFuelExponent, digitalFuelOffset, digitalEmptyMilliliters,
+                (double)(FuelDigtalMinFuel.Value ?? 0), (double)(FuelDigtalMaxThrottleLoss.Value ?? 0), (double)(FuelOofThrottlePct.Value ?? 0),
+                customBlackFlagType, blackFlagPitSeconds, customFalseStartBlackFlagType, falseStartPitSeconds,
+                cautionLapsStay, cautionLapsGo, throttleBlackFlagSeconds, throttleBlackFlagOffset, throttleBlackFlagPct,
+                raceModel_.BlackFlagIndicatorPrefixURI, blackFlagPartialRace, BlackFlagRacingYellow,
+                speedyPcntOfMax, speedyFormationSeconds, speedyDurationLimit, addGhostCars,
+                speedyEnableBehavior, speedyHardFails, speedyDurationEnabled, speedyDurationGrace,
+                speedyLeaderMovingWindow, speedyLeaderMovingWindowGrace, speedyResetWindowsAfterCrossing, speedyMinWindowPct,
+                (double)(BreakoutTime.Value ?? 0), (int)(BreakoutPartial.Value ?? 0),
+                raceModel_.CnL, raceModel_.TireWear, raceModel_.SafetyCar,
+                reverseHeats, GetTiebreakerValue(HeatTiebreaker.SelectedIndex, indexToValue_), GetTiebreakerValue(OverallTiebreaker.SelectedIndex, indexToValue_), pitAnywhere))
+            {
+                Cursor = System.Windows.Input.Cursors.Arrow;
+                System.Windows.Forms.MessageBox.Show("Cannot update race.  Does it exist?", "Database Error",
+                    System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+            }
+            else
+            {
+                RaceListBox.SelectedIndex = idx;
+                InitRaceList(idx, 0);
+                dirty_ = false;
+                calloutDirty_ = false;
+                Cursor = System.Windows.Input.Cursors.Arrow;
+            }
+        }
+
+        private void AddCB(object sender, RoutedEventArgs e)
+        {
+            int lapCount;
+            int time;
+
+            double qualifyPenaltySeconds;
+            double qualifyPenaltyLaps;
+
+            double finishPenaltySeconds;
+            double finishPenaltyLaps;
+            double maxThrottleLoss;
+            double fuelEmptyMilliliters;
+
+            int partialBreakout;
+            
+            int finish_after_leader_laps;
+            long track_id;
+
+            int min_rest_mins;
+            int soft_min_rest_mins;
+
+            double drift_lap_weight;
+            double enter_weight;
+            double corner_speed;
+
+            if (ValidateParameters(out lapCount, out time,
+                out qualifyPenaltySeconds, out qualifyPenaltyLaps, out finishPenaltySeconds, out finishPenaltyLaps,
+                out partialBreakout, out finish_after_leader_laps, out track_id, out min_rest_mins, out soft_min_rest_mins,
+                out drift_lap_weight, out corner_speed, out enter_weight,
+                out int heatLapCount, out int groupMaxGroups, out int groupMinSize, out int groupMaxSize,
+                out maxThrottleLoss,
+                out int stepUpCount, out int qualifyTopCount, out int qualifyMinLaps, out int teamSize,
+                out double analogPcntShutoff, out double analogOffset, out fuelEmptyMilliliters, out double analogMinSeconds,
+                out double analogFuelCapacity, out double analogRefuelRate, out double analogExponent, out double forceResyncGapPercent,
+                out int hideHeatResults, out int hideAllPoints, out int speedyMerge,
+                out double digitalEmptyMilliliters, out double digitalFuelUsage, out double digitalFuelExponent, out double digitalFuelCapacity,
+                out double digitalRefuelRate, out double digitalFuelOffset, out double blackFlagPitSeconds, out double falseStartPitSeconds,
+                out int cautionLapsStay, out int cautionLapsGo,
+                out double throttleBlackFlagSeconds, out double throttleBlackFlagOffset, out double throttleBlackFlagPct,
+                out double blackFlagPartialRace, out double speedyPcntOfMax, out double speedyFormationSeconds, out double speedyDurationLimit,
+                out int speedyEnableBehavior, out int speedyHardFails, out int speedyDurationEnabled, out int speedyDurationGrace,
+                out int speedyLeaderMovingWindow, out int speedyLeaderMovingWindowGrace, out int speedyResetWindowsAfterCrossing,
+                out int speedyMinWindowPct))
+            {
+
+                int AnyOutstading = 0;
+                int AllOutstanding = 0;
+                int TrackComplete = 0;
+                int LeaderComplete = 0;
+                if (AllowFinish.SelectedIndex == 1)
+                {
+                    AnyOutstading = 1;
+                }
+                else if (AllowFinish.SelectedIndex == 2)
+                {
+                    AnyOutstading = 1;
+                    LeaderComplete = 1;
+                }
+                else if (AllowFinish.SelectedIndex == 3)
+                {
+                    AnyOutstading = 1;
+                    AllOutstanding = 1;
+                }
+                else if (AllowFinish.SelectedIndex == 4)
+                {
+                    TrackComplete = 1;
+                }
+
+
+                int qualifyLaps = 0;
+                int qualifyTime = 0;
+                if (TimeLimit.IsChecked == true)
+                {
+                    qualifyLaps = 0;
+                    qualifyTime = time;
+                }
+                else
+                {
+                    qualifyLaps = lapCount;
+                    qualifyTime = 0;
+                }
+
+                int hotStart = 0;
+                if (HotStart.IsChecked == true)
+                    hotStart = 1;
+
+                int startBehind = 0;
+                if (StartBehind.IsChecked == true)
+                    startBehind = 1;
+
+                int startCurrent = 0;
+                if (StartCurrent.IsChecked == true)
+                    startCurrent = 1;
+
+                int addGhostCars = 0;
+                if (AddGhostCars.IsChecked == true)
+                    addGhostCars = 1;
+
+                int AnyTies = 0;
+                int SplitTies = 0;
+                int SpeedyTies = 0;
+                if (HeatRanking.SelectedIndex == 0)
+                    AnyTies = 1;
+                else if (HeatRanking.SelectedIndex == 1)
+                    SplitTies = 1;
+                else
+                    SpeedyTies = 1;
+
+                int usePoints = 0;
+                if (UsePoints.IsChecked == true)
+                    usePoints = 1;
+
+                int accumulate = 0;
+                if (Accumulate.IsChecked == true)
+                    accumulate = 1;
+
+                int stepUp = 0;
+                if (StepUp.IsChecked == true)
+                    stepUp = 1;
+
+                int reverseHeats = 0;
+                if (ReverseHeats.IsChecked == true)
+                    reverseHeats = 1;
+
+                int groupUseGroups = 0;
+                int groupBalance = 0;
+                int groupEmpty = 0;
+                int groupForceMultiple = 0;
+                int groupRotateHeats = 0;
+                if (GroupUseGroups.IsChecked == true)
+                    groupUseGroups = 1;
+
+                if (GroupBalance.IsChecked == true)
+                    groupBalance = 1;
+
+                if (GroupEmpty.IsChecked == true)
+                    groupEmpty = 1;
+
+                if (GroupForceMultiple.IsChecked == true)
+                    groupForceMultiple = 1;
+
+                if (GroupRotateHeats.IsChecked == true)
+                    groupRotateHeats = 1;
+
+                int useTeams = 0;
+                int teamScoring = 0;
+                if (UseTeams.IsChecked == true)
+                    useTeams = 1;
+
+                string autoStartCalloutsString = GetCalloutJSON("Autostart Callout", calloutSet_);
+                string heatCalloutsString = GetCalloutJSON("Heat Callout", heatCalloutSet_);
+                if (autoStartCalloutsString == null || heatCalloutsString == null)
+                {
+                    return;
+                }
+
+                int fuelingUseAnalog = 0;
+                int fuelingAnalogTranferExcess = 0;
+                int fuelingAnalogEndRace = 0;
+                FuelCurveType fuelingAnalogType;
+                if (FuelAnalogUse.IsChecked == true)
+                    fuelingUseAnalog = 1;
+                if (FuelAnalogReset.IsChecked == true)
+                    fuelingAnalogTranferExcess = 1;
+                if (FuelAnalogEndRace.IsChecked == true)
+                    fuelingAnalogEndRace = 1;
+
+                fuelingAnalogType = (FuelCurveType)AnalogFuelCurveType.SelectedIndex;
+
+                int fuelingDigitalTranferExcess = 0;
+                int fuelingDigitalEndRace = 0;
+                int fuelingUseDigital = 0;
+                FuelCurveType fuelingDigitalType = FuelCurveType.Linear;
+                if (FuelDigtalUse.IsChecked == true)
+                    fuelingUseDigital = 1;
+                if (FuelDigtalReset.IsChecked == true)
+                    fuelingDigitalTranferExcess = 1;
+                if (FuelDigtalEndRace.IsChecked == true)
+                    fuelingDigitalEndRace = 1;
+                if (FuelDigtalQuadratic.IsChecked == true)
+                    fuelingDigitalType = FuelCurveType.Quadratic;
+                else if (FuelDigtalCubic.IsChecked == true)
+                    fuelingDigitalType = FuelCurveType.Cubic;
+
+
+                int pitAnywhere = 0;
+                if (PitAnywhere.IsChecked == true)
+                    pitAnywhere = 1;
+
+                int onePointPerDriver = 0;
+                if (OneBonusPerDriver.IsChecked == true)
+                    onePointPerDriver = 1;
+
+                int seasonOnePointPerDriver = 0;
+                if (SeasonOneBonusPerDriver.IsChecked == true)
+                    seasonOnePointPerDriver = 1;
+
+                int adjustDriftLaps = 0;
+                if (AdjustDriftLaps.IsChecked == true)
+                    adjustDriftLaps = 1;
+
+                int customBlackFlagType = BlackFlagType.SelectedIndex;
+                int customFalseStartBlackFlagType = FSBlackFlagType.SelectedIndex;
+                int BlackFlagRacingYellow = BlackFlagAutoControlRacingYellow.IsChecked == true ? 1 : 0;
+
+                Cursor = System.Windows.Input.Cursors.Wait;
+                if (!db_.AddRace(RaceName.Text, track_id,
+                    GetRotationType(), GetCustomHeatsString(), CustomSequenceText.Text, heatLapCount,
+                    RaceFilter.Items[RaceFilter.SelectedIndex] as string,
+                    AnyTies, SplitTies, SpeedyTies, accumulate, usePoints, enter_weight, stepUp, Points.Text,
+                    stepUpCount, qualifyTopCount, qualifyMinLaps,
+                    qualifyLaps, qualifyTime,
+                    AnyOutstading, AllOutstanding, LeaderComplete, TrackComplete,
+                    qualifyPenaltySeconds, qualifyPenaltyLaps, partialBreakout, finish_after_leader_laps,
+                    (int)(AutoAdvanceWarmup.Value ?? 0), (int)(AutoStartWarmup.Value ?? 0),
+                    RaceDayXAMLPath.Text, RaceStartXAMLPath.Text, min_rest_mins, drift_lap_weight, RaceRestartXAMLPath.Text, soft_min_rest_mins, corner_speed,
+                    hotStart, FalseStartRestart.IsChecked == true ? 1 : 0,
+                    startBehind, startCurrent,
+                    finishPenaltySeconds, finishPenaltyLaps,
+                    groupUseGroups, groupMaxGroups, groupMinSize,
+                    groupBalance, groupEmpty, groupForceMultiple,
+                    groupRotateHeats, groupMaxSize,
+                    raceModel_.PerfSelfUpURI, raceModel_.PerfSelfEvenURI, raceModel_.PerfSelfDownURI,
+                    raceModel_.PerfHeatUpURI, raceModel_.PerfHeatEvenURI, raceModel_.PerfHeatDownURI,
+                    raceModel_.PerfTrackUpURI, raceModel_.PerfTrackEvenURI, raceModel_.PerfTrackDownURI,
+                    raceModel_.DriftLapURI,
+                    maxThrottleLoss, autoStartCalloutsString, heatCalloutsString,
+                    raceModel_.RedStartFlagImage, raceModel_.YellowStartFlagImage, raceModel_.GreenStartFlagImage,
+                    raceModel_.RedFlagImage, raceModel_.BlackFlagImage, raceModel_.YellowFlagImage, raceModel_.GreenFlagImage,
+                    raceModel_.AutoRestartFlagImage, raceModel_.WhiteFlagImage, raceModel_.CheckeredFlagImage,
+                    PracticeBestLapAudioPrefix.Text, PracticeLapAudio.Text, TrackAudioStartPrefix.Text,
+                    TrackHeatOverAudioPath.Text, TrackRaceOverAudioPath.Text, TrackYellowFlagAudioPath.Text,
+                    useTeams, teamSize, teamScoring,
+                    fuelingUseAnalog, fuelingAnalogType,
+                    fuelingAnalogTranferExcess, analogFuelCapacity, analogRefuelRate,
+                    fuelingAnalogEndRace, fuelEmptyMilliliters,
+                    analogMinSeconds, analogExponent, analogPcntShutoff, analogOffset,
+                    raceModel_.FuelIndicatorPrefixURI,
+                    raceModel_.XamlShowImages ? 1 : 0, raceModel_.XamlSortHeats ? 1 : 0,
+                    (int)(RepeatHeatCount.Value ?? 0),
+                    onePointPerDriver,
+                    forceResyncGapPercent,
+                    SeasonPoints.Text, SeasonHeatPoints.Text, hideHeatResults, hideAllPoints,
+                    speedyMerge, seasonOnePointPerDriver, adjustDriftLaps,
+                    fuelingUseDigital, fuelingDigitalType, fuelingDigitalTranferExcess, digitalFuelCapacity, digitalRefuelRate,
+                    fuelingDigitalEndRace, digitalFuelUsage, digitalFuelExponent, digitalFuelOffset, digitalEmptyMilliliters,
+                    (double)(FuelDigtalMinFuel.Value ?? 0), (double)(FuelDigtalMaxThrottleLoss.Value ?? 0), (double)(FuelOofThrottlePct.Value ?? 0),
+                    customBlackFlagType, blackFlagPitSeconds, customFalseStartBlackFlagType, falseStartPitSeconds,
+                    cautionLapsStay, cautionLapsGo, throttleBlackFlagSeconds, throttleBlackFlagOffset, throttleBlackFlagPct,
+                    raceModel_.BlackFlagIndicatorPrefixURI, blackFlagPartialRace, BlackFlagRacingYellow,
+                    speedyPcntOfMax, speedyFormationSeconds, speedyDurationLimit, addGhostCars,
+                    speedyEnableBehavior, speedyHardFails, speedyDurationEnabled, speedyDurationGrace,
+                    speedyLeaderMovingWindow, speedyLeaderMovingWindowGrace, speedyResetWindowsAfterCrossing, speedyMinWindowPct,
+                    (double)(BreakoutTime.Value ?? 0), (int)(BreakoutPartial.Value ?? 0), raceModel_.CnL,
+                    raceModel_.TireWear, raceModel_.SafetyCar,
+                    reverseHeats, GetTiebreakerValue(HeatTiebreaker.SelectedIndex, indexToValue_), GetTiebreakerValue(OverallTiebreaker.SelectedIndex, indexToValue_), pitAnywhere))
+                {
+                    Cursor = System.Windows.Input.Cursors.Arrow;
+                    System.Windows.Forms.MessageBox.Show("Cannot create race...  Is the name unique?", "Database Error",
+                        System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                }
+                else
+                {
+                    long id;
+                    db_.GetRaceId(RaceName.Text, out id);
+                    RaceListBox.SelectedIndex = availableRacesSet_.Tables[0].Rows.Count - 1;
+                    InitRaceList(0, id);
+                    dirty_ = false;
+                    calloutDirty_ = false;
+                    Cursor = System.Windows.Input.Cursors.Arrow;
+                }
+            }
+        }
+
+        private void RemoveCB(object sender, RoutedEventArgs e)
+        {
+            int idx = RaceListBox.SelectedIndex;
+
+            if (idx < 0)
+            {
+                System.Windows.Forms.MessageBox.Show("Please select a race to remove", "Selection Error",
+                    System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                return;
+            }
+
+            string raceName = Database.RowKeyToString(availableRacesSet_.Tables[0].Rows[idx], "Name");
+            string text = "Are you sure you want to remove " + raceName + ".  This will invalidate any saved races and delete all associated stats as well as remove the race configuration";
+
+            System.Windows.MessageBoxResult result = System.Windows.MessageBox.Show(text,
+                "Warning", MessageBoxButton.YesNo,  System.Windows.MessageBoxImage.Warning);
+            if (result == System.Windows.MessageBoxResult.No)
+                return;
+
+            long id = Database.RowKeyToLong(availableRacesSet_.Tables[0].Rows[idx], "RaceId");
+            Cursor = System.Windows.Input.Cursors.Wait;
+            if (!db_.RemoveRace(id))
+            {
+                Cursor = System.Windows.Input.Cursors.Arrow;
+                System.Windows.Forms.MessageBox.Show("Cannot remove race...  Does it exist?", "Database Error",
+                    System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+            }
+            else
+            {
+                try
+                {
+                    var raceModel = RaceEventModel.CreateRaceEventModel(id);
+                    var autosavedir = Race.GetAutoSaveDirectory(raceModel);
+                    System.IO.Directory.Delete(autosavedir, true);
+                }
+                catch
+                {
+                }
+
+                // Delete the stats that might be there...
+                try
+                {
+                    string dir = App.GetDataFolder() + "/stats/" + raceName;
+                    System.IO.Directory.Delete(dir, true);
+                }
+                catch
+                {
+                }
+
+                InitRaceList(0, 0);
+                Cursor = System.Windows.Input.Cursors.Arrow;
+            }
+        }
+
+        private void UpdateCallouts()
+        {
+            if (raceModel_ == null)
+                return;
+
+            List < RaceConfig.RaceCallout > callouts = raceModel_.AutoStartCallouts;
+            calloutSet_.Tables[0].Rows.Clear();
+            if (callouts != null)
+            {
+                for (int i = 0; i < callouts.Count; i++)
+                {
+                    calloutSet_.Tables[0].Rows.Add(new object[] {callouts[i].Uri, callouts[i].Time});
+                }
+            }
+
+            callouts = raceModel_.HeatCallouts;
+            heatCalloutSet_.Tables[0].Rows.Clear();
+            if (callouts != null)
+            {
+                for (int i = 0; i < callouts.Count; i++)
+                {
+                    heatCalloutSet_.Tables[0].Rows.Add(new object[] { callouts[i].Uri, callouts[i].Time });
+                }
+            }
+        }
+
+        private void UpdateHeats()
+        {
+            DataSet heatSet = null;
+            int idx = TrackListbox.SelectedIndex;
+            if (idx >= 0 &&
+                (raceModel_.RotationType != (int)RaceConfig.HeatScheduleType.Custom || (raceModel_.CustomHeatFiles.Count > 0))
+                && (raceModel_.RotationType != (int)RaceConfig.HeatScheduleType.CustomSeq || (raceModel_.CustomSequence.Count > 0)))
+            {
+                long track_id = Database.RowKeyToLong(availableTracksSet_.Tables[0].Rows[idx], "TrackId");
+                HeatView heatView = new HeatView(db_);
+                heatSet = heatView.GetModel(startDir_, track_id, raceModel_.AudioPracticeBestLapPrefix, raceModel_.AudioPracticeLap, raceModel_.RotationType, raceModel_.RepeatHeatsCount,
+                    raceModel_.AddGhostCars,
+                    raceModel_.ScoringMethod,
+                    raceModel_.OverallAccumulate, raceModel_.StepUp, raceModel_.StepUpCount,
+                    raceModel_.CustomHeatFiles, raceModel_.CustomSequence, drivers_, null, false,
+                    raceModel_.GroupUse, raceModel_.GroupMaxGroups, raceModel_.GroupBalanceSeeds, raceModel_.GroupEmptyLanes, raceModel_.GroupForceMultiple,
+                    raceModel_.GroupRotateHeats,
+                    raceModel_.ReverseHeats, false);
+            }
+            HeatListBox.DataContext = heatSet;
+        }
+
+        private void TrackListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            FuelAnalogGroup.Visibility = System.Windows.Visibility.Collapsed;
+            FuelAnalogGroup.IsEnabled = false;
+            if (raceModel_ != null)
+            {
+                UpdateHeats();
+            }
+        }
+    }
+}
