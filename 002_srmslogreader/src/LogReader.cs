@@ -177,7 +177,7 @@ namespace srms_logreader
                 // milliseconds; sends at 12.100 s and 12.115 s give 15.
                 DateTime lastDateTime = dynamicDataLatency_[carId - 1][dynamicDataLatency_[carId - 1].Count - 1].Key;
                 // Get the latency since the previous and add that
-                Int32 diff = (int)((dateTime - lastDateTime).TotalSeconds * 1000);
+                Int32 diff = (int)(dateTime - lastDateTime).TotalMilliseconds;
                 dynamicDataLatency_[carId - 1].Add(new KeyValuePair<DateTime, int>(dateTime, diff));
             }
         }
@@ -259,7 +259,7 @@ namespace srms_logreader
             {
                 DateTime lastDateTime = transmissionLatency_[carId - 1][transmissionLatency_[carId - 1].Count - 1].Key;
                 // Get the latency since the previous and add that
-                Int32 diff = (int)((dateTime - lastDateTime).TotalSeconds * 1000);
+                Int32 diff = (int)(dateTime - lastDateTime).TotalMilliseconds;
                 transmissionLatency_[carId - 1].Add(new KeyValuePair<DateTime, Int32>(dateTime, diff));
             }
         }
