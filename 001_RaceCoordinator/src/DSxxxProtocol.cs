@@ -73,7 +73,7 @@ namespace RaceCoordinator
         {
             uiDispatcher_ = uiDispatcher;
             config_ = config;
-            if (config_.Type == DSxxxProtocolType.DS30)
+            if (config_.Type == DSxxxConfig.DSType.DS030)
             {
                 incomingSize_ = 1;
                 ds30LaneNumber_ = -1;
@@ -752,7 +752,7 @@ namespace RaceCoordinator
                 {
                     // incomingSize_ is read again after every byte, so when HandlePacketDS30
                     // changes it, the new size applies from the next byte on.
-                    if (config_.Type == DSxxxProtocolType.DS30)
+                    if (config_.Type == DSxxxConfig.DSType.DS030)
                         HandlePacketDS30();
                     else
                     HandlePacket();

@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.Data.SQLite;
 using System.Data.SqlClient;
 using System.Windows.Forms;
-using Phidget21;
 
 namespace RaceCoordinator
 {
@@ -35,8 +34,8 @@ namespace RaceCoordinator
                     foreach (DataRow dr in ds.Tables[0].Rows)
                     {
                         // grab the calbutton delay because the new column will inherit it's value [to provide the same initial behavior]
-                        Int64 key = this.RowKeyToLong(dr, "RaceId");
-                        double callbuttonDelay = this.RowKeyToDouble(dr, "CallbuttonDelay");
+                        Int64 key = RowKeyToLong(dr, "RaceId");
+                        double callbuttonDelay = RowKeyToDouble(dr, "CallbuttonDelay");
 
                         // update the the column value setting it same as callbutton delay [to provide the same initial behavior]
                         sqlcmd.CommandText = "UPDATE Races SET BlackFlagDelay='" + callbuttonDelay.ToString() + "' WHERE RaceId LIKE " + key.ToString();
@@ -71,9 +70,9 @@ namespace RaceCoordinator
                     foreach (DataRow dr in ds.Tables[0].Rows)
                     {
                         // grab the races id
-                        Int64 key = this.RowKeyToLong(dr, "RaceId");
+                        Int64 key = RowKeyToLong(dr, "RaceId");
 
-                        Int64 blackFlagPenaltyType = this.RowKeyToLong(dr, "BlackFlagPenaltyType");
+                        Int64 blackFlagPenaltyType = RowKeyToLong(dr, "BlackFlagPenaltyType");
                         if (blackFlagPenaltyType == RaceConfig.BLACK_FLAG_STOP_AND_GO_)
                         {
                             // update the the column value setting since the StopAndGo flag doesn't use the BlackFlagTime parameter
@@ -81,7 +80,7 @@ namespace RaceCoordinator
                             sqlcmd.ExecuteNonQuery();
                         }
 
-                        blackFlagPenaltyType = this.RowKeyToLong(dr, "BlackFlagFalseStartPenaltyType");
+                        blackFlagPenaltyType = RowKeyToLong(dr, "BlackFlagFalseStartPenaltyType");
                         if (blackFlagPenaltyType == RaceConfig.BLACK_FLAG_STOP_AND_GO_)
                         {
                             // update the the column value setting since the StopAndGo flag doesn't use the BlackFlagTime parameter
@@ -126,15 +125,15 @@ namespace RaceCoordinator
                     foreach (DataRow dr in ds.Tables[0].Rows)
                     {
                         // grab the FuelPitStartDelay because the new column will inherit it's value [to provide the same initial behavior]
-                        Int64 key = this.RowKeyToLong(dr, "RaceId");
-                        double fuelPitStartDelay = this.RowKeyToDouble(dr, "FuelPitStartDelay");
+                        Int64 key = RowKeyToLong(dr, "RaceId");
+                        double fuelPitStartDelay = RowKeyToDouble(dr, "FuelPitStartDelay");
 
                         // update the the column value setting it same as the fuel pit start delay [to provide the same initial behavior]
                         sqlcmd.CommandText = "UPDATE Races SET FuelPitStartDelayMax='" + fuelPitStartDelay.ToString() + "' WHERE RaceId LIKE " + key.ToString();
                         sqlcmd.ExecuteNonQuery();
 
                         // grab the FuelDigitalPitStartDelay because the new column will inherit it's value [to provide the same initial behavior]
-                        double fuelDigitalPitStartDelay = this.RowKeyToDouble(dr, "FuelDigitalPitStartDelay");
+                        double fuelDigitalPitStartDelay = RowKeyToDouble(dr, "FuelDigitalPitStartDelay");
 
                         // update the the column value setting it same as the digital fuel pit start delay [to provide the same initial behavior]
                         sqlcmd.CommandText = "UPDATE Races SET FuelDigitalPitStartDelayMax='" + fuelDigitalPitStartDelay.ToString() + "' WHERE RaceId LIKE " + key.ToString();

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 namespace RaceCoordinator
 {
-    public class DefaultCommunicationProtocol : CommunicationProtocol
+    public class DefaultCommunicationProtocol : CommunicationProtocol, ICommunicationProtocol
     {
         /// <summary>
         /// Number of devices. It sizes the time lists returned by StopTimer and PauseTimer and is
@@ -29,7 +29,7 @@ namespace RaceCoordinator
             bool sameLaneStartStop,
             bool presentsHaveAlternatingStartLanes,
             Dictionary<int, int> presentLaneOffsetMap
-            )
+            ) : base(maxDevices, sameLaneStartStop, presentsHaveAlternatingStartLanes, presentLaneOffsetMap)
         {
             MaxDevices_ = maxDevices;
             SameLaneStartStop_ = sameLaneStartStop;
@@ -42,6 +42,7 @@ namespace RaceCoordinator
 
         public virtual void Dispose()
         {
+            StopPaceCars(true);
         }
 
         public virtual bool Open()
@@ -90,6 +91,7 @@ namespace RaceCoordinator
             List<PaceCarData> ghostData,
             bool startBehind)
         {
+            StartPaceCars(ghostData);
         }
 
         /// <summary>
@@ -98,6 +100,7 @@ namespace RaceCoordinator
         /// </summary>
         public virtual List<double>[] StopTimer()
         {
+            StopPaceCars(false);
             List<double>[] times = new List<double>[2];
             times[0] = new List<double>();
             times[1] = new List<double>();
@@ -116,6 +119,7 @@ namespace RaceCoordinator
         /// </summary>
         public virtual List<double>[] PauseTimer()
         {
+            StopPaceCars(false);
             List<double>[] times = new List<double>[2];
             times[0] = new List<double>();
             times[1] = new List<double>();

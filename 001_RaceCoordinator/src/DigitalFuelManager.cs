@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 
@@ -63,7 +64,7 @@ namespace RaceCoordinator
     }
 
     [Serializable()]
-    public class DriverModel : IWIZModel
+    public class DriverModel : ModelBase, IWIZModel
     {
         private Database db_;
         private int driverId_;
@@ -115,6 +116,11 @@ namespace RaceCoordinator
 
         private double ghostCarStartDelayMin_;
         private double ghostCarStartDelayMax_;
+
+        private double defaultBreakoutTime_;
+        private bool breakoutAdjustTime_;
+        private bool isValid_ = true;
+        private Hashtable row_ = new Hashtable();
 
         private IAudioCallout lapSound_;
         private IAudioCallout bestHeatLapSound_;
@@ -284,6 +290,46 @@ namespace RaceCoordinator
             nickname_ = ghostName;
             driverId_ = 0;
         }
+
+        /** A driver from a stored row of the driver database */
+        public static DriverModel InitDriver(string startDir, Hashtable row)
+        {
+            DriverModel model = new DriverModel(Database.RowKeyToString(row, "name"));
+            model.row_ = row;
+            model.driverId_ = Database.RowKeyToInt(row, Database.ID_KEY);
+            model.imageURI_ = Database.RowKeyToString(row, "image_uri");
+            model.defaultBreakoutTime_ = Database.RowKeyToDouble(row, "default_breakout_time");
+            model.breakoutAdjustTime_ = Database.RowKeyToBool(row, "breakout_adjust_time");
+            model.breakoutTimeSoundURI_ = Database.RowKeyToString(row, "breakout_sound_uri");
+            model.falseStartSoundURI_ = Database.RowKeyToString(row, "falsestart_sound_uri");
+            model.LoadAudio(startDir, true, false, "", "", "");
+            return model;
+        }
+
+        /** The stand-in for an empty place in a heat; IsValid is false */
+        public static DriverModel GetFakeModel()
+        {
+            DriverModel model = new DriverModel("");
+            model.isValid_ = false;
+            return model;
+        }
+
+        public override Hashtable ToHashtable()
+        {
+            Hashtable row = (Hashtable)row_.Clone();
+            row["name"] = name_;
+            row["image_uri"] = imageURI_;
+            row["default_breakout_time"] = defaultBreakoutTime_;
+            row["breakout_adjust_time"] = breakoutAdjustTime_;
+            row["breakout_sound_uri"] = breakoutTimeSoundURI_;
+            row["falsestart_sound_uri"] = falseStartSoundURI_;
+            return row;
+        }
+
+        public bool IsValid { get { return isValid_; } }
+        public string ImageUri { get { return imageURI_; } set { imageURI_ = value; NotifyPropertyChanged("ImageUri"); } }
+        public double DefaultBreakoutTime { get { return defaultBreakoutTime_; } set { defaultBreakoutTime_ = value; NotifyPropertyChanged("DefaultBreakoutTime"); } }
+        public bool BreakoutAdjustTime { get { return breakoutAdjustTime_; } set { breakoutAdjustTime_ = value; NotifyPropertyChanged("BreakoutAdjustTime"); } }
 
         public long DriverId { get { return driverId_; } }
         public string Name { get { return name_; } set { name_ = value; } }

@@ -7,6 +7,8 @@
  * compare are recorded. The breakout check only acts once RaceModel has been set, since that
  * setter is where the breakout time is seeded.
  */
+global using DriverHeatData = RaceCoordinator.DriverHeatModel;
+global using RaceDriverModel = RaceCoordinator.DriverHeatModel;
 using Newtonsoft.Json;
 using System;
 using System.Collections;
@@ -16,7 +18,7 @@ using System.Linq;
 namespace RaceCoordinator
 {
     [Serializable]
-    public class DriverHeatModel : ModelBase
+    public partial class DriverHeatModel : ModelBase
     {
         #region Private Vars
 

@@ -86,6 +86,10 @@ namespace RaceCoordinator {
             return true;
         }
 
+        public bool Validate(string configOption, string value, int minTTS) {
+            return Validate(configOption, value, minTTS, -1);
+        }
+
         public bool Validate(string configOption, string value) {
             return Validate(configOption, value, -1, -1);
         }

@@ -41,7 +41,7 @@ namespace RaceCoordinator {
                 DValue.Value = model_.FuelDigitalPitStartDelayMin;
                 model_.FuelDigitalPitStartDelayMax = DValue.Value.Value;
             }
-            DValue.Minimum = DValue.Value;
+            DValue.Minimum = DValue.Value.Value;
         }
         #endregion
 

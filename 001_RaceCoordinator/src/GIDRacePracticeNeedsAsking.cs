@@ -1,17 +1,17 @@
 namespace RaceCoordinator
 {
-  public class GIDRacePracticeNeedsAsking : GIDIDialogNeedsAsking
+  public class GIDRacePracticeNeedsAsking : GIDNeedsAsking
   {
     private RaceConfig model_;
     private bool needsAsking_;
 
-    public GIDRacePracticeNeedsAsking(RaceConfig model, bool needsAsking)
+    public GIDRacePracticeNeedsAsking(RaceConfig model, bool needsAsking) : base(needsAsking)
     {
       model_ = model;
       needsAsking_ = needsAsking;
     }
 
-    public bool NeedsAsking()
+    public override bool NeedsAsking()
     {
       return needsAsking_ && model_.RotationType == 0;
     }

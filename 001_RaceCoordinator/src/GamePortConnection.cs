@@ -299,7 +299,7 @@ namespace RaceCoordinator
         /// If re-acquiring throws, or any other exception occurs, acquired_ becomes false, and the
         /// next tick tries polling and re-acquiring again.
         /// </summary>
-        private void Poll(Object sender, EventArgs e)
+        private void Poll(Object sender, EventArgs args)
         {
 		    if( gamePort_ != null )
 		    {

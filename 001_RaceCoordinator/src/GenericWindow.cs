@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Xml;
 using System.Xaml;
 using System.IO;
-using WpfControlToolkit;
 using System.Windows.Media.Imaging;
 
 namespace RaceCoordinator
@@ -26,6 +25,15 @@ namespace RaceCoordinator
 
         private Dictionary<string, object> nameTable_ = new Dictionary<string, object>();
         private HashSet<object> allInstances_ = new HashSet<object>();
+
+        // The name the window was asked for (before any lane-count substitution).
+        public string XamlFile { get; private set; }
+
+        public bool Load(string startDir, string xamlFile, string originalXamlFile)
+        {
+            XamlFile = originalXamlFile;
+            return Load(startDir, xamlFile);
+        }
 
         public bool Load(string startDir, string xamlFile)
         {

@@ -13,6 +13,23 @@ namespace RaceCoordinator
     [global::System.Serializable]
     public class LaneModels : ObservableCollection<LaneModel>
     {
+        public int Length { get { return Count; } }
+
+        public static implicit operator LaneModels(LaneModel[] lanes)
+        {
+            LaneModels models = new LaneModels();
+            foreach (LaneModel lane in lanes)
+            {
+                models.Add(lane);
+            }
+            return models;
+        }
+
+        public static implicit operator LaneModel[](LaneModels lanes)
+        {
+            return new List<LaneModel>(lanes).ToArray();
+        }
+
         /// <summary>
         /// Builds one LaneModel per row, keeping the row order.
         /// </summary>

@@ -300,6 +300,22 @@ namespace RaceCoordinator
 			return heats;
 		}
 
+		/// <summary>
+		/// One practice heat with a lane driver on every lane, calling out each lane's best lap
+		/// (prefix + lane number + .wav) and every lap.
+		/// </summary>
+		public static void SetupDigitalPractice(List<HeatModel> heats, string bestLaneLapPrefix, string lap, string startDir, long numLanes)
+		{
+			DriverHeatData[] driverData = new DriverHeatData[numLanes];
+			for (int lane = 0; lane < numLanes; lane++)
+			{
+				string bestLapSound = bestLaneLapPrefix + (lane + 1) + ".wav";
+				DriverModel driver = new DriverModel(startDir, 0, "Lane " + (lane + 1), bestLapSound, bestLapSound, lap);
+				driverData[lane] = new DriverHeatData(new RaceParticpant(driver, null, lane + 1), 0);
+			}
+			heats.Add(new HeatModel(0, 0, driverData));
+		}
+
 		public static List<HeatModel> SingleLaneByLaneCount(Database db, string startDir, int numLanes,
 			List<RaceParticpant> drivers, List<int> groups, Standings_v2 standings, int repeatHeatCount, int scoringMethod, bool accumulate, bool stepUp, int numToStepUp, bool groupRotateHeats, bool reverseHeats, bool quickRace)
 		{

@@ -10,8 +10,6 @@ using System.Speech.AudioFormat;
 using System.Timers;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
-using ControlEx;
-using RaceLib.DB;
 using RaceLib;
 using System.Windows.Media.Animation;
 

@@ -9,7 +9,6 @@ using Microsoft.Research.DynamicDataDisplay.DataSources;
 using System.Windows.Media.Imaging;
 using System.Data;
 using System.Windows.Input;
-using RaceCoordinator.Raceware;
 using System.Windows.Media;
 
 namespace RaceCoordinator

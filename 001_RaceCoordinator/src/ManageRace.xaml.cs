@@ -7,7 +7,6 @@ using System.Windows.Documents;
 using System.Windows.Threading;
 using Microsoft.Research.DynamicDataDisplay;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
-using Microsoft.Research.DynamicDataDisplay.PointMarkers;
 
 namespace RaceCoordinator
 {

@@ -9,7 +9,6 @@
  */
 using Microsoft.Research.DynamicDataDisplay;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
-using Microsoft.Research.DynamicDataDisplay.Navigation;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -31,7 +30,7 @@ namespace RaceCoordinator
   /// <summary>
   /// Interaction logic for SSD configuration.
   /// </summary>
-  public partial class ManageSSD : Windows.Window, System.IDisposable
+  public partial class ManageSSD : System.Windows.Window, System.IDisposable
   {
 
     /// <summary>

@@ -21,7 +21,7 @@ using System.Threading;              // To get Mutex
 using Phidgets;
 using Phidgets.Events;
 
-using PhidgetConfig = Config.PhidgetConfig;
+using PhidgetConfig = RaceCoordinator.PhidgetConfig;
 
 namespace RaceCoordinator
 {
@@ -32,6 +32,23 @@ namespace RaceCoordinator
         /** Interface types */
         public const int ANALOG  = 0;
         public const int DIGITAL = 1;
+
+        /** Event types, as the race reads them (see DataType) */
+        const int DATA = (int)DataType.LAP;
+        const int PING = (int)DataType.HEARTBEAT;
+        const int CALLBUTTON = (int)DataType.CALL;
+        const int DETACHED = (int)DataType.COM_LOST;
+        const int ATTACHED = (int)DataType.COM_REGAINED;
+
+        /** Heartbeat period, and how long the board must have been away before its return is reported, in seconds */
+        const double HEARTBEAT_S = 0.5;
+        const double ATTACHED_MSG_DELAY = 2.0;
+
+        /** Log levels */
+        static class L
+        {
+            public const int COMM_PROTOCOL = 5;
+        }
 
         /// <summary>
         /// Signature used with Dispatcher.BeginInvoke to run MainThreadPhidgetProtocolDataReceived

@@ -6,15 +6,28 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
-using Phidget21;
 using System.Windows.Controls;
-using RaceCoordinator.Views;
 
 namespace RaceCoordinator
 {
   [Serializable]
   public class RaceConfig : IWIZModel
   {
+    public enum HeatScheduleType
+    {
+      Custom = ManageHeat.CUSTOM_,
+      CustomSeq = ManageHeat.ROUND_ROBIN_CUSTOM
+    }
+
+    /// <summary>
+    /// Rotations of qualifier races that no heat rotation of ManageHeat builds.
+    /// </summary>
+    public class RotationTypes
+    {
+      public const int LCQ = 11;
+      public const int BCD = 12;
+    }
+
     private CrashNLearnConfig cnl_ = new CrashNLearnConfig();
     private TireWearConfig tireWear_ = new TireWearConfig();
     private SafetyCarConfig safetyCar_ = new SafetyCarConfig();

@@ -66,7 +66,7 @@ namespace RaceCoordinator
         protected int maxDrivers_;
         protected bool quickRace_;
 
-        protected WEBServer webserver_;
+        internal WEBServer webserver_;
         protected TCPServer tcpServer_;
 
         protected bool withDigital_;
@@ -1076,7 +1076,7 @@ namespace RaceCoordinator
         }
         private void CreateManageTrackWindow()
         {
-            MeldetroManageTrack win = new MeldetroManageTrack(db_, startDir_, placementManager_);
+            ManageTrack win = new ManageTrack(db_, startDir_, placementManager_, true);
             placementManager_.AddWindow(win, "SYSSETUP_MeldetroManageTrack", true);
             win.ShowDialog();
         }

@@ -15,14 +15,14 @@ namespace RaceCoordinator
         int[] numDrivers_;
         int curRace_;
 
-        private RaceEventModel()
+        protected RaceEventModel()
         {
             curRace_ = 0;
         }
         public long Id { get { return id_; } }
         public String Date { get { return date_; } }
-        public String Name { get { return name_; } }
-        public int AutoAdvance { get { return autoAdvance_; } }
+        public String Name { get { return name_; } set { name_ = value; } }
+        public int AutoAdvance { get { return autoAdvance_; } set { autoAdvance_ = value; } }
         public int NumRaces { get { return numRaces_; } }
         public long[] IDs { get { return raceIds_; } }
         public int[] NumDrivers { get { return numDrivers_; } }

@@ -66,6 +66,7 @@ namespace RaceCoordinator
         private LocationData lastLocation_;
 
         private int lastId_;
+        private double lastBreakoutTime_;
 
         private List<double> absLapTimes_;
         private List<double> savedAbsLapTimes_;
@@ -117,6 +118,15 @@ namespace RaceCoordinator
         {
             get { return lastId_; }
             set { lastId_ = value; }
+        }
+
+        /// <summary>
+        /// Breakout index the driver carries into the next drag heat.
+        /// </summary>
+        public double LastBreakoutTime
+        {
+            get { return lastBreakoutTime_; }
+            set { lastBreakoutTime_ = value; }
         }
 
         public List<double> LapTimes

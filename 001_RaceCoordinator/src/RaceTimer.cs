@@ -8,13 +8,18 @@ namespace RaceCoordinator
     [Serializable()]
     public class RaceTimer
     {
-        [DllImport("Kernel32.dll")]
-        private static extern bool QueryPerformanceCounter(
-           out long lpPerformanceCount);
+        // The performance counter, read through Stopwatch (QueryPerformanceCounter on Windows)
+        private static bool QueryPerformanceCounter(out long lpPerformanceCount)
+        {
+            lpPerformanceCount = System.Diagnostics.Stopwatch.GetTimestamp();
+            return true;
+        }
 
-        [DllImport("Kernel32.dll")]
-        private static extern bool QueryPerformanceFrequency(
-           out long lpFrequency);
+        private static bool QueryPerformanceFrequency(out long lpFrequency)
+        {
+            lpFrequency = System.Diagnostics.Stopwatch.Frequency;
+            return true;
+        }
 
         private long freq;        
         private long startTime;   

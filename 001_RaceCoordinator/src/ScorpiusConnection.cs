@@ -266,7 +266,8 @@ namespace RaceCoordinator
                                          512000,
                                          System.IO.Ports.Parity.None,
                                          1,
-                                         System.IO.Ports.StopBits.Two);
+                                         System.IO.Ports.StopBits.Two,
+                                         null);
       connection_.DataReceived_ += new DataReceivedEventHandler(this.DataReceived);
 
       // Restarting gives this port a full interval. The timer runs even if Open on the connection
@@ -507,6 +508,7 @@ namespace RaceCoordinator
                                                                  rawThrottleValue,
                                                                  brake,
                                                                  throttleValue,
+                                                                 data_[4],
                                                                  trimFault,
                                                                  time,
                                                                  trimEnabled);

@@ -398,7 +398,7 @@ namespace RaceCoordinator
                 if( e.dataBuffer_[i] == DATA_PACKET_END_ )
                 {
                     string packetString = byteArrayToString( data_, dataIndex_ );
-                    LogMsg( (int)Logger.LogLevel.CommDetail, "   ***Packet data: " + packetString );
+                    LogMsg( (int)LogLevel.CommDetail, "   ***Packet data: " + packetString );
 
                     if( ComparePacket( DATA_SCORPIUS_ID ) )
                     {

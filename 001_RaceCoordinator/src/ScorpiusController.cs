@@ -9,6 +9,25 @@ namespace RaceCoordinator
     {
         public event ProtocolEventHandler EventCB_;
 
+        /// <summary>
+        /// Channel the controller dongle listens on: throttle forwarding, or reading controller
+        /// current while a driver is recorded.
+        /// </summary>
+        public enum DirectionCodes : byte
+        {
+            FORWARD_THROTTLE = 2,
+            CURRENT_SENSOR_MODE = 3
+        }
+
+        /// <summary>
+        /// Pearl byte sent to a car: drive on, or take the pit lane.
+        /// </summary>
+        public enum PearlCodes : byte
+        {
+            FORWARD_THROTTLE = 0,
+            PIT = 1
+        }
+
         //
         // Private Constants
         //

@@ -112,6 +112,24 @@ namespace RaceCoordinator
         
     }
 
+    // Holds the race's interfaces for a saved manager; the interfaces themselves are not saved
+    [Serializable]
+    public class ProtocolListContainer
+    {
+        [NonSerialized]
+        private List<ICommunicationProtocol> commList_;
+
+        public ProtocolListContainer(List<ICommunicationProtocol> comm)
+        {
+            commList_ = comm;
+        }
+
+        public List<ICommunicationProtocol> CommList
+        {
+            get { return commList_ != null ? commList_ : new List<ICommunicationProtocol>(); }
+        }
+    }
+
     [Serializable]
     public class TireWearManager
     {

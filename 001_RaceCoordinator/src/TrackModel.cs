@@ -8,7 +8,7 @@ using System.Windows;
 
 namespace RaceCoordinator
 {
-    public class TrackModel : IWIZModel
+    public class TrackModel : ModelBase, IWIZModel
     {
         public const int TrakmateInterface = 0;
         public const int ParallelInterface = 1;
@@ -23,6 +23,13 @@ namespace RaceCoordinator
         public const int TitusInterface = 10;
         public const int ArduinoInterface = 11;
         public const int CarreraInterface = 12;
+
+        // Keys of a track row of the track database
+        public static readonly string NAME = "name";
+        public static readonly string SCALE = "scale";
+        public static readonly string LANES = "lanes";
+        public static readonly string TRAPS = "traps";
+        public static readonly string INTERFACES = "interfaces";
 
         private Database db_;
         private DataSet laneData_;
@@ -43,10 +50,22 @@ namespace RaceCoordinator
         private List<TitusConfig> titusConfigs_;
         private List<ArduinoConfig> arduinoConfigs_;
         private List<CarreraConfig> carreraConfigs_;
-        private LaneModel[] lanes_;
+        private LaneModels lanes_;
         private double trackScale_;
+        private SegmentModels traps_ = new SegmentModels();
+        private ArrayList interfaces_ = new ArrayList();
 
         public TrackModel() { }
+        /** Constructor for a track row of the track database (lanes and traps as row lists) */
+        public TrackModel(Hashtable row)
+        {
+            id_ = Database.RowKeyToLong(row, Database.ID_KEY);
+            name_ = Database.RowKeyToString(row, NAME);
+            trackScale_ = Database.RowKeyToDouble(row, SCALE);
+            lanes_ = LaneModels.GetLanes(row[LANES] as List<Hashtable> ?? new List<Hashtable>());
+            traps_ = SegmentModels.GetSegments(row[TRAPS] as List<Hashtable> ?? new List<Hashtable>());
+            interfaces_ = row[INTERFACES] as ArrayList ?? new ArrayList();
+        }
         /** Constructor for an empty track */
         public TrackModel(Database db, string startDir)
         {
@@ -98,10 +117,79 @@ namespace RaceCoordinator
             carreraConfigs_ = carreraConfigs;
         }
 
-        public LaneModel[] Lanes
+        public LaneModels Lanes
         {
             get { return lanes_; }
             set { lanes_ = value; }
+        }
+
+        /** The lanes as the rows the track database stores */
+        public List<Hashtable> DatabaseLanes
+        {
+            get { return lanes_.ToHashTable(); }
+            set { lanes_ = LaneModels.GetLanes(value); NotifyPropertyChanged("Lanes"); }
+        }
+
+        public SegmentModels Traps
+        {
+            get { return traps_; }
+        }
+
+        public ArrayList Interfaces
+        {
+            get { return interfaces_; }
+        }
+
+        public double Scale
+        {
+            get { return trackScale_; }
+            set { trackScale_ = value; NotifyPropertyChanged("Scale"); }
+        }
+
+        public int TrackId
+        {
+            get { return (int)id_; }
+        }
+
+        public void AddLane(Hashtable lane)
+        {
+            lanes_.Add(LaneModel.InitLane((Hashtable)lane.Clone()));
+            NotifyPropertyChanged("Lanes");
+        }
+
+        public void RemoveLane(int index)
+        {
+            lanes_.RemoveAt(index);
+            NotifyPropertyChanged("Lanes");
+        }
+
+        public void AddTrap(Hashtable trap)
+        {
+            traps_.Add(SegmentModel.InitSegment(trap));
+            NotifyPropertyChanged("Traps");
+        }
+
+        public void RemoveTrap(int index)
+        {
+            traps_.RemoveAt(index);
+            NotifyPropertyChanged("Traps");
+        }
+
+        public void AddInterface(Hashtable config)
+        {
+            interfaces_.Add(config);
+            NotifyPropertyChanged("Interfaces");
+        }
+
+        public override Hashtable ToHashtable()
+        {
+            Hashtable row = new Hashtable();
+            row[NAME] = name_;
+            row[SCALE] = trackScale_;
+            row[LANES] = DatabaseLanes;
+            row[TRAPS] = traps_.ToHashTable();
+            row[INTERFACES] = interfaces_;
+            return row;
         }
 
         public DataSet LaneData
@@ -125,7 +213,7 @@ namespace RaceCoordinator
         public string Name
         {
             get { return name_; }
-            set { name_ = value; }
+            set { name_ = value; NotifyPropertyChanged("Name"); }
         }
 
         public string ImageURI

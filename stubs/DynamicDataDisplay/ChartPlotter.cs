@@ -14,9 +14,9 @@ using Microsoft.Research.DynamicDataDisplay.DataSources;
 
 namespace Microsoft.Research.DynamicDataDisplay
 {
-    public class Header : TextBlock { public Header() { FontWeight = FontWeights.Bold; HorizontalAlignment = HorizontalAlignment.Center; } }
-    public class HorizontalAxisTitle : TextBlock { public HorizontalAxisTitle() { HorizontalAlignment = HorizontalAlignment.Center; } }
-    public class VerticalAxisTitle : TextBlock { public VerticalAxisTitle() { LayoutTransform = new RotateTransform(-90); VerticalAlignment = VerticalAlignment.Center; } }
+    public class Header : ContentControl { public Header() { FontWeight = FontWeights.Bold; HorizontalContentAlignment = HorizontalAlignment.Center; } }
+    public class HorizontalAxisTitle : ContentControl { public HorizontalAxisTitle() { HorizontalContentAlignment = HorizontalAlignment.Center; } }
+    public class VerticalAxisTitle : ContentControl { public VerticalAxisTitle() { LayoutTransform = new RotateTransform(-90); HorizontalContentAlignment = HorizontalAlignment.Center; } }
 
     public class Viewport
     {

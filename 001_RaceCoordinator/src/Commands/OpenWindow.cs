@@ -113,7 +113,7 @@ namespace RaceCoordinator.Commands {
 		}
 
 		public void OpenAll() {
-			ArrayList openWindows = openWindowManager_.GetOpenWindows(name_);
+			List<string> openWindows = openWindowManager_.GetOpenWindows(name_);
 			// A null result means nothing was saved under this name, and nothing opens.
 			if(openWindows != null) {
 				foreach(string xamlFile in openWindows) {
@@ -123,7 +123,7 @@ namespace RaceCoordinator.Commands {
 		}
 
 		public void CloseAll() {
-			ArrayList openWindows = new ArrayList();
+			List<string> openWindows = new List<string>();
 			// Each window leaves the list before Close, so its Closed handler finds no match and
 			// the loop moves on to the next entry.
 			while(managedWindows_.Count > 0) {

@@ -10,7 +10,7 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media.Imaging;
 
-namespace RaceCoordinator.Converters
+namespace RaceCoordinator
 {
     /// <summary>
     /// Converts file names to image objects.

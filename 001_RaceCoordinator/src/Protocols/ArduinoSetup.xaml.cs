@@ -17,7 +17,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Collections.Generic;
 using System.Windows.Threading;
-using RaceCoordinator.UI;
 using RaceCoordinator.Converters;
 using System.IO;
 

@@ -1,0 +1,808 @@
+using System;
+using System.Collections.Generic;
+
+namespace RaceCoordinator
+{
+    // The race state machine: protocol events, laps, heats and the race day commands that need no window
+    public partial class Race
+    {
+        // What a race saves and loads (the resumable state)
+        [Serializable]
+        private class RaceData
+        {
+            public RaceConfig config_;
+            public Standings_v2 standings_;
+            public RaceEventModel eventModel_;
+            public int eventIndex_;
+            public long seasonId_;
+            public int heatNumber_;
+            public RaceState state_;
+            public double raceTime_;
+            public bool timeUp_;
+            public int finished_;
+            public string raceDate_;
+            public string statFile_;
+            public bool quickRace_;
+            public List<int> deferred_;
+            public RaceOveralRecordHolder bestLap_;
+            public List<RaceOveralRecordHolder> bestLaneLaps_;
+        }
+
+        private RaceData data_;
+        private string saveName_;
+        private Database db_;
+        private string startDir_;
+        private List<ICommunicationProtocol> comm_;
+        private Logger log_;
+        private RaceTimer raceTimer_;
+        private double idleTime_;
+        private PowerManager powerManager_;
+        private TireWearManager tireWearManager_;
+        private IFuelManager fuelManager_;
+        private Season season_;
+
+        private void Init(Database db, string startDir, List<ICommunicationProtocol> protocols)
+        {
+            db_ = db;
+            startDir_ = startDir;
+            log_ = Logger.GetInstance();
+            handlers_ = new RaceHandlers();
+            raceTimer_ = new RaceTimer();
+            comm_ = protocols != null ? protocols : new List<ICommunicationProtocol>();
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                c.EventCB_ += ProtocolEventCB;
+            }
+            powerManager_ = new PowerManager(comm_, Config);
+            if (Config.TireWear != null && Config.TireWear.IsEnabled)
+            {
+                tireWearManager_ = new TireWearManager(Config.TireWear, comm_, Config.Track.Lanes.Length);
+            }
+            fuelManager_ = Config.CreatePreferredFuelManager();
+            CreateSeason(false);
+        }
+
+        public RaceConfig Config { get { return data_.config_; } }
+        public Standings_v2 Standings { get { return data_.standings_; } }
+        public RaceEventModel EventModel { get { return data_.eventModel_; } }
+        public int EventIndex { get { return data_.eventIndex_; } }
+        public int HeatNumber { get { return data_.heatNumber_; } }
+        public HeatModel Heat { get { return data_.heatNumber_ < Config.Heats.Count ? Config.Heats[data_.heatNumber_] : null; } }
+        public RaceState CurrentRaceState { get { return data_.state_; } }
+        public bool IsRacing { get { return data_.state_ == RaceState.Racing || data_.state_ == RaceState.RacingYellow; } }
+        public bool IsPaused { get { return data_.state_ == RaceState.Paused; } }
+        public bool IsHeatOver { get { return data_.state_ == RaceState.HeatOver || data_.state_ == RaceState.RaceOver; } }
+        public bool IsRaceOver { get { return data_.state_ == RaceState.RaceOver; } }
+        public bool NotStarted { get { return data_.state_ == RaceState.NotStarted || data_.state_ == RaceState.NotRestarted; } }
+        public bool QuickRace { get { return data_.quickRace_; } }
+        public double RaceTime { get { return data_.raceTime_; } }
+        public string RaceDate { get { return data_.raceDate_; } }
+        public string StatFile { get { return data_.statFile_; } }
+        public string SaveName { get { return saveName_; } set { saveName_ = value; } }
+        public RaceOveralRecordHolder RecordLap { get { return Config.RecordLap; } }
+        public RaceOveralRecordHolder RecordScore { get { return Config.RecordScore; } }
+        public List<RaceOveralRecordHolder> RecordLaneLaps { get { return Config.RecordLaneLaps; } }
+        public RaceOveralRecordHolder BestLap { get { return data_.bestLap_; } }
+        public List<RaceOveralRecordHolder> BestLaneLaps { get { return data_.bestLaneLaps_; } }
+        public Season GetSeason { get { return season_; } }
+
+        public int CountDown
+        {
+            get { return startManager_ != null && startManager_.IsCountingDown ? startManager_.Seconds : 0; }
+        }
+
+        private void LogMsg(int level, string msg)
+        {
+            log_.LogMsg(level, "RACE", msg);
+        }
+
+        private bool CanManual(int what)
+        {
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                bool can = what == 0 ? c.CanManualStart() : (what == 1 ? c.CanManualPause() : c.CanManualRestart());
+                if (!can)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        public bool CanIDCar()
+        {
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                if (c.CanIDCar())
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public void CreateSeason(bool loading)
+        {
+            season_ = null;
+            if (data_.seasonId_ > 0 && db_ != null)
+            {
+                season_ = Season.GetSeason(db_, startDir_, data_.seasonId_, loading);
+            }
+        }
+
+        // Every driver of the race by group and step, as the standings sort them
+        private MultidimensionalList<RaceParticpant> GetSteps()
+        {
+            MultidimensionalList<RaceParticpant> steps = new MultidimensionalList<RaceParticpant>();
+            HashSet<RaceParticpant> added = new HashSet<RaceParticpant>();
+            foreach (HeatModel heat in Config.Heats)
+            {
+                foreach (DriverHeatData d in heat.Drivers)
+                {
+                    if (d != null && added.Add(d.Driver))
+                    {
+                        int group = Math.Max(heat.Group, 0);
+                        int step = Math.Max(heat.StepNumber, 0);
+                        steps[group, step, steps.Count(group, step)] = d.Driver;
+                    }
+                }
+            }
+            return steps;
+        }
+
+        private void BeginRace()
+        {
+            Standings.BeginRace(GetSteps(), Config.OverallScoreList, Config.OverallScoreLapBonus, Config.OverallScoreLaneLapBonus,
+                Config.OverallOneBonusPer, Config.OverallScoreHeatLapBonus, Config.BonusLedOverallLaps, Config.BonusMostOverallLed,
+                Config.BonusLedHeatLaps, Config.BonusMostHeatLed, Config.OverallLapCarryOverPCT, Config.DropHeats,
+                Config.ScoringMethod, Config.OverallAccumulate, false);
+            data_.bestLaneLaps_ = new List<RaceOveralRecordHolder>();
+            for (int lane = 0; lane < Config.Track.Lanes.Length; lane++)
+            {
+                data_.bestLaneLaps_.Add(null);
+            }
+            SetupHeat();
+        }
+
+        private List<DriverHeatData> HeatDrivers()
+        {
+            List<DriverHeatData> drivers = new List<DriverHeatData>();
+            if (Heat != null)
+            {
+                foreach (DriverHeatData d in Heat.Drivers)
+                {
+                    if (d != null)
+                    {
+                        drivers.Add(d);
+                    }
+                }
+            }
+            return drivers;
+        }
+
+        private void SetupHeat()
+        {
+            data_.raceTime_ = 0.0;
+            data_.timeUp_ = false;
+            data_.finished_ = 0;
+            idleTime_ = 0.0;
+            List<DriverHeatData> drivers = HeatDrivers();
+            foreach (DriverHeatData d in drivers)
+            {
+                RaceParticpant p = d.Driver;
+                if (!p.Heats.Contains(d))
+                {
+                    p.Heats.Add(d);
+                    p.HeatNumbers.Add(data_.heatNumber_);
+                }
+                if (p.BestLaneLapTimes == null)
+                {
+                    p.BestLaneLapTimes = new double[Config.Track.Lanes.Length];
+                }
+                if (fuelManager_ != null && (data_.heatNumber_ == 0 || fuelManager_.GetResetBetweenHeats()))
+                {
+                    p.Fuel = fuelManager_.GetStartLevel();
+                }
+                if (tireWearManager_ != null)
+                {
+                    tireWearManager_.SetDriver(p, Array.IndexOf((DriverHeatData[])Heat.Drivers, d));
+                }
+            }
+            Standings.BeginHeat(drivers, GetSteps(), Config.ScoringMethod, Config.OverallAccumulate);
+            ChangeState(RaceState.NotStarted);
+            NofityHeatChanged();
+            NotifyAllDriversChanged();
+        }
+
+        private void ChangeState(RaceState state)
+        {
+            data_.state_ = state;
+            SendRaceState(null);
+        }
+
+        public void SendRaceState(RaceStateData rsd)
+        {
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                c.SetRaceState(data_.state_, -1, rsd);
+            }
+            if (tcpServer_ != null)
+            {
+                tcpServer_.SendHeatStateChanged(data_.state_, data_.raceTime_, CountDown);
+            }
+            NotifyRaceStateChanged();
+        }
+
+        public void Start(bool starting)
+        {
+            if (!(NotStarted || IsPaused || data_.state_ == RaceState.Starting || data_.state_ == RaceState.Restarting))
+            {
+                return;
+            }
+            List<LocationData> locations = new List<LocationData>();
+            foreach (DriverHeatData d in HeatDrivers())
+            {
+                locations.Add(d.Driver.LastLocation);
+            }
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                c.StartTimer(locations, null, starting && Config.StartBehind);
+            }
+            powerManager_.Master(true);
+            powerManager_.Lane(true, -1, true);
+            raceTimer_.Start();
+            if (starting)
+            {
+                Standings.StatsBeginHeat();
+            }
+            ChangeState(RaceState.Racing);
+        }
+
+        public void Pause(int lane, bool user)
+        {
+            if (!IsRacing && data_.state_ != RaceState.Starting && data_.state_ != RaceState.Restarting)
+            {
+                return;
+            }
+            LogMsg(5, "Pause lane " + lane + (user ? " by user" : ""));
+            Tick();
+            raceTimer_.Pause();
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                c.PauseTimer();
+            }
+            powerManager_.Master(false);
+            ChangeState(RaceState.Paused);
+        }
+
+        public void EndRacingYellow()
+        {
+            if (data_.state_ == RaceState.RacingYellow)
+            {
+                ChangeState(RaceState.Racing);
+            }
+        }
+
+        public void UserForcePower(bool on, int lane)
+        {
+            powerManager_.Lane(on, lane, true);
+        }
+
+        public void ClearLane(int lane)
+        {
+            DriverHeatData d = GetDriverByLane(lane);
+            if (d != null && IsRacing)
+            {
+                powerManager_.Lane(true, lane, true);
+            }
+        }
+
+        // The race clock, run by the window's timer while the race day is open
+        public void Tick()
+        {
+            if (IsRacing)
+            {
+                data_.raceTime_ += raceTimer_.Time;
+                handlers_.NotifyRaceTimeChanged(data_.raceTime_);
+                if (Config.MaxTime > 0 && data_.raceTime_ >= Config.MaxTime && !data_.timeUp_)
+                {
+                    data_.timeUp_ = true;
+                    if (!Config.AllowFinish || data_.finished_ >= HeatDrivers().Count)
+                    {
+                        EndHeat();
+                    }
+                }
+            }
+            else if (NotStarted || IsHeatOver)
+            {
+                idleTime_ += 0.1;
+                powerManager_.UpdateWarmups(data_.state_, idleTime_);
+                if (IsHeatOver && !IsRaceOver && Config.HeatAutoAdvanceTime > 0 && idleTime_ >= Config.HeatAutoAdvanceTime)
+                {
+                    NextHeat();
+                }
+            }
+        }
+
+        // Every protocol's events: laps, car data (pit, fuel, finish), deslots, the call button and the track's race buttons
+        private double ProtocolEventCB(object o, ProtocolEventArgs e)
+        {
+            switch ((DataType)e.type_)
+            {
+                case DataType.LAP:
+                    LapData lap = e.context_ as LapData;
+                    return lap != null ? LapCompleted(lap.id_ - 1, e.time_) : 0.0;
+                case DataType.SEGMENT_LAP:
+                    LapData segment = e.context_ as LapData;
+                    DriverHeatData d = segment != null ? GetDriverByLane(segment.id_ - 1) : null;
+                    if (d != null && IsRacing && d.FinalPosition == 0)
+                    {
+                        d.AddLapSegmentTime(e.time_);
+                    }
+                    break;
+                case DataType.CAR:
+                    CarData car = e.context_ as CarData;
+                    if (car != null)
+                    {
+                        HandleCarData(car);
+                    }
+                    break;
+                case DataType.DESLOT:
+                    DeslotData deslot = e.context_ as DeslotData;
+                    if (deslot != null)
+                    {
+                        AdjustDeslotsByLane(deslot.lane_ - 1, 1);
+                    }
+                    break;
+                case DataType.CALL:
+                    CallbuttonCB(-1, false, Config.YellowFlagDelay);
+                    break;
+                case DataType.START_RACE:
+                    if (NotStarted || IsPaused)
+                    {
+                        Start(NotStarted);
+                    }
+                    break;
+                case DataType.PAUSE_RACE:
+                    Pause(-1, false);
+                    break;
+                case DataType.END_RACE:
+                case DataType.ABORT_RACE:
+                    if (IsRacing || IsPaused)
+                    {
+                        EndHeat();
+                    }
+                    break;
+            }
+            return 0.0;
+        }
+
+        // Pit bay refuels, throttle reports and the finish records protocols send back
+        private void HandleCarData(CarData car)
+        {
+            DriverHeatData d = GetDriverByLane(car.lane_ - 1);
+            if (d == null)
+            {
+                return;
+            }
+            RaceParticpant p = d.Driver;
+            p.LastLocation = new LocationData(car.location_, car.context_);
+            if (car.location_ >= CarLocation.PitBay && fuelManager_ != null && IsRacing)
+            {
+                p.Fuel = Math.Min(fuelManager_.GetCapcity(), p.Fuel + fuelManager_.GetRefuelAmount(car.time_));
+                SendFuel(car.lane_ - 1, p, true);
+            }
+            if (tireWearManager_ != null)
+            {
+                tireWearManager_.InPits(p, car.lane_ - 1, car.location_ >= CarLocation.PitBay, car.time_);
+            }
+        }
+
+        private void SendFuel(int lane, RaceParticpant p, bool refueling)
+        {
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                c.SetFuelLevel(lane, p.Fuel, fuelManager_.GetCapcity(), refueling);
+            }
+        }
+
+        // A lap crossing on a lane (0-based); returns the driver's heat time once the driver has finished, else 0
+        public double LapCompleted(int lane, double time)
+        {
+            DriverHeatData d = GetDriverByLane(lane);
+            if (d == null || !IsRacing || d.FinalPosition > 0)
+            {
+                return 0.0;
+            }
+            RaceParticpant p = d.Driver;
+            if (Config.StartBehind && d.RawNumLaps == 0 && d.ReactionTime <= 0.0)
+            {
+                d.ReactionTime = time;
+                return 0.0;
+            }
+            if (Config.MinLapTime > 0 && time < Config.MinLapTime)
+            {
+                LogMsg(5, "Lap under minimum on lane " + lane + ": " + time);
+                return 0.0;
+            }
+            d.AddLap(time);
+            p.AddLap(time);
+            if (p.BestLapTime <= 0.0 || time < p.BestLapTime)
+            {
+                p.BestLapTime = time;
+            }
+            if (p.BestLaneLapTimes[lane] <= 0.0 || time < p.BestLaneLapTimes[lane])
+            {
+                p.BestLaneLapTimes[lane] = time;
+                Standings.Lap(p, Config.Track.Lanes.Length, lane);
+            }
+            if (data_.bestLap_ == null || time < data_.bestLap_.Value)
+            {
+                data_.bestLap_ = new RaceOveralRecordHolder(p.Driver.Name, p.Driver.Nickname, time, data_.raceDate_);
+                Standings.FastestLap(p);
+            }
+            if (data_.bestLaneLaps_[lane] == null || time < data_.bestLaneLaps_[lane].Value)
+            {
+                data_.bestLaneLaps_[lane] = new RaceOveralRecordHolder(p.Driver.Name, p.Driver.Nickname, time, data_.raceDate_);
+            }
+            if (fuelManager_ != null)
+            {
+                p.Fuel = Math.Max(0.0, p.Fuel - fuelManager_.GetUsage(time, 1.0));
+                SendFuel(lane, p, false);
+            }
+            Standings.Update(Config.OverallAccumulate, Config.ScoringMethod, Config.ScoringMethod);
+            if (tcpServer_ != null)
+            {
+                tcpServer_.SendLap(lane, time);
+            }
+
+            bool finished = data_.timeUp_ || (Config.MaxLaps > 0 && d.NumLaps >= Config.MaxLaps) ||
+                            (fuelManager_ != null && fuelManager_.GetEndHeat() && p.Fuel <= 0.0);
+            double finishTime = 0.0;
+            if (finished)
+            {
+                d.FinalPosition = ++data_.finished_;
+                finishTime = d.TotalLapTime;
+            }
+            NotifyAllDriversChanged();
+            NotifyRaceLapsChanged();
+            if (data_.finished_ >= HeatDrivers().Count || (finished && !Config.AllowFinish))
+            {
+                EndHeat();
+            }
+            return finishTime;
+        }
+
+        private void EndHeat()
+        {
+            raceTimer_.Stop();
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                c.StopTimer();
+            }
+            powerManager_.Master(false);
+            Standings.Update(Config.OverallAccumulate, Config.ScoringMethod, Config.ScoringMethod);
+            List<DriverHeatData> sorted = Standings.GetSortedHeat();
+            for (int i = 0; sorted != null && i < sorted.Count; i++)
+            {
+                sorted[i].FinalPosition = i + 1;
+            }
+            idleTime_ = 0.0;
+            if (data_.heatNumber_ >= Config.Heats.Count - 1)
+            {
+                EndRace();
+            }
+            else
+            {
+                ChangeState(RaceState.HeatOver);
+                AutoSave();
+            }
+            NotifyAllDriversChanged();
+        }
+
+        private void EndRace()
+        {
+            Standings.RaceOver = true;
+            ChangeState(RaceState.RaceOver);
+            SetupRecords();
+            if (season_ != null)
+            {
+                season_.UpdateCurrentDrivers(this, Config.Drivers, EventIndex, false);
+            }
+            if (db_ != null)
+            {
+                string statPath = App.GetDataFolder() + "/stats/" + StatFile;
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(statPath));
+                Save(statPath, false);
+                db_.AddRaceStats(Config.Id, RaceDate, StatFile);
+            }
+            if ((EventModel == null || EventIndex >= EventModel.NumRaces - 1) && System.IO.File.Exists(GetAutoSavePath(EventModel)))
+            {
+                System.IO.File.Delete(GetAutoSavePath(EventModel));
+            }
+        }
+
+        public void NextHeat()
+        {
+            if (!IsHeatOver || IsRaceOver)
+            {
+                return;
+            }
+            data_.heatNumber_++;
+            SetupHeat();
+            AutoSave();
+        }
+
+        public void RestartHeat(bool user, bool notify)
+        {
+            LogMsg(5, "Restart heat " + HeatNumber + (user ? " by user" : ""));
+            raceTimer_.Stop();
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                c.StopTimer();
+            }
+            Standings.AbortHeat();
+            foreach (DriverHeatData d in HeatDrivers())
+            {
+                d.Driver.Heats.Remove(d);
+                d.Driver.HeatNumbers.Remove(data_.heatNumber_);
+                Heat.Drivers[Array.IndexOf((DriverHeatData[])Heat.Drivers, d)] = new DriverHeatData(d.Driver, d.StepNumber);
+            }
+            SetupHeat();
+            if (notify)
+            {
+                NotifyAllDriversChanged();
+            }
+        }
+
+        public void SkipHeat()
+        {
+            if (IsRacing)
+            {
+                return;
+            }
+            EndHeat();
+            NextHeat();
+        }
+
+        public void SkipRace()
+        {
+            if (IsRacing || IsRaceOver)
+            {
+                return;
+            }
+            raceTimer_.Stop();
+            EndRace();
+        }
+
+        // Moves the waiting heat to the end of the schedule; ApplyDeferredHeats repeats it on a rebuilt schedule
+        public void DeferHeat()
+        {
+            if (!NotStarted || data_.heatNumber_ >= Config.Heats.Count - 1)
+            {
+                return;
+            }
+            data_.deferred_.Add(data_.heatNumber_);
+            ApplyDeferral(Config.Heats, data_.heatNumber_);
+            SetupHeat();
+        }
+
+        private static void ApplyDeferral(List<HeatModel> heats, int heatNumber)
+        {
+            HeatModel heat = heats[heatNumber];
+            heats.RemoveAt(heatNumber);
+            heats.Add(heat);
+        }
+
+        public void ApplyDeferredHeats(List<HeatModel> heats)
+        {
+            foreach (int heatNumber in data_.deferred_)
+            {
+                if (heatNumber < heats.Count)
+                {
+                    ApplyDeferral(heats, heatNumber);
+                }
+            }
+        }
+
+        // The drivers or heats were changed (late joiners): start the waiting heat over with them
+        public void HeatsChanged()
+        {
+            if (NotStarted)
+            {
+                SetupHeat();
+            }
+            else
+            {
+                Standings.Update(Config.OverallAccumulate, Config.ScoringMethod, Config.ScoringMethod);
+                NofityHeatChanged();
+                NotifyAllDriversChanged();
+            }
+        }
+
+        public DriverHeatData GetDriverByLane(int lane)
+        {
+            HeatModel heat = Heat;
+            if (heat == null || lane < 0 || lane >= heat.Drivers.Length)
+            {
+                return null;
+            }
+            return heat.Drivers[lane];
+        }
+
+        private int GetLaneByHeatPosition(int position)
+        {
+            DriverHeatData d = Standings.GetDriverByHeatPosition(position);
+            return d != null ? Array.IndexOf((DriverHeatData[])Heat.Drivers, d) : -1;
+        }
+
+        public void AddLapByLane(int lane, int inc)
+        {
+            DriverHeatData d = GetDriverByLane(lane);
+            if (d != null)
+            {
+                d.LapAdjustment += inc;
+                UpdateRaceStats();
+            }
+        }
+
+        public void ChangeLapCountByLane(int lane, string text)
+        {
+            DriverHeatData d = GetDriverByLane(lane);
+            double laps;
+            if (d != null && double.TryParse(text, out laps))
+            {
+                d.LapAdjustment = laps - d.RawNumLaps;
+                UpdateRaceStats();
+            }
+        }
+
+        public void ChangeLapCountByHeatPosition(int position, string text)
+        {
+            ChangeLapCountByLane(GetLaneByHeatPosition(position), text);
+        }
+
+        public void AdjustDeslotsByLane(int lane, int inc)
+        {
+            DriverHeatData d = GetDriverByLane(lane);
+            if (d != null)
+            {
+                d.DeslotCount = Math.Max(0, d.DeslotCount + inc);
+                d.Driver.DeslotCount = Math.Max(0, d.Driver.DeslotCount + inc);
+                foreach (ICommunicationProtocol c in comm_)
+                {
+                    c.SetDeslotCount(lane, d.DeslotCount, 0);
+                }
+                NotifyAllDriversChanged();
+            }
+        }
+
+        public void AdjustDeslotsByHeatPosition(int position, int inc)
+        {
+            AdjustDeslotsByLane(GetLaneByHeatPosition(position), inc);
+        }
+
+        // Heat heatIdx had laps edited: the standings are sorted again
+        public void AdjustLaps(int heatIdx)
+        {
+            if (heatIdx == data_.heatNumber_)
+            {
+                Standings.Update(Config.OverallAccumulate, Config.ScoringMethod, Config.ScoringMethod);
+            }
+        }
+
+        public void UpdateRaceStats()
+        {
+            Standings.Update(Config.OverallAccumulate, Config.ScoringMethod, Config.ScoringMethod);
+            SetupRecords();
+            NotifyAllDriversChanged();
+            NotifyRaceLapsChanged();
+        }
+
+        // The race's best lap and best lap per lane, from every lap driven
+        public void SetupRecords()
+        {
+            data_.bestLap_ = null;
+            data_.bestLaneLaps_ = new List<RaceOveralRecordHolder>();
+            for (int lane = 0; lane < Config.Track.Lanes.Length; lane++)
+            {
+                data_.bestLaneLaps_.Add(null);
+            }
+            foreach (HeatModel heat in Config.Heats)
+            {
+                for (int lane = 0; lane < heat.Drivers.Length && lane < data_.bestLaneLaps_.Count; lane++)
+                {
+                    DriverHeatData d = heat.Drivers[lane];
+                    if (d == null || d.BestHeatLapTime <= 0.0)
+                    {
+                        continue;
+                    }
+                    DriverModel m = d.Driver.Driver;
+                    if (data_.bestLap_ == null || d.BestHeatLapTime < data_.bestLap_.Value)
+                    {
+                        data_.bestLap_ = new RaceOveralRecordHolder(m.Name, m.Nickname, d.BestHeatLapTime, data_.raceDate_);
+                    }
+                    if (data_.bestLaneLaps_[lane] == null || d.BestHeatLapTime < data_.bestLaneLaps_[lane].Value)
+                    {
+                        data_.bestLaneLaps_[lane] = new RaceOveralRecordHolder(m.Name, m.Nickname, d.BestHeatLapTime, data_.raceDate_);
+                    }
+                }
+            }
+        }
+
+        public string SaveGhostData(string path)
+        {
+            string msg = null;
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                if (c.HasDynamicThrottle())
+                {
+                    msg = c.SaveDynamicGhostData(path);
+                }
+            }
+            return msg;
+        }
+
+        public void Stop()
+        {
+            if (timer_ != null)
+            {
+                timer_.Stop();
+            }
+            if (IsRacing)
+            {
+                Pause(-1, false);
+            }
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                c.StopTimer();
+                c.EventCB_ -= ProtocolEventCB;
+            }
+            powerManager_.Master(false);
+            if (!IsRaceOver)
+            {
+                AutoSave();
+            }
+            data_.state_ = RaceState.Closing;
+        }
+
+        public void NotifyTrackChanged() { handlers_.NotifyTrackChanged(Config.Track); }
+        public void NotifyEndHeatValueChanged() { handlers_.NotifyEndHeatValueChanged(Config.MaxLaps > 0 ? Config.MaxLaps : Config.MaxTime); }
+        public void NotifyRaceTimeChanged() { handlers_.NotifyRaceTimeChanged(data_.raceTime_); }
+        public void NotifyRaceFilterChanged() { handlers_.NotifyRaceFilterChanged(Config.RaceFilter); }
+        public void NotifyRaceNameChanged() { handlers_.NotifyRaceNameChanged(Config.RaceName); }
+
+        public void NotifyRaceLapsChanged()
+        {
+            double laps = 0.0;
+            foreach (DriverHeatData d in HeatDrivers())
+            {
+                laps = Math.Max(laps, d.NumLaps);
+            }
+            handlers_.NotifyRaceLapsChanged(laps);
+        }
+
+        public void NofityHeatChanged()
+        {
+            handlers_.NofityHeatChanged(data_.heatNumber_ + 1, Config.Heats.Count, Heat != null ? Heat.Group : 0);
+            if (tcpServer_ != null)
+            {
+                tcpServer_.SendHeatChanged(data_.heatNumber_ + 1, Config.Heats.Count, Heat);
+            }
+        }
+
+        public void NotifyRaceStateChanged()
+        {
+            string image = Config.RedFlagImage;
+            if (IsRacing)
+            {
+                image = data_.state_ == RaceState.RacingYellow ? Config.YellowFlagImage : Config.GreenFlagImage;
+            }
+            else if (IsRaceOver || IsHeatOver)
+            {
+                image = Config.CheckeredFlagImage;
+            }
+            handlers_.NotifyRaceStateChanged(image);
+        }
+    }
+}

@@ -1,0 +1,279 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+
+namespace RaceCoordinator
+{
+    // The running race: heats in order, laps from the track interfaces, standings and the race day commands.
+    // This part holds the window side (timer, dialogs, start window, driver notifications).
+    public partial class Race
+    {
+        public enum RaceState
+        {
+            Unknown,
+            NotStarted,
+            NotRestarted,
+            Starting,
+            Restarting,
+            Racing,
+            RacingYellow,
+            Paused,
+            HeatOver,
+            RaceOver,
+            Closing
+        }
+
+        public class RotationTypes
+        {
+            public const int SPEED_TEST = 0;
+            public const int TIMED_RACE = 10;
+        }
+
+        public class Location
+        {
+            public const CarLocation TRACK = CarLocation.Main;
+        }
+
+        public RaceHandlers handlers_;
+
+        private Window window_;
+        private WindowPlacementManager placementManager_;
+        private TCPServer tcpServer_;
+        private DispatcherTimer timer_;
+        private RaceStartManager startManager_;
+
+        public Race(Window window, WindowPlacementManager placementManager, TCPServer tcpServer, RaceEventModel model, long seasonId,
+                    RaceConfig config, Standings_v2 standings, List<ICommunicationProtocol> protocols, string startDir, Database db, bool quickRace)
+        {
+            data_ = new RaceData();
+            data_.eventModel_ = model;
+            data_.eventIndex_ = model != null ? model.CurRace : 0;
+            data_.seasonId_ = seasonId;
+            data_.config_ = config;
+            data_.standings_ = standings != null ? standings : new Standings_v2();
+            data_.quickRace_ = quickRace;
+            data_.raceDate_ = model != null ? model.Date : DateTime.Now.ToString("s");
+            data_.statFile_ = config.RaceName + "/" + data_.raceDate_.Replace(':', '.') + ".json";
+            data_.deferred_ = new List<int>();
+            Init(db, startDir, protocols);
+            BeginRace();
+            Attach(window, placementManager, tcpServer);
+        }
+
+        private void Attach(Window window, WindowPlacementManager placementManager, TCPServer tcpServer)
+        {
+            window_ = window;
+            placementManager_ = placementManager;
+            tcpServer_ = tcpServer;
+            if (tcpServer_ != null)
+            {
+                tcpServer_.SetRace(this);
+            }
+            if (window_ != null)
+            {
+                timer_ = new DispatcherTimer();
+                timer_.Interval = TimeSpan.FromMilliseconds(100);
+                timer_.Tick += new EventHandler(TimerCB);
+                timer_.Start();
+            }
+        }
+
+        private void TimerCB(object sender, EventArgs e)
+        {
+            Tick();
+        }
+
+        public bool CanManualStart
+        {
+            get { return CanManual(0) && (IsPaused || NotStarted || (IsHeatOver && !IsRaceOver)); }
+        }
+
+        public bool CanManualPause
+        {
+            get { return CanManual(1) && (IsRacing || data_.state_ == RaceState.Starting || data_.state_ == RaceState.Restarting); }
+        }
+
+        public bool CanManualRestart
+        {
+            get { return CanManual(2) && (IsPaused || IsRacing || (IsHeatOver && !IsRaceOver)); }
+        }
+
+        // Opens the start countdown (RaceStartXAML / RestartXAML); the countdown calls Start and FinishStart
+        public void ShowStartWindow()
+        {
+            if (startManager_ != null && !startManager_.IsClosed)
+            {
+                return;
+            }
+            if (IsHeatOver)
+            {
+                if (IsRaceOver)
+                {
+                    return;
+                }
+                NextHeat();
+            }
+            bool starting = NotStarted;
+            string xaml = starting ? Config.RaceStartXAML : Config.RestartXAML;
+            GenericWindow startWindow = new GenericWindow();
+            if (xaml == null || !startWindow.Load(startDir_, xaml))
+            {
+                Start(starting);
+                FinishStart(true);
+                return;
+            }
+            ChangeState(starting ? RaceState.Starting : RaceState.Restarting);
+            startManager_ = new RaceStartManager(startWindow.Win, startWindow, Config, comm_,
+                starting ? Config.StartDelay : Config.RestartDelay,
+                starting ? Config.StartRandomDelay : Config.RestartRandomDelay, this, startDir_, starting);
+            if (placementManager_ != null)
+            {
+                placementManager_.AddWindow(startWindow.Win, "RaceStart", false);
+            }
+            startWindow.Win.Owner = window_;
+            startWindow.Show();
+        }
+
+        // The countdown window closed: without a start the heat goes back to waiting
+        public void FinishStart(bool started)
+        {
+            if (!started && (data_.state_ == RaceState.Starting || data_.state_ == RaceState.Restarting))
+            {
+                ChangeState(data_.state_ == RaceState.Starting ? RaceState.NotStarted : RaceState.Paused);
+            }
+        }
+
+        // A call button (lane, -1 for the track's) stops a running heat; the race day's toggle also starts a stopped one
+        public void CallbuttonCB(int lane, bool toggle, double yellowFlagDelay)
+        {
+            if (IsRacing)
+            {
+                if (Config.YellowFlagSound != null)
+                {
+                    Config.YellowFlagSound.Play(null, yellowFlagDelay, 0, "none");
+                }
+                Pause(lane, !toggle);
+            }
+            else if (toggle && (IsPaused || NotStarted) && CanManualStart)
+            {
+                ShowStartWindow();
+            }
+        }
+
+        public void IDCar()
+        {
+            Window dlg = new ProgramCarID(this);
+            dlg.ShowDialog();
+        }
+
+        public void ModifyHeats()
+        {
+            Window dlg = new ManageLateJoiner(db_, startDir_, placementManager_, this, Config, Standings, IsHeatOver ? 0 : -1);
+            dlg.ShowDialog();
+        }
+
+        public void AddLapSectionsByLane(int lane)
+        {
+            DriverHeatData driver = GetDriverByLane(lane);
+            if (driver != null)
+            {
+                Window dlg = new ManageAddLaps(db_, this, Config.Track, Config.Heats, HeatNumber, driver, lane, Heat.Group);
+                dlg.ShowDialog();
+            }
+        }
+
+        public void AddLapSectionsByHeatPosition(int position)
+        {
+            AddLapSectionsByLane(GetLaneByHeatPosition(position));
+        }
+
+        public void ChangeDriverByLane(int lane)
+        {
+            DriverHeatData driver = GetDriverByLane(lane);
+            if (driver == null || !(NotStarted || IsPaused))
+            {
+                return;
+            }
+            AvailableDriverWindow dlg = new AvailableDriverWindow(db_, startDir_, (int)driver.Driver.Driver.DriverId);
+            if (dlg.ShowDialog() == true && dlg.SelectedDriver != null)
+            {
+                driver.Driver.Driver = dlg.SelectedDriver.Driver;
+                NotifyAllDriversChanged();
+            }
+        }
+
+        public void ChangeDriverByHeatPosition(int position)
+        {
+            ChangeDriverByLane(GetLaneByHeatPosition(position));
+        }
+
+        public void ChangeCarByLane(int lane)
+        {
+            DriverHeatData driver = GetDriverByLane(lane);
+            if (driver == null)
+            {
+                return;
+            }
+            int carId = driver.Driver.Car != null ? (int)driver.Driver.Car.CarId : 0;
+            AvailableCarWindow dlg = new AvailableCarWindow(db_, startDir_, Config.RotationType, Config.RaceFilter, carId);
+            if (dlg.ShowDialog() == true && dlg.SelectedCar != null)
+            {
+                driver.Driver.Car = dlg.SelectedCar;
+                NotifyAllDriversChanged();
+            }
+        }
+
+        public void ChangeCarByHeatPosition(int position)
+        {
+            ChangeCarByLane(GetLaneByHeatPosition(position));
+        }
+
+        public void Export()
+        {
+            Window dlg = new RaceExportWindow(startDir_, Config.Track, this);
+            dlg.ShowDialog();
+        }
+
+        public void NotifyAllDriversChanged()
+        {
+            HeatModel heat = Heat;
+            if (heat == null)
+            {
+                return;
+            }
+            List<BitmapFrame> noImages = new List<BitmapFrame>();
+            for (int lane = 0; lane < heat.Drivers.Length; lane++)
+            {
+                DriverHeatData d = heat.Drivers[lane];
+                if (d == null)
+                {
+                    continue;
+                }
+                RaceParticpant p = d.Driver;
+                int position = Standings.GetHeatPostionByDriver(d);
+                LaneModel laneModel = Config.Track.Lanes[lane];
+                double total = p.NumLaps;
+                handlers_.NotifyDriverChanged(d, heat.Group, Standings.GetHeatValue(d, Config.ScoringMethod), total, p.TotalLapTime, p.TotalLapTime,
+                    lane, 0.0, 0.0, position, laneModel, null, null, null, null, null,
+                    null, null, 0.0, null, null, 0.0,
+                    d.DeslotCount.ToString(), p.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, p.TireWearPct, p.TireWearRecoveryTime, noImages,
+                    0, 0.0, p.BlackFlagTolerance, null, p.BlackFlagMaxTime, noImages, null);
+                handlers_.NotifyDriverPositionChanged(d, heat.Group, Standings.GetHeatValue(d, Config.ScoringMethod), total, p.TotalLapTime, p.TotalLapTime,
+                    position, 0.0, 0.0, position, laneModel, null, null, null, null, null,
+                    null, null, 0.0, null, null, 0.0,
+                    d.DeslotCount.ToString(), p.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, p.TireWearPct, p.TireWearRecoveryTime, noImages,
+                    0, 0.0, p.BlackFlagTolerance, null, p.BlackFlagMaxTime, noImages, null);
+            }
+            if (HeatNumber + 1 < Config.Heats.Count)
+            {
+                HeatModel next = Config.Heats[HeatNumber + 1];
+                for (int lane = 0; lane < next.Drivers.Length; lane++)
+                {
+                    handlers_.NotifyNextHeatDriverChanged(next.Drivers[lane] != null ? next.Drivers[lane].Driver : null, lane, Config.Track.Lanes[lane]);
+                }
+            }
+        }
+    }
+}
