@@ -38,6 +38,15 @@ namespace RaceCoordinator
             WriteDigitalFailure = 213
         }
 
+        /// <summary>
+        /// Index of the analog and digital lists of the pin index tables (ManageArduino.GetPinIndices).
+        /// </summary>
+        public enum InputType
+        {
+            ANALOG = ANALOG_WRITE,
+            DIGITAL = DIGITAL_WRITE
+        }
+
         public enum HeartBeatConstants
         {
             HEARTBEAT_TIMEOUT = 5000,
@@ -74,8 +83,8 @@ namespace RaceCoordinator
         {
         }
 
-        public ArduinoProtocol(Dispatcher uiDispatcher, ArduinoConfig config, int maxLanes, bool allowGhosts, bool recording)
-            : this(uiDispatcher, config, maxLanes, allowGhosts, recording,
+        public ArduinoProtocol(Dispatcher uiDispatcher, ArduinoConfig config, LaneModel[] lanes, bool allowGhosts, bool recording)
+            : this(uiDispatcher, config, lanes.Length, allowGhosts, recording,
                    new SerialConnection(config.commPort_, config.baudRate_, Parity.None, 8, StopBits.One, null))
         {
         }
@@ -285,7 +294,7 @@ namespace RaceCoordinator
                         ArduinoConfig probe = new ArduinoConfig(config.name_);
                         probe.Copy(config);
                         probe.commPort_ = port;
-                        ArduinoProtocol protocol = new ArduinoProtocol(null, probe, 1, false, false);
+                        ArduinoProtocol protocol = new ArduinoProtocol(null, probe, new LaneModel[1], false, false);
                         protocol.EventCB_ += (o, e) =>
                         {
                             if (e.type_ == (int)EventType.OnHeartBeatEvent)

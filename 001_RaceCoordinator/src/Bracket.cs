@@ -314,7 +314,7 @@ namespace RaceCoordinator
                         tmp.RaceModel = raceModel_;
                         if (rounds_[curRound_ - 1][i].Drivers[1].Driver == null)
                         {
-                            tmp = new DriverHeatModel(new RaceParticpant(DriverModel.GetFakeModel(), -1), 1, raceModel_.TrackModel.Traps.Count);
+                            tmp = new DriverHeatModel(new RaceParticpant(DriverModel.GetFakeModel(), null, -1), 1, raceModel_.TrackModel.Traps.Count);
                         }
                         else
                         {

@@ -77,7 +77,7 @@ namespace RaceCoordinator
             comLost_                = false;
             track_                  = new Track(dispatcher, raceModel_.TrackModel, demoMode);
             // Every hardware event reaches this class through TrackInterfaceEventCB.
-            track_.Comm.EventCB_ += new ProtocolEventHandler(TrackInterfaceEventCB);
+            track_.Comm.EventCB_ += new RaceCoordinator.Protocols.ProtocolEventHandler(TrackInterfaceEventCB);
 
             heatManager_ = HeatManager.Create(raceModel, drivers);
 
@@ -535,7 +535,7 @@ namespace RaceCoordinator
         public void HandleShiftLanesCommand(int shift)
         {
             var pe = new ProtocolShiftLanesEvent(shift);
-            var pea = new ProtocolEventArgs(ProtocolEvent.SHIFT_LANES_EVENT, pe);
+            var pea = new RaceCoordinator.Protocols.ProtocolEventArgs(Protocols.ProtocolEvent.SHIFT_LANES_EVENT, pe);
             TrackInterfaceEventCB(null, pea);
         }
 
@@ -684,19 +684,19 @@ namespace RaceCoordinator
         public void DbgPrestage(int lane)
         {
             var pe = new ProtocolLaneEvent(lane);
-            var pea = new ProtocolEventArgs(ProtocolEvent.PRESTAGED_EVENT, pe);
+            var pea = new RaceCoordinator.Protocols.ProtocolEventArgs(Protocols.ProtocolEvent.PRESTAGED_EVENT, pe);
             TrackInterfaceEventCB(null, pea);
         }
         public void DbgStage(int lane)
         {
             var pe = new ProtocolLaneEvent(lane);
-            var pea = new ProtocolEventArgs(ProtocolEvent.STAGED_EVENT, pe);
+            var pea = new RaceCoordinator.Protocols.ProtocolEventArgs(Protocols.ProtocolEvent.STAGED_EVENT, pe);
             TrackInterfaceEventCB(null, pea);
         }
         public void DbgCallbutton(int lane)
         {
             var pe = new ProtocolLaneEvent(lane);
-            var pea = new ProtocolEventArgs(ProtocolEvent.CALLBUTTON_EVENT, pe);
+            var pea = new RaceCoordinator.Protocols.ProtocolEventArgs(Protocols.ProtocolEvent.CALLBUTTON_EVENT, pe);
             TrackInterfaceEventCB(null, pea);
         }
 
@@ -705,7 +705,7 @@ namespace RaceCoordinator
         /// cleared track_. Event lane numbers are 1-based and become list indexes by subtracting
         /// one.
         /// </summary>
-        private void TrackInterfaceEventCB(object o, ProtocolEventArgs e)
+        private void TrackInterfaceEventCB(object o, RaceCoordinator.Protocols.ProtocolEventArgs e)
         {
             if (TrackImpl == null)
             {
@@ -714,19 +714,19 @@ namespace RaceCoordinator
 
             switch (e.type_)
             {
-                case ProtocolEvent.COMM_VERSION:
+                case Protocols.ProtocolEvent.COMM_VERSION:
                     CommVersion();
                     break;
 
-                case ProtocolEvent.COMM_LOST:
+                case Protocols.ProtocolEvent.COMM_LOST:
                     CommLost();
                     break;
 
-                case ProtocolEvent.COMM_REGAINED:
+                case Protocols.ProtocolEvent.COMM_REGAINED:
                     CommRegained();
                     break;
 
-                case ProtocolEvent.PRESTAGED_EVENT:
+                case Protocols.ProtocolEvent.PRESTAGED_EVENT:
                     {
                         var pe = e.event_ as ProtocolLaneEvent;
                         // On four lanes, lane 3 goes to states_[2], while lane 5 is rejected
@@ -736,7 +736,7 @@ namespace RaceCoordinator
                     }
                     break;
 
-                case ProtocolEvent.STAGED_EVENT:
+                case Protocols.ProtocolEvent.STAGED_EVENT:
                     {
                         var pe = e.event_ as ProtocolLaneEvent;
                         if (states_.Count < pe.lane_) return;
@@ -744,7 +744,7 @@ namespace RaceCoordinator
                     }
                     break;
 
-                case ProtocolEvent.REACTION_EVENT:
+                case Protocols.ProtocolEvent.REACTION_EVENT:
                     {
                         var pe = e.event_ as ProtocolTimeEvent;
                         if (states_.Count < pe.lane_) return;
@@ -752,7 +752,7 @@ namespace RaceCoordinator
                     }
                     break;
 
-                case ProtocolEvent.SEGMENT_EVENT:
+                case Protocols.ProtocolEvent.SEGMENT_EVENT:
                     {
                         var pe = e.event_ as ProtocolTimeEvent;
                         if (states_.Count < pe.lane_) return;
@@ -760,7 +760,7 @@ namespace RaceCoordinator
                     }
                     break;
 
-                case ProtocolEvent.FINISH_EVENT:
+                case Protocols.ProtocolEvent.FINISH_EVENT:
                     {
                         var pe = e.event_ as ProtocolTimeEvent;
                         if (states_.Count < pe.lane_) return;
@@ -768,7 +768,7 @@ namespace RaceCoordinator
                     }
                     break;
                     
-                case ProtocolEvent.CALLBUTTON_EVENT:
+                case Protocols.ProtocolEvent.CALLBUTTON_EVENT:
                     {
                         var pe = e.event_ as ProtocolLaneEvent;
                         // A lane of -1 sends the call button event to every lane's state; any
@@ -791,7 +791,7 @@ namespace RaceCoordinator
                         break;
                     }
                     
-                case ProtocolEvent.SHIFT_LANES_EVENT:
+                case Protocols.ProtocolEvent.SHIFT_LANES_EVENT:
                     // The shift is applied only while every lane is in NotStarted; otherwise the
                     // request is dropped without notice.
                     if (CanShiftLanes)

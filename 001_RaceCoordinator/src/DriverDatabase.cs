@@ -10,7 +10,7 @@ using System.Windows;
 
 namespace RaceCoordinator
 {
-    public class DriverDatabase : Database
+    public class DriverDatabase : Library.Database
     {
         public static readonly string BREAKOUT_SOUND_URI    = "breakout_sound_uri";
         public static readonly string BREAKOUT_ADJUST_TIME  = "breakout_adjust_time";
@@ -102,7 +102,7 @@ namespace RaceCoordinator
                 // The model's id is written into the row data before the row with that id is
                 // updated.
                 h[ID_KEY] = model.DriverId;
-                error = UpdateRow(model.DriverId, h);
+                error = UpdateRow((int)model.DriverId, h);
             }
             return error;
         }

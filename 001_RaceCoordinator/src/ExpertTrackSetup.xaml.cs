@@ -174,7 +174,7 @@ namespace RaceCoordinator
         {
             if (imagePath != null)
             {
-                Converters.ImageConverter converter=new Converters.ImageConverter();
+                ImageConverter converter=new ImageConverter();
                 String currentDir=Directory.GetCurrentDirectory();
                 Directory.SetCurrentDirectory(startDir_);
                 System.Windows.Media.Imaging.BitmapFrame bitMap = (System.Windows.Media.Imaging.BitmapFrame)converter.Convert(imagePath, null, null, null);

@@ -22,6 +22,21 @@ namespace RaceCoordinator
 {
     public partial class ExpertDriverSetup : Window
     {
+        /// <summary>
+        /// The racers of the driver store in store order, as the list box shows them.
+        /// </summary>
+        private class DriverModelView
+        {
+            public List<DriverModel> AvailableDrivers = new List<DriverModel>();
+
+            public DriverModelView()
+            {
+                foreach (System.Collections.Hashtable row in DriverDatabase.INSTANCE.GetDrivers())
+                {
+                    AvailableDrivers.Add(DriverModel.InitDriver(null, row));
+                }
+            }
+        }
 
         // ATTRIBUTES ****************
 
@@ -106,7 +121,7 @@ namespace RaceCoordinator
         /// </summary>
         private void InitDriverList(int defaultSelection, int id)
         {
-            this.dmv_ = new RaceCoordinator.DriverModelView();
+            this.dmv_ = new DriverModelView();
             this.DriverListBox.ItemsSource = this.dmv_.AvailableDrivers;
 
             if (id != 0)
@@ -277,7 +292,7 @@ namespace RaceCoordinator
                 return;
             }
 
-            int id = this.dmv_.AvailableDrivers[idx].DriverId;
+            int id = (int)this.dmv_.AvailableDrivers[idx].DriverId;
 
             string err = DriverDatabase.INSTANCE.Remove(id);
             if (null != err)
@@ -332,7 +347,7 @@ namespace RaceCoordinator
                 this.model_.AcceptChanges();
                 // Reselects the updated racer by id, so it stays selected wherever it now appears
                 // in the rebuilt list.
-                this.InitDriverList(0, this.model_.DriverId);
+                this.InitDriverList(0, (int)this.model_.DriverId);
             }
         }
 

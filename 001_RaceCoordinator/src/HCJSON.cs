@@ -69,9 +69,10 @@ namespace RaceCoordinator
                 }
                 tokens++;
             }
-            if (tokens == 0)
+            // The reader stops quietly at the end of the text, also inside an open object or list.
+            if (tokens == 0 || reader.Depth > 0 || reader.TokenType == JsonToken.StartObject || reader.TokenType == JsonToken.StartArray)
             {
-                throw new JsonReaderException("No JSON value");
+                throw new JsonReaderException("Unexpected end of JSON text at line " + reader.LineNumber + ", position " + reader.LinePosition);
             }
         }
     }

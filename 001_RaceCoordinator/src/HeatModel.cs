@@ -148,9 +148,10 @@ namespace RaceCoordinator
 
     /// <summary>
     /// The drivers of a heat by lane. It keeps the array it is given, so callers see one set of
-    /// data whether they read it as an array (Length) or as a list (Count).
+    /// data whether they read it as an array (Length) or as a list (Count). Saved as its array.
     /// </summary>
     [Serializable]
+    [Newtonsoft.Json.JsonObject]
     public class HeatDrivers : IEnumerable<DriverHeatData>
     {
         private DriverHeatData[] drivers_;

@@ -154,7 +154,7 @@ namespace RaceCoordinator
             {
                 // Padding uses fake drivers numbered after the real ones, so the first heat always
                 // fills every lane.
-                rotation_.Add(new RaceParticpant(DriverModel.GetFakeModel(), rotation_.Count + 1));
+                rotation_.Add(new RaceParticpant(DriverModel.GetFakeModel(), null, rotation_.Count + 1));
             }
 
             heatNumber_ = 0;

@@ -4,12 +4,12 @@ namespace RaceCoordinator
     public class LocationData
     {
         public CarLocation location_;
-        public object context_;
+        public object protocolContext_;
 
         public LocationData(CarLocation location, object context)
         {
             location_ = location;
-            context_ = context;
+            protocolContext_ = context;
         }
     }
 }

@@ -13,6 +13,7 @@ using Microsoft.Win32;
 using System.Windows.Threading;
 using System.Windows.Input;
 using Microsoft.Windows.Controls;
+using Program = RaceCoordinator.ArduinoProtocol;
 
 namespace RaceCoordinator
 {

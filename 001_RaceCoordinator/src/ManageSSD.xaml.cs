@@ -23,7 +23,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Windows = System.Windows;
 
 namespace RaceCoordinator
 {
@@ -66,7 +65,7 @@ namespace RaceCoordinator
       // still null.
       InitializeComponent();
 
-      BackgroundImage.Visibility = Windows.Visibility.Collapsed;
+      BackgroundImage.Visibility = System.Windows.Visibility.Collapsed;
 
       // Row order in "Stats" must match config_.PitLanes, because the list box selection index is
       // used to index the config list.
@@ -758,7 +757,7 @@ namespace RaceCoordinator
       xDataSource.SetXMapping(x => Convert.ToInt32(x));
       yDataSource.SetYMapping(y => Convert.ToInt32(y));
 
-      plotter.Legend.Visibility = Windows.Visibility.Hidden;
+      plotter.Legend.Visibility = System.Windows.Visibility.Hidden;
       plotter.Viewport.FitToView();
 
       return newLineGraph;

@@ -20,6 +20,7 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Windows.Media.Imaging;
 using Newtonsoft.Json;
+using ProtocolEvent = RaceCoordinator.DataType;
 
 #endregion
 

@@ -33,6 +33,8 @@ namespace RaceCoordinator
         SEGMENT_LAP = 16,
         DESLOT = 17,
         REESLOT = 18,
+        DISCONNECTED = COM_LOST,
+        CONNECTED = COM_REGAINED,
         COM_FOUND = 1002,
         INTERFERENCE = 1003
     }
@@ -85,6 +87,19 @@ namespace RaceCoordinator
             HEARTBEAT = (int)DataType.HEARTBEAT,
             CALL = (int)DataType.CALL,
             FUEL = (int)DataType.CAR
+        }
+    }
+
+    /// <summary>
+    /// The parallel port protocol's pit countdown in heartbeats: PIT_ENTER while a car comes in,
+    /// NOT_PITTING once it stands and refuels.
+    /// </summary>
+    public class RaceManager
+    {
+        public enum PitState
+        {
+            NOT_PITTING = 0,
+            PIT_ENTER = 1
         }
     }
 

@@ -15,7 +15,7 @@ using System.Collections.ObjectModel;
 using System.Windows.Forms;
 
 namespace RaceCoordinator {
-    public class RaceDatabase : Database {
+    public class RaceDatabase : Library.Database {
         /// <summary>
         /// Column keys shared by the defaults table, UpdateRow and every RaceModel property.
         /// Changing one of these strings means rows already stored under the old key are no longer
@@ -104,7 +104,7 @@ namespace RaceCoordinator {
         /// </summary>
         public override void UpdateRow(Hashtable row, Hashtable defaults) {
             if (!row.ContainsKey(START_INTERVAL)) {
-                if (RowKeyToInt(row, START_TYPE) == 0) {
+                if (Database.RowKeyToInt(row, START_TYPE) == 0) {
                     row[START_INTERVAL] = 0.5;
                 } else {
                   row[START_INTERVAL] = 0.4;

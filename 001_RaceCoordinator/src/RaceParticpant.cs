@@ -114,6 +114,11 @@ namespace RaceCoordinator
             savedLedLeader_    = false;
         }
 
+        public RaceParticpant(DriverModel driver, int seed)
+            : this(driver, null, seed)
+        {
+        }
+
         public int LastId
         {
             get { return lastId_; }
@@ -145,6 +150,14 @@ namespace RaceCoordinator
         {
             get { return ledLeader_; }
             set { ledLeader_ = value; }
+        }
+
+        /// <summary>
+        /// Keeps a finished drag-race heat; winnerLane is the matchup's series winner so far (-1 while undecided).
+        /// </summary>
+        public void AddHeat(DriverHeatData heat, int winnerLane)
+        {
+            heats_.Add(heat);
         }
 
         public void AddLap(double time)

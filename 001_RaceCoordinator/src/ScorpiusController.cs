@@ -92,7 +92,7 @@ namespace RaceCoordinator
             }
             else
             {
-                EventCB_(this, new ProtocolEventArgs(Protocol.ERROR_COMMPORT, 0.0f, this));
+                EventCB_(this, new ProtocolEventArgs((int)DataType.COM_LOST, 0.0f, this));
             }
         }
 

@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using System.IO;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using RaceCoordinator.Protocols;
 using System.Reflection;
 
@@ -17,7 +18,7 @@ namespace RaceCoordinator
 {
   public class TCPClient
   {
-    class ModelEvent : ProtocolEvent
+    class ModelEvent : Protocols.ProtocolEvent
     {
       public readonly long msgId_;
       public readonly long parentId_;
@@ -202,16 +203,39 @@ namespace RaceCoordinator
       return null;
     }
 
+    // The object and array shapes of the old Json.NET reader, built from Json.NET 13 tokens
+    // (integers stay long, as ObjectId is read).
+    class JavaScriptObject : Dictionary< string, Object > { }
+    class JavaScriptArray : List< Object > { }
+
+    static Object FromToken( JToken token )
+    {
+      if ( token is JObject )
+      {
+        JavaScriptObject jsObject = new JavaScriptObject();
+        foreach ( KeyValuePair< string, JToken > pair in token as JObject )
+        {
+          jsObject[ pair.Key ] = FromToken( pair.Value );
+        }
+        return jsObject;
+      }
+      if ( token is JArray )
+      {
+        JavaScriptArray jsArray = new JavaScriptArray();
+        foreach ( JToken item in token )
+        {
+          jsArray.Add( FromToken( item ) );
+        }
+        return jsArray;
+      }
+      return ( token as JValue ).Value;
+    }
+
     JavaScriptObject Deserialize( string data )
     {
       try
       {
-        JsonSerializer serializer = new JsonSerializer();
-        using ( StringReader sr = new StringReader( data ) )
-        using ( JsonReader jsonReader = new JsonReader( sr ) )
-        {
-          return serializer.Deserialize( jsonReader ) as JavaScriptObject;
-        }
+        return FromToken( JToken.Parse( data ) ) as JavaScriptObject;
       }
       catch
       {

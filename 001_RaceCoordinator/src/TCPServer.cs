@@ -52,12 +52,18 @@ namespace RaceCoordinator
         /// </summary>
         private List<Socket> clients_ = new List<Socket>();
 
+        /// <summary>
+        /// The server the program built last; models push their changes through it.
+        /// </summary>
+        public static TCPServer INSTANCE { get; private set; }
+
         public TCPServer(System.Windows.Threading.Dispatcher dispatcher,
                          Settings settings)
         {
             log_       = Logger.GetInstance();
             uiDispatcher_ = dispatcher;
             settings_  = settings;
+            INSTANCE   = this;
             // The listener starts inside the constructor, so settings must already hold the
             // TCPServer keys when the object is built.
             Open();
@@ -154,12 +160,9 @@ namespace RaceCoordinator
             if (listenerThread_ != null)
             {
                 isRunning_ = false;
-                // The accept loop checks isRunning_ about once a second, so a one-second join
-                // normally lets it leave and stop the listener before the abort is needed.
-                if (!listenerThread_.Join(1000))
-                {
-                    listenerThread_.Abort();
-                }
+                // The accept loop checks isRunning_ about once a second, so the join returns once
+                // it has left and stopped the listener (Thread.Abort is not supported on .NET).
+                listenerThread_.Join();
                 listenerThread_ = null;
                 foreach (var client in clients_)
                 {
@@ -294,6 +297,23 @@ namespace RaceCoordinator
                 SendHeatStateChanged(race_.CurrentRaceState,
                                      race_.RaceTime,
                                      race_.CountDown);
+            }
+        }
+
+        /// <summary>
+        /// Tells every client that one property of a model changed, as a JSON line
+        /// {"ObjectId":id,"Property":name,"Value":value}.
+        /// </summary>
+        public void Send(ModelBase model, String propertyName)
+        {
+            if (clients_.Count > 0)
+            {
+                System.Reflection.PropertyInfo info = model.GetType().GetProperty(propertyName);
+                Dictionary<String, Object> msg = new Dictionary<String, Object>();
+                msg["ObjectId"] = model.ObjectId;
+                msg["Property"] = propertyName;
+                msg["Value"] = (info == null) ? null : info.GetValue(model, null);
+                Send(-1, Newtonsoft.Json.JsonConvert.SerializeObject(msg, new Newtonsoft.Json.JsonSerializerSettings { ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore }) + "\n");
             }
         }
 

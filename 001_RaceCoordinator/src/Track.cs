@@ -23,14 +23,14 @@ namespace RaceCoordinator
       get { return lanes_; }
     }
 
-    public TrapModels Traps
+    public SegmentModels Traps
     {
       get { return traps_; }
     }
 
     TrackModel model_;
     LaneModels lanes_;
-    TrapModels traps_;
+    SegmentModels traps_;
     RaceCoordinator.Protocols.CommunicationListDelegate comms_;
   }
 }

@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 
 namespace RaceCoordinator
 {
-  public class TrackDatabase : Database
+  public class TrackDatabase : Library.Database
   {
     private TrackDatabase() : base( App.GetDataFolder() + "\\tracks.db", NAME )
     {

@@ -107,7 +107,7 @@ namespace RaceCoordinator
                     }
                     sb.Append("}");
                 }
-                if (driverIds.Length > 1)
+                if (driverIds.Length > 0)
                     return true;
             }
             catch (Exception ex)

@@ -15,6 +15,11 @@ namespace Phidgets
 
     public class Phidget
     {
+        public static string LibraryVersion
+        {
+            get { return "Phidget21 stand-in (no driver)"; }
+        }
+
         public event AttachEventHandler Attach;
         public event DetachEventHandler Detach;
         public event ErrorEventHandler Error;

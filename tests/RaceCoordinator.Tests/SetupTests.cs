@@ -72,7 +72,7 @@ public class SetupTests
             { "name", "Ann" }, { "image_uri", "a.png" }, { "default_breakout_time", 4.5 },
             { "breakout_adjust_time", true }, { "finish_sound_uri", "f.wav" }
         };
-        DriverModel driver = DriverModel.InitDriver("", row);
+        DriverModel driver = DriverModel.InitDriver(Path.GetTempPath(), row);
         Assert.True(driver.IsValid);
         Assert.True(driver.BreakoutAdjustTime);
         driver.DefaultBreakoutTime = 5.0;

@@ -16,7 +16,7 @@ namespace RaceCoordinator.Commands {
         public event EventHandler CanExecuteChanged;
 
         public void Execute(object parameter) {
-            AboutBox1 dlg = new AboutBox1();
+            MeldetroAbout dlg = new MeldetroAbout();
             dlg.ShowDialog();
         }
         #endregion

@@ -118,7 +118,7 @@ namespace RaceCoordinator.Protocols
 
         if ( index < target.Count )
         {
-          return (int) target[ index ];
+          return Convert.ToInt32( target[ index ] );
         }
 
         return UNUSED;
@@ -174,9 +174,9 @@ namespace RaceCoordinator.Protocols
 
       for ( int i = 0; i < DINIds.Count; ++i )
       {
-        if ( ( int ) DINIds[ i ] >= minValue && ( int ) DINIds[ i ] <= maxValue )
+        if ( Convert.ToInt32( DINIds[ i ] ) >= minValue && Convert.ToInt32( DINIds[ i ] ) <= maxValue )
         {
-          ptrSensors[1].Add( ( int ) DINIds[i] - minValue );
+          ptrSensors[1].Add( Convert.ToInt32( DINIds[i] ) - minValue );
         }
         else
         {
@@ -186,9 +186,9 @@ namespace RaceCoordinator.Protocols
 
       for ( int i = 0; i < AINIds.Count; ++i )
       {
-        if ( ( int ) AINIds[i] >= minValue && ( int ) AINIds[i] <= maxValue )
+        if ( Convert.ToInt32( AINIds[i] ) >= minValue && Convert.ToInt32( AINIds[i] ) <= maxValue )
         {
-          ptrSensors[0].Add( ( int ) AINIds[i] - minValue);
+          ptrSensors[0].Add( Convert.ToInt32( AINIds[i] ) - minValue);
         }
         else
         {

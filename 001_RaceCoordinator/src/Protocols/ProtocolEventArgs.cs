@@ -41,6 +41,15 @@ namespace RaceCoordinator.Protocols {
     public const int CALLBUTTON_TYPE = 10;
     public const int SWAP_LANES_TYPE = 11;
     public const int PROTOCALL_SPECIFIC_TYPE_BASE = 1000;
+    // The link-state names the Arduino setup window reads, and the pin changes it shows: HIGH and
+    // LOW for analog pins, DHIGH and DLOW for digital ones.
+    public const int HEARTBEAT = HEARTBEAT_TYPE;
+    public const int CONNECT_LOSS = COM_LOST_TYPE;
+    public const int BAD_VERSION = COM_VERSION_TYPE;
+    public const int HIGH = PROTOCALL_SPECIFIC_TYPE_BASE + 1;
+    public const int LOW = PROTOCALL_SPECIFIC_TYPE_BASE + 2;
+    public const int DHIGH = PROTOCALL_SPECIFIC_TYPE_BASE + 3;
+    public const int DLOW = PROTOCALL_SPECIFIC_TYPE_BASE + 4;
 
     // -------------------------------------------------------- //
     // member variables

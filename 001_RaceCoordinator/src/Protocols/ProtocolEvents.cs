@@ -9,6 +9,17 @@ namespace RaceCoordinator.Protocols {
   // Using right now to allow for most flexibility to send a header and a
   // payload without having to send more args in the args.
   public class ProtocolEvent {
+    // The event types a ProtocolEventArgs carries, by the names the race uses.
+    public const int PRESTAGED_EVENT = ProtocolEventArgs.PRESTAGE_TYPE;
+    public const int STAGED_EVENT = ProtocolEventArgs.STAGE_TYPE;
+    public const int SEGMENT_EVENT = ProtocolEventArgs.SEGMENT_TIME_TYPE;
+    public const int REACTION_EVENT = ProtocolEventArgs.REACTION_TIME_TYPE;
+    public const int FINISH_EVENT = ProtocolEventArgs.FINISH_TIME_TYPE;
+    public const int COMM_LOST = ProtocolEventArgs.COM_LOST_TYPE;
+    public const int COMM_REGAINED = ProtocolEventArgs.COM_REGAINED_TYPE;
+    public const int COMM_VERSION = ProtocolEventArgs.COM_VERSION_TYPE;
+    public const int CALLBUTTON_EVENT = ProtocolEventArgs.CALLBUTTON_TYPE;
+    public const int SHIFT_LANES_EVENT = ProtocolEventArgs.SWAP_LANES_TYPE;
   }
 
   // -----------------------------------------------------------------//

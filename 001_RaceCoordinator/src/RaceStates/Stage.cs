@@ -80,7 +80,7 @@ namespace RaceCoordinator.RaceStates
         /// </summary>
         public void Enter()
         {
-            race_.SendDriverState(lane_, (int)BaseProtocol.LaneState.Staging);
+            race_.SendDriverState(lane_, (int)DragRace.StateNumbers.Staging);
             entered_ = true;
             if (race_.TrackImpl.Comm.HasStaged)
             {

@@ -87,7 +87,7 @@ namespace RaceCoordinator.RaceStates
 
         public void Enter()
         {
-            race_.SendDriverState(lane_, (int)BaseProtocol.LaneState.Starting);
+            race_.SendDriverState(lane_, (int)DragRace.StateNumbers.Starting);
             entered_ = true;
             // A finished heat, or an invalid driver on any lane but 0, moves on at once; lane 0 is
             // exempt, so it still restarts the shared timers and power.

@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using RaceCoordinator;
+using Xunit;
+
+public class HeatTests
+{
+    private static RaceParticpant Driver(int id)
+    {
+        return new RaceParticpant(new DriverModel("", id, "Driver " + id), null, id);
+    }
+
+    [Fact]
+    public void CustomHeatFilePutsEachDriverOnItsLane()
+    {
+        List<RaceParticpant> drivers = new List<RaceParticpant> { Driver(1), Driver(2) };
+        List<CustomHeatConfigModel> config = new List<CustomHeatConfigModel>
+        {
+            new CustomHeatConfigModel(0, 0, new int[] { 0, 1 }),
+            new CustomHeatConfigModel(0, 1, new int[] { 1, -2 }),
+        };
+
+        List<HeatModel> heats = HeatModel.GetModel(null, "", 2, drivers, config, false);
+
+        Assert.Equal(2, heats.Count);
+        Assert.Same(drivers[0], heats[0].Drivers[0].Driver);
+        Assert.Same(drivers[1], heats[0].Drivers[1].Driver);
+        Assert.Same(drivers[1], heats[1].Drivers[0].Driver);
+        Assert.Equal(-1, heats[1].Drivers[1].Driver.Driver.DriverId);
+        Assert.Equal(1, heats[1].Drivers[1].StepNumber);
+        Assert.Null(HeatModel.GetModel(null, "", 3, drivers, config, false));
+    }
+
+    [Fact]
+    public void LapStatisticsFollowTheLapsInOrder()
+    {
+        DriverHeatModel heat = new DriverHeatModel(Driver(1), 0);
+        foreach (double lap in new double[] { 5.0, 4.0, 6.0, 4.5 })
+        {
+            heat.AddLap(lap);
+        }
+        heat.PenaltyLaps = 1;
+        heat.UserLapAdjustment = 0.5;
+
+        Assert.Equal(new List<double> { 5.0, 9.0, 15.0, 19.5 }, heat.AbsLapTimes);
+        Assert.Equal(4.0, heat.BestHeatLapTime);
+        Assert.Equal(4.875, heat.AvgLapTime);
+        Assert.Equal(4.75, heat.MedianLapTime);
+        Assert.Equal(4.5, heat.LastLapTime);
+        Assert.Equal(6.0, heat.GetLastLapTime(1));
+        Assert.Equal(3.5, heat.NumLaps);
+    }
+
+    [Fact]
+    public void HeatStandingsOrderByLapsWithEmptyLanesLast()
+    {
+        Standings_v2 standings = new Standings_v2();
+        CrashNLearnConfig cnl = new CrashNLearnConfig();
+        standings.SetCnL(cnl, new CrashNLearnManager(cnl, false, false));
+        DriverHeatModel empty = new DriverHeatModel(new RaceParticpant(new DriverModel("Empty"), null, -1), 0);
+        DriverHeatModel slow = new DriverHeatModel(Driver(1), 0);
+        DriverHeatModel fast = new DriverHeatModel(Driver(2), 0);
+        slow.AddLap(5.0);
+        fast.AddLap(4.0);
+        fast.AddLap(4.0);
+
+        standings.BeginHeat(new List<DriverHeatModel> { empty, slow, fast }, new MultidimensionalList<RaceParticpant>(), Standings_v2.LAP_COUNT_, true);
+
+        Assert.Same(fast, standings.GetDriverByHeatPosition(0));
+        Assert.Same(slow, standings.GetDriverByHeatPosition(1));
+        Assert.Same(empty, standings.GetDriverByHeatPosition(2));
+    }
+
+    [Fact]
+    public void SeasonDropsEachDriversWorstRaces()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        Directory.CreateDirectory(dir);
+        Database db = Database.InitDb(dir);
+        Assert.True(db.AddSeason("Winter", 1));
+        long id;
+        db.GetSeasonId("Winter", out id);
+        Season season = Season.GetSeason(db, dir, id, false);
+        List<DriverModel> drivers = new List<DriverModel> { new DriverModel("", 1, "A"), new DriverModel("", 2, "B") };
+
+        season.SetRaceScores("r1.json", "2024-01-01", 0, drivers, new List<double> { 20, 18 }, true);
+        season.SetRaceScores("r2.json", "2024-02-01", 0, new List<DriverModel> { drivers[1] }, new List<double> { 20 }, true);
+        season.SetRaceScores("r3.json", "2024-03-01", 0, drivers, new List<double> { 10, 5 }, true);
+
+        Season saved = Season.GetSeason(db, dir, id, false);
+        DriverModel first;
+        double total, dropped;
+        int races;
+        Assert.Equal(3, saved.NumRaces);
+        saved.GetInfoByPosition(0, out first, out total, out dropped, out races);
+        Assert.Equal(38, total);
+        Assert.Equal(5, dropped);
+        Assert.Equal(3, races);
+        saved.GetInfoByPosition(1, out first, out total, out dropped, out races);
+        Assert.Equal(30, total);
+        Assert.Equal(0, dropped);
+        Assert.Equal(2, races);
+    }
+}

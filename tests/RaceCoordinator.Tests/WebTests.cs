@@ -1,0 +1,156 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using RaceCoordinator;
+using Xunit;
+
+namespace RaceCoordinator.Tests
+{
+    // The race-day servers and the lap messages. WEBServer and TCPServer take the WPF dispatcher in their
+    // constructors, WEBServer.Init and Database.InitDb name Windows Forms, none of which loads here, so the
+    // servers and their settings are built without their constructors and given the fields those set. Race
+    // needs the race-day window, so no query handler, connect message or Excel export that reads a Race runs here.
+    public class WebTests
+    {
+        private static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+        private static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        private static object Build(Type type, params object[] fieldsAndValues)
+        {
+            object built = RuntimeHelpers.GetUninitializedObject(type);
+            GC.SuppressFinalize(built);
+            for (int i = 0; i < fieldsAndValues.Length; i += 2)
+            {
+                type.GetField((string)fieldsAndValues[i], Private).SetValue(built, fieldsAndValues[i + 1]);
+            }
+            return built;
+        }
+
+        private static RaceParticpant Driver(string name, int seed)
+        {
+            return new RaceParticpant(new DriverModel(name), null, seed);
+        }
+
+        [Fact]
+        public void TcpServerPushesHeatStateAndLapsToItsClients()
+        {
+            int port = FreePort();
+            Hashtable config = new Hashtable { { "TCPServerEnabled", true }, { "TCPServerAddress", "127.0.0.1" }, { "TCPServerPort", port } };
+            Settings settings = (Settings)Build(typeof(Settings), "config_", config);
+            List<Socket> clients = new List<Socket>();
+            TCPServer server = (TCPServer)Build(typeof(TCPServer), "settings_", settings, "log_", Logger.GetInstance(), "clients_", clients);
+            Assert.True(server.Open());
+
+            // The listener starts on the server's thread, so the first connects may come too early.
+            TcpClient client = null;
+            for (int i = 0; client == null; ++i)
+            {
+                try
+                {
+                    client = new TcpClient("127.0.0.1", port);
+                }
+                catch (SocketException) when (i < 50)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            using (client)
+            {
+                client.ReceiveTimeout = 5000;
+                for (int i = 0; i < 50 && clients.Count == 0; ++i)
+                {
+                    Thread.Sleep(100);
+                }
+                DriverHeatModel[] lanes = { new DriverHeatModel(Driver("Ann", 1), 0), new DriverHeatModel(Driver("Bob", 2), 0) };
+                server.SendHeatChanged(2, 3, new HeatModel(0, 0, lanes));
+                server.SendHeatStateChanged(Race.RaceState.Racing, 12.34567, 3);
+                server.SendLap(1, 4.5678);
+
+                StreamReader reader = new StreamReader(client.GetStream());
+                JObject heat = JObject.Parse(reader.ReadLine());
+                JObject state = JObject.Parse(reader.ReadLine());
+                JObject lap = JObject.Parse(reader.ReadLine());
+                Assert.Equal(2, (int)heat["hn"]);
+                Assert.Equal(3, (int)heat["cnt"]);
+                Assert.Equal("Bob", (string)heat["d"][1]["n"]);
+                Assert.Equal((int)Race.RaceState.Racing, (int)state["s"]);
+                Assert.Equal(12.346, (double)state["t"]);
+                Assert.Equal(1, (int)lap["ln"]);
+                Assert.Equal(4.568, (double)lap["lt"]);
+
+                server.Close();
+                Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+            }
+        }
+
+        [Fact]
+        public void ConnectMessagesCarryTrackAndDriversAndCountdownWhileStarting()
+        {
+            Hashtable lane = new Hashtable { { "color", "Blue" }, { "font_color", "White" }, { "font_alert_color", "Red" }, { "length", 11.0 } };
+            TrackModel track = new TrackModel(new Hashtable { { "name", "Oval" }, { "scale", 32.0 }, { "lanes", new List<Hashtable> { lane } },
+                                                              { "traps", new List<Hashtable>() }, { "interfaces", new ArrayList() } });
+
+            JObject trackMsg = JObject.Parse(NETDataBuilder.GetTrackMessage(track));
+            JObject drivers = JObject.Parse(NETDataBuilder.GetDrivers(new List<RaceParticpant> { Driver("Ann", 1), Driver("Bob", 2) }));
+            JObject starting = JObject.Parse(NETDataBuilder.GetHeatStateChangedMessage(Race.RaceState.Starting, 12.5, 3));
+            Assert.Equal("Oval", (string)trackMsg["n"]);
+            Assert.Equal("Blue", (string)trackMsg["l"][0]["c"]);
+            Assert.Equal(11.0, (double)trackMsg["l"][0]["l"]);
+            Assert.Equal(2, (int)drivers["d"][1]["s"]);
+            Assert.Equal(3, (int)starting["t"]);
+        }
+
+        [Fact]
+        public void WebServerServesOnlyFilesInsideItsStaticBase()
+        {
+            Type type = typeof(WEBBaseQueryHandler).Assembly.GetType("RaceCoordinator.WEBServer");
+            string baseDir = Path.Combine(Path.GetTempPath(), "rclive");
+            object server = Build(type, "baseDir_", baseDir);
+            MethodInfo inside = type.GetMethod("IsInsideBaseDir", Private);
+
+            Assert.True((bool)inside.Invoke(server, new object[] { Path.Combine(baseDir, "board", "index.html") }));
+            Assert.False((bool)inside.Invoke(server, new object[] { Path.Combine(baseDir, "..", "secret.txt") }));
+            Assert.False((bool)inside.Invoke(server, new object[] { Path.Combine(baseDir + "x", "index.html") }));
+        }
+
+        [Fact]
+        public void QueryParametersArePickedByTheirQueryBit()
+        {
+            string prefix = "http://127.0.0.1:" + FreePort() + "/";
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            Task<HttpListenerContext> context = listener.GetContextAsync();
+            using (HttpClient http = new HttpClient())
+            {
+                Task<HttpResponseMessage> response = http.GetAsync(prefix + "api?q=304&c[]=256:5&p[]=256:pw&did[]=32:1:2,16:9");
+                HttpListenerRequest request = context.Result.Request;
+
+                Assert.Equal(new[] { "5" }, WEBBaseQueryHandler.GetParamter(request, "c[]", 0x100, 0));
+                Assert.Equal(new[] { "1", "2" }, WEBBaseQueryHandler.GetParamter(request, "did[]", 0x20, -1));
+                Assert.Equal(new[] { "2" }, WEBBaseQueryHandler.GetParamter(request, "did[]", 0x20, 1));
+                Assert.Null(WEBBaseQueryHandler.GetParamter(request, "p[]", 0x20, 0));
+                context.Result.Response.Close();
+                response.Wait();
+            }
+            listener.Stop();
+        }
+    }
+}
