@@ -29,7 +29,7 @@ namespace RaceCoordinator
         public double LastLoadTime { get; set; } = 5;
         public int RDSNextTip { get; set; }
         public int RDSShowTip { get; set; } = 1;
-        public string XLSTemplateFile { get; set; } = "";
+        public string XLSTemplateFile { get; set; } = "data\\RaceStats.xlsx";
 
         public static LastRaceSetup Default
         {

@@ -52,7 +52,7 @@ namespace RaceCoordinator
         }
         public static string Get(string key, string defaultValue)
         {
-            return GetWithDefault(key, key);
+            return GetWithDefault(key, defaultValue);
         }
         public static string GetWithDefault(string key, string defaultValue)
         {

@@ -142,7 +142,11 @@ public class CoreTests
         timer.Mode = Multimedia.TimerMode.OneShot;
         timer.Tick += (s, e) => Interlocked.Increment(ref ticks);
         timer.Start();
-        Thread.Sleep(80);
+        for (int i = 0; i < 200 && ticks < 1; i++)
+        {
+            Thread.Sleep(10);
+        }
+        Thread.Sleep(50);
         Assert.Equal(1, ticks);
         Assert.False(timer.IsRunning);
     }

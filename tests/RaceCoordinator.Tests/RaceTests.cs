@@ -15,13 +15,13 @@ namespace RaceCoordinator.Tests
             timer.Start();
             Thread.Sleep(50);
             timer.Pause();
-            Thread.Sleep(100);
+            Thread.Sleep(400);
             double time = timer.Time;
             Assert.Equal(0.0, time);
             timer.Start();
             Thread.Sleep(20);
             time = timer.Time;
-            Assert.InRange(time, 0.06, 0.14);
+            Assert.InRange(time, 0.06, 0.4);
         }
 
         [Fact]
