@@ -54,6 +54,7 @@ namespace RaceCoordinator
                 c.EventCB_ += ProtocolEventCB;
             }
             powerManager_ = new PowerManager(comm_, Config);
+            Standings.SetCnL(Config.CnL, new CrashNLearnManager(Config.CnL, false, false));
             if (Config.TireWear != null && Config.TireWear.IsEnabled)
             {
                 tireWearManager_ = new TireWearManager(Config.TireWear, comm_, Config.Track.Lanes.Length);

@@ -73,11 +73,17 @@ namespace RaceCoordinator
             }
             if (window_ != null)
             {
-                timer_ = new DispatcherTimer();
-                timer_.Interval = TimeSpan.FromMilliseconds(100);
-                timer_.Tick += new EventHandler(TimerCB);
-                timer_.Start();
+                StartTimer();
             }
+        }
+
+        // The race day window's clock: Tick every 100 ms
+        private void StartTimer()
+        {
+            timer_ = new DispatcherTimer();
+            timer_.Interval = TimeSpan.FromMilliseconds(100);
+            timer_.Tick += new EventHandler(TimerCB);
+            timer_.Start();
         }
 
         private void TimerCB(object sender, EventArgs e)

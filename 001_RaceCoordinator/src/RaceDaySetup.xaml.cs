@@ -1749,7 +1749,7 @@ namespace RaceCoordinator
             l0.Add(new GIDRaceLapBasedValue(db, model));
             l0.Add(new GIDRaceTimeBasedValue(db, model));
             l0.Add(new GIDTextBrowse(db, startDir, model, "AudioPracticeBestLapPrefix", props1, "GID_RPracticeAudioHeader", "GID_RPracticeAudioLess", "GID_RPracticeAudioLabel", new GIDTextDefault("data\\audio\\english\\woman\\w_practice_"), new GIDAudioPrefixValidator(startDir, 0, 1), "GID_WavFilter", "GID_WavTitle", true, true, needsPracticeAsking, new GIDMoreAudioFactory()));
-            l0.Add(new GIDTextBrowse(db, startDir, model, "AudioPracticeLap", props1, "GID_RPracticeLapAudioHeader", "GID_RPracticeLapAudioLess", "GID_RPracticeLapAudioLabel", new GIDTextDefault("data\\audio\\beep.wav"), audioVal, "GID_WavFilter", "GID_WaveTitle", true, false, needsPracticeAsking, new GIDMoreAudioFactory()));
+            l0.Add(new GIDTextBrowse(db, startDir, model, "AudioPracticeLap", props1, "GID_RPracticeLapAudioHeader", "GID_RPracticeLapAudioLess", "GID_RPracticeLapAudioLabel", new GIDTextDefault("data\\audio\\beep.wav"), audioVal, "GID_WavFilter", "GID_WavTitle", true, false, needsPracticeAsking, new GIDMoreAudioFactory()));
             l0.Add(new GIDRaceAudioCallouts(db, startDir, model, "GID_RAudioCalloutsHeader", "GID_RAudioCalloutsLess", true, false, (intermediate || expert)));
             l0.Add(new GIDRaceHeatScoring(db, model, true, (intermediate || expert)));
             l0.Add(new GIDRaceHeatScoring(db, model, false, (intermediate || expert)));

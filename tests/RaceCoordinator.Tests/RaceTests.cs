@@ -1,11 +1,15 @@
+using System;
 using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Reflection;
 using System.Threading;
 using RaceCoordinator;
 using Xunit;
 
 namespace RaceCoordinator.Tests
 {
-    // The running race's own pieces that need no window (Race itself is built with the race day window)
+    // The running race: its timer, tire wear, and a race run on a track interface without the race day window
     public class RaceTests
     {
         [Fact]
@@ -41,6 +45,126 @@ namespace RaceCoordinator.Tests
             Assert.Equal(100.0, driver.TireWearPct);
             manager.InPits(driver, 0, false, 1.0);
             Assert.Equal(-1.0, driver.TireWearRecoveryTime);
+        }
+
+        // A track interface that hands in laps the way the real protocols do (DataType.LAP with the 1-based lane)
+        private class LapProtocol : DefaultCommunicationProtocol
+        {
+            public LapProtocol() : base(2, false, false, new Dictionary<int, int>()) { }
+
+            public override event ProtocolEventHandler EventCB_;
+
+            public double Lap(int lane, double time)
+            {
+                return EventCB_(this, new ProtocolEventArgs(ProtocolEventArgs.LAP_TRIGGERED, time, new LapData(lane + 1, CarLocation.Main, 0, null)));
+            }
+        }
+
+        // A two lane round robin of two drivers over two laps, set up as the race day setup starts one
+        private static Race NewRace(LapProtocol protocol)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Database db = Database.InitDb(dir);
+            // App's data folder (the system folder plus the name startup sets) is led into the test folder
+            FieldInfo dataName = typeof(Race).Assembly.GetType("RaceCoordinator.App").GetField("filePath", BindingFlags.NonPublic | BindingFlags.Static);
+            dataName.SetValue(null, "/../.." + dir);
+            TrackModel track = new TrackModel(db, dir);
+            track.Name = "Oval";
+            track.NumTicks = 1;
+            track.ImageURI = "";
+            track.LaneData.Tables[0].Rows.Add("Red", "White", 12.5);
+            track.LaneData.Tables[0].Rows.Add("Blue", "White", 12.5);
+            track.Create();
+            DataSet tracks;
+            db.GetTracks(out tracks);
+            long trackId = Database.RowKeyToLong(tracks.Tables[0].Rows[tracks.Tables[0].Rows.Count - 1], "TrackId");
+
+            // AddRace takes every race setting: the defaults of each type but for these
+            Dictionary<string, object> set = new Dictionary<string, object>
+            {
+                { "name", "Sprint" }, { "trackId", trackId }, { "maxLaps", 2 }, { "rankLap", 1 }, { "customHeatFiles", "[]" }, { "autoStartCallout", "[]" }, { "heatCallout", "[]" }
+            };
+            MethodInfo add = typeof(Database).GetMethod("AddRace");
+            ParameterInfo[] ps = add.GetParameters();
+            object[] args = new object[ps.Length];
+            for (int i = 0; i < ps.Length; i++)
+            {
+                Type t = ps[i].ParameterType;
+                args[i] = set.ContainsKey(ps[i].Name) ? set[ps[i].Name] : t == typeof(string) ? "" : Activator.CreateInstance(t);
+            }
+            Assert.True((bool)add.Invoke(db, args));
+            long raceId;
+            db.GetRaceId("Sprint", out raceId);
+
+            RaceConfig config = new RaceConfig(db, dir, raceId);
+            Standings_v2 standings = new Standings_v2();
+            List<RaceParticpant> drivers = new List<RaceParticpant>();
+            for (int id = 1; id <= 2; id++)
+            {
+                drivers.Add(new RaceParticpant(new DriverModel("", id, "Driver " + id), null, id));
+            }
+            // ManageHeat (a window the test host can't load) builds heats through HeatModel.GetModel: a two lane round robin
+            List<CustomHeatConfigModel> rotation = new List<CustomHeatConfigModel>
+            {
+                new CustomHeatConfigModel(0, 0, new int[] { 0, 1 }), new CustomHeatConfigModel(0, 0, new int[] { 1, 0 })
+            };
+            Assert.True(config.Init(drivers, null, 0, 0, HeatModel.GetModel(db, dir, 2, drivers, rotation, false)));
+            config.AssignTeams();
+
+            // The constructor names the race day Window, which the test host can only pass as null. The race gets no
+            // database: its stat file save can't run here (Json.NET reads TrackModel.GetInterfaces, which names WindowsBase)
+            ConstructorInfo ctor = Array.Find(typeof(Race).GetConstructors(), c => c.GetParameters().Length == 11);
+            return (Race)ctor.Invoke(new object[] { null, null, null, null, 0L, config, standings,
+                new List<ICommunicationProtocol> { protocol }, dir, null, false });
+        }
+
+        // Driver 1 laps in 4 s and driver 2 in 5 s, on whichever lane the heat puts them
+        private static double RunHeat(Race race, LapProtocol protocol)
+        {
+            race.Start(race.NotStarted);
+            race.FinishStart(true);
+            int fast = race.Heat.Drivers[0].Driver.Driver.DriverId == 1 ? 0 : 1;
+            protocol.Lap(fast, 4.0);
+            protocol.Lap(1 - fast, 5.0);
+            return protocol.Lap(fast, 4.0);
+        }
+
+        [Fact]
+        public void HeatEndsOnTheLapCountAndTheNextHeatWaits()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            Assert.Equal(2, race.Config.Heats.Count);
+            Assert.True(race.NotStarted);
+
+            Assert.Equal(8.0, RunHeat(race, protocol));
+            Assert.True(race.IsHeatOver);
+            Assert.False(race.IsRaceOver);
+            Assert.Equal(0.0, protocol.Lap(0, 4.0));
+            Assert.Equal(1, race.Standings.GetSortedHeat()[0].Driver.Driver.DriverId);
+
+            race.NextHeat();
+            Assert.Equal(1, race.HeatNumber);
+            Assert.True(race.NotStarted);
+            Assert.Equal(0.0, race.GetDriverByLane(0).NumLaps);
+        }
+
+        [Fact]
+        public void RaceEndsAfterTheLastHeatWithTheStandingsInOrder()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            RunHeat(race, protocol);
+            race.NextHeat();
+            Assert.Equal(8.0, RunHeat(race, protocol));
+
+            Assert.True(race.IsRaceOver);
+            Assert.True(race.Standings.RaceOver);
+            Assert.Equal("Driver 1", race.Standings.GetDriverByOverallPosition(0, 0).Driver.Name);
+            Assert.Equal(16.0, race.Standings.GetDriverByOverallPosition(0, 0).TotalLapTime);
+            Assert.Equal("Driver 2", race.Standings.GetDriverByOverallPosition(1, 0).Driver.Name);
+            Assert.Equal(4.0, race.BestLap.Value);
         }
     }
 }

@@ -21,4 +21,9 @@ namespace System.Windows
     public class Window
     {
     }
+
+    // Only the base of the program's App, whose static folder helpers the race calls; no application is ever run.
+    public class Application
+    {
+    }
 }
