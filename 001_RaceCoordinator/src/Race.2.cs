@@ -26,6 +26,7 @@ namespace RaceCoordinator
             public List<int> deferred_;
             public RaceOveralRecordHolder bestLap_;
             public List<RaceOveralRecordHolder> bestLaneLaps_;
+            public CrashNLearnManager cnl_;
         }
 
         private RaceData data_;
@@ -40,6 +41,7 @@ namespace RaceCoordinator
         private TireWearManager tireWearManager_;
         private IFuelManager fuelManager_;
         private Season season_;
+        private double[] powerPenalties_;
 
         private void Init(Database db, string startDir, List<ICommunicationProtocol> protocols)
         {
@@ -54,7 +56,13 @@ namespace RaceCoordinator
                 c.EventCB_ += ProtocolEventCB;
             }
             powerManager_ = new PowerManager(comm_, Config);
-            Standings.SetCnL(Config.CnL, new CrashNLearnManager(Config.CnL, false, false));
+            if (data_.cnl_ == null)
+            {
+                data_.cnl_ = new CrashNLearnManager(Config.CnL, comm_.Exists(c => c.HasPerLaneRelays()),
+                    Config.RotationType == (int)eRotationTypes.ROTATION_SOLO || Config.RotationType == (int)eRotationTypes.ROTATION_SL_ANY);
+            }
+            Standings.SetCnL(Config.CnL, data_.cnl_);
+            powerPenalties_ = new double[Config.Track.Lanes.Length];
             if (Config.TireWear != null && Config.TireWear.IsEnabled)
             {
                 tireWearManager_ = new TireWearManager(Config.TireWear, comm_, Config.Track.Lanes.Length);
@@ -209,6 +217,7 @@ namespace RaceCoordinator
                     tireWearManager_.SetDriver(p, Array.IndexOf((DriverHeatData[])Heat.Drivers, d));
                 }
             }
+            data_.cnl_.StartHeat(Heat.Drivers);
             Standings.BeginHeat(drivers, GetSteps(), Config.ScoringMethod, Config.OverallAccumulate);
             ChangeState(RaceState.NotStarted);
             NofityHeatChanged();
@@ -267,6 +276,7 @@ namespace RaceCoordinator
             }
             LogMsg(5, "Pause lane " + lane + (user ? " by user" : ""));
             Tick();
+            data_.cnl_.PauseHeat();
             raceTimer_.Pause();
             foreach (ICommunicationProtocol c in comm_)
             {
@@ -303,8 +313,21 @@ namespace RaceCoordinator
         {
             if (IsRacing)
             {
-                data_.raceTime_ += raceTimer_.Time;
+                double dt = raceTimer_.Time;
+                data_.raceTime_ += dt;
                 handlers_.NotifyRaceTimeChanged(data_.raceTime_);
+                // Crash & Learn: a lane's power penalty runs out, a lane without a lap for the crash time has deslotted
+                for (int lane = 0; lane < powerPenalties_.Length && lane < Heat.Drivers.Length; lane++)
+                {
+                    if (powerPenalties_[lane] > 0.0 && (powerPenalties_[lane] -= dt) <= 0.0)
+                    {
+                        powerManager_.Lane(true, lane, true);
+                    }
+                    if (data_.cnl_.UpdateDeslotTimes(lane, dt))
+                    {
+                        Deslot(lane, false, false);
+                    }
+                }
                 if (Config.MaxTime > 0 && data_.raceTime_ >= Config.MaxTime && !data_.timeUp_)
                 {
                     data_.timeUp_ = true;
@@ -352,7 +375,7 @@ namespace RaceCoordinator
                     DeslotData deslot = e.context_ as DeslotData;
                     if (deslot != null)
                     {
-                        AdjustDeslotsByLane(deslot.lane_ - 1, 1);
+                        Deslot(deslot.lane_ - 1, true, false);
                     }
                     break;
                 case DataType.CALL:
@@ -391,6 +414,7 @@ namespace RaceCoordinator
             if (car.location_ >= CarLocation.PitBay && fuelManager_ != null && IsRacing)
             {
                 p.Fuel = Math.Min(fuelManager_.GetCapcity(), p.Fuel + fuelManager_.GetRefuelAmount(car.time_));
+                data_.cnl_.HandleRefuel(car.lane_ - 1);
                 SendFuel(car.lane_ - 1, p, true);
             }
             if (tireWearManager_ != null)
@@ -426,6 +450,7 @@ namespace RaceCoordinator
                 LogMsg(5, "Lap under minimum on lane " + lane + ": " + time);
                 return 0.0;
             }
+            data_.cnl_.HandleLap(lane);
             d.AddLap(time);
             p.AddLap(time);
             if (p.BestLapTime <= 0.0 || time < p.BestLapTime)
@@ -665,17 +690,39 @@ namespace RaceCoordinator
 
         public void AdjustDeslotsByLane(int lane, int inc)
         {
-            DriverHeatData d = GetDriverByLane(lane);
-            if (d != null)
+            if (GetDriverByLane(lane) != null)
             {
-                d.DeslotCount = Math.Max(0, d.DeslotCount + inc);
-                d.Driver.DeslotCount = Math.Max(0, d.Driver.DeslotCount + inc);
-                foreach (ICommunicationProtocol c in comm_)
-                {
-                    c.SetDeslotCount(lane, d.DeslotCount, 0);
-                }
-                NotifyAllDriversChanged();
+                data_.cnl_.AdjustDeslot(lane, inc);
+                DeslotsChanged(lane, inc);
             }
+        }
+
+        // A deslot the track saw or timed out, or a lane's call button: Crash & Learn counts it, and a time
+        // penalty it hands back (per lane track power) is served with the lane's power off
+        private void Deslot(int lane, bool checkMultiple, bool callbutton)
+        {
+            if (GetDriverByLane(lane) != null)
+            {
+                double penalty = data_.cnl_.Deslot(lane, checkMultiple, callbutton);
+                if (penalty > 0.0)
+                {
+                    powerPenalties_[lane] = penalty;
+                    powerManager_.Lane(false, lane, true);
+                }
+                DeslotsChanged(lane, 1);
+            }
+        }
+
+        // The heat's deslot count goes to the track interfaces and the race day
+        private void DeslotsChanged(int lane, int inc)
+        {
+            DriverHeatData d = GetDriverByLane(lane);
+            d.DeslotCount = Math.Max(0, d.DeslotCount + inc);
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                c.SetDeslotCount(lane, d.DeslotCount, 0);
+            }
+            NotifyAllDriversChanged();
         }
 
         public void AdjustDeslotsByHeatPosition(int position, int inc)

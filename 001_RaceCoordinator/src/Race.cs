@@ -160,6 +160,7 @@ namespace RaceCoordinator
                 {
                     Config.YellowFlagSound.Play(null, yellowFlagDelay, 0, "none");
                 }
+                Deslot(lane, true, true);
                 Pause(lane, !toggle);
             }
             else if (toggle && (IsPaused || NotStarted) && CanManualStart)

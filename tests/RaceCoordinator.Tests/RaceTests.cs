@@ -58,6 +58,11 @@ namespace RaceCoordinator.Tests
             {
                 return EventCB_(this, new ProtocolEventArgs(ProtocolEventArgs.LAP_TRIGGERED, time, new LapData(lane + 1, CarLocation.Main, 0, null)));
             }
+
+            public void Deslot(int lane)
+            {
+                EventCB_(this, new ProtocolEventArgs((int)DataType.DESLOT, 0.0, new DeslotData(lane + 1)));
+            }
         }
 
         // A two lane round robin of two drivers over two laps, set up as the race day setup starts one
@@ -165,6 +170,28 @@ namespace RaceCoordinator.Tests
             Assert.Equal(16.0, race.Standings.GetDriverByOverallPosition(0, 0).TotalLapTime);
             Assert.Equal("Driver 2", race.Standings.GetDriverByOverallPosition(1, 0).Driver.Name);
             Assert.Equal(4.0, race.BestLap.Value);
+        }
+
+        [Fact]
+        public void CrashAndLearnDeslotsCostLapsAndDisqualifyAtMaxDeslots()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            race.Config.CnL.IsEnabled = true;
+            race.Config.CnL.IsMultipleDeslots = true;
+            race.Config.CnL.LapPenalty = 1;
+            race.Config.CnL.MaxDeslots = 2;
+            race.Start(true);
+            protocol.Lap(0, 4.0);
+            DriverHeatModel d = race.GetDriverByLane(0);
+
+            protocol.Deslot(0);
+            Assert.Equal(0.0, d.NumLaps);
+            Assert.False(d.IsDQ);
+            protocol.Deslot(0);
+            Assert.Equal(-1.0, d.NumLaps);
+            Assert.True(d.IsDQ);
+            Assert.Equal(2, d.Driver.DeslotCount);
         }
     }
 }
