@@ -70,9 +70,9 @@ namespace RaceCoordinator
         }
 
         #region Optional features
-        public virtual bool CanManualStart() { return false; }
-        public virtual bool CanManualPause() { return false; }
-        public virtual bool CanManualRestart() { return false; }
+        public virtual bool CanManualStart() { return true; }
+        public virtual bool CanManualPause() { return true; }
+        public virtual bool CanManualRestart() { return true; }
         public virtual bool CanIDCar() { return false; }
         public virtual void SetCarID(int id) { }
         public virtual bool HasPitBay() { return false; }

@@ -195,6 +195,7 @@ namespace RaceCoordinator
             data_.timeUp_ = false;
             data_.finished_ = 0;
             idleTime_ = 0.0;
+            Heat.Drivers = Heat.Drivers; // empties the heat's finishing order (Heat.Standings)
             List<DriverHeatData> drivers = HeatDrivers();
             foreach (DriverHeatData d in drivers)
             {
@@ -216,6 +217,7 @@ namespace RaceCoordinator
                 {
                     tireWearManager_.SetDriver(p, Array.IndexOf((DriverHeatData[])Heat.Drivers, d));
                 }
+                p.SaveBest();
             }
             data_.cnl_.StartHeat(Heat.Drivers);
             Standings.BeginHeat(drivers, GetSteps(), Config.ScoringMethod, Config.OverallAccumulate);
@@ -359,7 +361,7 @@ namespace RaceCoordinator
                 case DataType.SEGMENT_LAP:
                     LapData segment = e.context_ as LapData;
                     DriverHeatData d = segment != null ? GetDriverByLane(segment.id_ - 1) : null;
-                    if (d != null && IsRacing && d.FinalPosition == 0)
+                    if (d != null && IsRacing && !Heat.Standings.Contains(d))
                     {
                         d.AddLapSegmentTime(e.time_);
                     }
@@ -435,7 +437,7 @@ namespace RaceCoordinator
         public double LapCompleted(int lane, double time)
         {
             DriverHeatData d = GetDriverByLane(lane);
-            if (d == null || !IsRacing || d.FinalPosition > 0)
+            if (d == null || !IsRacing || Heat.Standings.Contains(d))
             {
                 return 0.0;
             }
@@ -451,6 +453,10 @@ namespace RaceCoordinator
                 return 0.0;
             }
             data_.cnl_.HandleLap(lane);
+            if (HeatDrivers().TrueForAll(o => o.BestHeatLapTime <= 0.0 || time < o.BestHeatLapTime))
+            {
+                Standings.FastestHeatLap(p);
+            }
             d.AddLap(time);
             p.AddLap(time);
             if (p.BestLapTime <= 0.0 || time < p.BestLapTime)
@@ -477,6 +483,8 @@ namespace RaceCoordinator
                 SendFuel(lane, p, false);
             }
             Standings.Update(Config.OverallAccumulate, Config.ScoringMethod, Config.ScoringMethod);
+            d.GapLeader = TimeBehind(d, Standings.GetDriverByHeatPosition(0));
+            d.GapPosition = TimeBehind(d, Standings.GetDriverByHeatPosition(Standings.GetHeatPostionByDriver(d) - 1));
             if (tcpServer_ != null)
             {
                 tcpServer_.SendLap(lane, time);
@@ -487,7 +495,8 @@ namespace RaceCoordinator
             double finishTime = 0.0;
             if (finished)
             {
-                d.FinalPosition = ++data_.finished_;
+                Heat.DriverFinished(d);
+                data_.finished_++;
                 finishTime = d.TotalLapTime;
             }
             NotifyAllDriversChanged();
@@ -497,6 +506,13 @@ namespace RaceCoordinator
                 EndHeat();
             }
             return finishTime;
+        }
+
+        // Heat time behind a driver ahead, from when that driver crossed the same lap; 0 (shown "--") for none
+        private static double TimeBehind(DriverHeatData d, DriverHeatData ahead)
+        {
+            int lap = d.RawNumLaps - 1;
+            return ahead != null && ahead != d && lap < ahead.AbsLapTimes.Count ? d.TotalLapTime - ahead.AbsLapTimes[lap] : 0.0;
         }
 
         private void EndHeat()
@@ -511,7 +527,7 @@ namespace RaceCoordinator
             List<DriverHeatData> sorted = Standings.GetSortedHeat();
             for (int i = 0; sorted != null && i < sorted.Count; i++)
             {
-                sorted[i].FinalPosition = i + 1;
+                sorted[i].FinalPosition = i;
             }
             idleTime_ = 0.0;
             if (data_.heatNumber_ >= Config.Heats.Count - 1)
@@ -572,9 +588,11 @@ namespace RaceCoordinator
             {
                 d.Driver.Heats.Remove(d);
                 d.Driver.HeatNumbers.Remove(data_.heatNumber_);
+                d.Driver.RestoreBest();
                 Heat.Drivers[Array.IndexOf((DriverHeatData[])Heat.Drivers, d)] = new DriverHeatData(d.Driver, d.StepNumber);
             }
             SetupHeat();
+            SetupRecords();
             if (notify)
             {
                 NotifyAllDriversChanged();
@@ -609,6 +627,11 @@ namespace RaceCoordinator
                 return;
             }
             data_.deferred_.Add(data_.heatNumber_);
+            foreach (DriverHeatData d in HeatDrivers())
+            {
+                d.Driver.Heats.Remove(d);
+                d.Driver.HeatNumbers.Remove(data_.heatNumber_);
+            }
             ApplyDeferral(Config.Heats, data_.heatNumber_);
             SetupHeat();
         }

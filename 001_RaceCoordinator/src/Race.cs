@@ -251,12 +251,17 @@ namespace RaceCoordinator
                 return;
             }
             List<BitmapFrame> noImages = new List<BitmapFrame>();
+            DriverHeatData fastest = null;
             for (int lane = 0; lane < heat.Drivers.Length; lane++)
             {
                 DriverHeatData d = heat.Drivers[lane];
                 if (d == null)
                 {
                     continue;
+                }
+                if (d.BestHeatLapTime > 0.0 && (fastest == null || d.BestHeatLapTime < fastest.BestHeatLapTime))
+                {
+                    fastest = d;
                 }
                 RaceParticpant p = d.Driver;
                 int position = Standings.GetHeatPostionByDriver(d);
@@ -268,10 +273,29 @@ namespace RaceCoordinator
                     d.DeslotCount.ToString(), p.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, p.TireWearPct, p.TireWearRecoveryTime, noImages,
                     0, 0.0, p.BlackFlagTolerance, null, p.BlackFlagMaxTime, noImages, null);
                 handlers_.NotifyDriverPositionChanged(d, heat.Group, Standings.GetHeatValue(d, Config.ScoringMethod), total, p.TotalLapTime, p.TotalLapTime,
-                    position, 0.0, 0.0, position, laneModel, null, null, null, null, null,
+                    lane, 0.0, 0.0, position, laneModel, null, null, null, null, null,
                     null, null, 0.0, null, null, 0.0,
                     d.DeslotCount.ToString(), p.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, p.TireWearPct, p.TireWearRecoveryTime, noImages,
                     0, 0.0, p.BlackFlagTolerance, null, p.BlackFlagMaxTime, noImages, null);
+            }
+            handlers_.NotifyRaceStatsChanged(RecordLap?.Name, RecordLap?.Nickname, RecordLap?.Value ?? 0.0,
+                RecordScore?.Name, RecordScore?.Nickname, RecordScore?.Value ?? 0.0, BestLap?.Name, BestLap?.Nickname, BestLap?.Value ?? 0.0,
+                fastest?.Driver.Driver.Name, fastest?.Driver.Driver.Nickname, fastest?.BestHeatLapTime ?? 0.0);
+            for (int i = 0; i < Config.Drivers.Count; i++)
+            {
+                int group;
+                double value;
+                RaceParticpant o = Standings.GetFinalStandingsDriver(i, Config.ScoringMethod, Config.OverallAccumulate, Config.GroupMinAdvancing, Config.StepUp, out group, out value);
+                if (o == null)
+                {
+                    break;
+                }
+                // The overall place has no lane; its heat data is the driver's latest heat
+                handlers_.NotifyDriverOverallPositionChanged(o.Heats.Count > 0 ? o.Heats[o.Heats.Count - 1] : new DriverHeatData(o, 0), group, value, o.NumLaps, o.TotalLapTime, o.TotalLapTime,
+                    -1, 0.0, 0.0, i, null, null, null, null, null, null,
+                    null, null, 0.0, null, null, 0.0,
+                    o.DeslotCount.ToString(), o.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, o.TireWearPct, o.TireWearRecoveryTime, noImages,
+                    0, 0.0, o.BlackFlagTolerance, null, o.BlackFlagMaxTime, noImages, null);
             }
             if (HeatNumber + 1 < Config.Heats.Count)
             {

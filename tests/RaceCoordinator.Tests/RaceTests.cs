@@ -172,6 +172,26 @@ namespace RaceCoordinator.Tests
             Assert.Equal(4.0, race.BestLap.Value);
         }
 
+        // A driver overtaken mid-heat keeps scoring laps; places count from 0 in finishing order, gaps are time behind
+        [Fact]
+        public void OvertakenDriverKeepsLappingAndPlacesCountFromZero()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            race.Config.AllowFinish = true;
+            race.Start(true);
+            DriverHeatModel first = race.GetDriverByLane(0);
+            DriverHeatModel second = race.GetDriverByLane(1);
+            protocol.Lap(0, 4.0);
+            protocol.Lap(1, 3.0);
+            Assert.Equal(8.0, protocol.Lap(0, 4.0));
+            Assert.Equal(9.0, protocol.Lap(1, 6.0));
+            Assert.True(race.IsHeatOver);
+            Assert.Equal(0, first.FinalPosition);
+            Assert.Equal(1, second.FinalPosition);
+            Assert.Equal(1.0, second.GapLeader);
+        }
+
         [Fact]
         public void CrashAndLearnDeslotsCostLapsAndDisqualifyAtMaxDeslots()
         {
@@ -192,6 +212,110 @@ namespace RaceCoordinator.Tests
             Assert.Equal(-1.0, d.NumLaps);
             Assert.True(d.IsDQ);
             Assert.Equal(2, d.Driver.DeslotCount);
+        }
+
+        // A time heat: after MaxTime on the race clock each driver's next lap still counts and finishes the driver
+        [Fact]
+        public void TimedHeatWithAllowFinishEndsWhenEveryDriverHasCrossed()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            race.Config.MaxLaps = 0;
+            race.Config.MaxTime = 1;
+            race.Config.AllowFinish = true;
+            race.Start(true);
+            Assert.Equal(0.0, protocol.Lap(0, 4.0));
+            Thread.Sleep(1100);
+            race.Tick();
+            Assert.True(race.IsRacing);
+            Assert.Equal(9.0, protocol.Lap(0, 5.0));
+            Assert.Equal(0.0, protocol.Lap(0, 5.0));
+            Assert.True(race.IsRacing);
+            Assert.Equal(6.0, protocol.Lap(1, 6.0));
+            Assert.True(race.IsHeatOver);
+        }
+
+        // The race day's Pause and Toggle stop laps and the race clock; the countdown's Start resumes both
+        [Fact]
+        public void PauseStopsLapsAndTheClockOfATimedHeat()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            race.Config.MaxLaps = 0;
+            race.Config.MaxTime = 1;
+            race.Start(true);
+            Thread.Sleep(600);
+            race.Pause(0, true);
+            Assert.True(race.IsPaused && race.CanManualStart && race.CanManualRestart);
+            Assert.Equal(0.0, protocol.Lap(0, 4.0));
+            Assert.Equal(0.0, race.GetDriverByLane(0).NumLaps);
+            Thread.Sleep(600);
+            race.Tick();
+            Assert.InRange(race.RaceTime, 0.6, 0.99);
+            race.Start(false);
+            race.FinishStart(true);
+            protocol.Lap(0, 4.0);
+            race.CallbuttonCB(-1, true, 0.0);
+            Assert.True(race.IsPaused);
+            race.Start(false);
+            Thread.Sleep(500);
+            race.Tick();
+            Assert.True(race.IsHeatOver);
+            Assert.Equal(1.0, race.GetDriverByLane(0).NumLaps);
+        }
+
+        // Restart Heat clears the heat's laps and the bests they set, from a paused or a finished heat
+        [Fact]
+        public void RestartHeatClearsTheHeatsLapsAndBests()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            RunHeat(race, protocol);
+            Assert.True(race.IsHeatOver && race.CanManualRestart);
+            race.RestartHeat(true, true);
+            Assert.True(race.NotStarted);
+            Assert.Equal(0, race.HeatNumber);
+            race.Start(true);
+            protocol.Lap(0, 6.0);
+            race.Pause(0, true);
+            RaceParticpant p = race.GetDriverByLane(0).Driver;
+            race.RestartHeat(true, true);
+            Assert.True(race.NotStarted);
+            Assert.Equal(0.0, p.NumLaps);
+            Assert.Single(p.Heats);
+            Assert.Equal(0.0, p.BestLapTime);
+            Assert.Null(race.BestLap);
+        }
+
+        // Defer Heat moves the waiting heat to the end (a rebuilt schedule follows), Skip Heat moves on, Skip Race ends the race
+        [Fact]
+        public void DeferAndSkipHeatFollowTheScheduleAndSkipRaceEndsIt()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            List<HeatModel> order = new List<HeatModel>(race.Config.Heats);
+            race.DeferHeat();
+            Assert.Same(order[1], race.Heat);
+            Assert.Same(order[0], race.Config.Heats[1]);
+            Assert.True(race.NotStarted);
+            Assert.Single(race.GetDriverByLane(0).Driver.Heats);
+            List<HeatModel> rebuilt = new List<HeatModel>(order);
+            race.ApplyDeferredHeats(rebuilt);
+            Assert.Equal(race.Config.Heats, rebuilt);
+            race.Start(true);
+            protocol.Lap(0, 4.0);
+            race.SkipHeat();
+            Assert.True(race.IsRacing);
+            race.Pause(0, true);
+            race.SkipHeat();
+            Assert.Equal(1, race.HeatNumber);
+            Assert.Same(order[0], race.Heat);
+            Assert.True(race.NotStarted);
+            Assert.Equal(1.0, race.Standings.GetDriverByOverallPosition(0, 0).NumLaps);
+            race.DeferHeat();
+            Assert.Same(order[0], race.Heat);
+            race.SkipRace();
+            Assert.True(race.IsRaceOver && race.Standings.RaceOver);
         }
     }
 }
