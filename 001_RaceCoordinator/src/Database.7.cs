@@ -170,6 +170,24 @@ namespace RaceCoordinator
             return GetDataSet("SELECT * FROM RaceRecordsTable_" + raceId.ToString(), "Records", out recordData);
         }
 
+        public bool UpdateRaceRecords(long raceId, string recordLap, string recordScore, string recordLaneLaps)
+        {
+            try
+            {
+                SQLiteCommand cmd = sqlite_.CreateCommand();
+                cmd.CommandText = "UPDATE RaceRecordsTable_" + raceId.ToString() + " SET RecordLapTime=@lap, RecordScore=@score, RecordLaneLapTimes=@laneLaps";
+                cmd.Parameters.AddWithValue("@lap", recordLap);
+                cmd.Parameters.AddWithValue("@score", recordScore);
+                cmd.Parameters.AddWithValue("@laneLaps", recordLaneLaps);
+                cmd.ExecuteNonQuery();
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
         public bool AddRaceStats(long raceId, string date, string statFile)
         {
             try

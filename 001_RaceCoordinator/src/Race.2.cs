@@ -42,6 +42,7 @@ namespace RaceCoordinator
         private IFuelManager fuelManager_;
         private Season season_;
         private double[] powerPenalties_;
+        private List<PaceCarData> ghosts_;
 
         private void Init(Database db, string startDir, List<ICommunicationProtocol> protocols)
         {
@@ -148,7 +149,7 @@ namespace RaceCoordinator
             {
                 foreach (DriverHeatData d in heat.Drivers)
                 {
-                    if (d != null && added.Add(d.Driver))
+                    if (IsDriver(d) && added.Add(d.Driver))
                     {
                         int group = Math.Max(heat.Group, 0);
                         int step = Math.Max(heat.StepNumber, 0);
@@ -161,7 +162,7 @@ namespace RaceCoordinator
 
         private void BeginRace()
         {
-            Standings.BeginRace(GetSteps(), Config.OverallScoreList, Config.OverallScoreLapBonus, Config.OverallScoreLaneLapBonus,
+            Standings.BeginRace(GetSteps(), Config.OverallScore ? Config.OverallScoreList : null, Config.OverallScoreLapBonus, Config.OverallScoreLaneLapBonus,
                 Config.OverallOneBonusPer, Config.OverallScoreHeatLapBonus, Config.BonusLedOverallLaps, Config.BonusMostOverallLed,
                 Config.BonusLedHeatLaps, Config.BonusMostHeatLed, Config.OverallLapCarryOverPCT, Config.DropHeats,
                 Config.ScoringMethod, Config.OverallAccumulate, false);
@@ -180,13 +181,19 @@ namespace RaceCoordinator
             {
                 foreach (DriverHeatData d in Heat.Drivers)
                 {
-                    if (d != null)
+                    if (IsDriver(d))
                     {
                         drivers.Add(d);
                     }
                 }
             }
             return drivers;
+        }
+
+        // A lane's "Empty" placeholder (driver 0) is no driver, but in practice and pace car recording
+        private bool IsDriver(DriverHeatData d)
+        {
+            return d != null && (d.Driver.Driver.DriverId != 0 || Config.RotationType == RotationTypes.SPEED_TEST || Config.RotationType == RotationTypes.TIMED_RACE);
         }
 
         private void SetupHeat()
@@ -221,6 +228,11 @@ namespace RaceCoordinator
             }
             data_.cnl_.StartHeat(Heat.Drivers);
             Standings.BeginHeat(drivers, GetSteps(), Config.ScoringMethod, Config.OverallAccumulate);
+            List<DriverHeatData> sorted = Standings.GetSortedHeat();
+            for (int i = 0; i < sorted.Count; i++)
+            {
+                sorted[i].FinalPosition = i;
+            }
             ChangeState(RaceState.NotStarted);
             NofityHeatChanged();
             NotifyAllDriversChanged();
@@ -252,13 +264,27 @@ namespace RaceCoordinator
                 return;
             }
             List<LocationData> locations = new List<LocationData>();
-            foreach (DriverHeatData d in HeatDrivers())
+            foreach (DriverHeatData d in Heat.Drivers)
             {
                 locations.Add(d.Driver.LastLocation);
             }
+            // The heat's ghost (pace) cars by one-based lane; a restart keeps them, so their playback goes on
+            if (starting || ghosts_ == null)
+            {
+                ghosts_ = new List<PaceCarData>();
+                for (int lane = 0; lane < Heat.Drivers.Length; lane++)
+                {
+                    DriverModel m = Heat.Drivers[lane] != null ? Heat.Drivers[lane].Driver.Driver : null;
+                    if (m != null && m.GhostCarType != GhostCarData.GHOST_CAR_TYPE_NONE)
+                    {
+                        ghosts_.Add(PaceCarData.IsRecordedGhost(m.GhostCarType) ? new PaceCarData(lane + 1, m.GhostCarType, m.GhostCarFile, m.GhostCarSafeThrottlePCT) :
+                            new PaceCarData(lane + 1, m.GhostCarType, m.GhostCarThrottlePCT, m.GhostCarLCAttemptTime, m.GhostCarLCPercent, m.GhostCarResetLC != 0));
+                    }
+                }
+            }
             foreach (ICommunicationProtocol c in comm_)
             {
-                c.StartTimer(locations, null, starting && Config.StartBehind);
+                c.StartTimer(locations, ghosts_, starting && Config.StartBehind);
             }
             powerManager_.Master(true);
             powerManager_.Lane(true, -1, true);
@@ -437,7 +463,7 @@ namespace RaceCoordinator
         public double LapCompleted(int lane, double time)
         {
             DriverHeatData d = GetDriverByLane(lane);
-            if (d == null || !IsRacing || Heat.Standings.Contains(d))
+            if (!IsDriver(d) || !IsRacing || Heat.Standings.Contains(d))
             {
                 return 0.0;
             }
@@ -463,6 +489,8 @@ namespace RaceCoordinator
             {
                 p.BestLapTime = time;
             }
+            p.WorstLapTime = Math.Max(p.WorstLapTime, time);
+            p.AvgLapTime = p.LapTimes[p.LapTimes.Count - 1] / p.LapTimes.Count;
             if (p.BestLaneLapTimes[lane] <= 0.0 || time < p.BestLaneLapTimes[lane])
             {
                 p.BestLaneLapTimes[lane] = time;
@@ -483,6 +511,12 @@ namespace RaceCoordinator
                 SendFuel(lane, p, false);
             }
             Standings.Update(Config.OverallAccumulate, Config.ScoringMethod, Config.ScoringMethod);
+            d.HeatPositions.Add(Standings.GetHeatPostionByDriver(d));
+            if (Standings.GetDriverByHeatPosition(0) == d)
+            {
+                d.LapsLed++;
+                p.LapsLed++;
+            }
             d.GapLeader = TimeBehind(d, Standings.GetDriverByHeatPosition(0));
             d.GapPosition = TimeBehind(d, Standings.GetDriverByHeatPosition(Standings.GetHeatPostionByDriver(d) - 1));
             if (tcpServer_ != null)
@@ -528,6 +562,12 @@ namespace RaceCoordinator
             for (int i = 0; sorted != null && i < sorted.Count; i++)
             {
                 sorted[i].FinalPosition = i;
+                sorted[i].FinalValue = Standings.GetHeatValueByPosition(i, Config.ScoringMethod);
+                sorted[i].LedLeader = sorted[i].LapsLed > 0 && sorted.TrueForAll(o => o.LapsLed <= sorted[i].LapsLed);
+            }
+            foreach (RaceParticpant p in Config.Drivers)
+            {
+                p.LedLeader = p.LapsLed > 0 && Config.Drivers.TrueForAll(o => o.LapsLed <= p.LapsLed);
             }
             idleTime_ = 0.0;
             if (data_.heatNumber_ >= Config.Heats.Count - 1)
@@ -547,6 +587,25 @@ namespace RaceCoordinator
             Standings.RaceOver = true;
             ChangeState(RaceState.RaceOver);
             SetupRecords();
+            // A new record lap, overall or on a lane, goes to the race's records
+            bool newRecord = BestLap != null && (RecordLap == null || BestLap.Value < RecordLap.Value);
+            RaceOveralRecordHolder recordLap = newRecord ? BestLap : RecordLap;
+            List<string> laneLaps = new List<string>();
+            for (int lane = 0; lane < BestLaneLaps.Count; lane++)
+            {
+                RaceOveralRecordHolder r = RecordLaneLaps != null && lane < RecordLaneLaps.Count ? RecordLaneLaps[lane] : null;
+                if (BestLaneLaps[lane] != null && (r == null || BestLaneLaps[lane].Value < r.Value))
+                {
+                    r = BestLaneLaps[lane];
+                    newRecord = true;
+                }
+                laneLaps.Add(r != null ? r.ToJSON(RaceDate) : "null");
+            }
+            if (newRecord && db_ != null)
+            {
+                db_.UpdateRaceRecords(Config.Id, recordLap != null ? recordLap.ToJSON(RaceDate) : null, RecordScore != null ? RecordScore.ToJSON(RaceDate) : null, "[" + string.Join(",", laneLaps) + "]");
+                Config.GetStats();
+            }
             if (season_ != null)
             {
                 season_.UpdateCurrentDrivers(this, Config.Drivers, EventIndex, false);
@@ -784,18 +843,27 @@ namespace RaceCoordinator
                 for (int lane = 0; lane < heat.Drivers.Length && lane < data_.bestLaneLaps_.Count; lane++)
                 {
                     DriverHeatData d = heat.Drivers[lane];
-                    if (d == null || d.BestHeatLapTime <= 0.0)
+                    double best = 0.0;
+                    for (int i = 0; d != null && i < d.RawNumLaps; i++)
+                    {
+                        // Laps kept out of the records and drift laps set none
+                        if (!d.StatRejectLaps[i] && !d.DriftLaps[i] && (best <= 0.0 || d.LapTime(i) < best))
+                        {
+                            best = d.LapTime(i);
+                        }
+                    }
+                    if (best <= 0.0)
                     {
                         continue;
                     }
                     DriverModel m = d.Driver.Driver;
-                    if (data_.bestLap_ == null || d.BestHeatLapTime < data_.bestLap_.Value)
+                    if (data_.bestLap_ == null || best < data_.bestLap_.Value)
                     {
-                        data_.bestLap_ = new RaceOveralRecordHolder(m.Name, m.Nickname, d.BestHeatLapTime, data_.raceDate_);
+                        data_.bestLap_ = new RaceOveralRecordHolder(m.Name, m.Nickname, best, data_.raceDate_);
                     }
-                    if (data_.bestLaneLaps_[lane] == null || d.BestHeatLapTime < data_.bestLaneLaps_[lane].Value)
+                    if (data_.bestLaneLaps_[lane] == null || best < data_.bestLaneLaps_[lane].Value)
                     {
-                        data_.bestLaneLaps_[lane] = new RaceOveralRecordHolder(m.Name, m.Nickname, d.BestHeatLapTime, data_.raceDate_);
+                        data_.bestLaneLaps_[lane] = new RaceOveralRecordHolder(m.Name, m.Nickname, best, data_.raceDate_);
                     }
                 }
             }

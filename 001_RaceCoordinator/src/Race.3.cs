@@ -159,7 +159,7 @@ namespace RaceCoordinator
             Race race = Load(file, db, startDir, protocols);
             if (race != null)
             {
-                race.Attach(window, placementManager, null);
+                race.Attach(window, placementManager, window != null ? TCPServer.INSTANCE : null);
             }
             return race;
         }

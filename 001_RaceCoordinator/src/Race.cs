@@ -86,9 +86,15 @@ namespace RaceCoordinator
             timer_.Start();
         }
 
+        // An event's next race follows once the race has stood over for the event's AutoAdvance seconds
         private void TimerCB(object sender, EventArgs e)
         {
             Tick();
+            if (IsRaceOver && EventModel != null && EventModel.AutoAdvance > 0 && EventIndex < EventModel.NumRaces - 1 && idleTime_ >= EventModel.AutoAdvance)
+            {
+                timer_.Stop();
+                window_.Close();
+            }
         }
 
         public bool CanManualStart

@@ -662,6 +662,7 @@ namespace RaceCoordinator
 
                 protocols = config.Track.GetInterfaces(dispatcher_, window_, track.Lanes.Length, hasGhost, isPace, config.PitAnywhere);
             }
+            protocols.ForEach(p => p.Open());
 
             long seasonId = 0;
             if (SeasonComboBox.SelectedIndex > 0)
@@ -683,6 +684,7 @@ namespace RaceCoordinator
                     MessageBoxResult ans = MessageBox.Show(message, "Resume", MessageBoxButton.YesNo, MessageBoxImage.Question);
                     if (ans == MessageBoxResult.No)
                     {
+                        race.Stop();
                         race = null;
                     }
                     else
@@ -740,6 +742,7 @@ namespace RaceCoordinator
 
             Logger.GetInstance().Flush();
             race.Stop();
+            protocols.ForEach(p => p.Dispose());
 
             Show();
 

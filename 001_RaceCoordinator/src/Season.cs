@@ -201,7 +201,7 @@ namespace RaceCoordinator
 
         private SeasonRace FindRace(string date, int eventIndex)
         {
-            return races_.Find(r => r.Date == date && r.EventIndex == eventIndex);
+            return races_.Find(r => r.Date == date && (eventIndex < 0 || r.EventIndex == eventIndex));
         }
 
         private DriverModel GetDriver(long driverId)

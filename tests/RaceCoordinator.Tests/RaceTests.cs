@@ -192,6 +192,63 @@ namespace RaceCoordinator.Tests
             Assert.Equal(1.0, second.GapLeader);
         }
 
+        // Each lap records the driver's heat place (0 for the leader) and a lap led; the heat's end scores
+        // the laps led, the places hold the heat's order from its setup, the overall lap figures follow every lap
+        [Fact]
+        public void LapsRecordPlacesAndLapsLedAndTheHeatEndScoresThem()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            Assert.Equal(1, race.Standings.GetDriverByHeatPosition(1).FinalPosition);
+            race.Start(true);
+            DriverHeatModel first = race.GetDriverByLane(0);
+            DriverHeatModel second = race.GetDriverByLane(1);
+            protocol.Lap(0, 4.0);
+            protocol.Lap(1, 5.0);
+            protocol.Lap(0, 6.0);
+            Assert.True(race.IsHeatOver);
+            Assert.Equal(new List<int> { 0, 0 }, first.HeatPositions);
+            Assert.Equal(new List<int> { 1 }, second.HeatPositions);
+            Assert.Equal(2, first.LapsLed);
+            Assert.Equal(2, first.Driver.LapsLed);
+            Assert.True(first.LedLeader && first.Driver.LedLeader);
+            Assert.False(second.LedLeader || second.Driver.LedLeader);
+            Assert.Equal(2.0, first.FinalValue);
+            Assert.Equal(6.0, first.Driver.WorstLapTime);
+            Assert.Equal(5.0, first.Driver.AvgLapTime);
+        }
+
+        // A lane's "Empty" placeholder is no driver: its laps don't count and the heat ends without it
+        [Fact]
+        public void EmptyLaneIsNoDriverAndTheHeatEndsWithoutIt()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            race.Config.RotationType = (int)eRotationTypes.ROTATION_RR;
+            race.Config.AllowFinish = true;
+            race.Heat.Drivers[1] = new DriverHeatModel(new RaceParticpant(new DriverModel("", 0, "Empty"), null, -1), 0);
+            race.HeatsChanged();
+            race.Start(true);
+            Assert.Equal(0.0, protocol.Lap(1, 4.0));
+            Assert.Equal(0.0, race.GetDriverByLane(1).NumLaps);
+            protocol.Lap(0, 4.0);
+            Assert.Equal(8.0, protocol.Lap(0, 4.0));
+            Assert.True(race.IsHeatOver);
+        }
+
+        // A season keeps an event's races under their index; the event's points (index -1) find any race of its date
+        [Fact]
+        public void SeasonRaceScoreOfAnEventFindsItsRaceOnTheDate()
+        {
+            Season season = new Season(null);
+            season.SetRaceScores("e.json", "2024-05-01", 1, new List<DriverModel> { new DriverModel("", 5, "Ann") }, new List<double> { 10.0 }, false);
+            DriverModel driver;
+            double points;
+            Assert.True(season.GetRaceScore(0, "2024-05-01", -1, out driver, out points));
+            Assert.Equal(10.0, points);
+            Assert.False(season.GetRaceScore(0, "2024-05-01", 0, out driver, out points));
+        }
+
         [Fact]
         public void CrashAndLearnDeslotsCostLapsAndDisqualifyAtMaxDeslots()
         {
