@@ -135,7 +135,7 @@ namespace RaceCoordinator
         }
 
         /// <summary>
-        /// lane -1 switches the master relay and every lane relay.
+        /// lane -1 switches the master relay and every lane relay; other lanes are zero-based.
         /// </summary>
         private void SetPower(int lane, bool on)
         {
@@ -145,7 +145,7 @@ namespace RaceCoordinator
                 int id = config_.digitalIds_[pin];
                 bool laneRelay = id >= ManageArduino.RELAY_LANE_BASE && id <= ManageArduino.RELAY_LANE_MAX;
                 if ((lane < 0 && (laneRelay || id == ManageArduino.MASTER_RELAY)) ||
-                    (laneRelay && id - ManageArduino.RELAY_LANE_BASE + 1 == lane))
+                    (laneRelay && id - ManageArduino.RELAY_LANE_BASE == lane))
                 {
                     WritePin(DIGITAL_WRITE, (byte)pin, (byte)level);
                 }

@@ -89,11 +89,11 @@ namespace RaceCoordinator
             ShowQuestion();
         }
 
-        /** Goes on with the last count questionaires */
+        /** Goes on with the last count questionaires (ends when already in them) */
         public void LastQuestionaire(bool yesSelected, int count)
         {
             Current.Deactivate(yesSelected);
-            questionaire_ = questionaires_.Count - count;
+            questionaire_ = System.Math.Max(questionaire_ + 1, questionaires_.Count - count);
             question_ = 0;
             ShowQuestion();
         }

@@ -455,7 +455,7 @@ namespace RaceCoordinator
         {
             foreach (ICommunicationProtocol c in comm_)
             {
-                c.SetFuelLevel(lane, p.Fuel, fuelManager_.GetCapcity(), refueling);
+                c.SetFuelLevel(lane + 1, p.Fuel, fuelManager_.GetCapcity(), refueling);
             }
         }
 
@@ -802,7 +802,7 @@ namespace RaceCoordinator
             d.DeslotCount = Math.Max(0, d.DeslotCount + inc);
             foreach (ICommunicationProtocol c in comm_)
             {
-                c.SetDeslotCount(lane, d.DeslotCount, 0);
+                c.SetDeslotCount(lane + 1, d.DeslotCount, 0);
             }
             NotifyAllDriversChanged();
         }
@@ -902,7 +902,7 @@ namespace RaceCoordinator
             {
                 AutoSave();
             }
-            data_.state_ = RaceState.Closing;
+            ChangeState(RaceState.Closing);
         }
 
         public void NotifyTrackChanged() { handlers_.NotifyTrackChanged(Config.Track); }

@@ -1063,6 +1063,7 @@ namespace RaceCoordinator
 
     public String CustomSequenceStr
     {
+      get { return GetCustomSequenceString(); }
       set
       {
         customSequence_ = new List<int>();

@@ -700,6 +700,7 @@ namespace RaceCoordinator
                 if (race == null)
                 {
                     System.Windows.Forms.MessageBox.Show("Cannot load race.  Please report this issue?", "Save Version Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                    protocols.ForEach(p => p.Dispose());
                     Show();
                     return null;
                 }
@@ -728,6 +729,7 @@ namespace RaceCoordinator
                 if (!manager_.CanRecord)
                 {
                     System.Windows.Forms.MessageBox.Show("Your RaceDay XAML file does not support pace car recording", "Pace Cars Setup Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                    protocols.ForEach(p => p.Dispose());
                     Show();
                     return null;
                 }

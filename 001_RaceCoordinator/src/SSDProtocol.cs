@@ -44,12 +44,19 @@ namespace RaceCoordinator
 
         public override void PowerOn(int lane, bool force)
         {
-            Send('P', 1);
+            // The powerbase has one relay: only the master (lane -1) switches it
+            if (lane < 0)
+            {
+                Send('P', 1);
+            }
         }
 
         public override void PowerOff(int lane, bool force)
         {
-            Send('P', 0);
+            if (lane < 0)
+            {
+                Send('P', 0);
+            }
         }
 
         public override void SetThrottlePCT(int lane, double pct)

@@ -239,6 +239,7 @@ namespace RaceCoordinator
                 if (!isDisposed_)
                 {
                     heartbeatTimer_.Stop();
+                    yellowTimer_.Stop();
                     if (disposing)
                     {
                         if (device_ != null)

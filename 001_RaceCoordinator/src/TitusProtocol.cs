@@ -247,6 +247,8 @@ namespace RaceCoordinator
         {
             if (!isDisposed_)
             {
+                heartbeatTimer_.Stop();
+                refuelTimer_.Stop();
                 if (disposing)
                 {
                     connection_.Dispose();
@@ -289,6 +291,7 @@ namespace RaceCoordinator
 
                 connection_.SendData(RESET_COMMAND);
                 connection_.SendData(GET_INFO_COMMAND);
+                refuelTimer_.Start();
 
                 return true;
             }

@@ -116,7 +116,7 @@ private void UpdateLane_Click(object sender, RoutedEventArgs e)
 private void AddLane_Click(object sender, RoutedEventArgs e)
    {
    double len = Convert.ToDouble(LaneLength.Text);
-   this.model_.LaneData.Tables[0].Rows.Add(new object[] {LaneColor.Text, len});
+   this.model_.LaneData.Tables[0].Rows.Add(new object[] {LaneColor.Text, null, len});
 
    dirty_ = true;
    if (manager_ != null)

@@ -95,4 +95,68 @@ public class SetupTests
         File.WriteAllText(Path.Combine(dir, name), "");
         Assert.True(GIDFileValidator.IsValidFile(dir, name));
     }
+
+    [Fact]
+    public void GuidedRaceCreateSavesTheAnsweredModel()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        Directory.CreateDirectory(dir);
+        Database db = Database.InitDb(dir);
+        TrackModel track = new TrackModel(db, dir);
+        track.Name = "Oval";
+        track.LaneData.Tables[0].Rows.Add("Red", "White", 12.5);
+        Assert.True(track.Create());
+        System.Data.DataSet tracks;
+        db.GetTracks(out tracks);
+        RaceConfig model = new RaceConfig(db, dir + "\\");
+        model.Track = TrackModel.GetTrack(db, dir, Database.RowKeyToLong(tracks.Tables[0].Rows[0], "TrackId"));
+        model.RaceName = "Guided";
+        // GIDText reads then writes the text answers by name
+        foreach (string name in new[] { "CustomSequenceStr", "OverallScoreListStr", "SeasonScoreListStr", "SeasonHeatScoreListStr" })
+        {
+            System.Reflection.PropertyInfo pi = typeof(RaceConfig).GetProperty(name);
+            pi.SetValue(model, "[2, 1]", null);
+            Assert.Equal("[2,1]", ((string)pi.GetValue(model, null)).Replace(" ", ""));
+        }
+
+        Assert.True(model.Create());
+
+        long raceId;
+        Assert.True(db.GetRaceId("Guided", out raceId));
+        RaceConfig saved = new RaceConfig(db, dir + "\\", raceId);
+        Assert.Equal(new List<int> { 2, 1 }, saved.CustomSequence);
+        Assert.Equal("Oval", saved.Track.Name);
+    }
+
+    [Fact]
+    public void GuidedDriverAndEventWizardCreateReachTheMainLists()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        Directory.CreateDirectory(dir);
+        Database db = Database.InitDb(dir);
+        DriverModel driver = new DriverModel(db);
+        driver.Name = "Ann";
+        driver.Nickname = "A";
+        driver.LapSoundURI = "beep.wav";
+        Assert.True(driver.Create());
+        System.Data.DataSet drivers;
+        db.GetDrivers(true, out drivers);
+        System.Data.DataRow row = drivers.Tables[0].Select("Name = 'Ann'")[0];
+        Assert.Equal("beep.wav", Database.RowKeyToString(row, "LapSoundURI"));
+
+        System.Data.DataSet races = new System.Data.DataSet();
+        races.Tables.Add("Races");
+        races.Tables[0].Columns.Add("RaceId", typeof(long));
+        races.Tables[0].Columns.Add("NumDrivers", typeof(int));
+        races.Tables[0].Rows.Add(7L, 4);
+        EventModel evt = new EventModel(db);
+        evt.Name = "Cup";
+        evt.AutoAdvance = 30;
+        evt.Races = races;
+        Assert.True(evt.Create());
+        System.Data.DataSet events;
+        db.GetEvents(out events);
+        Assert.Equal("Cup", Database.RowKeyToString(events.Tables[0].Rows[0], "Name"));
+        Assert.Equal(30, Database.RowKeyToInt(events.Tables[0].Rows[0], "AutoAdvance"));
+    }
 }
