@@ -244,7 +244,14 @@ namespace RaceCoordinator
                 formatter = new smg.Serializers.JSON.JsonFormatter();
                 TextReader deserStr = new StringReader(raceModelSave);
                 Object obj = formatter.Deserialize(deserStr);
-                raceModel_ = obj as RaceConfig;
+                RaceConfig restored = obj as RaceConfig;
+                // The copy holds no database or track: load them back as a saved race does
+                restored.PostLoad(db_, false);
+                if (restored.Track == null)
+                {
+                    restored.Track = raceModel_.Track;
+                }
+                raceModel_ = restored;
 
             }
         }

@@ -163,8 +163,8 @@ namespace RaceCoordinator
         private void BeginRace()
         {
             Standings.BeginRace(GetSteps(), Config.OverallScore ? Config.OverallScoreList : null, Config.OverallScoreLapBonus, Config.OverallScoreLaneLapBonus,
-                Config.OverallOneBonusPer, Config.OverallScoreHeatLapBonus, Config.BonusLedOverallLaps, Config.BonusMostOverallLed,
-                Config.BonusLedHeatLaps, Config.BonusMostHeatLed, Config.OverallLapCarryOverPCT, Config.DropHeats,
+                Config.OverallOneBonusPer, Config.OverallScoreHeatLapBonus, Config.BonusMostOverallLed, Config.BonusLedOverallLaps,
+                Config.BonusMostHeatLed, Config.BonusLedHeatLaps, Config.OverallLapCarryOverPCT, Config.DropHeats,
                 Config.ScoringMethod, Config.OverallAccumulate, false);
             data_.bestLaneLaps_ = new List<RaceOveralRecordHolder>();
             for (int lane = 0; lane < Config.Track.Lanes.Length; lane++)

@@ -808,6 +808,7 @@ namespace RaceCoordinator
 
                 lastS = StartRace(model, id, drivers, config, canResume, loadFile);
                 canResume = false;
+                loadFile = null;
 
                 if (lastS == null)   // If race was cancelled...
                 {

@@ -123,6 +123,9 @@ namespace RaceCoordinator
                 {
                     break;
                 }
+                // The season's led bonuses, as the standings give the overall ones
+                value += (p.LapsLed > 0 ? c.SeasonBonusLedOverallLaps : 0) + (p.LedLeader ? c.SeasonBonusMostOverallLed : 0)
+                    + (p.Heats.Exists(h => h.LapsLed > 0) ? c.SeasonBonusLedHeatLaps : 0) + p.Heats.FindAll(h => h.LedLeader).Count * c.SeasonBonusMostHeatLed;
                 models.Add(p.Driver);
                 points.Add(value);
             }

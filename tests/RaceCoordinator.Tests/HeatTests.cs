@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using RaceCoordinator;
 using Xunit;
 
@@ -101,5 +102,31 @@ public class HeatTests
         Assert.Equal(30, total);
         Assert.Equal(0, dropped);
         Assert.Equal(2, races);
+    }
+
+    // The race's season led bonuses count in its season points (the race is built and run as RaceTests does)
+    [Fact]
+    public void SeasonPointsTakeTheLedBonuses()
+    {
+        Type tests = typeof(RaceCoordinator.Tests.RaceTests);
+        object protocol = Activator.CreateInstance(tests.GetNestedType("LapProtocol", BindingFlags.NonPublic));
+        MethodInfo runHeat = tests.GetMethod("RunHeat", BindingFlags.NonPublic | BindingFlags.Static);
+        Race race = (Race)tests.GetMethod("NewRace", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { protocol });
+        runHeat.Invoke(null, new object[] { race, protocol });
+        race.NextHeat();
+        runHeat.Invoke(null, new object[] { race, protocol });
+        race.Config.SeasonBonusLedOverallLaps = 3;
+        race.Config.SeasonBonusMostOverallLed = 5;
+        race.Config.SeasonBonusLedHeatLaps = 1;
+        race.Config.SeasonBonusMostHeatLed = 2;
+
+        Season season = new Season(null);
+        season.UpdateCurrentDrivers(race, race.Config.Drivers, 0, true);
+        DriverModel driver;
+        double points;
+        Assert.True(season.GetRaceScore(0, race.RaceDate, 0, out driver, out points));
+        Assert.Equal(13.0, points);
+        Assert.True(season.GetRaceScore(1, race.RaceDate, 0, out driver, out points));
+        Assert.Equal(0.0, points);
     }
 }

@@ -158,7 +158,7 @@ namespace RaceCoordinator.Protocols {
           heartbeatTimer_.Start();
         }
         // Get the number of milli seconds for the reaction time
-        targets_[lane] = Randomizer.NextDouble(settings_.DemoMinReactionTime, settings_.DemoMaxReactionTime);
+        targets_[lane] = Randomizer.NextDouble(LastRaceSetup.Default.DemoReactionTimeMin, LastRaceSetup.Default.DemoReactionTimeMax);
         // Start the timer.
         times_[lane] = 0;
         timeValue_[lane] = 0;
@@ -229,7 +229,7 @@ namespace RaceCoordinator.Protocols {
 
             // Reset the target to some number between the configured min and
             // the configured max
-            targets_[i] = Randomizer.NextDouble(settings_.DemoMinFinishTime, settings_.DemoMaxFinishTime) / numSegments_;
+            targets_[i] = Randomizer.NextDouble(LastRaceSetup.Default.DemoLapTimeMin, LastRaceSetup.Default.DemoLapTimeMax) / numSegments_;
           }
         }
       }
