@@ -344,6 +344,14 @@ namespace RaceCoordinator
                 double dt = raceTimer_.Time;
                 data_.raceTime_ += dt;
                 handlers_.NotifyRaceTimeChanged(data_.raceTime_);
+                // A timed heat's callouts, each as the time left passes its seconds
+                foreach (RaceConfig.RaceCallout c in Config.HeatCallouts)
+                {
+                    if (Config.MaxTime > 0 && c.Resource != null && Config.MaxTime - data_.raceTime_ <= c.Time && Config.MaxTime - data_.raceTime_ + dt > c.Time)
+                    {
+                        c.Resource.Play(null, c.Time, 0, "none");
+                    }
+                }
                 // Crash & Learn: a lane's power penalty runs out, a lane without a lap for the crash time has deslotted
                 for (int lane = 0; lane < powerPenalties_.Length && lane < Heat.Drivers.Length; lane++)
                 {
@@ -476,16 +484,20 @@ namespace RaceCoordinator
             if (Config.MinLapTime > 0 && time < Config.MinLapTime)
             {
                 LogMsg(5, "Lap under minimum on lane " + lane + ": " + time);
+                PlayLapCallout(p.Driver, time, lane, p.Driver.MinLapTimeSound);
                 return 0.0;
             }
             data_.cnl_.HandleLap(lane);
-            if (HeatDrivers().TrueForAll(o => o.BestHeatLapTime <= 0.0 || time < o.BestHeatLapTime))
+            bool heatBest = HeatDrivers().TrueForAll(o => o.BestHeatLapTime <= 0.0 || time < o.BestHeatLapTime);
+            if (heatBest)
             {
                 Standings.FastestHeatLap(p);
             }
+            bool personalHeatBest = d.BestHeatLapTime <= 0.0 || time < d.BestHeatLapTime;
             d.AddLap(time);
             p.AddLap(time);
-            if (p.BestLapTime <= 0.0 || time < p.BestLapTime)
+            bool personalBest = p.BestLapTime <= 0.0 || time < p.BestLapTime;
+            if (personalBest)
             {
                 p.BestLapTime = time;
             }
@@ -496,12 +508,17 @@ namespace RaceCoordinator
                 p.BestLaneLapTimes[lane] = time;
                 Standings.Lap(p, Config.Track.Lanes.Length, lane);
             }
-            if (data_.bestLap_ == null || time < data_.bestLap_.Value)
+            bool raceBest = data_.bestLap_ == null || time < data_.bestLap_.Value;
+            bool record = raceBest && (RecordLap == null || time < RecordLap.Value);
+            if (raceBest)
             {
                 data_.bestLap_ = new RaceOveralRecordHolder(p.Driver.Name, p.Driver.Nickname, time, data_.raceDate_);
                 Standings.FastestLap(p);
             }
-            if (data_.bestLaneLaps_[lane] == null || time < data_.bestLaneLaps_[lane].Value)
+            bool laneBest = data_.bestLaneLaps_[lane] == null || time < data_.bestLaneLaps_[lane].Value;
+            RaceOveralRecordHolder laneRecord = RecordLaneLaps != null && lane < RecordLaneLaps.Count ? RecordLaneLaps[lane] : null;
+            bool laneRecordBroken = laneBest && (laneRecord == null || time < laneRecord.Value);
+            if (laneBest)
             {
                 data_.bestLaneLaps_[lane] = new RaceOveralRecordHolder(p.Driver.Name, p.Driver.Nickname, time, data_.raceDate_);
             }
@@ -510,7 +527,15 @@ namespace RaceCoordinator
                 p.Fuel = Math.Max(0.0, p.Fuel - fuelManager_.GetUsage(time, 1.0));
                 SendFuel(lane, p, false);
             }
+            DriverHeatData heatLeader = Standings.GetDriverByHeatPosition(0);
+            RaceParticpant raceLeader = Standings.GetDriverByOverallPosition(0, Math.Max(Heat.Group, 0));
             Standings.Update(Config.OverallAccumulate, Config.ScoringMethod, Config.ScoringMethod);
+            DriverModel m = p.Driver;
+            PlayLapCallout(m, time, lane, record ? m.NewRecordLapSound : null, laneRecordBroken ? m.NewRecordLaneLapSound : null,
+                raceBest ? m.NewBestLapSound : null, laneBest ? m.NewBestLaneLapSound : null, heatBest ? m.NewBestHeatLapSound : null,
+                raceLeader != p && Standings.GetDriverByOverallPosition(0, Math.Max(Heat.Group, 0)) == p ? m.NewRaceLeaderSound : null,
+                heatLeader != d && Standings.GetDriverByHeatPosition(0) == d ? m.NewHeatLeaderSound : null,
+                personalBest ? m.BestLapSound : null, personalHeatBest ? m.BestHeatLapSound : null, m.LapSound);
             d.HeatPositions.Add(Standings.GetHeatPostionByDriver(d));
             if (Standings.GetDriverByHeatPosition(0) == d)
             {
@@ -540,6 +565,17 @@ namespace RaceCoordinator
                 EndHeat();
             }
             return finishTime;
+        }
+
+        // One callout a lap: the first the lap earned (records, race bests, leads, personal bests, in that order) that the driver
+        // has a sound for, else the lap sound; the lane is told 1-based
+        private static void PlayLapCallout(DriverModel driver, double time, int lane, params IAudioCallout[] callouts)
+        {
+            IAudioCallout callout = Array.Find(callouts, c => c != null && c.CanPlay());
+            if (callout != null)
+            {
+                callout.Play(driver, time, lane + 1, "none");
+            }
         }
 
         // Heat time behind a driver ahead, from when that driver crossed the same lap; 0 (shown "--") for none
@@ -577,6 +613,10 @@ namespace RaceCoordinator
             else
             {
                 ChangeState(RaceState.HeatOver);
+                if (Config.HeatOverSound != null)
+                {
+                    Config.HeatOverSound.Play(null, data_.raceTime_, 0, "none");
+                }
                 AutoSave();
             }
             NotifyAllDriversChanged();
@@ -586,6 +626,10 @@ namespace RaceCoordinator
         {
             Standings.RaceOver = true;
             ChangeState(RaceState.RaceOver);
+            if (Config.RaceOverSound != null)
+            {
+                Config.RaceOverSound.Play(null, data_.raceTime_, 0, "none");
+            }
             SetupRecords();
             // A new record lap, overall or on a lane, goes to the race's records
             bool newRecord = BestLap != null && (RecordLap == null || BestLap.Value < RecordLap.Value);

@@ -344,6 +344,36 @@ namespace RaceCoordinator.Tests
             Assert.Null(race.BestLap);
         }
 
+        // A callout that notes its name when the race plays it
+        private class NamedCallout : IAudioCallout
+        {
+            private string name_;
+            private List<string> played_;
+
+            public NamedCallout(string name, List<string> played) { name_ = name; played_ = played; }
+            public override bool CanPlay() { return true; }
+            public override bool Play(DriverModel driver, double time, int lane, string color) { played_.Add(name_ + " " + lane); return true; }
+            public override void Dispose() { }
+        }
+
+        // A lap plays the first callout it earned that the driver has (a race best before the lap sound), the heat's end the heat over sound
+        [Fact]
+        public void LapsPlayTheDriversBestLapOrLapSoundAndTheHeatEndItsSound()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            List<string> played = new List<string>();
+            int fast = race.Heat.Drivers[0].Driver.Driver.DriverId == 1 ? 0 : 1;
+            DriverModel driver = race.GetDriverByLane(fast).Driver.Driver;
+            BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
+            typeof(DriverModel).GetField("newBestLapSound_", field).SetValue(driver, new NamedCallout("best", played));
+            typeof(DriverModel).GetField("lapSound_", field).SetValue(driver, new NamedCallout("lap", played));
+            typeof(RaceConfig).GetField("heatOverSound_", field).SetValue(race.Config, new NamedCallout("heat over", played));
+
+            RunHeat(race, protocol);
+            Assert.Equal(new List<string> { "best " + (fast + 1), "lap " + (fast + 1), "heat over 0" }, played);
+        }
+
         // Defer Heat moves the waiting heat to the end (a rebuilt schedule follows), Skip Heat moves on, Skip Race ends the race
         [Fact]
         public void DeferAndSkipHeatFollowTheScheduleAndSkipRaceEndsIt()
