@@ -381,6 +381,22 @@ namespace RaceCoordinator
                 {
                     NextHeat();
                 }
+                // A heat set up after the first starts by itself after HeatAutoStartTime seconds; its callouts as the seconds left pass theirs
+                else if (NotStarted && data_.heatNumber_ > 0 && Config.HeatAutoStartTime > 0)
+                {
+                    double left = Config.HeatAutoStartTime - idleTime_;
+                    foreach (RaceConfig.RaceCallout c in Config.AutoStartCallouts)
+                    {
+                        if (c.Resource != null && left <= c.Time && left + 0.1 > c.Time)
+                        {
+                            c.Resource.Play(null, c.Time, 0, "none");
+                        }
+                    }
+                    if (left <= 0.0 && left + 0.1 > 0.0)
+                    {
+                        ShowStartWindow();
+                    }
+                }
             }
         }
 
@@ -471,6 +487,14 @@ namespace RaceCoordinator
         public double LapCompleted(int lane, double time)
         {
             DriverHeatData d = GetDriverByLane(lane);
+            // A crossing during a hot start's countdown jumped the start: the driver takes the false start's laps and time
+            if (IsDriver(d) && Config.HotStart && (data_.state_ == RaceState.Starting || data_.state_ == RaceState.Restarting))
+            {
+                d.PenaltyLaps += Config.FalseStartPenalty;
+                d.PenaltyTime += Config.FalseStartTimePenalty;
+                PlayLapCallout(d.Driver.Driver, time, lane, d.Driver.Driver.FalseStartSound);
+                return 0.0;
+            }
             if (!IsDriver(d) || !IsRacing || Heat.Standings.Contains(d))
             {
                 return 0.0;
@@ -549,7 +573,8 @@ namespace RaceCoordinator
                 tcpServer_.SendLap(lane, time);
             }
 
-            bool finished = data_.timeUp_ || (Config.MaxLaps > 0 && d.NumLaps >= Config.MaxLaps) ||
+            // Once a car has finished a lap heat the others finish their lap, or the full distance with AllowLapFinish
+            bool finished = data_.timeUp_ || (Config.MaxLaps > 0 && (d.NumLaps >= Config.MaxLaps || (data_.finished_ > 0 && !Config.AllowLapFinish))) ||
                             (fuelManager_ != null && fuelManager_.GetEndHeat() && p.Fuel <= 0.0);
             double finishTime = 0.0;
             if (finished)

@@ -404,5 +404,70 @@ namespace RaceCoordinator.Tests
             race.SkipRace();
             Assert.True(race.IsRaceOver && race.Standings.RaceOver);
         }
+
+        // A heat set up after the first waits HeatAutoStartTime idle seconds, playing its callouts on the way; the start
+        // it then opens is the countdown window, which the test host can't load
+        [Fact]
+        public void NextHeatWaitsTheAutoStartTimeWithItsCallouts()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            race.Config.RaceStartXAML = null;
+            race.Config.HeatAutoStartTime = 1;
+            List<string> played = new List<string>();
+            RaceConfig.RaceCallout callout = new RaceConfig.RaceCallout(Path.GetTempPath(), "five.wav", 0.5);
+            typeof(RaceConfig.RaceCallout).GetField("resource_", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(callout, new NamedCallout("five", played));
+            race.Config.AutoStartCallouts.Add(callout);
+            for (int i = 0; i < 12; i++)
+            {
+                race.Tick();
+            }
+            Assert.True(race.NotStarted);
+            RunHeat(race, protocol);
+            race.NextHeat();
+            for (int i = 0; i < 9; i++)
+            {
+                race.Tick();
+            }
+            Assert.True(race.NotStarted);
+            Assert.Equal(new List<string> { "five 0" }, played);
+        }
+
+        // Once a car finishes a lap heat the others finish on their next crossing, or drive the full distance with AllowLapFinish
+        [Fact]
+        public void AllowLapFinishLetsTheOthersDriveTheFullDistance()
+        {
+            foreach (bool full in new bool[] { false, true })
+            {
+                LapProtocol protocol = new LapProtocol();
+                Race race = NewRace(protocol);
+                race.Config.AllowFinish = true;
+                race.Config.AllowLapFinish = full;
+                race.Start(true);
+                protocol.Lap(0, 4.0);
+                Assert.Equal(8.0, protocol.Lap(0, 4.0));
+                Assert.Equal(full ? 0.0 : 5.0, protocol.Lap(1, 5.0));
+                Assert.Equal(!full, race.IsHeatOver);
+            }
+        }
+
+        // A crossing during a hot start's countdown is a false start: the driver loses the false start's laps and takes its time
+        [Fact]
+        public void CrossingDuringAHotStartCountdownTakesTheFalseStartPenalties()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            race.Config.HotStart = true;
+            race.Config.FalseStartPenalty = 1.0;
+            race.Config.FalseStartTimePenalty = 2.0;
+            typeof(Race).GetMethod("ChangeState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(race, new object[] { Race.RaceState.Starting });
+            Assert.Equal(0.0, protocol.Lap(0, 1.0));
+            race.Start(true);
+            protocol.Lap(0, 4.0);
+            DriverHeatModel d = race.GetDriverByLane(0);
+            Assert.Equal(0.0, d.NumLaps);
+            Assert.Equal(6.0, d.Driver.TotalLapTime);
+            Assert.Equal(0.0, race.GetDriverByLane(1).NumLaps);
+        }
     }
 }
