@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using RaceCoordinator;
+using Xunit;
+
+public class RaceDayViewTests
+{
+    [Fact]
+    public void EveryOptionCombinationHasAViewWithTheElementsRaceDayManagerFills()
+    {
+        string dir = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "001_RaceCoordinator")))
+        {
+            dir = Path.GetDirectoryName(dir);
+        }
+        dir = Path.Combine(dir, "001_RaceCoordinator");
+        string manager = File.ReadAllText(Path.Combine(dir, "src", "RaceDayManager.cs"));
+        // A view's names start with a literal RaceDayManager looks up; the options fill these per-lane/standing observers
+        HashSet<string> literals = new HashSet<string>(Regex.Matches(manager, "\"(\\w+)\"").Select(m => m.Groups[1].Value));
+        List<string> observed = Regex.Matches(manager, "SetupLanePosition(?:Label|Image)Observer\\(\"(\\w+)\"").Select(m => m.Groups[1].Value).ToList();
+        string[] options = { "Deslot", "Fuel", "TireWear", "Avatar|CarImage" };
+        string[] everyView = ("OnDeckName OnDeckNickname OnDeckId OnDeckImage TeamName_TeamLeader TeamScore_TeamLeader Name_GroupLeader " +
+            "Nickname_GroupLeader Standing_GroupLeader Name_SeasonRaceLeader Nickname_SeasonRaceLeader Standing_SeasonRaceLeader " +
+            "Name_SeasonLeader Nickname_SeasonLeader Standing_SeasonLeader").Split(' ');
+        XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+
+        RaceConfig config = new RaceConfig(null, "");
+        for (int bits = 0; bits < 32; bits++)
+        {
+            config.XamlShowImages = (bits & 8) != 0;
+            config.XamlSortHeats = (bits & 16) == 0;
+            string file = config.GetRaceDayXamlFile("RaceDay_", 8, (bits & 1) != 0, (bits & 2) != 0, (bits & 4) != 0);
+            XDocument view = XDocument.Load(Path.Combine(dir, "data", "xaml", file));
+            Assert.Equal("http://schemas.microsoft.com/winfx/2006/xaml/presentation", view.Root.Name.NamespaceName);
+            List<string> names = view.Descendants().Select(e => (string)e.Attribute(x + "Name")).Where(n => n != null).ToList();
+            Assert.Equal(names.Count, names.Distinct().Count());
+            Assert.All(names, n => Assert.Contains(n.Split('_')[0], literals));
+            Assert.Contains("SeasonRaces", names);
+            for (int n = 1; n <= 8; n++)
+            {
+                Assert.All(everyView, b => Assert.Contains(b + "_" + n, names));
+                for (int o = 0; o < options.Length; o++)
+                {
+                    foreach (string b in observed.Where(b => Regex.IsMatch(b, "^(" + options[o] + ")")))
+                    {
+                        Assert.Equal((bits >> o & 1) == 1, names.Contains(b + "_Lane_" + n));
+                        Assert.Equal((bits >> o & 1) == 1, names.Contains(b + "_RaceLeader_" + n));
+                    }
+                }
+            }
+        }
+    }
+}
