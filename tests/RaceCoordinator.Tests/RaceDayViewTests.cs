@@ -29,6 +29,7 @@ public class RaceDayViewTests
         XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
 
         RaceConfig config = new RaceConfig(null, "");
+        List<string>[] views = new List<string>[32];
         for (int bits = 0; bits < 32; bits++)
         {
             config.XamlShowImages = (bits & 8) != 0;
@@ -40,6 +41,8 @@ public class RaceDayViewTests
             Assert.Equal(names.Count, names.Distinct().Count());
             Assert.All(names, n => Assert.Contains(n.Split('_')[0], literals));
             Assert.Contains("SeasonRaces", names);
+            views[bits] = names;
+            string row = (bits & 16) != 0 ? "_Lane_" : "_Position_";
             for (int n = 1; n <= 8; n++)
             {
                 Assert.All(everyView, b => Assert.Contains(b + "_" + n, names));
@@ -47,11 +50,18 @@ public class RaceDayViewTests
                 {
                     foreach (string b in observed.Where(b => Regex.IsMatch(b, "^(" + options[o] + ")")))
                     {
-                        Assert.Equal((bits >> o & 1) == 1, names.Contains(b + "_Lane_" + n));
+                        Assert.Equal((bits >> o & 1) == 1, names.Contains(b + row + n));
                         Assert.Equal((bits >> o & 1) == 1, names.Contains(b + "_RaceLeader_" + n));
                     }
                 }
             }
+        }
+        // Unsorted heats keep the rows by lane; sorted ones show them by heat position, the lane's own controls beside Id_Lane_N
+        for (int bits = 0; bits < 16; bits++)
+        {
+            Assert.DoesNotContain(views[bits + 16], n => n.Contains("_Position_"));
+            Assert.Equal(views[bits + 16].Select(n => n.Replace("_Lane_", "_Position_")).Concat(Enumerable.Range(1, 8).Select(n => "Id_Lane_" + n)).OrderBy(n => n),
+                views[bits].OrderBy(n => n));
         }
     }
 }
