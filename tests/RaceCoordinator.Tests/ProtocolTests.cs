@@ -1,12 +1,15 @@
 using System.Collections;
+using System.Collections.Generic;
+using System.Text;
+using System.Windows.Threading;
 using RaceCoordinator;
 using Xunit;
 
 namespace RaceCoordinator.Tests
 {
     /// <summary>
-    /// The track interfaces' settings as they are stored with the track. The protocols themselves
-    /// take a WPF Dispatcher in every constructor, so they cannot be loaded by this test host.
+    /// The track interfaces: their settings as they are stored with the track, and a serial protocol
+    /// over a fake connection, its events run on the (stand-in) UI dispatcher.
     /// </summary>
     public class ProtocolTests
     {
@@ -34,6 +37,40 @@ namespace RaceCoordinator.Tests
             Assert.Equal("COM3", read.COMPort);
             Assert.Equal(0, read.CarduinoEnabled);
             Assert.Equal("", read.CarduinoPort);
+        }
+
+        // A serial line the test writes frames into
+        private class FakeConnection : IConnection
+        {
+            public event DataReceivedEventHandler DataReceived_;
+            public bool Open() { return true; }
+            public void Start() { }
+            public void Stop() { }
+            public void Pause() { }
+            public bool SendData(byte[] data) { return true; }
+            public bool SendData(byte[] data, int length) { return true; }
+            public void Dispose() { }
+
+            public void Receive(string frames)
+            {
+                byte[] data = Encoding.ASCII.GetBytes(frames);
+                DataReceived_(this, new DataReceivedEventArgs(data.Length, data));
+            }
+        }
+
+        [Fact]
+        public void SsdFramesBecomeLapsOfTheirLanesOnTheDispatcherAndAMalformedFrameIsDropped()
+        {
+            FakeConnection connection = new FakeConnection();
+            SSDProtocol protocol = new SSDProtocol(Dispatcher.CurrentDispatcher, new SSDConfig("ssd"), connection);
+            List<int> lanes = new List<int>();
+            protocol.EventCB_ += (o, e) => { lanes.Add(e.type_ == (int)DataType.LAP ? ((LapData)e.context_).id_ : -e.type_); return 0.0; };
+
+            connection.Receive("L2\nLx\nL");
+            connection.Receive("1\nH\n");
+            Assert.Empty(lanes);
+            Assert.Equal(3, Dispatcher.CurrentDispatcher.RunQueued());
+            Assert.Equal(new List<int> { 2, 1, -(int)DataType.HEARTBEAT }, lanes);
         }
     }
 }
