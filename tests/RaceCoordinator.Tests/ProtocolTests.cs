@@ -69,7 +69,7 @@ namespace RaceCoordinator.Tests
             connection.Receive("L2\nLx\nL");
             connection.Receive("1\nH\n");
             Assert.Empty(lanes);
-            Assert.Equal(3, Dispatcher.CurrentDispatcher.RunQueued());
+            Dispatcher.CurrentDispatcher.RunQueued();
             Assert.Equal(new List<int> { 2, 1, -(int)DataType.HEARTBEAT }, lanes);
         }
     }

@@ -48,7 +48,7 @@ namespace RaceCoordinator.Tests
         }
 
         // A track interface that hands in laps the way the real protocols do (DataType.LAP with the 1-based lane)
-        private class LapProtocol : DefaultCommunicationProtocol
+        internal class LapProtocol : DefaultCommunicationProtocol
         {
             public LapProtocol() : base(2, false, false, new Dictionary<int, int>()) { }
 
@@ -66,7 +66,7 @@ namespace RaceCoordinator.Tests
         }
 
         // A two lane round robin of two drivers over two laps, set up as the race day setup starts one
-        private static Race NewRace(LapProtocol protocol)
+        internal static Race NewRace(LapProtocol protocol)
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -88,7 +88,8 @@ namespace RaceCoordinator.Tests
             // AddRace takes every race setting: the defaults of each type but for these
             Dictionary<string, object> set = new Dictionary<string, object>
             {
-                { "name", "Sprint" }, { "trackId", trackId }, { "maxLaps", 2 }, { "rankLap", 1 }, { "customHeatFiles", "[]" }, { "autoStartCallout", "[]" }, { "heatCallout", "[]" }
+                { "name", "Sprint" }, { "trackId", trackId }, { "rotationType", ManageHeat.ROUND_ROBIN_ }, { "repeatHeatCount", 1 }, { "maxLaps", 2 },
+                { "rankLap", 1 }, { "customHeatFiles", "[]" }, { "autoStartCallout", "[]" }, { "heatCallout", "[]" }
             };
             MethodInfo add = typeof(Database).GetMethod("AddRace");
             ParameterInfo[] ps = add.GetParameters();
@@ -109,23 +110,21 @@ namespace RaceCoordinator.Tests
             {
                 drivers.Add(new RaceParticpant(new DriverModel("", id, "Driver " + id), null, id));
             }
-            // ManageHeat (a window the test host can't load) builds heats through HeatModel.GetModel: a two lane round robin
-            List<CustomHeatConfigModel> rotation = new List<CustomHeatConfigModel>
-            {
-                new CustomHeatConfigModel(0, 0, new int[] { 0, 1 }), new CustomHeatConfigModel(0, 0, new int[] { 1, 0 })
-            };
-            Assert.True(config.Init(drivers, null, 0, 0, HeatModel.GetModel(db, dir, 2, drivers, rotation, false)));
+            List<int> groups;
+            int extras, groupMax;
+            List<HeatModel> heats = ManageHeat.GetHeats(db, dir, trackId, config.AudioPracticeBestLapPrefix, config.AudioPracticeLap, config.RotationType,
+                config.RepeatHeatsCount, config.AddGhostCars, config.ScoringMethod, config.OverallAccumulate, config.StepUp, config.StepUpCount,
+                config.CustomHeatFiles, config.CustomSequence, drivers, standings, config.GroupUse, config.GroupMaxGroups, config.GroupBalanceSeeds,
+                config.GroupEmptyLanes, config.GroupForceMultiple, config.GroupRotateHeats, out groups, out extras, out groupMax, config.ReverseHeats, false);
+            Assert.True(config.Init(drivers, groups, extras, groupMax, heats));
             config.AssignTeams();
 
-            // The constructor names the race day Window, which the test host can only pass as null. The race gets no
-            // database: its stat file save can't run here (Json.NET reads TrackModel.GetInterfaces, which names WindowsBase)
-            ConstructorInfo ctor = Array.Find(typeof(Race).GetConstructors(), c => c.GetParameters().Length == 11);
-            return (Race)ctor.Invoke(new object[] { null, null, null, null, 0L, config, standings,
-                new List<ICommunicationProtocol> { protocol }, dir, null, false });
+            // The race day window (null here) would start the race's timer
+            return new Race(null, null, null, RaceEventModel.CreateRaceEventModel(raceId), 0L, config, standings, new List<ICommunicationProtocol> { protocol }, dir, db, false);
         }
 
         // Driver 1 laps in 4 s and driver 2 in 5 s, on whichever lane the heat puts them
-        private static double RunHeat(Race race, LapProtocol protocol)
+        internal static double RunHeat(Race race, LapProtocol protocol)
         {
             race.Start(race.NotStarted);
             race.FinishStart(true);
@@ -468,6 +467,45 @@ namespace RaceCoordinator.Tests
             Assert.Equal(0.0, d.NumLaps);
             Assert.Equal(6.0, d.Driver.TotalLapTime);
             Assert.Equal(0.0, race.GetDriverByLane(1).NumLaps);
+        }
+
+        // A race saved during its second heat loads back paused at that heat with its laps, and finishes as the saved one does
+        [Fact]
+        public void RaceSavedMidHeatLoadsPausedWithItsLapsAndFinishesTheSame()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            RunHeat(race, protocol);
+            race.NextHeat();
+            race.Start(true);
+            int fast = race.Heat.Drivers[0].Driver.Driver.DriverId == 1 ? 0 : 1;
+            protocol.Lap(fast, 4.0);
+            protocol.Lap(1 - fast, 5.0);
+            string file = Path.GetTempFileName();
+            race.Save(file, false);
+
+            LapProtocol loadedProtocol = new LapProtocol();
+            BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
+            Race loaded = Race.StartLoad(file, (Database)typeof(Race).GetField("db_", field).GetValue(race), (string)typeof(Race).GetField("startDir_", field).GetValue(race),
+                new List<ICommunicationProtocol> { loadedProtocol }, null, null);
+            Assert.True(loaded.IsPaused);
+            Assert.Equal(1, loaded.HeatNumber);
+            Assert.Equal(1.0, loaded.GetDriverByLane(fast).NumLaps);
+            Assert.Equal(10.0, loaded.GetDriverByLane(1 - fast).Driver.TotalLapTime);
+            race.Pause(0, true);
+            foreach (Race r in new Race[] { race, loaded })
+            {
+                r.Start(false);
+                r.FinishStart(true);
+            }
+            protocol.Lap(fast, 4.0);
+            loadedProtocol.Lap(fast, 4.0);
+            Assert.True(loaded.IsRaceOver);
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal(race.Standings.GetDriverByOverallPosition(i, 0).Driver.Name, loaded.Standings.GetDriverByOverallPosition(i, 0).Driver.Name);
+                Assert.Equal(race.Standings.GetDriverByOverallPosition(i, 0).TotalLapTime, loaded.Standings.GetDriverByOverallPosition(i, 0).TotalLapTime);
+            }
         }
     }
 }

@@ -9,16 +9,15 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 using Newtonsoft.Json.Linq;
 using RaceCoordinator;
 using Xunit;
 
 namespace RaceCoordinator.Tests
 {
-    // The race-day servers and the lap messages. WEBServer and TCPServer take the WPF dispatcher in their
-    // constructors, WEBServer.Init and Database.InitDb name Windows Forms, none of which loads here, so the
-    // servers and their settings are built without their constructors and given the fields those set. Race
-    // needs the race-day window, so no query handler, connect message or Excel export that reads a Race runs here.
+    // The race-day servers and the lap messages. Settings (and the TCP server) are built without their
+    // constructors and given the fields those set; the web server runs its requests on the (stand-in) dispatcher.
     public class WebTests
     {
         private static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -151,6 +150,40 @@ namespace RaceCoordinator.Tests
                 response.Wait();
             }
             listener.Stop();
+        }
+
+        // Sends a request and runs the dispatcher, as the UI thread does, until the answer is back
+        private static HttpResponseMessage Get(HttpClient http, string url, Dispatcher dispatcher)
+        {
+            Task<HttpResponseMessage> response = http.GetAsync(url);
+            while (!response.Wait(10))
+            {
+                dispatcher.RunQueued();
+            }
+            return response.Result;
+        }
+
+        [Fact]
+        public void WebServerAnswersApiQueriesFromTheRunningRaceAndABadQueryWith501()
+        {
+            string prefix = "http://127.0.0.1:" + FreePort() + "/";
+            Hashtable config = new Hashtable { { "WebServerEnabled", true }, { "WebServerStaticBase", Path.GetTempPath() }, { "WebServerListener", prefix } };
+            Type type = typeof(WEBBaseQueryHandler).Assembly.GetType("RaceCoordinator.WEBServer");
+            Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
+            RaceTests.LapProtocol protocol = new RaceTests.LapProtocol();
+            Race race = RaceTests.NewRace(protocol);
+            race.Start(true);
+            protocol.Lap(0, 4.0);
+            using (IDisposable server = (IDisposable)Activator.CreateInstance(type, dispatcher, Build(typeof(Settings), "config_", config)))
+            using (HttpClient http = new HttpClient())
+            {
+                type.GetMethod("SetCurrentRace").Invoke(server, new object[] { race });
+                JObject answer = JObject.Parse(Get(http, prefix + "api?q=16", dispatcher).Content.ReadAsStringAsync().Result);
+                Assert.Equal(race.GetDriverByLane(0).Driver.Driver.Name, (string)answer["r"][0]["d"][0]["n"]);
+                Assert.Equal(1.0, (double)answer["r"][0]["d"][0]["l"]);
+                Assert.Equal(0.0, (double)answer["r"][0]["d"][1]["l"]);
+                Assert.Equal(HttpStatusCode.NotImplemented, Get(http, prefix + "api?q=x", dispatcher).StatusCode);
+            }
         }
     }
 }

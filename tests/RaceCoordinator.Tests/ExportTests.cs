@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using OfficeOpenXml;
+using RaceCoordinator;
+using Xunit;
+
+namespace RaceCoordinator.Tests
+{
+    // The Excel export of a race through the template the program ships (data/RaceStats.xlsx)
+    public class ExportTests
+    {
+        // The template's #Heat sheet becomes one sheet per heat: its number, then each driver's name and laps
+        [Fact]
+        public void ExportOfAFinishedRaceWritesEachHeatsResults()
+        {
+            RaceTests.LapProtocol protocol = new RaceTests.LapProtocol();
+            Race race = RaceTests.NewRace(protocol);
+            RaceTests.RunHeat(race, protocol);
+            race.NextHeat();
+            RaceTests.RunHeat(race, protocol);
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+            Excel.ExportSingleRaceStats(null, AppContext.BaseDirectory, Path.Combine(AppContext.BaseDirectory, "data", "RaceStats.xlsx"), race.Config.Track, race, file);
+
+            using (ExcelPackage export = new ExcelPackage(new FileInfo(file)))
+            {
+                for (int heat = 1; heat <= 2; heat++)
+                {
+                    ExcelWorksheet sheet = export.Workbook.Worksheets["Heat " + heat];
+                    Assert.Equal(heat, Convert.ToInt32(sheet.Cells[1, 2].Value));
+                    Assert.Equal("Driver 1", sheet.Cells[4, 1].Value);
+                    Assert.Equal(2, Convert.ToInt32(sheet.Cells[4, 2].Value));
+                    Assert.Equal("Driver 2", sheet.Cells[5, 1].Value);
+                    Assert.Equal(1, Convert.ToInt32(sheet.Cells[5, 2].Value));
+                }
+            }
+        }
+    }
+}
