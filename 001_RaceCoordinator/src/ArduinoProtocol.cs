@@ -8,10 +8,20 @@
  *                  2 output), "W<type>,<pin>,<level>", "D<debounce us>",
  *                  "S<string>,<leds>,<brightness>", "C<string>,<led>,<r>,<g>,<b>"
  * type is ANALOG_WRITE (0) or DIGITAL_WRITE (1). An input at level 1 (0 with inverted lanes)
- * is triggered: a lap, pit or segment sensor or a call button.
+ * is triggered: a lap, pit, pit end or segment sensor or a call button; a power status input
+ * reports power on while triggered and off when it drops. A segment's time is the time since the
+ * lane's previous lap or segment, a pit end's the time since the lane's pit entry.
+ * The race's state, heat leader and fuel levels drive the lamp pins and LEDs the configuration
+ * names: start lamp n (0-based) of the red/yellow and green/yellow pins is red while stopped
+ * (both pins lit make it yellow), yellow once the start countdown reaches it, under a yellow flag
+ * or paused, and green at go and racing; the start/finish lamps and countdown LEDs light as the
+ * countdown reaches them; race state LEDs show the start lamp colours; heat leader lamps and
+ * LEDs light the leader's lane (in its colour); fuel LEDs run from green (full) to red (empty)
+ * and refuelling LEDs show the lane colour while it refuels.
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using System.Threading;
 using System.Windows.Threading;
@@ -26,6 +36,11 @@ namespace RaceCoordinator
         public const int ON = 1;
         public const int SKETCH_VERSION = 1;
         private const double HEARTBEAT_TIMEOUT_S = 5.0;
+        private const int DARK = 0x000000;
+        private const int RED = 0xFF0000;
+        private const int YELLOW = 0xFFFF00;
+        private const int GREEN = 0x00FF00;
+        private const int WHITE = 0xFFFFFF;
 
         public enum EventType
         {
@@ -73,6 +88,9 @@ namespace RaceCoordinator
         public event ProtocolEventHandler PinCB_;
 
         private readonly ArduinoConfig config_;
+        private readonly RaceTimer[] pitTimer_;
+        private readonly int[] laneColors_;
+        private int leader_ = -1;
         private DateTime lastHeartbeat_ = DateTime.MinValue;
         private bool connectionLost_;
 
@@ -84,15 +102,26 @@ namespace RaceCoordinator
         }
 
         public ArduinoProtocol(Dispatcher uiDispatcher, ArduinoConfig config, LaneModel[] lanes, bool allowGhosts, bool recording)
-            : this(uiDispatcher, config, lanes.Length, allowGhosts, recording,
+            : this(uiDispatcher, config, lanes, allowGhosts, recording,
                    new SerialConnection(config.commPort_, config.baudRate_, Parity.None, 8, StopBits.One, null))
         {
         }
 
-        public ArduinoProtocol(Dispatcher uiDispatcher, ArduinoConfig config, int maxLanes, bool allowGhosts, bool recording, IConnection connection)
-            : base("Arduino", uiDispatcher, connection, maxLanes, allowGhosts, recording)
+        /// <summary>
+        /// A lane's LED colour is its colour override, else the lane's colour (white if unknown).
+        /// </summary>
+        public ArduinoProtocol(Dispatcher uiDispatcher, ArduinoConfig config, LaneModel[] lanes, bool allowGhosts, bool recording, IConnection connection)
+            : base("Arduino", uiDispatcher, connection, lanes.Length, allowGhosts, recording)
         {
             config_ = config;
+            pitTimer_ = new RaceTimer[lanes.Length];
+            laneColors_ = new int[lanes.Length];
+            for (int i = 0; i < lanes.Length; i++)
+            {
+                pitTimer_[i] = new RaceTimer();
+                string color = i < config.ledLaneColorOverrides_.Count ? config.ledLaneColorOverrides_[i] : "";
+                laneColors_[i] = ParseColor(color != "" ? color : (lanes[i] != null ? lanes[i].Color : null));
+            }
         }
 
         public override bool Open()
@@ -163,6 +192,130 @@ namespace RaceCoordinator
                 }
             }
             return pins;
+        }
+
+        private static int ParseColor(string color)
+        {
+            int rgb;
+            if (color != null && color.StartsWith("#") && Int32.TryParse(color.Substring(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out rgb))
+            {
+                return rgb & WHITE;
+            }
+            System.Drawing.Color named = System.Drawing.Color.FromName(color ?? "");
+            return named.IsKnownColor ? named.ToArgb() & WHITE : WHITE;
+        }
+
+        private static int LampColor(Race.RaceState state, int countdown, int lamp)
+        {
+            switch (state)
+            {
+                case Race.RaceState.Starting:
+                case Race.RaceState.Restarting:
+                    return countdown == -2 ? GREEN : (Reached(state, countdown, lamp) ? YELLOW : RED);
+                case Race.RaceState.Racing:
+                    return GREEN;
+                case Race.RaceState.RacingYellow:
+                case Race.RaceState.Paused:
+                    return YELLOW;
+                case Race.RaceState.Unknown:
+                case Race.RaceState.Closing:
+                    return DARK;
+                default:
+                    return RED;
+            }
+        }
+
+        /// <summary>
+        /// countdown is the race start's: the lamps still to come (-2 at go, -1 outside a start).
+        /// </summary>
+        private static bool Reached(Race.RaceState state, int countdown, int lamp)
+        {
+            return (state == Race.RaceState.Starting || state == Race.RaceState.Restarting) && countdown >= 0 && lamp >= countdown;
+        }
+
+        public override void SetRaceState(Race.RaceState state, int seconds, RaceStateData rsd)
+        {
+            WriteLamps(config_.GetRedYellowLampIndices(), n => (LampColor(state, seconds, n) & RED) != 0);
+            WriteLamps(config_.GetGreenYellowLampIndices(), n => (LampColor(state, seconds, n) & GREEN) != 0);
+            WriteLamps(config_.GetStartFinishLampIndices(), n => Reached(state, seconds, n));
+            SetLeds(config_.GetLedCountdownIndices(), n => Reached(state, seconds, n) ? YELLOW : DARK);
+            SetLeds(config_.GetLedRaceStateIndices(), n => LampColor(state, seconds, n));
+            if (state == Race.RaceState.NotStarted || state == Race.RaceState.Closing)
+            {
+                ShowLeader(-1);
+            }
+        }
+
+        /// <summary>
+        /// lane is zero-based, -1 for none; the lamps change only when the leader does.
+        /// </summary>
+        public override void SetRaceLeader(int lane)
+        {
+            if (lane != leader_)
+            {
+                ShowLeader(lane);
+            }
+        }
+
+        private void ShowLeader(int lane)
+        {
+            leader_ = lane;
+            WriteLamps(config_.GetHeatLeaderLampIndices(), n => n == lane);
+            SetLeds(config_.GetLedHeatLeaderLaneIndices(), n => n == lane ? LaneColor(n) : DARK);
+            SetLeds(config_.GetLedHeatLeaderIndices(), n => LaneColor(lane));
+        }
+
+        /// <summary>
+        /// lane is one-based.
+        /// </summary>
+        public override void SetFuelLevel(int lane, double level, double capacity, bool refueling)
+        {
+            double full = capacity > 0.0 ? Math.Max(0.0, Math.Min(1.0, level / capacity)) : 0.0;
+            int fuel = ((int)(255.0 * (1.0 - full)) << 16) | ((int)(255.0 * full) << 8);
+            SetLeds(config_.GetLedFuelLevelLaneIndices(), n => n == lane - 1 ? fuel : -1);
+            SetLeds(config_.GetLedRefuelingLaneIndices(), n => n == lane - 1 ? (refueling ? LaneColor(n) : DARK) : -1);
+        }
+
+        private int LaneColor(int lane)
+        {
+            return lane >= 0 && lane < laneColors_.Length ? laneColors_[lane] : DARK;
+        }
+
+        /// <summary>
+        /// Sets each pin of a role (roles[type][pin] is its offset in the role, -1 for none) high
+        /// when on(offset), low otherwise; inverted lights swap the two.
+        /// </summary>
+        private void WriteLamps(List<int>[] roles, Func<int, bool> on)
+        {
+            for (int type = ANALOG_WRITE; type <= DIGITAL_WRITE; type++)
+            {
+                for (int pin = 0; pin < roles[type].Count; pin++)
+                {
+                    if (roles[type][pin] >= 0)
+                    {
+                        WritePin(type, (byte)pin, (byte)(on(roles[type][pin]) != (config_.globalInvertLights_ != 0) ? ON : OFF));
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sets each LED of a role (roles[string][led] is its offset in the role, -1 for none) to
+        /// the colour color(offset) gives as 0xRRGGBB; a negative colour leaves the LED as it is.
+        /// </summary>
+        private void SetLeds(List<int>[] roles, Func<int, int> color)
+        {
+            for (int s = 0; s < roles.Length; s++)
+            {
+                for (int led = 0; led < roles[s].Count; led++)
+                {
+                    int rgb = roles[s][led] >= 0 ? color(roles[s][led]) : -1;
+                    if (rgb >= 0)
+                    {
+                        SendLedValue(config_.ledStrings_[s].stringNum_, (byte)led, (byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
+                    }
+                }
+            }
         }
 
         public void WritePin(int type, byte pin, byte value)
@@ -252,25 +405,49 @@ namespace RaceCoordinator
         private void InputChanged(int type, int pin, int level)
         {
             int[] ids = (type == ANALOG_WRITE) ? config_.analogIds_ : config_.digitalIds_;
-            if (pin < 0 || pin >= ids.Length || (level != 0) == (config_.globalInvertLanes_ != 0))
+            if (pin < 0 || pin >= ids.Length)
             {
                 return;
             }
             int id = ids[pin];
-            if (id >= ManageArduino.LAP_LANE_BASE && id <= ManageArduino.LAP_LANE_MAX)
+            bool triggered = (level != 0) != (config_.globalInvertLanes_ != 0);
+            if (id == ManageArduino.MASTER_POWER_STATUS ||
+                (id >= ManageArduino.POWER_STATUS_LANE_BASE && id <= ManageArduino.POWER_STATUS_LANE_MAX))
+            {
+                Post(new ProtocolEventArgs(triggered ? (int)DataType.CALLSWITCH_POWER_ON : (int)DataType.CALLSWITCH_POWER_OFF, 0.0,
+                     id == ManageArduino.MASTER_POWER_STATUS ? null : new LapData(id - ManageArduino.POWER_STATUS_LANE_BASE + 1, CarLocation.Main, pin, null)));
+            }
+            else if (!triggered)
+            {
+                return;
+            }
+            else if (id >= ManageArduino.LAP_LANE_BASE && id <= ManageArduino.LAP_LANE_MAX)
             {
                 PostLap(id - ManageArduino.LAP_LANE_BASE + 1);
             }
             else if (id >= ManageArduino.PIT_LANE_BASE && id <= ManageArduino.PIT_LANE_MAX)
             {
                 int lane = id - ManageArduino.PIT_LANE_BASE + 1;
+                if (lane <= pitTimer_.Length)
+                {
+                    pitTimer_[lane - 1].Start();
+                }
                 Post(new ProtocolEventArgs((int)DataType.CAR, 0.0,
                      new CarData(lane, CarLocation.PitBayBase, -1, CarLocation.Main, true, 0.0, 0.0, 0.0, null)));
             }
+            else if (id >= ManageArduino.PIT_END_LANE_BASE && id <= ManageArduino.PIT_END_LANE_MAX)
+            {
+                int lane = id - ManageArduino.PIT_END_LANE_BASE + 1;
+                if (lane <= pitTimer_.Length)
+                {
+                    Post(new ProtocolEventArgs((int)DataType.CAR, 0.0,
+                         new CarData(lane, CarLocation.PitBayBase, -1, CarLocation.PitBayBase, true, pitTimer_[lane - 1].Time, 0.0, 0.0, null)));
+                    pitTimer_[lane - 1].Stop();
+                }
+            }
             else if (id >= ManageArduino.SEGMENT_LANE_BASE && id <= ManageArduino.SEGMENT_LANE_MAX)
             {
-                int lane = id - ManageArduino.SEGMENT_LANE_BASE + 1;
-                Post(new ProtocolEventArgs((int)DataType.SEGMENT_LAP, 0.0, new LapData(lane, CarLocation.Main, pin, null)));
+                PostSegment(id - ManageArduino.SEGMENT_LANE_BASE + 1, pin);
             }
             else if (id == ManageArduino.MASTER_CALLBUTTON ||
                      (id >= ManageArduino.CALLBUTTON_LANE_BASE && id <= ManageArduino.CALLBUTTON_LANE_MAX))

@@ -1,10 +1,14 @@
 /*
  * Carrera digital control unit over the LineProtocol framing (see LineProtocol.cs), optionally
- * with a Carduino on a second port for the start lights and pit lane (CarreraConfig):
+ * with a Carduino on a second port for the start lights and pit lane (CarreraConfig). The
+ * Carduino is opened and closed with the control unit and its lines are handled as the control
+ * unit's:
  *   board -> host: "H" heartbeat, "L<car>" a car crossed the finish line, "P<car>" a car entered
  *                  the pit lane, "B" the start/pace button, "S<status>,<tank mode>" the control
  *                  unit's state (CarreraStatusData codes)
- *   host -> board: "R<state>" race state, "F<car>,<fuel %>" a car's fuel level
+ *   host -> control unit: "R<state>" race state, "F<car>,<fuel %>" a car's fuel level
+ *   host -> Carduino: "R<state>,<countdown>" race state and start lights: the countdown is the
+ *                  race start's (lights still to come, -2 at go, -1 outside a start)
  */
 using System;
 using System.Collections.Generic;
@@ -17,21 +21,47 @@ namespace RaceCoordinator
     {
         public const int MAX_CARS = 8;
         private const double HEARTBEAT_TIMEOUT_S = 5.0;
+        private const int BAUD_RATE = 19200;
 
         private readonly CarreraConfig config_;
         private readonly CarreraStatusData status_ = new CarreraStatusData();
+        private readonly IConnection carduino_;
         private DateTime lastHeartbeat_ = DateTime.MinValue;
 
         public CarreraProtocol(Dispatcher uiDispatcher, CarreraConfig config, int maxLanes, bool allowGhosts, bool recording)
             : this(uiDispatcher, config, maxLanes, allowGhosts, recording,
-                   new SerialConnection(config.COMPort, 19200, Parity.None, 8, StopBits.One, null))
+                   new SerialConnection(config.COMPort, BAUD_RATE, Parity.None, 8, StopBits.One, null),
+                   config.CarduinoEnabled != 0 ? new SerialConnection(config.CarduinoPort, BAUD_RATE, Parity.None, 8, StopBits.One, null) : null)
         {
         }
 
-        public CarreraProtocol(Dispatcher uiDispatcher, CarreraConfig config, int maxLanes, bool allowGhosts, bool recording, IConnection connection)
+        /// <summary>
+        /// carduino is null without a Carduino.
+        /// </summary>
+        public CarreraProtocol(Dispatcher uiDispatcher, CarreraConfig config, int maxLanes, bool allowGhosts, bool recording, IConnection connection, IConnection carduino)
             : base("Carrera", uiDispatcher, connection, Math.Min(Math.Max(maxLanes, 1), MAX_CARS), allowGhosts, recording)
         {
             config_ = config;
+            carduino_ = carduino;
+            if (carduino_ != null)
+            {
+                carduino_.DataReceived_ += DataReceived;
+            }
+        }
+
+        public override bool Open()
+        {
+            return base.Open() && (carduino_ == null || carduino_.Open());
+        }
+
+        public override void Dispose()
+        {
+            if (carduino_ != null)
+            {
+                carduino_.DataReceived_ -= DataReceived;
+                carduino_.Dispose();
+            }
+            base.Dispose();
         }
 
         public CarreraStatusData Status
@@ -52,6 +82,7 @@ namespace RaceCoordinator
         public override void SetRaceState(Race.RaceState state, int seconds, RaceStateData rsd)
         {
             Send('R', (int)state);
+            Send(carduino_, 'R', (int)state, seconds);
         }
 
         public override void SetFuelLevel(int lane, double level, double capacity, bool refueling)

@@ -2,10 +2,11 @@
  * The framing the line-based serial boards (Arduino, SSD, Carrera) share: every message either
  * way is one ASCII line, a command letter followed by comma separated numbers and ended by a line
  * feed, e.g. "L2" (lane 2 crossed its lap sensor) or "P1" (power on). Bytes gather across reads
- * until the line feed; HandleLine gets the letter and the numbers of a complete line and a line
- * that is empty or whose numbers do not parse is logged and dropped. Events reach EventCB_ on the
- * UI dispatcher, like every other protocol's; lap times are the time since the lane's previous
- * lap (or since StartTimer).
+ * until the line feed, for each connection on its own (a protocol may listen to a second board);
+ * HandleLine gets the letter and the numbers of a complete line and a line that is empty or whose
+ * numbers do not parse is logged and dropped. Events reach EventCB_ on the UI dispatcher, like
+ * every other protocol's; lap times are the time since the lane's previous lap (or since
+ * StartTimer), segment times the time since the lane's previous lap or segment crossing.
  */
 using System;
 using System.Collections.Generic;
@@ -24,7 +25,8 @@ namespace RaceCoordinator
         protected readonly Dispatcher uiDispatcher_;
         protected readonly IConnection connection_;
         protected readonly RaceTimer[] raceTimer_;
-        private readonly StringBuilder line_ = new StringBuilder();
+        private readonly RaceTimer[] segmentTimer_;
+        private readonly Dictionary<object, StringBuilder> lines_ = new Dictionary<object, StringBuilder>();
         private bool isDisposed_;
 
         public override event ProtocolEventHandler EventCB_;
@@ -36,9 +38,11 @@ namespace RaceCoordinator
             uiDispatcher_ = uiDispatcher;
             connection_ = connection;
             raceTimer_ = new RaceTimer[Math.Max(maxLanes, 1)];
+            segmentTimer_ = new RaceTimer[raceTimer_.Length];
             for (int i = 0; i < raceTimer_.Length; i++)
             {
                 raceTimer_[i] = new RaceTimer();
+                segmentTimer_[i] = new RaceTimer();
             }
             if (connection_ != null)
             {
@@ -74,9 +78,10 @@ namespace RaceCoordinator
         {
             lock (raceTimer_)
             {
-                foreach (RaceTimer timer in raceTimer_)
+                for (int i = 0; i < raceTimer_.Length; i++)
                 {
-                    timer.Start();
+                    raceTimer_[i].Start();
+                    segmentTimer_[i].Start();
                 }
             }
             base.StartTimer(locationData, ghostData, startBehind);
@@ -101,16 +106,18 @@ namespace RaceCoordinator
             times[(int)EventClass.Lap].Clear();
             lock (raceTimer_)
             {
-                foreach (RaceTimer timer in raceTimer_)
+                for (int i = 0; i < raceTimer_.Length; i++)
                 {
-                    times[(int)EventClass.Lap].Add(timer.Time);
+                    times[(int)EventClass.Lap].Add(raceTimer_[i].Time);
                     if (pause)
                     {
-                        timer.Pause();
+                        raceTimer_[i].Pause();
+                        segmentTimer_[i].Pause();
                     }
                     else
                     {
-                        timer.Stop();
+                        raceTimer_[i].Stop();
+                        segmentTimer_[i].Stop();
                     }
                 }
             }
@@ -122,24 +129,37 @@ namespace RaceCoordinator
         /// </summary>
         protected bool Send(char command, params int[] values)
         {
-            string line = command + String.Join(",", values) + "\n";
-            return connection_ != null && connection_.SendData(Encoding.ASCII.GetBytes(line));
+            return Send(connection_, command, values);
         }
 
-        private void DataReceived(object sender, DataReceivedEventArgs e)
+        protected bool Send(IConnection connection, char command, params int[] values)
         {
+            string line = command + String.Join(",", values) + "\n";
+            return connection != null && connection.SendData(Encoding.ASCII.GetBytes(line));
+        }
+
+        protected void DataReceived(object sender, DataReceivedEventArgs e)
+        {
+            StringBuilder buffer;
+            lock (lines_)
+            {
+                if (!lines_.TryGetValue(sender, out buffer))
+                {
+                    lines_[sender] = buffer = new StringBuilder();
+                }
+            }
             for (int i = 0; i < e.length_; i++)
             {
                 char c = (char)e.dataBuffer_[i];
                 if (c == '\n')
                 {
-                    string line = line_.ToString().Trim();
-                    line_.Clear();
+                    string line = buffer.ToString().Trim();
+                    buffer.Clear();
                     ParseLine(line);
                 }
                 else
                 {
-                    line_.Append(c);
+                    buffer.Append(c);
                 }
             }
         }
@@ -180,8 +200,27 @@ namespace RaceCoordinator
             lock (raceTimer_)
             {
                 time = raceTimer_[lane - 1].Time;
+                _ = segmentTimer_[lane - 1].Time;
             }
             Post(new ProtocolEventArgs((int)DataType.LAP, time, new LapData(lane, CarLocation.Main, 0, null)));
+        }
+
+        /// <summary>
+        /// A segment crossing on a one-based lane; segment is the sensor's id, as the LapData's segment.
+        /// </summary>
+        protected void PostSegment(int lane, int segment)
+        {
+            if (lane < 1 || lane > segmentTimer_.Length)
+            {
+                LogMsg(7, "Segment for unknown lane " + lane);
+                return;
+            }
+            double time;
+            lock (raceTimer_)
+            {
+                time = segmentTimer_[lane - 1].Time;
+            }
+            Post(new ProtocolEventArgs((int)DataType.SEGMENT_LAP, time, new LapData(lane, CarLocation.Main, segment, null)));
         }
 
         protected void Post(ProtocolEventArgs args)

@@ -566,6 +566,11 @@ namespace RaceCoordinator
                 d.LapsLed++;
                 p.LapsLed++;
             }
+            // The heat leader's lane goes to the track interfaces after every lap (a lamp shows it when it changes)
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                c.SetRaceLeader(Array.IndexOf<DriverHeatData>(Heat.Drivers, Standings.GetDriverByHeatPosition(0)));
+            }
             d.GapLeader = TimeBehind(d, Standings.GetDriverByHeatPosition(0));
             d.GapPosition = TimeBehind(d, Standings.GetDriverByHeatPosition(Standings.GetHeatPostionByDriver(d) - 1));
             if (tcpServer_ != null)

@@ -1,7 +1,11 @@
 // Stand-in for the server side of WCF, which modern .NET does not ship. ServiceHost serves each
-// endpoint over HttpListener at <base address><endpoint address>/<Operation>?<param>=<value>,
-// calling the [OperationContract] method of a new service instance; GET <base address>?wsdl
-// lists the operations when metadata is enabled.
+// endpoint over HttpListener, calling the [OperationContract] method of a new service instance:
+// GET <base address><endpoint address>/<Operation>?<param>=<value> answers in plain text, and a
+// SOAP 1.1 POST to <base address><endpoint address> (a BasicHttpBinding client's call) names the
+// operation in its SOAPAction header (.../<Operation>) or its body's element, whose child elements
+// are the arguments by name, and is answered with a SOAP response envelope (<Operation>Response,
+// holding <Operation>Result) or a fault. GET <base address>?wsdl lists the operations when
+// metadata is enabled.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,6 +16,7 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 
 namespace System.ServiceModel.Description
 {
@@ -35,6 +40,7 @@ namespace System.ServiceModel
 {
     public class ServiceHost : IDisposable
     {
+        private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
         private readonly Type serviceType_;
         private readonly Uri baseAddress_;
         private readonly Dictionary<string, Type> endpoints_ = new Dictionary<string, Type>();
@@ -92,20 +98,21 @@ namespace System.ServiceModel
                 {
                     return;
                 }
+                bool soap = context.Request.HttpMethod == "POST";
                 int status = 200;
                 string body;
                 try
                 {
-                    body = Handle(context.Request);
+                    body = soap ? HandleSoap(context.Request) : Handle(context.Request);
                 }
                 catch (Exception e)
                 {
-                    status = 400;
-                    body = e.Message;
+                    status = soap ? 500 : 400;
+                    body = soap ? Envelope(new XElement(Soap + "Fault", new XElement("faultcode", "s:Client"), new XElement("faultstring", e.Message))) : e.Message;
                 }
                 byte[] bytes = Encoding.UTF8.GetBytes(body ?? "");
                 context.Response.StatusCode = status;
-                context.Response.ContentType = "text/plain";
+                context.Response.ContentType = soap ? "text/xml; charset=utf-8" : "text/plain";
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             }
@@ -128,16 +135,41 @@ namespace System.ServiceModel
             {
                 throw new InvalidOperationException("No such endpoint");
             }
-            MethodInfo method = Operations(contract).FirstOrDefault(m => String.Equals(m.Name, path[path.Length - 1], StringComparison.OrdinalIgnoreCase));
+            object result = Invoke(contract, path[path.Length - 1], name => request.QueryString[name]);
+            return result == null ? "" : Convert.ToString(result, CultureInfo.InvariantCulture);
+        }
+
+        private string HandleSoap(HttpListenerRequest request)
+        {
+            Type contract;
+            if (!endpoints_.TryGetValue(request.Url.AbsolutePath.Trim('/').Split('/').Last().ToLowerInvariant(), out contract))
+            {
+                throw new InvalidOperationException("No such endpoint");
+            }
+            XElement call = XDocument.Load(request.InputStream).Root.Elements().First(e => e.Name.LocalName == "Body").Elements().First();
+            string action = (request.Headers["SOAPAction"] ?? "").Trim('"');
+            string operation = action.Length > 0 ? action.Substring(action.LastIndexOf('/') + 1) : call.Name.LocalName;
+            object result = Invoke(contract, operation, name => (string)call.Elements().FirstOrDefault(a => a.Name.LocalName == name));
+            XNamespace ns = call.Name.Namespace;
+            return Envelope(new XElement(ns + (operation + "Response"), result == null ? null : new XElement(ns + (operation + "Result"), result)));
+        }
+
+        private static string Envelope(XElement body)
+        {
+            return new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "s", Soap), new XElement(Soap + "Body", body)).ToString(SaveOptions.DisableFormatting);
+        }
+
+        private object Invoke(Type contract, string operation, Func<string, string> argument)
+        {
+            MethodInfo method = Operations(contract).FirstOrDefault(m => String.Equals(m.Name, operation, StringComparison.OrdinalIgnoreCase));
             if (method == null)
             {
                 throw new InvalidOperationException("No such operation");
             }
             object[] args = method.GetParameters()
-                .Select(p => Convert.ChangeType(request.QueryString[p.Name], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+                .Select(p => Convert.ChangeType(argument(p.Name), p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
             object target = method.IsStatic ? null : Activator.CreateInstance(serviceType_);
-            object result = method.Invoke(target, args);
-            return result == null ? "" : Convert.ToString(result, CultureInfo.InvariantCulture);
+            return method.Invoke(target, args);
         }
 
         private static IEnumerable<MethodInfo> Operations(Type contract)
