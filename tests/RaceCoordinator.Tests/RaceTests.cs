@@ -66,7 +66,7 @@ namespace RaceCoordinator.Tests
         }
 
         // A two lane round robin of two drivers over two laps, set up as the race day setup starts one
-        private static Race NewRace(LapProtocol protocol)
+        internal static Race NewRace(ICommunicationProtocol protocol)
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);

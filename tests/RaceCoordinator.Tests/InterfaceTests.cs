@@ -1,0 +1,136 @@
+using System.Collections.Generic;
+using System.IO;
+using System.ServiceModel;
+using System.Text;
+using System.Threading;
+using System.Windows.Threading;
+using RaceCoordinator;
+using Xunit;
+
+namespace RaceCoordinator.Tests
+{
+    // Track interfaces joined to their boards: the Carrera's Carduino, the Arduino's lamps, LEDs and segment times, and the
+    // web-cam service's WCF calls; events run on the (stand-in) UI dispatcher
+    public class InterfaceTests
+    {
+        // A serial line: the test writes frames into it and reads the lines sent to it
+        private class FakeConnection : IConnection
+        {
+            public bool Opened, Disposed;
+            public readonly List<string> Sent = new List<string>();
+            public event DataReceivedEventHandler DataReceived_;
+            public bool Open() { return Opened = true; }
+            public void Start() { }
+            public void Stop() { }
+            public void Pause() { }
+            public bool SendData(byte[] data) { Sent.Add(Encoding.ASCII.GetString(data).TrimEnd('\n')); return true; }
+            public bool SendData(byte[] data, int length) { return SendData(data); }
+            public void Dispose() { Disposed = true; }
+
+            public void Receive(string frames)
+            {
+                byte[] data = Encoding.ASCII.GetBytes(frames);
+                DataReceived_(this, new DataReceivedEventArgs(data.Length, data));
+            }
+        }
+
+        [Fact]
+        public void CarreraWithCarduinoOpensBothPortsHandlesLinesFromEachAndSendsTheCarduinoTheStart()
+        {
+            FakeConnection unit = new FakeConnection();
+            FakeConnection carduino = new FakeConnection();
+            CarreraProtocol protocol = new CarreraProtocol(Dispatcher.CurrentDispatcher, new CarreraConfig("cu", "COM1", 1, "COM2"), 4, false, false, unit, carduino);
+            List<string> events = new List<string>();
+            protocol.EventCB_ += (o, e) =>
+            {
+                events.Add(e.type_ == (int)DataType.LAP ? "lap " + ((LapData)e.context_).id_ : "pit " + ((CarData)e.context_).lane_);
+                return 0.0;
+            };
+
+            Assert.True(protocol.Open());
+            unit.Receive("L1\nP");
+            carduino.Receive("P3\n");
+            unit.Receive("2\n");
+            protocol.SetRaceState(Race.RaceState.Starting, 2, null);
+            protocol.Dispose();
+            Dispatcher.CurrentDispatcher.RunQueued();
+
+            Assert.True(unit.Opened && carduino.Opened && unit.Disposed && carduino.Disposed);
+            Assert.Equal(new List<string> { "lap 1", "pit 3", "pit 2" }, events);
+            Assert.Equal(new List<string> { "R3" }, unit.Sent);
+            Assert.Equal(new List<string> { "R3,2" }, carduino.Sent);
+        }
+
+        // Lane 1's leader lamp on pin 7, a red/yellow and a green/yellow start lamp on pins 5 and 6, the heat leader LED first on
+        // string 0 in the leader's lane colour
+        [Fact]
+        public void ArduinoRaceLightsItsLampsOnStartLeaderChangeAndEndAndTimesItsSegments()
+        {
+            ArduinoConfig config = new ArduinoConfig("board");
+            config.digitalIds_[2] = ManageArduino.LAP_LANE_BASE;
+            config.digitalIds_[3] = ManageArduino.LAP_LANE_BASE + 1;
+            config.digitalIds_[4] = ManageArduino.SEGMENT_LANE_BASE;
+            config.digitalIds_[5] = ManageArduino.RED_YELLOW_LIGHT_BASE;
+            config.digitalIds_[6] = ManageArduino.GREEN_YELLOW_LIGHT_BASE;
+            config.digitalIds_[7] = ManageArduino.HEAT_LEADER_LIGHT_LANE_BASE;
+            config.ledStrings_[0] = new ArduinoConfig.LedString(0, new int[] { ManageArduino.LED_HEAT_LEADER }, 255, 0);
+            config.ledLaneColorOverrides_.AddRange(new string[] { "Red", "Blue" });
+            FakeConnection board = new FakeConnection();
+            ArduinoProtocol protocol = new ArduinoProtocol(Dispatcher.CurrentDispatcher, config, new LaneModel[2], false, false, board);
+            Race race = RaceTests.NewRace(protocol);
+
+            board.Sent.Clear();
+            race.Start(true);
+            Assert.Equal(new List<string> { "W1,5,0", "W1,6,1" }, board.Sent);
+
+            board.Sent.Clear();
+            Thread.Sleep(50);
+            board.Receive("I1,4,1\nI1,3,1\n");
+            Dispatcher.CurrentDispatcher.RunQueued();
+            Assert.InRange(race.GetDriverByLane(0).GetSegmentTimes()[0, 0, 0], 0.04, 5.0);
+            Assert.Equal(new List<string> { "W1,7,0", "C0,0,0,0,255" }, board.Sent);
+
+            board.Sent.Clear();
+            board.Receive("I1,2,1\nI1,2,1\n");
+            Dispatcher.CurrentDispatcher.RunQueued();
+            Assert.True(race.IsHeatOver);
+            Assert.Equal(new List<string> { "W1,7,1", "C0,0,255,0,0", "W1,5,1", "W1,6,0" }, board.Sent);
+        }
+
+        [ServiceContract(Name = "IPCService")]
+        public interface IWebcamService
+        {
+            [OperationContract]
+            void Lap(int lane);
+        }
+
+        // A web-cam program's BasicHttpBinding call of Lap on the service IPCConnection hosts for a track's web-cam interface
+        [Fact]
+        public void WebcamServiceCallOfLapReachesTheProtocolAsALap()
+        {
+            TrakmateProtocol protocol = new TrakmateProtocol(Path.GetTempPath(), Dispatcher.CurrentDispatcher, true, true, 1, -1, IPCConnection.Instance);
+            List<int> laps = new List<int>();
+            protocol.EventCB_ += (o, e) =>
+            {
+                if (e.type_ == (int)DataType.LAP)
+                {
+                    laps.Add(((LapData)e.context_).id_);
+                }
+                return 0.0;
+            };
+            Assert.True(protocol.Open());
+            try
+            {
+                ChannelFactory<IWebcamService> factory = new ChannelFactory<IWebcamService>(new BasicHttpBinding(), new EndpointAddress("http://localhost:8080/WebcamService"));
+                factory.CreateChannel().Lap(1);
+                factory.Close();
+            }
+            finally
+            {
+                protocol.Dispose();
+            }
+            Dispatcher.CurrentDispatcher.RunQueued();
+            Assert.Equal(new List<int> { 2 }, laps);
+        }
+    }
+}
