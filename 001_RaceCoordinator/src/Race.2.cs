@@ -43,6 +43,8 @@ namespace RaceCoordinator
         private Season season_;
         private double[] powerPenalties_;
         private List<PaceCarData> ghosts_;
+        private SafetyCar safetyCar_;
+        private double yellowTime_;
 
         private void Init(Database db, string startDir, List<ICommunicationProtocol> protocols)
         {
@@ -259,6 +261,12 @@ namespace RaceCoordinator
 
         public void Start(bool starting)
         {
+            // The countdown of a restart under the safety car ends its yellow
+            if (data_.state_ == RaceState.RacingYellow)
+            {
+                EndRacingYellow();
+                return;
+            }
             if (!(NotStarted || IsPaused || data_.state_ == RaceState.Starting || data_.state_ == RaceState.Restarting))
             {
                 return;
@@ -281,6 +289,16 @@ namespace RaceCoordinator
                             new PaceCarData(lane + 1, m.GhostCarType, m.GhostCarThrottlePCT, m.GhostCarLCAttemptTime, m.GhostCarLCPercent, m.GhostCarResetLC != 0));
                     }
                 }
+            }
+            // With a safety car type the heat's safety car follows the cars' segments from its start; a restart
+            // after a pause (its countdown a ready-set-go) lets a held procession race
+            if (starting || safetyCar_ == null)
+            {
+                safetyCar_ = Config.SafetyCar.CarType != SafetyCarConfig.SafetyCarType.Disabled ? new SafetyCar(HeatDrivers().ToArray()) : null;
+            }
+            else
+            {
+                safetyCar_.SetRacingYellow(Standings, false, SafetyCarConfig.SafetyCarType.ReadyGo);
             }
             foreach (ICommunicationProtocol c in comm_)
             {
@@ -314,11 +332,31 @@ namespace RaceCoordinator
             ChangeState(RaceState.Paused);
         }
 
+        // A yellow with a safety car: the heat races on in RacingYellow behind it, the procession in the order it had
+        private void RacingYellow()
+        {
+            safetyCar_.SetRacingYellow(Standings, true, Config.SafetyCar.CarType);
+            yellowTime_ = data_.raceTime_;
+            ChangeState(RaceState.RacingYellow);
+        }
+
+        // The restart: ReadyGo goes green at once, SectorGo and SFGo once the restart leader reaches the restart (or at a second call)
         public void EndRacingYellow()
         {
             if (data_.state_ == RaceState.RacingYellow)
             {
-                ChangeState(RaceState.Racing);
+                if (safetyCar_.IsWaitingForGo())
+                {
+                    safetyCar_.Go();
+                }
+                else
+                {
+                    safetyCar_.SetRacingYellow(Standings, false, Config.SafetyCar.CarType);
+                }
+                if (!safetyCar_.IsWaitingForGo())
+                {
+                    ChangeState(RaceState.Racing);
+                }
             }
         }
 
@@ -472,6 +510,61 @@ namespace RaceCoordinator
             if (tireWearManager_ != null)
             {
                 tireWearManager_.InPits(p, car.lane_ - 1, car.location_ >= CarLocation.PitBay, car.time_);
+            }
+            // Reports with a lane brain segment move the car under the safety car; under its yellow, after the black
+            // flag delay, a driver whose controller gives more than the yellow flag throttle is black flagged
+            if (safetyCar_ != null && car.segment_ >= 0 && IsDriver(d) && IsRacing)
+            {
+                SafetyCarLocation(d, car);
+                if (data_.state_ == RaceState.RacingYellow && Config.BlackFlagAutoControlRacingYellow && Config.BlackFlagYellowFlagThrottlePCT > 0.0 &&
+                    data_.raceTime_ - yellowTime_ >= Config.BlackFlagDelay && car.controllerThrottlePCT_ * 100.0 > Config.BlackFlagYellowFlagThrottlePCT)
+                {
+                    BlackFlag(p, Config.BlackFlagPenaltyType, Config.BlackFlagLapTolerance, Config.BlackFlagTime);
+                }
+            }
+        }
+
+        // The pits take a car out of the procession, a segment moves it; a car that passes under the yellow is out of order
+        // and black flagged once it stays so past the safety car's segment tolerance. The restart leader reaching the
+        // restart ends the yellow
+        private void SafetyCarLocation(DriverHeatData d, CarData car)
+        {
+            SafetyCarConfig sc = Config.SafetyCar;
+            bool wasOutOfOrder, newLocation;
+            int target;
+            List<DriverHeatData> passed, passedBy;
+            if (car.location_ >= CarLocation.PitRow)
+            {
+                safetyCar_.ExitProcession(d, false, sc.CarType);
+            }
+            else if (safetyCar_.SetDriverLocation(d, car.segment_, sc.CarType, out wasOutOfOrder, out newLocation, out target, out passed, out passedBy))
+            {
+                RaceParticpant p = d.Driver;
+                p.SafetyCarOrderTolerance = !safetyCar_.IsOutOfOrder(d) ? -1 : (p.SafetyCarOrderTolerance < 0 ? sc.SegmentTolerance : p.SafetyCarOrderTolerance - 1);
+                if (p.SafetyCarOrderTolerance == 0)
+                {
+                    BlackFlag(p, sc.BlackFlagType, sc.BlackFlagLapTolerance, sc.BlackFlagTime);
+                }
+            }
+            DriverHeatData leader = safetyCar_.GetRestartLeader();
+            if (safetyCar_.IsWaitingForGo() && leader != null && safetyCar_.CanPass(leader))
+            {
+                EndRacingYellow();
+            }
+        }
+
+        // A black flag (RaceConfig.BLACK_FLAG_*) to serve within tolerance laps, a timed stop of time seconds; one at a time
+        private void BlackFlag(RaceParticpant p, int type, int tolerance, double time)
+        {
+            if (type != RaceConfig.BLACK_FLAG_NONE && p.BlackFlagTolerance < 0)
+            {
+                LogMsg(5, "Black flag for " + p.Driver.Name);
+                p.BlackFlagOrigType = type;
+                p.BlackFlagType = type;
+                p.BlackFlagTolerance = tolerance;
+                p.BlackFlagTime = time;
+                p.BlackFlagMaxTime = time;
+                NotifyAllDriversChanged();
             }
         }
 
@@ -637,6 +730,11 @@ namespace RaceCoordinator
             }
             else
             {
+                // The season takes the race's points so far (it saves them at the race's end)
+                if (season_ != null)
+                {
+                    season_.UpdateCurrentDrivers(this, Config.Drivers, EventIndex, true);
+                }
                 ChangeState(RaceState.HeatOver);
                 if (Config.HeatOverSound != null)
                 {
@@ -854,6 +952,10 @@ namespace RaceCoordinator
         {
             if (GetDriverByLane(lane) != null)
             {
+                if (safetyCar_ != null)
+                {
+                    safetyCar_.ExitProcession(GetDriverByLane(lane), true, Config.SafetyCar.CarType);
+                }
                 double penalty = data_.cnl_.Deslot(lane, checkMultiple, callbutton);
                 if (penalty > 0.0)
                 {

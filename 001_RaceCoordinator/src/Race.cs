@@ -136,7 +136,11 @@ namespace RaceCoordinator
                 FinishStart(true);
                 return;
             }
-            ChangeState(starting ? RaceState.Starting : RaceState.Restarting);
+            // Under the safety car the countdown runs in RacingYellow, as the start manager reads it at its end
+            if (data_.state_ != RaceState.RacingYellow)
+            {
+                ChangeState(starting ? RaceState.Starting : RaceState.Restarting);
+            }
             startManager_ = new RaceStartManager(startWindow.Win, startWindow, Config, comm_,
                 starting ? Config.StartDelay : Config.RestartDelay,
                 starting ? Config.StartRandomDelay : Config.RestartRandomDelay, this, startDir_, starting);
@@ -157,17 +161,32 @@ namespace RaceCoordinator
             }
         }
 
-        // A call button (lane, -1 for the track's) stops a running heat; the race day's toggle also starts a stopped one
+        // A call button (lane, -1 for the track's) stops a running heat, or with a safety car puts it under its yellow;
+        // the race day's toggle also starts a stopped one, and under the safety car opens the restart countdown
         public void CallbuttonCB(int lane, bool toggle, double yellowFlagDelay)
         {
-            if (IsRacing)
+            if (data_.state_ == RaceState.RacingYellow)
+            {
+                if (toggle)
+                {
+                    ShowStartWindow();
+                }
+            }
+            else if (IsRacing)
             {
                 if (Config.YellowFlagSound != null)
                 {
                     Config.YellowFlagSound.Play(null, yellowFlagDelay, 0, "none");
                 }
                 Deslot(lane, true, true);
-                Pause(lane, !toggle);
+                if (safetyCar_ != null)
+                {
+                    RacingYellow();
+                }
+                else
+                {
+                    Pause(lane, !toggle);
+                }
             }
             else if (toggle && (IsPaused || NotStarted) && CanManualStart)
             {
@@ -271,18 +290,19 @@ namespace RaceCoordinator
                 }
                 RaceParticpant p = d.Driver;
                 int position = Standings.GetHeatPostionByDriver(d);
+                string state = safetyCar_ != null && safetyCar_.IsOutOfOrder(d) ? p.Driver.OutOfOrderStateImageURI : null;
                 LaneModel laneModel = Config.Track.Lanes[lane];
                 double total = p.NumLaps;
                 handlers_.NotifyDriverChanged(d, heat.Group, Standings.GetHeatValue(d, Config.ScoringMethod), total, p.TotalLapTime, p.TotalLapTime,
                     lane, 0.0, 0.0, position, laneModel, null, null, null, null, null,
                     null, null, 0.0, null, null, 0.0,
                     d.DeslotCount.ToString(), p.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, p.TireWearPct, p.TireWearRecoveryTime, noImages,
-                    0, 0.0, p.BlackFlagTolerance, null, p.BlackFlagMaxTime, noImages, null);
+                    0, p.BlackFlagTime, p.BlackFlagTolerance, Config.BlackFlagImage, p.BlackFlagMaxTime, noImages, state);
                 handlers_.NotifyDriverPositionChanged(d, heat.Group, Standings.GetHeatValue(d, Config.ScoringMethod), total, p.TotalLapTime, p.TotalLapTime,
                     lane, 0.0, 0.0, position, laneModel, null, null, null, null, null,
                     null, null, 0.0, null, null, 0.0,
                     d.DeslotCount.ToString(), p.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, p.TireWearPct, p.TireWearRecoveryTime, noImages,
-                    0, 0.0, p.BlackFlagTolerance, null, p.BlackFlagMaxTime, noImages, null);
+                    0, p.BlackFlagTime, p.BlackFlagTolerance, Config.BlackFlagImage, p.BlackFlagMaxTime, noImages, state);
             }
             handlers_.NotifyRaceStatsChanged(RecordLap?.Name, RecordLap?.Nickname, RecordLap?.Value ?? 0.0,
                 RecordScore?.Name, RecordScore?.Nickname, RecordScore?.Value ?? 0.0, BestLap?.Name, BestLap?.Nickname, BestLap?.Value ?? 0.0,
@@ -297,12 +317,46 @@ namespace RaceCoordinator
                     break;
                 }
                 // The overall place has no lane; its heat data is the driver's latest heat
-                handlers_.NotifyDriverOverallPositionChanged(o.Heats.Count > 0 ? o.Heats[o.Heats.Count - 1] : new DriverHeatData(o, 0), group, value, o.NumLaps, o.TotalLapTime, o.TotalLapTime,
+                handlers_.NotifyDriverOverallPositionChanged(LatestHeat(o), group, value, o.NumLaps, o.TotalLapTime, o.TotalLapTime,
                     -1, 0.0, 0.0, i, null, null, null, null, null, null,
                     null, null, 0.0, null, null, 0.0,
                     o.DeslotCount.ToString(), o.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, o.TireWearPct, o.TireWearRecoveryTime, noImages,
-                    0, 0.0, o.BlackFlagTolerance, null, o.BlackFlagMaxTime, noImages, null);
+                    0, o.BlackFlagTime, o.BlackFlagTolerance, Config.BlackFlagImage, o.BlackFlagMaxTime, noImages, null);
             }
+            // The standings of the heat's group
+            int heatGroup = Math.Max(heat.Group, 0);
+            for (int i = 0; Standings.GetDriverByOverallPosition(i, heatGroup) != null; i++)
+            {
+                RaceParticpant g = Standings.GetDriverByOverallPosition(i, heatGroup);
+                double time;
+                handlers_.NotifyDriverGroupPositionChanged(LatestHeat(g), heatGroup, Standings.GetOverallValueByPosition(i, heatGroup, Config.ScoringMethod, Config.OverallAccumulate, out time), g.NumLaps, g.TotalLapTime, g.TotalLapTime,
+                    -1, 0.0, 0.0, i, null, null, null, null, null, null,
+                    null, null, 0.0, null, null, 0.0,
+                    g.DeslotCount.ToString(), g.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, g.TireWearPct, g.TireWearRecoveryTime, noImages,
+                    0, g.BlackFlagTime, g.BlackFlagTolerance, Config.BlackFlagImage, g.BlackFlagMaxTime, noImages, null);
+            }
+            // The season's standings over its races, and the season points of this race's drivers by place
+            DriverModel m;
+            double points, dropped;
+            int races;
+            for (int i = 0; season_ != null && i < season_.NumDrivers; i++)
+            {
+                season_.GetInfoByPosition(i, out m, out points, out dropped, out races);
+                handlers_.NotifySeasonPositionChanged(season_.NumRaces, m.Name, m.Nickname, points, i);
+            }
+            for (int i = 0; season_ != null && season_.GetRaceScore(i, RaceDate, EventIndex, out m, out points); i++)
+            {
+                RaceParticpant s = Config.Drivers.Find(r => r.Driver.DriverId == m.DriverId);
+                if (s != null)
+                {
+                    handlers_.NotifyRaceSeasonPositionChanged(LatestHeat(s), heatGroup, points, s.NumLaps, s.TotalLapTime, s.TotalLapTime,
+                        -1, 0.0, 0.0, i, null, null, null, null, null, null,
+                        null, null, 0.0, null, null, 0.0,
+                        s.DeslotCount.ToString(), s.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, s.TireWearPct, s.TireWearRecoveryTime, noImages,
+                        0, s.BlackFlagTime, s.BlackFlagTolerance, Config.BlackFlagImage, s.BlackFlagMaxTime, noImages, null);
+                }
+            }
+            int sitOut = 0;
             if (HeatNumber + 1 < Config.Heats.Count)
             {
                 HeatModel next = Config.Heats[HeatNumber + 1];
@@ -310,7 +364,26 @@ namespace RaceCoordinator
                 {
                     handlers_.NotifyNextHeatDriverChanged(next.Drivers[lane] != null ? next.Drivers[lane].Driver : null, lane, Config.Track.Lanes[lane]);
                 }
+                // On deck: this heat's drivers who sit the next one out, in lane order with the lane they leave
+                for (int lane = 0; lane < heat.Drivers.Length; lane++)
+                {
+                    DriverHeatData d = heat.Drivers[lane];
+                    if (IsDriver(d) && !Array.Exists((DriverHeatData[])next.Drivers, n => n != null && n.Driver == d.Driver))
+                    {
+                        handlers_.NotifyOnDeckDriverChanged(d.Driver, sitOut++, Config.Track.Lanes[lane], lane);
+                    }
+                }
             }
+            for (; sitOut < heat.Drivers.Length; sitOut++)
+            {
+                handlers_.NotifyOnDeckDriverChanged(null, sitOut, null, -1);
+            }
+        }
+
+        // A driver's latest heat, which stands for the driver in the race wide standings
+        private static DriverHeatData LatestHeat(RaceParticpant p)
+        {
+            return p.Heats.Count > 0 ? p.Heats[p.Heats.Count - 1] : new DriverHeatData(p, 0);
         }
     }
 }
