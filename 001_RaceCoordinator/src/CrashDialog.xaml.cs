@@ -17,7 +17,7 @@ namespace RaceCoordinator {
 
     private void DropBoxFolderNavigate(object sender, RequestNavigateEventArgs e)
     {
-      Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
+      Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
       e.Handled = true;
     }
 

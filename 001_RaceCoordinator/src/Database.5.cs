@@ -66,6 +66,7 @@ namespace RaceCoordinator
             // The file name is fixed and path is expected without a trailing separator. For
             // example, path "X" gives "X\srms.db".
             string dbPath = path + "\\srms.db";
+            System.IO.Directory.CreateDirectory(path);
 
             // Opening the connection creates the database file when it is absent, so an empty file
             // is indistinguishable from a missing one here. The Drivers probe below makes that

@@ -188,7 +188,7 @@ namespace RaceCoordinator
             }
         }
 
-        public bool AddRaceStats(long raceId, string date, string statFile)
+        public bool AddRaceStats(long raceId, string date, string statFile, string eventName, string eventDate, string winner, string score)
         {
             try
             {
@@ -197,6 +197,10 @@ namespace RaceCoordinator
                 cmd.CommandText = "INSERT INTO RaceStatTable_" + raceId.ToString() + " (";
                 values += AddAddParameter(cmd, values, "Date", "", "@date", date);
                 values += AddAddParameter(cmd, values, "StatFile", ",", "@statFile", statFile);
+                values += AddAddParameter(cmd, values, "EventName", ",", "@eventName", eventName);
+                values += AddAddParameter(cmd, values, "EventDate", ",", "@eventDate", eventDate);
+                values += AddAddParameter(cmd, values, "Winner", ",", "@winner", winner);
+                values += AddAddParameter(cmd, values, "Score", ",", "@score", score);
                 cmd.CommandText += ") values (" + values + ");";
                 cmd.ExecuteNonQuery();
                 return true;

@@ -684,7 +684,13 @@ namespace RaceCoordinator
                 string statPath = App.GetDataFolder() + "/stats/" + StatFile;
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(statPath));
                 Save(statPath, false);
-                db_.AddRaceStats(Config.Id, RaceDate, StatFile);
+                // The stats row names the event (a single race's model has no event id), the winner and the score
+                int group;
+                double score;
+                RaceParticpant winner = Standings.GetFinalStandingsDriver(0, Config.ScoringMethod, Config.OverallAccumulate, Config.GroupMinAdvancing, Config.StepUp, out group, out score);
+                bool inEvent = EventModel != null && EventModel.Id != 0;
+                db_.AddRaceStats(Config.Id, RaceDate, StatFile, inEvent ? EventModel.Name : null, inEvent ? EventModel.Date : null,
+                    winner != null ? winner.Driver.Name : null, winner != null ? Math.Round(score, 3).ToString() : null);
             }
             if ((EventModel == null || EventIndex >= EventModel.NumRaces - 1) && System.IO.File.Exists(GetAutoSavePath(EventModel)))
             {

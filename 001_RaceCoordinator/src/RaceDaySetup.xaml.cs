@@ -2269,11 +2269,11 @@ namespace RaceCoordinator
         }
         private void ProgramDataCB(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start(App.GetDataFolder());
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(App.GetDataFolder()) { UseShellExecute = true });
         }
         private void InstallDirCB(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start(startDir_);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(startDir_) { UseShellExecute = true });
         }
 
         static public void DebugToZip()

@@ -49,7 +49,7 @@ namespace srms_logreader
         {
             // Uses the machine-wide application data folder and falls back to the working
             // directory when that path is empty. The same subfolder is appended in either case.
-            string meldetro = @"\Meldetro RMS";
+            string meldetro = @"\Scorpius RMS";
             string cwd = Directory.GetCurrentDirectory();
             string datadir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
