@@ -9,7 +9,7 @@ namespace RaceCoordinator.Tests
     // The Excel export of a race through the template the program ships (data/RaceStats.xlsx)
     public class ExportTests
     {
-        // The template's #Heat sheet becomes one sheet per heat: its number, then each driver's name and laps
+        // The template's #Heat sheet becomes one sheet per heat: its number, then each driver's name and laps in the heat's order
         [Fact]
         public void ExportOfAFinishedRaceWritesEachHeatsResults()
         {
@@ -27,10 +27,13 @@ namespace RaceCoordinator.Tests
                 {
                     ExcelWorksheet sheet = export.Workbook.Worksheets["Heat " + heat];
                     Assert.Equal(heat, Convert.ToInt32(sheet.Cells[1, 2].Value));
-                    Assert.Equal("Driver 1", sheet.Cells[4, 1].Value);
-                    Assert.Equal(2, Convert.ToInt32(sheet.Cells[4, 2].Value));
-                    Assert.Equal("Driver 2", sheet.Cells[5, 1].Value);
-                    Assert.Equal(1, Convert.ToInt32(sheet.Cells[5, 2].Value));
+                    // Each heat's drivers in the heat's own (lane) order beside their laps
+                    for (int lane = 0; lane < 2; lane++)
+                    {
+                        DriverHeatModel d = race.Config.Heats[heat - 1].Drivers[lane];
+                        Assert.Equal(d.Driver.Driver.Name, sheet.Cells[4 + lane, 1].Value);
+                        Assert.Equal(d.NumLaps, Convert.ToDouble(sheet.Cells[4 + lane, 2].Value));
+                    }
                 }
             }
         }
