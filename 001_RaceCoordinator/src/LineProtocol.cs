@@ -200,7 +200,7 @@ namespace RaceCoordinator
             lock (raceTimer_)
             {
                 time = raceTimer_[lane - 1].Time;
-                _ = segmentTimer_[lane - 1].Time;
+                _ = segmentTimer_[lane - 1].Time; // reading restarts it: a lap starts the lane's next segment
             }
             Post(new ProtocolEventArgs((int)DataType.LAP, time, new LapData(lane, CarLocation.Main, 0, null)));
         }

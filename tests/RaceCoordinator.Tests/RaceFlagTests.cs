@@ -10,47 +10,30 @@ namespace RaceCoordinator.Tests
     // The yellow flag with a safety car, black flags and the standings notifications, on races built and run as RaceTests does
     public class RaceFlagTests
     {
-        private static object NewProtocol()
-        {
-            return Activator.CreateInstance(typeof(RaceTests).GetNestedType("LapProtocol", BindingFlags.NonPublic));
-        }
-
-        private static Race NewRace(object protocol)
-        {
-            return (Race)typeof(RaceTests).GetMethod("NewRace", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { protocol });
-        }
-
-        // A car report as the digital interface sends it: the lane brain segment the car is at and its controller's throttle
-        private static void Car(object protocol, int lane, int segment, double throttle)
-        {
-            ProtocolEventHandler cb = (ProtocolEventHandler)protocol.GetType().GetField("EventCB_", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(protocol);
-            cb(protocol, new ProtocolEventArgs((int)DataType.CAR, 0.0, new CarData(lane + 1, CarLocation.Main, segment, CarLocation.Main, false, 0.0, throttle, throttle, null)));
-        }
-
         // With a safety car the yellow races on in RacingYellow: a car passing under it is out of order and black flagged
         // past the segment tolerance; the restart ends the yellow when the restart leader reaches its next segment
         [Fact]
         public void SafetyCarYellowHoldsTheProcessionUntilTheRestart()
         {
-            object protocol = NewProtocol();
-            Race race = NewRace(protocol);
+            RaceTests.LapProtocol protocol = new RaceTests.LapProtocol();
+            Race race = RaceTests.NewRace(protocol);
             SafetyCarConfig sc = race.Config.SafetyCar;
             sc.CarType = SafetyCarConfig.SafetyCarType.SectorGo;
             sc.BlackFlagType = RaceConfig.BLACK_FLAG_DRIVE_THROUGH_;
             sc.BlackFlagLapTolerance = 3;
             race.Start(true);
-            Car(protocol, 0, 2, 0.5);
-            Car(protocol, 1, 1, 0.5);
+            protocol.Car(0, 2, 0.5);
+            protocol.Car(1, 1, 0.5);
 
             race.CallbuttonCB(-1, true, 0.0);
             Assert.Equal(Race.RaceState.RacingYellow, race.CurrentRaceState);
-            Car(protocol, 1, 3, 0.5);
+            protocol.Car(1, 3, 0.5);
             Assert.Equal(3, race.GetDriverByLane(1).Driver.BlackFlagTolerance);
             Assert.Equal(-1, race.GetDriverByLane(0).Driver.BlackFlagTolerance);
 
             race.EndRacingYellow();
             Assert.Equal(Race.RaceState.RacingYellow, race.CurrentRaceState);
-            Car(protocol, 0, 4, 0.5);
+            protocol.Car(0, 4, 0.5);
             Assert.Equal(Race.RaceState.Racing, race.CurrentRaceState);
         }
 
@@ -58,8 +41,8 @@ namespace RaceCoordinator.Tests
         [Fact]
         public void ThrottlePastTheYellowFlagLimitIsBlackFlagged()
         {
-            object protocol = NewProtocol();
-            Race race = NewRace(protocol);
+            RaceTests.LapProtocol protocol = new RaceTests.LapProtocol();
+            Race race = RaceTests.NewRace(protocol);
             race.Config.SafetyCar.CarType = SafetyCarConfig.SafetyCarType.ReadyGo;
             race.Config.BlackFlagAutoControlRacingYellow = true;
             race.Config.BlackFlagYellowFlagThrottlePCT = 50.0;
@@ -69,11 +52,11 @@ namespace RaceCoordinator.Tests
             List<DriverChangedEventArgs> told = new List<DriverChangedEventArgs>();
             race.handlers_.DriverChanged_ += (o, e) => told.Add(e);
             race.Start(true);
-            Car(protocol, 0, 1, 0.9);
+            protocol.Car(0, 1, 0.9);
 
             race.CallbuttonCB(-1, false, 0.0);
-            Car(protocol, 0, 2, 0.4);
-            Car(protocol, 1, 2, 0.6);
+            protocol.Car(0, 2, 0.4);
+            protocol.Car(1, 2, 0.6);
             DriverChangedEventArgs flagged = told.FindLast(e => e.laneNumber_ == 1);
             Assert.Equal(2, flagged.blackFlagTolerance_);
             Assert.Equal(5.0, flagged.blackFlagPenalty_);
@@ -94,15 +77,15 @@ namespace RaceCoordinator.Tests
             Season season = Season.GetSeason(db, dir, id, false);
             season.SetRaceScores("old.json", "2024-01-01", 0, new List<DriverModel> { new DriverModel("", 2, "Driver 2") }, new List<double> { 10.0 }, true);
 
-            object protocol = NewProtocol();
-            Race race = NewRace(protocol);
+            RaceTests.LapProtocol protocol = new RaceTests.LapProtocol();
+            Race race = RaceTests.NewRace(protocol);
             race.Config.SeasonBonusLedOverallLaps = 3;
             typeof(Race).GetField("season_", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(race, season);
             SeasonDriverChangedEventArgs[] told = new SeasonDriverChangedEventArgs[2];
             race.handlers_.DriverSeasonLeaderChanged_ += (o, e) => told[e.position_] = e;
             DriverChangedEventArgs raceFirst = null;
             race.handlers_.DriverSeasonRaceLeaderChanged_ += (o, e) => raceFirst = e.position_ == 0 ? e : raceFirst;
-            typeof(RaceTests).GetMethod("RunHeat", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { race, protocol });
+            RaceTests.RunHeat(race, protocol);
 
             DriverModel driver;
             double total, dropped;

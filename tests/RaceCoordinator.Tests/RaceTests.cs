@@ -63,6 +63,12 @@ namespace RaceCoordinator.Tests
             {
                 EventCB_(this, new ProtocolEventArgs((int)DataType.DESLOT, 0.0, new DeslotData(lane + 1)));
             }
+
+            // A car report as the digital interface sends it: the lane brain segment the car is at and its controller's throttle
+            public void Car(int lane, int segment, double throttle)
+            {
+                EventCB_(this, new ProtocolEventArgs((int)DataType.CAR, 0.0, new CarData(lane + 1, CarLocation.Main, segment, CarLocation.Main, false, 0.0, throttle, throttle, null)));
+            }
         }
 
         // A two lane round robin of two drivers over two laps, set up as the race day setup starts one
