@@ -45,6 +45,12 @@ namespace RaceCoordinator
         private List<PaceCarData> ghosts_;
         private SafetyCar safetyCar_;
         private double yellowTime_;
+        private HashSet<DriverHeatData> falseStarts_ = new HashSet<DriverHeatData>();
+        private int[,] lapPerf_;
+
+        // The names Standings_v2 reads the tiebreakers by (GIDRaceTiebreaker: none, average, median, fastest lap)
+        private static readonly string[] HEAT_TIEBREAKERS = { null, "AvgLapTime", "MedianLapTime", "BestHeatLapTime" };
+        private static readonly string[] OVERALL_TIEBREAKERS = { null, "AvgLapTime", "MedianLapTime", "BestLapTime" };
 
         private void Init(Database db, string startDir, List<ICommunicationProtocol> protocols)
         {
@@ -66,6 +72,7 @@ namespace RaceCoordinator
             }
             Standings.SetCnL(Config.CnL, data_.cnl_);
             powerPenalties_ = new double[Config.Track.Lanes.Length];
+            lapPerf_ = new int[Config.Track.Lanes.Length, 3];
             if (Config.TireWear != null && Config.TireWear.IsEnabled)
             {
                 tireWearManager_ = new TireWearManager(Config.TireWear, comm_, Config.Track.Lanes.Length);
@@ -167,7 +174,15 @@ namespace RaceCoordinator
             Standings.BeginRace(GetSteps(), Config.OverallScore ? Config.OverallScoreList : null, Config.OverallScoreLapBonus, Config.OverallScoreLaneLapBonus,
                 Config.OverallOneBonusPer, Config.OverallScoreHeatLapBonus, Config.BonusMostOverallLed, Config.BonusLedOverallLaps,
                 Config.BonusMostHeatLed, Config.BonusLedHeatLaps, Config.OverallLapCarryOverPCT, Config.DropHeats,
-                Config.ScoringMethod, Config.OverallAccumulate, false);
+                Config.ScoringMethod, Config.OverallAccumulate, true);
+            if (Config.HeatTiebreaker > 0)
+            {
+                Standings.SetHeatTieBreaker(HEAT_TIEBREAKERS[Config.HeatTiebreaker]);
+            }
+            if (Config.OverallTiebreaker > 0)
+            {
+                Standings.SetOverallTieBreaker(OVERALL_TIEBREAKERS[Config.OverallTiebreaker], HEAT_TIEBREAKERS[Config.OverallTiebreaker]);
+            }
             data_.bestLaneLaps_ = new List<RaceOveralRecordHolder>();
             for (int lane = 0; lane < Config.Track.Lanes.Length; lane++)
             {
@@ -226,6 +241,7 @@ namespace RaceCoordinator
                 {
                     tireWearManager_.SetDriver(p, Array.IndexOf((DriverHeatData[])Heat.Drivers, d));
                 }
+                SendThrottle(Array.IndexOf((DriverHeatData[])Heat.Drivers, d), p);
                 p.SaveBest();
             }
             data_.cnl_.StartHeat(Heat.Drivers);
@@ -271,6 +287,7 @@ namespace RaceCoordinator
             {
                 return;
             }
+            falseStarts_.Clear();
             List<LocationData> locations = new List<LocationData>();
             foreach (DriverHeatData d in Heat.Drivers)
             {
@@ -402,13 +419,37 @@ namespace RaceCoordinator
                         Deslot(lane, false, false);
                     }
                 }
+                // A timed stop's black flag counts down while the car stays in the pit bay
+                bool serving = false;
+                foreach (DriverHeatData d in HeatDrivers())
+                {
+                    RaceParticpant p = d.Driver;
+                    if (p.BlackFlagTolerance > 0 && p.BlackFlagType == RaceConfig.BLACK_FLAG_TIMED_STOP_ && p.BlackFlagCanPit &&
+                        p.LastLocation != null && p.LastLocation.location_ >= CarLocation.PitBay)
+                    {
+                        serving = true;
+                        if ((p.BlackFlagTime -= dt) <= 0.0)
+                        {
+                            ServeBlackFlag(p);
+                        }
+                    }
+                }
+                if (serving)
+                {
+                    NotifyAllDriversChanged();
+                }
+                // Without AllowFinish a timed heat ends at its time, or with a drift time once that has passed too
                 if (Config.MaxTime > 0 && data_.raceTime_ >= Config.MaxTime && !data_.timeUp_)
                 {
                     data_.timeUp_ = true;
-                    if (!Config.AllowFinish || data_.finished_ >= HeatDrivers().Count)
+                    if ((!Config.AllowFinish && Config.DriftTime <= 0.0) || data_.finished_ >= HeatDrivers().Count)
                     {
                         EndHeat();
                     }
+                }
+                else if (data_.timeUp_ && !Config.AllowFinish && data_.raceTime_ >= Config.MaxTime + Config.DriftTime)
+                {
+                    EndHeat();
                 }
             }
             else if (NotStarted || IsHeatOver)
@@ -500,7 +541,33 @@ namespace RaceCoordinator
                 return;
             }
             RaceParticpant p = d.Driver;
+            CarLocation was = p.LastLocation != null ? p.LastLocation.location_ : CarLocation.Main;
             p.LastLocation = new LocationData(car.location_, car.context_);
+            // More throttle than FalseStartThrottlePCT during the countdown is a false start
+            if ((data_.state_ == RaceState.Starting || data_.state_ == RaceState.Restarting) && IsDriver(d) && Config.FalseStartThrottlePCT > 0.0 &&
+                car.controllerThrottlePCT_ * 100.0 > Config.FalseStartThrottlePCT && falseStarts_.Add(d))
+            {
+                FalseStart(d, car.lane_ - 1, car.time_);
+            }
+            // A black flag is served in the pits the car enters after it: a drive-through in the pit lane, a stop-and-go in
+            // the pit bay, a timed stop by staying in the bay (Tick counts it down; leaving early starts it over)
+            if (p.BlackFlagTolerance > 0 && IsRacing)
+            {
+                if (car.location_ < CarLocation.PitRow)
+                {
+                    p.BlackFlagCanPit = true;
+                    p.BlackFlagTime = p.BlackFlagMaxTime;
+                }
+                else if (p.BlackFlagCanPit && (p.BlackFlagType == RaceConfig.BLACK_FLAG_DRIVE_THROUGH_ ||
+                         (p.BlackFlagType == RaceConfig.BLACK_FLAG_STOP_AND_GO_ && car.location_ >= CarLocation.PitBay)))
+                {
+                    ServeBlackFlag(p);
+                }
+            }
+            if (was != car.location_)
+            {
+                SendThrottle(car.lane_ - 1, p);
+            }
             if (car.location_ >= CarLocation.PitBay && fuelManager_ != null && IsRacing)
             {
                 p.Fuel = Math.Min(fuelManager_.GetCapcity(), p.Fuel + fuelManager_.GetRefuelAmount(car.time_));
@@ -564,7 +631,53 @@ namespace RaceCoordinator
                 p.BlackFlagTolerance = tolerance;
                 p.BlackFlagTime = time;
                 p.BlackFlagMaxTime = time;
+                // A car flagged in the pits comes round to serve it
+                p.BlackFlagCanPit = p.LastLocation == null || p.LastLocation.location_ < CarLocation.PitRow;
+                p.BlackFlagPenaltyTotal++;
+                PlayLapCallout(p.Driver, time, Array.FindIndex((DriverHeatData[])Heat.Drivers, o => o != null && o.Driver == p), p.Driver.StopAndGoPenaltySound);
                 NotifyAllDriversChanged();
+            }
+        }
+
+        private void ServeBlackFlag(RaceParticpant p)
+        {
+            LogMsg(5, "Black flag served by " + p.Driver.Name);
+            p.BlackFlagType = RaceConfig.BLACK_FLAG_NONE;
+            p.BlackFlagTolerance = -1;
+            p.BlackFlagTime = 0.0;
+            SendThrottle(Array.FindIndex((DriverHeatData[])Heat.Drivers, o => o != null && o.Driver == p), p);
+            NotifyAllDriversChanged();
+        }
+
+        // The throttle a car may use, told to the interfaces as a fraction: PitThrottlePCT in the pits (none set: full),
+        // BlackFlagPitThrottlePCT there while the car serves a black flag, FuelOofThrottlePCT out of fuel
+        private void SendThrottle(int lane, RaceParticpant p)
+        {
+            double pct = 100.0;
+            if (p.LastLocation != null && p.LastLocation.location_ >= CarLocation.PitRow)
+            {
+                pct = p.BlackFlagTolerance > 0 && p.BlackFlagCanPit ? Config.BlackFlagPitThrottlePCT : (Config.PitThrottlePCT > 0.0 ? Config.PitThrottlePCT : 100.0);
+            }
+            else if (fuelManager_ != null && p.Fuel <= 0.0)
+            {
+                pct = Config.FuelOofThrottlePCT;
+            }
+            foreach (ICommunicationProtocol c in comm_)
+            {
+                c.SetThrottlePCT(lane + 1, pct / 100.0);
+            }
+        }
+
+        // A false start takes the false start's laps and time and gives its black flag; with FalseStartRestart the countdown begins again
+        private void FalseStart(DriverHeatData d, int lane, double time)
+        {
+            d.PenaltyLaps += Config.FalseStartPenalty;
+            d.PenaltyTime += Config.FalseStartTimePenalty;
+            PlayLapCallout(d.Driver.Driver, time, lane, d.Driver.Driver.FalseStartSound);
+            BlackFlag(d.Driver, Config.BlackFlagFalseStartPenaltyType, Config.BlackFlagFalseStartLapTolerance, Config.BlackFlagFalseStartTime);
+            if (Config.FalseStartRestart)
+            {
+                RestartCountdown();
             }
         }
 
@@ -580,12 +693,13 @@ namespace RaceCoordinator
         public double LapCompleted(int lane, double time)
         {
             DriverHeatData d = GetDriverByLane(lane);
-            // A crossing during a hot start's countdown jumped the start: the driver takes the false start's laps and time
+            // A crossing during a hot start's countdown jumped the start
             if (IsDriver(d) && Config.HotStart && (data_.state_ == RaceState.Starting || data_.state_ == RaceState.Restarting))
             {
-                d.PenaltyLaps += Config.FalseStartPenalty;
-                d.PenaltyTime += Config.FalseStartTimePenalty;
-                PlayLapCallout(d.Driver.Driver, time, lane, d.Driver.Driver.FalseStartSound);
+                if (falseStarts_.Add(d))
+                {
+                    FalseStart(d, lane, time);
+                }
                 return 0.0;
             }
             if (!IsDriver(d) || !IsRacing || Heat.Standings.Contains(d))
@@ -605,6 +719,15 @@ namespace RaceCoordinator
                 return 0.0;
             }
             data_.cnl_.HandleLap(lane);
+            // The lap against the driver's best, the heat's best and the track record: 1 faster, 0 even, -1 slower
+            double heatBestTime = 0.0;
+            foreach (DriverHeatData o in HeatDrivers())
+            {
+                heatBestTime = o.BestHeatLapTime > 0.0 && (heatBestTime <= 0.0 || o.BestHeatLapTime < heatBestTime) ? o.BestHeatLapTime : heatBestTime;
+            }
+            lapPerf_[lane, 0] = Perf(p.BestLapTime, time);
+            lapPerf_[lane, 1] = Perf(heatBestTime, time);
+            lapPerf_[lane, 2] = Perf(RecordLap != null ? RecordLap.Value : 0.0, time);
             bool heatBest = HeatDrivers().TrueForAll(o => o.BestHeatLapTime <= 0.0 || time < o.BestHeatLapTime);
             if (heatBest)
             {
@@ -613,6 +736,21 @@ namespace RaceCoordinator
             bool personalHeatBest = d.BestHeatLapTime <= 0.0 || time < d.BestHeatLapTime;
             d.AddLap(time);
             p.AddLap(time);
+            // A lap crossed in the drift time after a timed heat's end is a drift lap; adjusted, it counts the part driven before the end
+            if (data_.timeUp_ && !Config.AllowFinish)
+            {
+                d.DriftLaps[d.RawNumLaps - 1] = true;
+                if (Config.AdjustDriftLap)
+                {
+                    d.LapAdjustment -= Math.Min(1.0, (data_.raceTime_ - Config.MaxTime) / time);
+                }
+            }
+            // Each lap with a black flag unserved takes one off its tolerance; at 0 the car is disqualified
+            if (p.BlackFlagTolerance > 0 && --p.BlackFlagTolerance == 0)
+            {
+                d.PenaltyLaps += Config.BlackFlagDQLapPenalty;
+                d.PenaltyTime += Config.BlackFlagDQTimePenalty;
+            }
             bool personalBest = p.BestLapTime <= 0.0 || time < p.BestLapTime;
             if (personalBest)
             {
@@ -643,6 +781,10 @@ namespace RaceCoordinator
             {
                 p.Fuel = Math.Max(0.0, p.Fuel - fuelManager_.GetUsage(time, 1.0));
                 SendFuel(lane, p, false);
+                if (p.Fuel <= 0.0)
+                {
+                    SendThrottle(lane, p);
+                }
             }
             DriverHeatData heatLeader = Standings.GetDriverByHeatPosition(0);
             RaceParticpant raceLeader = Standings.GetDriverByOverallPosition(0, Math.Max(Heat.Group, 0));
@@ -659,10 +801,11 @@ namespace RaceCoordinator
                 d.LapsLed++;
                 p.LapsLed++;
             }
-            // The heat leader's lane goes to the track interfaces after every lap (a lamp shows it when it changes)
+            // The heat leader's lane goes to the track interfaces after every lap (a lamp shows it when it changes), and the lap's performance
             foreach (ICommunicationProtocol c in comm_)
             {
                 c.SetRaceLeader(Array.IndexOf<DriverHeatData>(Heat.Drivers, Standings.GetDriverByHeatPosition(0)));
+                c.SetLapPerformance(lane + 1, lapPerf_[lane, 2], lapPerf_[lane, 1], lapPerf_[lane, 0], raceBest, heatBest);
             }
             d.GapLeader = TimeBehind(d, Standings.GetDriverByHeatPosition(0));
             d.GapPosition = TimeBehind(d, Standings.GetDriverByHeatPosition(Standings.GetHeatPostionByDriver(d) - 1));
@@ -683,7 +826,8 @@ namespace RaceCoordinator
             }
             NotifyAllDriversChanged();
             NotifyRaceLapsChanged();
-            if (data_.finished_ >= HeatDrivers().Count || (finished && !Config.AllowFinish))
+            NotifyRaceStateChanged();
+            if (data_.finished_ >= HeatDrivers().Count || (finished && !Config.AllowFinish && !data_.timeUp_))
             {
                 EndHeat();
             }
@@ -699,6 +843,11 @@ namespace RaceCoordinator
             {
                 callout.Play(driver, time, lane + 1, "none");
             }
+        }
+
+        private static int Perf(double best, double time)
+        {
+            return best <= 0.0 ? 1 : Math.Sign(best - time);
         }
 
         // Heat time behind a driver ahead, from when that driver crossed the same lap; 0 (shown "--") for none
@@ -1115,9 +1264,20 @@ namespace RaceCoordinator
         public void NotifyRaceStateChanged()
         {
             string image = Config.RedFlagImage;
+            DriverHeatData leader = Standings.GetDriverByHeatPosition(0);
             if (IsRacing)
             {
                 image = data_.state_ == RaceState.RacingYellow ? Config.YellowFlagImage : Config.GreenFlagImage;
+                // The heat leader on the last lap of a lap heat
+                if (data_.state_ == RaceState.Racing && Config.MaxLaps > 0 && leader != null && leader.NumLaps >= Config.MaxLaps - 1)
+                {
+                    image = Config.WhiteFlagImage;
+                }
+            }
+            // A heat after the first counting down to its automatic start
+            else if (NotStarted && data_.heatNumber_ > 0 && Config.HeatAutoStartTime > 0)
+            {
+                image = Config.AutoRestartFlagImage;
             }
             else if (IsRaceOver || IsHeatOver)
             {

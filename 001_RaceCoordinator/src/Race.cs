@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
@@ -43,6 +44,10 @@ namespace RaceCoordinator
         private TCPServer tcpServer_;
         private DispatcherTimer timer_;
         private RaceStartManager startManager_;
+        private GenericWindow startWindow_;
+        private List<BitmapFrame> fuelFrames_;
+        private List<BitmapFrame> tireWearFrames_;
+        private List<BitmapFrame> blackFlagFrames_;
 
         public Race(Window window, WindowPlacementManager placementManager, TCPServer tcpServer, RaceEventModel model, long seasonId,
                     RaceConfig config, Standings_v2 standings, List<ICommunicationProtocol> protocols, string startDir, Database db, bool quickRace)
@@ -130,6 +135,7 @@ namespace RaceCoordinator
             bool starting = NotStarted;
             string xaml = starting ? Config.RaceStartXAML : Config.RestartXAML;
             GenericWindow startWindow = new GenericWindow();
+            startWindow_ = startWindow;
             if (xaml == null || !startWindow.Load(startDir_, xaml))
             {
                 Start(starting);
@@ -141,6 +147,10 @@ namespace RaceCoordinator
             {
                 ChangeState(starting ? RaceState.Starting : RaceState.Restarting);
             }
+            if (Config.StartCurrent)
+            {
+                powerManager_.Master(true);
+            }
             startManager_ = new RaceStartManager(startWindow.Win, startWindow, Config, comm_,
                 starting ? Config.StartDelay : Config.RestartDelay,
                 starting ? Config.StartRandomDelay : Config.RestartRandomDelay, this, startDir_, starting);
@@ -150,6 +160,16 @@ namespace RaceCoordinator
             }
             startWindow.Win.Owner = window_;
             startWindow.Show();
+        }
+
+        // A false start with FalseStartRestart: the countdown closes and opens again
+        private void RestartCountdown()
+        {
+            if (startManager_ != null && !startManager_.IsClosed)
+            {
+                startWindow_.Win.Close();
+                ShowStartWindow();
+            }
         }
 
         // The countdown window closed: without a start the heat goes back to waiting
@@ -275,7 +295,13 @@ namespace RaceCoordinator
             {
                 return;
             }
-            List<BitmapFrame> noImages = new List<BitmapFrame>();
+            // The indicator frames are loaded once a race
+            if (fuelFrames_ == null)
+            {
+                fuelFrames_ = LoadFrames(Config.FuelIndicatorPrefixURI);
+                tireWearFrames_ = LoadFrames(Config.TireWear != null ? Config.TireWear.IndicatorPrefixURI : null);
+                blackFlagFrames_ = LoadFrames(Config.BlackFlagIndicatorPrefixURI);
+            }
             DriverHeatData fastest = null;
             for (int lane = 0; lane < heat.Drivers.Length; lane++)
             {
@@ -292,17 +318,22 @@ namespace RaceCoordinator
                 int position = Standings.GetHeatPostionByDriver(d);
                 string state = safetyCar_ != null && safetyCar_.IsOutOfOrder(d) ? p.Driver.OutOfOrderStateImageURI : null;
                 LaneModel laneModel = Config.Track.Lanes[lane];
+                bool lapped = d.RawNumLaps > 0;
+                string perfSelf = lapped ? PerfImage(lapPerf_[lane, 0], Config.PerfSelfUpURI, Config.PerfSelfEvenURI, Config.PerfSelfDownURI) : null;
+                string perfHeat = lapped ? PerfImage(lapPerf_[lane, 1], Config.PerfHeatUpURI, Config.PerfHeatEvenURI, Config.PerfHeatDownURI) : null;
+                string perfTrack = lapped ? PerfImage(lapPerf_[lane, 2], Config.PerfTrackUpURI, Config.PerfTrackEvenURI, Config.PerfTrackDownURI) : null;
+                string drift = lapped && d.DriftLaps[d.RawNumLaps - 1] ? Config.DriftLapURI : null;
                 double total = p.NumLaps;
                 handlers_.NotifyDriverChanged(d, heat.Group, Standings.GetHeatValue(d, Config.ScoringMethod), total, p.TotalLapTime, p.TotalLapTime,
-                    lane, 0.0, 0.0, position, laneModel, null, null, null, null, null,
+                    lane, 0.0, 0.0, position, laneModel, null, perfSelf, perfHeat, perfTrack, drift,
                     null, null, 0.0, null, null, 0.0,
-                    d.DeslotCount.ToString(), p.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, p.TireWearPct, p.TireWearRecoveryTime, noImages,
-                    0, p.BlackFlagTime, p.BlackFlagTolerance, Config.BlackFlagImage, p.BlackFlagMaxTime, noImages, state);
+                    d.DeslotCount.ToString(), p.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, fuelFrames_, p.TireWearPct, p.TireWearRecoveryTime, tireWearFrames_,
+                    p.BlackFlagPenaltyTotal, p.BlackFlagTime, p.BlackFlagTolerance, Config.BlackFlagImage, p.BlackFlagMaxTime, blackFlagFrames_, state);
                 handlers_.NotifyDriverPositionChanged(d, heat.Group, Standings.GetHeatValue(d, Config.ScoringMethod), total, p.TotalLapTime, p.TotalLapTime,
-                    lane, 0.0, 0.0, position, laneModel, null, null, null, null, null,
+                    lane, 0.0, 0.0, position, laneModel, null, perfSelf, perfHeat, perfTrack, drift,
                     null, null, 0.0, null, null, 0.0,
-                    d.DeslotCount.ToString(), p.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, p.TireWearPct, p.TireWearRecoveryTime, noImages,
-                    0, p.BlackFlagTime, p.BlackFlagTolerance, Config.BlackFlagImage, p.BlackFlagMaxTime, noImages, state);
+                    d.DeslotCount.ToString(), p.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, fuelFrames_, p.TireWearPct, p.TireWearRecoveryTime, tireWearFrames_,
+                    p.BlackFlagPenaltyTotal, p.BlackFlagTime, p.BlackFlagTolerance, Config.BlackFlagImage, p.BlackFlagMaxTime, blackFlagFrames_, state);
             }
             handlers_.NotifyRaceStatsChanged(RecordLap?.Name, RecordLap?.Nickname, RecordLap?.Value ?? 0.0,
                 RecordScore?.Name, RecordScore?.Nickname, RecordScore?.Value ?? 0.0, BestLap?.Name, BestLap?.Nickname, BestLap?.Value ?? 0.0,
@@ -320,8 +351,8 @@ namespace RaceCoordinator
                 handlers_.NotifyDriverOverallPositionChanged(LatestHeat(o), group, value, o.NumLaps, o.TotalLapTime, o.TotalLapTime,
                     -1, 0.0, 0.0, i, null, null, null, null, null, null,
                     null, null, 0.0, null, null, 0.0,
-                    o.DeslotCount.ToString(), o.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, o.TireWearPct, o.TireWearRecoveryTime, noImages,
-                    0, o.BlackFlagTime, o.BlackFlagTolerance, Config.BlackFlagImage, o.BlackFlagMaxTime, noImages, null);
+                    o.DeslotCount.ToString(), o.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, fuelFrames_, o.TireWearPct, o.TireWearRecoveryTime, tireWearFrames_,
+                    o.BlackFlagPenaltyTotal, o.BlackFlagTime, o.BlackFlagTolerance, Config.BlackFlagImage, o.BlackFlagMaxTime, blackFlagFrames_, null);
             }
             // The standings of the heat's group
             int heatGroup = Math.Max(heat.Group, 0);
@@ -332,8 +363,8 @@ namespace RaceCoordinator
                 handlers_.NotifyDriverGroupPositionChanged(LatestHeat(g), heatGroup, Standings.GetOverallValueByPosition(i, heatGroup, Config.ScoringMethod, Config.OverallAccumulate, out time), g.NumLaps, g.TotalLapTime, g.TotalLapTime,
                     -1, 0.0, 0.0, i, null, null, null, null, null, null,
                     null, null, 0.0, null, null, 0.0,
-                    g.DeslotCount.ToString(), g.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, g.TireWearPct, g.TireWearRecoveryTime, noImages,
-                    0, g.BlackFlagTime, g.BlackFlagTolerance, Config.BlackFlagImage, g.BlackFlagMaxTime, noImages, null);
+                    g.DeslotCount.ToString(), g.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, fuelFrames_, g.TireWearPct, g.TireWearRecoveryTime, tireWearFrames_,
+                    g.BlackFlagPenaltyTotal, g.BlackFlagTime, g.BlackFlagTolerance, Config.BlackFlagImage, g.BlackFlagMaxTime, blackFlagFrames_, null);
             }
             // The season's standings over its races, and the season points of this race's drivers by place
             DriverModel m;
@@ -352,8 +383,8 @@ namespace RaceCoordinator
                     handlers_.NotifyRaceSeasonPositionChanged(LatestHeat(s), heatGroup, points, s.NumLaps, s.TotalLapTime, s.TotalLapTime,
                         -1, 0.0, 0.0, i, null, null, null, null, null, null,
                         null, null, 0.0, null, null, 0.0,
-                        s.DeslotCount.ToString(), s.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, noImages, s.TireWearPct, s.TireWearRecoveryTime, noImages,
-                        0, s.BlackFlagTime, s.BlackFlagTolerance, Config.BlackFlagImage, s.BlackFlagMaxTime, noImages, null);
+                        s.DeslotCount.ToString(), s.Fuel, fuelManager_ != null ? fuelManager_.GetCapcity() : 0.0, fuelFrames_, s.TireWearPct, s.TireWearRecoveryTime, tireWearFrames_,
+                        s.BlackFlagPenaltyTotal, s.BlackFlagTime, s.BlackFlagTolerance, Config.BlackFlagImage, s.BlackFlagMaxTime, blackFlagFrames_, null);
                 }
             }
             int sitOut = 0;
@@ -378,6 +409,22 @@ namespace RaceCoordinator
             {
                 handlers_.NotifyOnDeckDriverChanged(null, sitOut, null, -1);
             }
+        }
+
+        private static string PerfImage(int perf, string up, string even, string down)
+        {
+            return perf > 0 ? up : (perf < 0 ? down : even);
+        }
+
+        // An indicator's frames: prefix + 0, 1, ... .png while the file exists (from the start folder)
+        private List<BitmapFrame> LoadFrames(string prefix)
+        {
+            List<BitmapFrame> frames = new List<BitmapFrame>();
+            for (int i = 0; !string.IsNullOrEmpty(prefix) && File.Exists(Path.Combine(startDir_, prefix + i + ".png")); i++)
+            {
+                frames.Add(BitmapFrame.Create(new Uri(Path.GetFullPath(Path.Combine(startDir_, prefix + i + ".png")))));
+            }
+            return frames;
         }
 
         // A driver's latest heat, which stands for the driver in the race wide standings

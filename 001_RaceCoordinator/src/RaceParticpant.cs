@@ -29,6 +29,7 @@ namespace RaceCoordinator
         private int blackFlagType_;
         private int blackFlagTolerance_;
         private bool blackFlagCanPit_;
+        private int blackFlagPenaltyTotal_;
         private int safetyCarSegmentTolerance_;
 
         private int savedDeslotCount_;
@@ -295,6 +296,13 @@ namespace RaceCoordinator
         {
             get { return blackFlagTolerance_; }
             set { blackFlagTolerance_ = value; }
+        }
+
+        // The black flags the driver has had in the race
+        public int BlackFlagPenaltyTotal
+        {
+            get { return blackFlagPenaltyTotal_; }
+            set { blackFlagPenaltyTotal_ = value; }
         }
 
         public double TotalLapTime

@@ -133,7 +133,7 @@ namespace RaceCoordinator
     private bool CheckSwap(int method, double v1, double v2, double t1, double t2, int bft1, int bft2)
     {
       bool swap = false;
-      if (!allowDQ_ || (bft1 == 0 && bft2 == 0) || (bft1 < 0 && bft2 < 0))
+      if (!allowDQ_ || (bft1 == 0) == (bft2 == 0))
       {
         if (CompareValues(v1, v2, method, t1, t2))
         {

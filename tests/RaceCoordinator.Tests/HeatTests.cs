@@ -111,7 +111,7 @@ public class HeatTests
         Type tests = typeof(RaceCoordinator.Tests.RaceTests);
         object protocol = Activator.CreateInstance(tests.GetNestedType("LapProtocol", BindingFlags.NonPublic));
         MethodInfo runHeat = tests.GetMethod("RunHeat", BindingFlags.NonPublic | BindingFlags.Static);
-        Race race = (Race)tests.GetMethod("NewRace", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { protocol });
+        Race race = (Race)tests.GetMethod("NewRace", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { protocol, null });
         runHeat.Invoke(null, new object[] { race, protocol });
         race.NextHeat();
         runHeat.Invoke(null, new object[] { race, protocol });

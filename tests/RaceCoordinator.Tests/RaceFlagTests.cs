@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using RaceCoordinator;
 using Xunit;
 
@@ -62,6 +63,87 @@ namespace RaceCoordinator.Tests
             Assert.Equal(5.0, flagged.blackFlagPenalty_);
             Assert.Equal(5.0, flagged.blackFlagMaxPenalty_);
             Assert.Equal(-1, told.FindLast(e => e.laneNumber_ == 0).blackFlagTolerance_);
+        }
+
+        private static void Countdown(Race race)
+        {
+            typeof(Race).GetMethod("ChangeState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(race, new object[] { Race.RaceState.Starting });
+        }
+
+        // False starts under a false-start black flag type give that flag. A timed stop counts down while the car stays in the
+        // pit bay, held to the black flag pit throttle, and clears; a drive-through clears as the car comes into the pits
+        [Fact]
+        public void BlackFlagsAreServedInThePits()
+        {
+            RaceTests.LapProtocol protocol = new RaceTests.LapProtocol();
+            Race race = RaceTests.NewRace(protocol);
+            race.Config.HotStart = true;
+            race.Config.BlackFlagFalseStartLapTolerance = 3;
+            race.Config.BlackFlagFalseStartTime = 1.0;
+            race.Config.BlackFlagPitThrottlePCT = 30.0;
+            Countdown(race);
+            race.Config.BlackFlagFalseStartPenaltyType = RaceConfig.BLACK_FLAG_TIMED_STOP_;
+            protocol.Lap(0, 1.0);
+            race.Config.BlackFlagFalseStartPenaltyType = RaceConfig.BLACK_FLAG_DRIVE_THROUGH_;
+            protocol.Lap(1, 1.0);
+            RaceParticpant timed = race.GetDriverByLane(0).Driver;
+            RaceParticpant through = race.GetDriverByLane(1).Driver;
+            Assert.Equal(3, timed.BlackFlagTolerance);
+            Assert.Equal(1, through.BlackFlagPenaltyTotal);
+            race.Start(true);
+
+            protocol.Car(0, -1, 0.0, CarLocation.PitBay);
+            Assert.Equal(0.3, protocol.Throttles[0]);
+            Thread.Sleep(300);
+            race.Tick();
+            Assert.InRange(timed.BlackFlagTime, 0.01, 0.8);
+            Thread.Sleep(800);
+            race.Tick();
+            Assert.Equal(-1, timed.BlackFlagTolerance);
+            Assert.Equal(1.0, protocol.Throttles[0]);
+            protocol.Car(1, -1, 0.0, CarLocation.PitRow);
+            Assert.Equal(-1, through.BlackFlagTolerance);
+        }
+
+        // Each lap with the flag unserved takes one off its tolerance (the car is placed by its laps meanwhile); at 0 the car is
+        // disqualified: it takes the DQ time and the standings place it last whatever its laps
+        [Fact]
+        public void UnservedBlackFlagDisqualifiesAfterItsToleranceLaps()
+        {
+            RaceTests.LapProtocol protocol = new RaceTests.LapProtocol();
+            Race race = RaceTests.NewRace(protocol);
+            race.Config.MaxLaps = 5;
+            race.Config.HotStart = true;
+            race.Config.BlackFlagFalseStartPenaltyType = RaceConfig.BLACK_FLAG_STOP_AND_GO_;
+            race.Config.BlackFlagFalseStartLapTolerance = 2;
+            race.Config.BlackFlagDQTimePenalty = 10.0;
+            Countdown(race);
+            protocol.Lap(0, 1.0);
+            race.Start(true);
+            DriverHeatModel flagged = race.GetDriverByLane(0);
+            protocol.Lap(1, 3.0);
+            protocol.Lap(1, 3.0);
+            protocol.Lap(0, 4.0);
+            Assert.Equal(1, flagged.Driver.BlackFlagTolerance);
+            Assert.Same(race.GetDriverByLane(1), race.Standings.GetDriverByHeatPosition(0));
+
+            protocol.Lap(0, 4.0);
+            protocol.Lap(0, 4.0);
+            Assert.Equal(0, flagged.Driver.BlackFlagTolerance);
+            Assert.Equal(10.0, flagged.PenaltyTime);
+            Assert.Same(race.GetDriverByLane(1), race.Standings.GetDriverByHeatPosition(0));
+        }
+
+        // A fuel race hands the race day the fuel indicator's frames (prefix + 0, 1, ... .png)
+        [Fact]
+        public void FuelRaceHandsTheViewItsFuelFrames()
+        {
+            RaceTests.LapProtocol protocol = new RaceTests.LapProtocol();
+            Race race = RaceTests.NewRace(protocol, c => { c.FuelDigitalUse = true; c.FuelIndicatorPrefixURI = Path.Combine(AppContext.BaseDirectory, "data", "images", "ui", "fuel_"); });
+            DriverChangedEventArgs told = null;
+            race.handlers_.DriverChanged_ += (o, e) => told = e;
+            race.NotifyAllDriversChanged();
+            Assert.Equal(2, told.fuelImages_.Count);
         }
 
         // A season race tells the season's standings after each heat, this race's points among its earlier races'

@@ -64,15 +64,23 @@ namespace RaceCoordinator.Tests
                 EventCB_(this, new ProtocolEventArgs((int)DataType.DESLOT, 0.0, new DeslotData(lane + 1)));
             }
 
-            // A car report as the digital interface sends it: the lane brain segment the car is at and its controller's throttle
-            public void Car(int lane, int segment, double throttle)
+            // A car report as the digital interface sends it: the lane brain segment the car is at, its controller's throttle and where it is
+            public void Car(int lane, int segment, double throttle, CarLocation location = CarLocation.Main)
             {
-                EventCB_(this, new ProtocolEventArgs((int)DataType.CAR, 0.0, new CarData(lane + 1, CarLocation.Main, segment, CarLocation.Main, false, 0.0, throttle, throttle, null)));
+                EventCB_(this, new ProtocolEventArgs((int)DataType.CAR, 0.0, new CarData(lane + 1, location, segment, CarLocation.Main, false, 0.0, throttle, throttle, null)));
+            }
+
+            // The throttle the race last allowed each lane
+            public double[] Throttles = new double[2];
+
+            public override void SetThrottlePCT(int lane, double pct)
+            {
+                Throttles[lane - 1] = pct;
             }
         }
 
         // A two lane round robin of two drivers over two laps, set up as the race day setup starts one
-        internal static Race NewRace(ICommunicationProtocol protocol)
+        internal static Race NewRace(ICommunicationProtocol protocol, Action<RaceConfig> setup = null)
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -124,6 +132,10 @@ namespace RaceCoordinator.Tests
                 config.GroupEmptyLanes, config.GroupForceMultiple, config.GroupRotateHeats, out groups, out extras, out groupMax, config.ReverseHeats, false);
             Assert.True(config.Init(drivers, groups, extras, groupMax, heats));
             config.AssignTeams();
+            if (setup != null)
+            {
+                setup(config);
+            }
 
             // The race day window (null here) would start the race's timer
             return new Race(null, null, null, RaceEventModel.CreateRaceEventModel(raceId), 0L, config, standings, new List<ICommunicationProtocol> { protocol }, dir, db, false);
@@ -473,6 +485,19 @@ namespace RaceCoordinator.Tests
             Assert.Equal(0.0, d.NumLaps);
             Assert.Equal(6.0, d.Driver.TotalLapTime);
             Assert.Equal(0.0, race.GetDriverByLane(1).NumLaps);
+        }
+
+        // Drivers level on laps are ordered by the race's tiebreaker, in the heat and overall (here the fastest lap)
+        [Fact]
+        public void DriversLevelOnLapsAreOrderedByTheTiebreaker()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol, c => { c.HeatTiebreaker = 3; c.OverallTiebreaker = 3; });
+            race.Start(true);
+            protocol.Lap(0, 5.0);
+            protocol.Lap(1, 4.0);
+            Assert.Same(race.GetDriverByLane(1), race.Standings.GetDriverByHeatPosition(0));
+            Assert.Same(race.GetDriverByLane(1).Driver, race.Standings.GetDriverByOverallPosition(0, 0));
         }
 
         // A race saved during its second heat loads back paused at that heat with its laps, and finishes as the saved one does

@@ -1,8 +1,14 @@
-// Test-only stand-in for the WPF image frame, which the Linux test host cannot load. The race hands (empty)
-// lists of it to its driver notifications; no image is ever made here.
+// Test-only stand-in for the WPF image frame, which the Linux test host cannot load. The race hands lists of it
+// (an indicator's frames, each made from its file's Uri) to its driver notifications.
 namespace System.Windows.Media.Imaging
 {
-    public abstract class BitmapFrame
+    public class BitmapFrame
     {
+        public Uri Uri { get; private set; }
+
+        public static BitmapFrame Create(Uri uri)
+        {
+            return new BitmapFrame { Uri = uri };
+        }
     }
 }
