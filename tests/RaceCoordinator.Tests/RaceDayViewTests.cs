@@ -49,6 +49,7 @@ namespace RaceCoordinator.Tests
                 for (int n = 1; n <= 8; n++)
                 {
                     Assert.All(everyView, b => Assert.Contains(b + "_" + n, names));
+                    Assert.All(("BlackFlagImage BlackFlagTolerance BlackFlagPenalty BlackFlagIndicatorImage" + ((bits & 8) != 0 ? " SelfPerformance HeatPerformance TrackPerformance DriftLap" : "")).Split(' '), b => Assert.Contains(b + row + n, names));
                     for (int o = 0; o < options.Length; o++)
                     {
                         foreach (string b in observed.Where(b => Regex.IsMatch(b, "^(" + options[o] + ")")))
