@@ -290,7 +290,7 @@ namespace RaceCoordinator
                 }
                 RaceParticpant p = d.Driver;
                 int position = Standings.GetHeatPostionByDriver(d);
-                string state = safetyCar_ != null && safetyCar_.IsOutOfOrder(d) ? p.Driver.OutOfOrderStateImageURI : null;
+                string state = data_.state_ == RaceState.RacingYellow && safetyCar_ != null && safetyCar_.IsOutOfOrder(d) ? p.Driver.OutOfOrderStateImageURI : null;
                 LaneModel laneModel = Config.Track.Lanes[lane];
                 double total = p.NumLaps;
                 handlers_.NotifyDriverChanged(d, heat.Group, Standings.GetHeatValue(d, Config.ScoringMethod), total, p.TotalLapTime, p.TotalLapTime,
@@ -372,6 +372,13 @@ namespace RaceCoordinator
                     {
                         handlers_.NotifyOnDeckDriverChanged(d.Driver, sitOut++, Config.Track.Lanes[lane], lane);
                     }
+                }
+            }
+            else
+            {
+                for (int lane = 0; lane < heat.Drivers.Length; lane++)
+                {
+                    handlers_.NotifyNextHeatDriverChanged(null, lane, Config.Track.Lanes[lane]);
                 }
             }
             for (; sitOut < heat.Drivers.Length; sitOut++)

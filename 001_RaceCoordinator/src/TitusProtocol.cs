@@ -305,7 +305,7 @@ namespace RaceCoordinator
         }
 
         /// <summary>
-        /// Values that match none of the eight CarLocation lane values send nothing.
+        /// lane is a CarLocation lane value (Lane1 to Lane8), so callers add a 0-based lane to Lane1.
         /// </summary>
         private void SetLaneLedOff(int lane)
         {
@@ -497,12 +497,12 @@ namespace RaceCoordinator
                     if (on && ((firstLanePower_[lane] || lanePower_[lane]) || force))
                     {
                         LogMsg(5 /* Info */, "*Lane Power " + true + ": " + lane);
-                        SetLanePowerOn(lane, false);
+                        SetLanePowerOn((int)CarLocation.Lane1 + lane, false);
                     }
                     else
                     {
                         LogMsg(5 /* Info */, "*Lane Power " + false + ": " + lane);
-                        SetLanePowerOff(lane, false);
+                        SetLanePowerOff((int)CarLocation.Lane1 + lane, false);
                     }
                 }
                 else
@@ -514,12 +514,12 @@ namespace RaceCoordinator
                     if (on && ((firstPower_ || masterPower_) || force))
                     {
                         LogMsg(5 /* Info */, "**Lane Power (" + on + ") " + true + ": " + lane);
-                        SetLanePowerOn(lane, false);
+                        SetLanePowerOn((int)CarLocation.Lane1 + lane, false);
                     }
                     else
                     {
                         LogMsg(5 /* Info */, "**Lane Power (" + on + ") " + false + ": " + lane);
-                        SetLanePowerOff(lane, false);
+                        SetLanePowerOff((int)CarLocation.Lane1 + lane, false);
                     }
 
                     // Forced requests change the relay without changing the remembered lane state.
@@ -653,8 +653,7 @@ namespace RaceCoordinator
         }
 
         /// <summary>
-        /// Only index -1 has an effect: it turns off the LEDs for lane values 0 to 4, whatever on
-        /// is.
+        /// Only index -1 has an effect: it turns off the LEDs for lanes 1 to 5, whatever on is.
         /// </summary>
         public override void SetOffLamp(int index, bool on)
         {
@@ -662,14 +661,14 @@ namespace RaceCoordinator
             {
                 for (int lane = 0; lane < 5; lane++)
                 {
-                    SetLaneLedOff(lane);
+                    SetLaneLedOff((int)CarLocation.Lane1 + lane);
                 }
             }
         }
 
         /// <summary>
-        /// Indices 0 to 4 light the LED in reverse order, so index 0 lights lane value 4 and index
-        /// 4 lights lane value 0. Off requests and other indices are ignored.
+        /// Indices 0 to 4 light the LED in reverse order, so index 0 lights lane 5 and index 4
+        /// lights lane 1. Off requests and other indices are ignored.
         /// </summary>
         public override void SetStagingLamp(int index, bool on)
         {
@@ -677,7 +676,7 @@ namespace RaceCoordinator
             {
                 if (on)
                 {
-                    SetLaneLedOn(4 - index);
+                    SetLaneLedOn((int)CarLocation.Lane5 - index);
                 }
             }
         }
@@ -692,7 +691,7 @@ namespace RaceCoordinator
             {
                 for (int lane = 0; lane < 5; lane++)
                 {
-                    SetLaneLedOff(lane);
+                    SetLaneLedOff((int)CarLocation.Lane1 + lane);
                 }
             }
         }

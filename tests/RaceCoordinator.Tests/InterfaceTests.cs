@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
@@ -131,6 +133,33 @@ namespace RaceCoordinator.Tests
             }
             Dispatcher.CurrentDispatcher.RunQueued();
             Assert.Equal(new List<int> { 2 }, laps);
+        }
+
+        [DllImport("libc")] private static extern int posix_openpt(int flags);
+        [DllImport("libc")] private static extern int grantpt(int fd);
+        [DllImport("libc")] private static extern int unlockpt(int fd);
+        [DllImport("libc")] private static extern IntPtr ptsname(int fd);
+        [DllImport("libc")] private static extern int read(int fd, byte[] buffer, int count);
+        [DllImport("libc")] private static extern int close(int fd);
+
+        // A Titus board on a pseudo-terminal's serial line (baud 0 keeps the port's defaults: a pseudo-terminal has no DTR
+        // line): lane 2's power off and on reach it as lane 2's relay commands
+        [Fact]
+        public void TitusLanePowerOffAndOnWriteTheLanesRelayCommands()
+        {
+            int board = posix_openpt(2 /* O_RDWR */);
+            Assert.True(grantpt(board) == 0 && unlockpt(board) == 0);
+            TitusProtocol protocol = new TitusProtocol(Path.GetTempPath(), Dispatcher.CurrentDispatcher,
+                new TitusConfig("titus", Marshal.PtrToStringAnsi(ptsname(board)), 0, 0, new int[8], 0));
+
+            Assert.True(protocol.Open());
+            protocol.PowerOff(1, false);
+            protocol.PowerOn(1, false);
+            protocol.Dispose();
+            byte[] sent = new byte[64];
+            int length = read(board, sent, sent.Length);
+            close(board);
+            Assert.Equal("RESET;GI;B20;B21;", Encoding.ASCII.GetString(sent, 0, Math.Max(length, 0)));
         }
     }
 }
