@@ -316,7 +316,7 @@ namespace RaceCoordinator
                 }
                 RaceParticpant p = d.Driver;
                 int position = Standings.GetHeatPostionByDriver(d);
-                string state = safetyCar_ != null && safetyCar_.IsOutOfOrder(d) ? p.Driver.OutOfOrderStateImageURI : null;
+                string state = data_.state_ == RaceState.RacingYellow && safetyCar_ != null && safetyCar_.IsOutOfOrder(d) ? p.Driver.OutOfOrderStateImageURI : null;
                 LaneModel laneModel = Config.Track.Lanes[lane];
                 bool lapped = d.RawNumLaps > 0;
                 string perfSelf = lapped ? PerfImage(lapPerf_[lane, 0], Config.PerfSelfUpURI, Config.PerfSelfEvenURI, Config.PerfSelfDownURI) : null;
@@ -403,6 +403,13 @@ namespace RaceCoordinator
                     {
                         handlers_.NotifyOnDeckDriverChanged(d.Driver, sitOut++, Config.Track.Lanes[lane], lane);
                     }
+                }
+            }
+            else
+            {
+                for (int lane = 0; lane < heat.Drivers.Length; lane++)
+                {
+                    handlers_.NotifyNextHeatDriverChanged(null, lane, Config.Track.Lanes[lane]);
                 }
             }
             for (; sitOut < heat.Drivers.Length; sitOut++)
