@@ -1264,11 +1264,11 @@ namespace RaceCoordinator
         public void NotifyRaceStateChanged()
         {
             string image = Config.RedFlagImage;
-            DriverHeatData leader = Standings.GetDriverByHeatPosition(0);
             if (IsRacing)
             {
                 image = data_.state_ == RaceState.RacingYellow ? Config.YellowFlagImage : Config.GreenFlagImage;
                 // The heat leader on the last lap of a lap heat
+                DriverHeatData leader = Standings.GetDriverByHeatPosition(0);
                 if (data_.state_ == RaceState.Racing && Config.MaxLaps > 0 && leader != null && leader.NumLaps >= Config.MaxLaps - 1)
                 {
                     image = Config.WhiteFlagImage;

@@ -168,6 +168,7 @@ namespace RaceCoordinator
             if (startManager_ != null && !startManager_.IsClosed)
             {
                 startWindow_.Win.Close();
+                falseStarts_.Clear();
                 ShowStartWindow();
             }
         }
