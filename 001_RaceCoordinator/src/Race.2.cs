@@ -45,6 +45,7 @@ namespace RaceCoordinator
         private List<PaceCarData> ghosts_;
         private SafetyCar safetyCar_;
         private double yellowTime_;
+        private bool autoRestarted_;
         private HashSet<DriverHeatData> falseStarts_ = new HashSet<DriverHeatData>();
         private int[,] lapPerf_;
 
@@ -354,6 +355,7 @@ namespace RaceCoordinator
         {
             safetyCar_.SetRacingYellow(Standings, true, Config.SafetyCar.CarType);
             yellowTime_ = data_.raceTime_;
+            autoRestarted_ = false;
             ChangeState(RaceState.RacingYellow);
         }
 
@@ -418,6 +420,12 @@ namespace RaceCoordinator
                     {
                         Deslot(lane, false, false);
                     }
+                }
+                // The safety car's automatic restart opens the restart countdown once its delay under the yellow has passed
+                if (data_.state_ == RaceState.RacingYellow && Config.SafetyCar.AutoStartEnabled && !autoRestarted_ && data_.raceTime_ - yellowTime_ >= Config.SafetyCar.AutoStartDelay)
+                {
+                    autoRestarted_ = true;
+                    ShowStartWindow();
                 }
                 // A timed stop's black flag counts down while the car stays in the pit bay
                 bool serving = false;
@@ -1266,18 +1274,13 @@ namespace RaceCoordinator
             string image = Config.RedFlagImage;
             if (IsRacing)
             {
-                image = data_.state_ == RaceState.RacingYellow ? Config.YellowFlagImage : Config.GreenFlagImage;
+                image = data_.state_ == RaceState.RacingYellow ? (Config.SafetyCar.AutoStartEnabled ? Config.AutoRestartFlagImage : Config.YellowFlagImage) : Config.GreenFlagImage;
                 // The heat leader on the last lap of a lap heat
                 DriverHeatData leader = Standings.GetDriverByHeatPosition(0);
                 if (data_.state_ == RaceState.Racing && Config.MaxLaps > 0 && leader != null && leader.NumLaps >= Config.MaxLaps - 1)
                 {
                     image = Config.WhiteFlagImage;
                 }
-            }
-            // A heat after the first counting down to its automatic start
-            else if (NotStarted && data_.heatNumber_ > 0 && Config.HeatAutoStartTime > 0)
-            {
-                image = Config.AutoRestartFlagImage;
             }
             else if (IsRaceOver || IsHeatOver)
             {
