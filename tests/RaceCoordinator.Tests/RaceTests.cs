@@ -309,6 +309,61 @@ namespace RaceCoordinator.Tests
             Assert.True(race.IsHeatOver);
         }
 
+        // Without AllowFinish a timed heat with a drift time waits for it: a crossing in it is a drift lap, adjusted to the part
+        // driven before the end and shown with the drift lap image; the heat ends once every car has crossed
+        [Fact]
+        public void CrossingInTheDriftTimeIsAnAdjustedDriftLap()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol);
+            race.Config.MaxLaps = 0;
+            race.Config.MaxTime = 1;
+            race.Config.DriftTime = 5.0;
+            race.Config.AdjustDriftLap = true;
+            race.Config.DriftLapURI = "drift.png";
+            DriverChangedEventArgs told = null;
+            race.handlers_.DriverChanged_ += (o, e) => told = e.laneNumber_ == 0 ? e : told;
+            race.Start(true);
+            Thread.Sleep(1100);
+            race.Tick();
+            Assert.True(race.IsRacing);
+            protocol.Lap(0, 2.0);
+            Assert.True(race.GetDriverByLane(0).DriftLaps[0]);
+            Assert.InRange(race.GetDriverByLane(0).NumLaps, 0.5, 0.99);
+            Assert.Equal("drift.png", told.driftLapImage_);
+            protocol.Lap(1, 2.0);
+            Assert.True(race.IsHeatOver);
+        }
+
+        // Each lap's images: faster or slower than the driver's own best, the heat's best and the track record (none yet)
+        [Fact]
+        public void LapPerformanceImagesCompareTheLapWithTheBests()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol, c => { c.PerfSelfUpURI = "self up"; c.PerfHeatDownURI = "heat down"; c.PerfTrackUpURI = "track up"; });
+            DriverChangedEventArgs told = null;
+            race.handlers_.DriverChanged_ += (o, e) => told = e.laneNumber_ == 0 ? e : told;
+            race.Start(true);
+            protocol.Lap(1, 4.0);
+            protocol.Lap(0, 5.0);
+            Assert.Equal(new[] { "self up", "heat down", "track up" }, new[] { told.perfSelfImage_, told.perfHeatImage_, told.perfTrackImage_ });
+        }
+
+        // The race state image: green while racing, white once the heat leader is on the last lap, checkered at the end
+        [Fact]
+        public void HeatLeaderOnTheLastLapShowsTheWhiteFlag()
+        {
+            LapProtocol protocol = new LapProtocol();
+            Race race = NewRace(protocol, c => { c.GreenFlagImage = "green"; c.WhiteFlagImage = "white"; c.CheckeredFlagImage = "checkered"; });
+            List<string> told = new List<string>();
+            race.handlers_.RaceStateChanged_ += (o, e) => told.Add(e.raceStateImageURI_);
+            race.Start(true);
+            protocol.Lap(0, 4.0);
+            protocol.Lap(0, 4.0);
+            Assert.Equal("white", told[told.IndexOf("green") + 1]);
+            Assert.Equal("checkered", told[told.Count - 1]);
+        }
+
         // The race day's Pause and Toggle stop laps and the race clock; the countdown's Start resumes both
         [Fact]
         public void PauseStopsLapsAndTheClockOfATimedHeat()
@@ -468,7 +523,8 @@ namespace RaceCoordinator.Tests
             }
         }
 
-        // A crossing during a hot start's countdown is a false start: the driver loses the false start's laps and takes its time
+        // A crossing during a hot start's countdown is a false start: the driver loses the false start's laps and takes its time;
+        // so does more throttle than the false start throttle, once a countdown
         [Fact]
         public void CrossingDuringAHotStartCountdownTakesTheFalseStartPenalties()
         {
@@ -477,14 +533,20 @@ namespace RaceCoordinator.Tests
             race.Config.HotStart = true;
             race.Config.FalseStartPenalty = 1.0;
             race.Config.FalseStartTimePenalty = 2.0;
+            race.Config.FalseStartThrottlePCT = 20.0;
             typeof(Race).GetMethod("ChangeState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(race, new object[] { Race.RaceState.Starting });
             Assert.Equal(0.0, protocol.Lap(0, 1.0));
+            protocol.Car(1, -1, 0.1);
+            Assert.Equal(0.0, race.GetDriverByLane(1).PenaltyTime);
+            protocol.Car(1, -1, 0.5);
+            protocol.Car(1, -1, 0.5);
+            Assert.Equal(2.0, race.GetDriverByLane(1).PenaltyTime);
             race.Start(true);
             protocol.Lap(0, 4.0);
             DriverHeatModel d = race.GetDriverByLane(0);
             Assert.Equal(0.0, d.NumLaps);
             Assert.Equal(6.0, d.Driver.TotalLapTime);
-            Assert.Equal(0.0, race.GetDriverByLane(1).NumLaps);
+            Assert.Equal(-1.0, race.GetDriverByLane(1).NumLaps);
         }
 
         // Drivers level on laps are ordered by the race's tiebreaker, in the heat and overall (here the fastest lap)
