@@ -65,11 +65,6 @@ namespace RaceCoordinator.Tests
             Assert.Equal(-1, told.FindLast(e => e.laneNumber_ == 0).blackFlagTolerance_);
         }
 
-        private static void Countdown(Race race)
-        {
-            typeof(Race).GetMethod("ChangeState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(race, new object[] { Race.RaceState.Starting });
-        }
-
         // False starts under a false-start black flag type give that flag. A timed stop counts down while the car stays in the
         // pit bay, held to the black flag pit throttle, and clears; a drive-through clears as the car comes into the pits
         [Fact]
@@ -81,7 +76,7 @@ namespace RaceCoordinator.Tests
             race.Config.BlackFlagFalseStartLapTolerance = 3;
             race.Config.BlackFlagFalseStartTime = 1.0;
             race.Config.BlackFlagPitThrottlePCT = 30.0;
-            Countdown(race);
+            RaceTests.Countdown(race);
             race.Config.BlackFlagFalseStartPenaltyType = RaceConfig.BLACK_FLAG_TIMED_STOP_;
             protocol.Lap(0, 1.0);
             race.Config.BlackFlagFalseStartPenaltyType = RaceConfig.BLACK_FLAG_DRIVE_THROUGH_;
@@ -117,7 +112,7 @@ namespace RaceCoordinator.Tests
             race.Config.BlackFlagFalseStartPenaltyType = RaceConfig.BLACK_FLAG_STOP_AND_GO_;
             race.Config.BlackFlagFalseStartLapTolerance = 2;
             race.Config.BlackFlagDQTimePenalty = 10.0;
-            Countdown(race);
+            RaceTests.Countdown(race);
             protocol.Lap(0, 1.0);
             race.Start(true);
             DriverHeatModel flagged = race.GetDriverByLane(0);

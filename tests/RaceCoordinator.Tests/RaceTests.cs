@@ -141,6 +141,12 @@ namespace RaceCoordinator.Tests
             return new Race(null, null, null, RaceEventModel.CreateRaceEventModel(raceId), 0L, config, standings, new List<ICommunicationProtocol> { protocol }, dir, db, false);
         }
 
+        // The start countdown, as the race day's start window puts the race into it
+        internal static void Countdown(Race race)
+        {
+            typeof(Race).GetMethod("ChangeState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(race, new object[] { Race.RaceState.Starting });
+        }
+
         // Driver 1 laps in 4 s and driver 2 in 5 s, on whichever lane the heat puts them
         internal static double RunHeat(Race race, LapProtocol protocol)
         {
@@ -534,7 +540,7 @@ namespace RaceCoordinator.Tests
             race.Config.FalseStartPenalty = 1.0;
             race.Config.FalseStartTimePenalty = 2.0;
             race.Config.FalseStartThrottlePCT = 20.0;
-            typeof(Race).GetMethod("ChangeState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(race, new object[] { Race.RaceState.Starting });
+            Countdown(race);
             Assert.Equal(0.0, protocol.Lap(0, 1.0));
             protocol.Car(1, -1, 0.1);
             Assert.Equal(0.0, race.GetDriverByLane(1).PenaltyTime);
