@@ -494,6 +494,13 @@ namespace RaceCoordinator
             {
                 case DataType.LAP:
                     LapData lap = e.context_ as LapData;
+                    // A lap crossed outside the pits brings a car the pits last reported back on the track (Carrera and Arduino
+                    // report the pit entry alone)
+                    DriverHeatData back = lap != null ? GetDriverByLane(lap.id_ - 1) : null;
+                    if (back != null && lap.location_ < CarLocation.PitRow && back.Driver.LastLocation != null && back.Driver.LastLocation.location_ >= CarLocation.PitRow)
+                    {
+                        HandleCarData(new CarData(lap.id_, lap.location_, -1, back.Driver.LastLocation.location_, true, e.time_, 0.0, 0.0, lap.context_));
+                    }
                     return lap != null ? LapCompleted(lap.id_ - 1, e.time_) : 0.0;
                 case DataType.SEGMENT_LAP:
                     LapData segment = e.context_ as LapData;

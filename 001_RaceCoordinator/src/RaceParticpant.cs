@@ -49,6 +49,7 @@ namespace RaceCoordinator
         private double savedBlackFlagTime_;
         private int savedBlackFlagTolerance_;
         private bool savedBlackFlagCanPit_;
+        private int savedBlackFlagPenaltyTotal_;
         private int savedSafetyCarSegmentTolerance_;
 
 
@@ -466,6 +467,7 @@ namespace RaceCoordinator
             savedBlackFlagMaxTime_ = blackFlagMaxTime_;
             savedBlackFlagTolerance_ = blackFlagTolerance_;
             savedBlackFlagCanPit_ = blackFlagCanPit_;
+            savedBlackFlagPenaltyTotal_ = blackFlagPenaltyTotal_;
             savedSafetyCarSegmentTolerance_ = safetyCarSegmentTolerance_;
 
             savedAbsLapTimes_ = new List<double>(absLapTimes_);
@@ -493,6 +495,7 @@ namespace RaceCoordinator
             blackFlagMaxTime_ = savedBlackFlagMaxTime_;
             blackFlagTolerance_ = savedBlackFlagTolerance_;
             blackFlagCanPit_ = savedBlackFlagCanPit_;
+            blackFlagPenaltyTotal_ = savedBlackFlagPenaltyTotal_;
             safetyCarSegmentTolerance_ = savedSafetyCarSegmentTolerance_; 
 
             absLapTimes_ = new List<double>(savedAbsLapTimes_);

@@ -63,6 +63,44 @@ namespace RaceCoordinator.Tests
             Assert.Equal(new List<string> { "R3,2" }, carduino.Sent);
         }
 
+        // Carrera reports a car's pit entry alone: a lap crossed on the track brings the car back, so a car that stopped once serves
+        // a later drive-through at its next pit entry, and a timed stop begun in the pits stops counting once the car has lapped
+        [Fact]
+        public void CarreraCarLappingAfterAStopIsBackOnTheTrackForItsBlackFlags()
+        {
+            FakeConnection unit = new FakeConnection();
+            Race race = RaceTests.NewRace(new CarreraProtocol(Dispatcher.CurrentDispatcher, new CarreraConfig("cu", "COM1", 0, ""), 2, false, false, unit, null));
+            race.Config.HotStart = true;
+            race.Config.BlackFlagFalseStartLapTolerance = 3;
+            race.Config.BlackFlagFalseStartTime = 5.0;
+            race.Start(true);
+            unit.Receive("P1\nL1\n");
+            Dispatcher.CurrentDispatcher.RunQueued();
+            race.Pause(0, true);
+            RaceTests.Countdown(race, Race.RaceState.Restarting);
+            race.Config.BlackFlagFalseStartPenaltyType = RaceConfig.BLACK_FLAG_DRIVE_THROUGH_;
+            unit.Receive("L1\n");
+            Dispatcher.CurrentDispatcher.RunQueued();
+            race.Config.BlackFlagFalseStartPenaltyType = RaceConfig.BLACK_FLAG_TIMED_STOP_;
+            unit.Receive("L2\n");
+            Dispatcher.CurrentDispatcher.RunQueued();
+            race.Start(false);
+            RaceParticpant through = race.GetDriverByLane(0).Driver;
+            RaceParticpant timed = race.GetDriverByLane(1).Driver;
+
+            unit.Receive("P1\nP2\n");
+            Dispatcher.CurrentDispatcher.RunQueued();
+            Assert.Equal(-1, through.BlackFlagTolerance);
+            Thread.Sleep(200);
+            race.Tick();
+            Assert.True(timed.BlackFlagTime < 5.0);
+            unit.Receive("L2\n");
+            Dispatcher.CurrentDispatcher.RunQueued();
+            Thread.Sleep(200);
+            race.Tick();
+            Assert.Equal(5.0, timed.BlackFlagTime);
+        }
+
         // Lane 1's leader lamp on pin 7, a red/yellow and a green/yellow start lamp on pins 5 and 6, the heat leader LED first on
         // string 0 in the leader's lane colour
         [Fact]

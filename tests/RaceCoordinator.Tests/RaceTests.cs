@@ -141,10 +141,10 @@ namespace RaceCoordinator.Tests
             return new Race(null, null, null, RaceEventModel.CreateRaceEventModel(raceId), 0L, config, standings, new List<ICommunicationProtocol> { protocol }, dir, db, false);
         }
 
-        // The start countdown, as the race day's start window puts the race into it
-        internal static void Countdown(Race race)
+        // The start (or restart) countdown, as the race day's start window puts the race into it
+        internal static void Countdown(Race race, Race.RaceState state = Race.RaceState.Starting)
         {
-            typeof(Race).GetMethod("ChangeState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(race, new object[] { Race.RaceState.Starting });
+            typeof(Race).GetMethod("ChangeState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(race, new object[] { state });
         }
 
         // Driver 1 laps in 4 s and driver 2 in 5 s, on whichever lane the heat puts them
