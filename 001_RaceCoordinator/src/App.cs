@@ -117,6 +117,10 @@ namespace RaceCoordinator
       String msgBoxText = "Scorpius RMS Exited Badly.  Would you like to create the files needed to help debug this issue?  These files may be very large and are only useful in non-beta releases or if you were asked to generate one.";
       String caption = "Crash Detected";
 
+      // Always runs, whether or not a dump was requested. The report exists before any dialog
+      // shows its path.
+      File.WriteAllLines(file, Data);
+
       // Ask if the Crash Dump should be created
       if (MessageBox.Show(msgBoxText, caption, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
       {
@@ -132,13 +136,9 @@ namespace RaceCoordinator
 
         // Show the crash dialog which gives instructions on how to sent the crash dump
         CrashDialog c = new CrashDialog(fileName, file);
-        // Modal, so the report below is written only after the user closes this dialog.
+        // Modal, so shutdown below happens only after the user closes this dialog.
         c.ShowDialog();
       }
-
-      // Always runs, whether or not a dump was requested. The dialog above gets the path before
-      // this file exists.
-      File.WriteAllLines(file, Data);
 
       // Shut Down the RC
       App.Current.Shutdown();
@@ -271,6 +271,10 @@ namespace RaceCoordinator
         {
           // Takes the argument after "-t" as the tag and skips past it, so the tag is never read
           // as an option itself.
+          if (i + 1 >= args.Length)
+          {
+            break;
+          }
           string tag = args[++i];
           string dfolder = GetDataFolder();
           Database db = Database.InitDb(dfolder);
