@@ -325,9 +325,15 @@ namespace RaceCoordinator
                 digitalIds, analogIds, ledStrings, laneColorOverrides);
         }
 
+        private static string EscapeJson(string s)
+        {
+            if (s == null) return s;
+            return s.Replace("\\", "\\\\").Replace("\"", "\\\"");
+        }
+
         public string ToJSON(int interfaceType)
         {
-            string result = "{\"Name\":\"" + name_ + "\", \"Interface\":" + interfaceType.ToString();
+            string result = "{\"Name\":\"" + EscapeJson(name_) + "\", \"Interface\":" + interfaceType.ToString();
 
             result += ", \"COMPort\":\"" + commPort_ + "\"";
 
@@ -366,14 +372,14 @@ namespace RaceCoordinator
             for(int i = 0; i < ledStrings_.Count; i++)
             {
                 if (i > 0) result += ",";
-                result += ledStrings_[i].yellowFlagFlashRate_.ToString();
+                result += ledStrings_[i].yellowFlagFlashRate_.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
             result += "]";
             result += ", \"LedLaneColorOverrides\":[";
             for(int i = 0; i < ledLaneColorOverrides_.Count; i++)
             {
                 if (i > 0) result += ",";
-                result += "\"" + ledLaneColorOverrides_[i] + "\"";
+                result += "\"" + EscapeJson(ledLaneColorOverrides_[i]) + "\"";
             }
             result += "]";
 
