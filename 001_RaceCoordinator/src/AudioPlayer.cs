@@ -103,6 +103,10 @@ namespace RaceCoordinator
                 }
                 catch
                 {
+                    if (dSound_ != null)
+                    {
+                        dSound_.Dispose();
+                    }
                     dSound_ = null;
                     continue;
                 }
@@ -129,6 +133,11 @@ namespace RaceCoordinator
         {
             if (!isDisposed_)
             {
+                if (disposing && dSound_ != null)
+                {
+                    dSound_.Dispose();
+                    dSound_ = null;
+                }
                 isDisposed_ = true;
             }
         }
