@@ -44,6 +44,12 @@ namespace RaceCoordinator
     private void worker_Completed(object sender, RunWorkerCompletedEventArgs e)
     {
       worker_ = null;
+      if (e.Error != null)
+      {
+        Logger.GetInstance().LogMsg(Logger.LogCategory_TrackManagement, "TM AutoConfig", "Auto configure failed: " + e.Error.Message);
+        WF.MessageBox.Show("Auto configure failed: " + e.Error.Message, "Autoconfiguration Error",
+                            WF.MessageBoxButtons.OK, WF.MessageBoxIcon.Warning);
+      }
       Close();
     }
 
@@ -69,6 +75,8 @@ namespace RaceCoordinator
       //
       string currDir = System.IO.Directory.GetCurrentDirectory();
       System.IO.Directory.SetCurrentDirectory(startDir_);
+      try
+      {
       string configStr = null;
       try
       {
@@ -190,6 +198,11 @@ namespace RaceCoordinator
         WF.MessageBox.Show("Invalid json format in file '" + configFile_ + "'.  Can not auto configure", "Autoconfiguration Error",
                             WF.MessageBoxButtons.OK, WF.MessageBoxIcon.Warning);
         return;
+      }
+      }
+      finally
+      {
+        System.IO.Directory.SetCurrentDirectory(currDir);
       }
     }
 
