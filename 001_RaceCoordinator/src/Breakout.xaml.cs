@@ -59,6 +59,7 @@ namespace RaceCoordinator
         {
             race_ = race;
             race_.PropertyChanged += new PropertyChangedEventHandler(RacePropertyChanged);
+            Closed += (sender, e) => race_.PropertyChanged -= RacePropertyChanged;
             lane_ = lane;
             InitializeComponent();
             // Bindings resolve against this window's own properties.
