@@ -23,7 +23,7 @@ namespace RaceCoordinator
       set
       {
         CacheItem item = new CacheItem(key, value);
-        memCache_.Add(item, policy_);
+        memCache_.Set(item, policy_);
       }
     }
 
