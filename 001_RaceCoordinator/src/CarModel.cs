@@ -13,6 +13,7 @@ namespace RaceCoordinator
 
     public CarModel(Database db, long carId)
     {
+      db_ = db;
       try
       {
         DataSet carSet    = null;
