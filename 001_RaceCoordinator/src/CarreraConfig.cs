@@ -86,12 +86,21 @@ namespace RaceCoordinator
       }
     }
 
+    private static String EscapeJSON(String s)
+    {
+      if (s == null)
+      {
+        return s;
+      }
+      return s.Replace("\\", "\\\\").Replace("\"", "\\\"");
+    }
+
     public String ToJSON(int interfaceType)
     {
-      String json = "{\"Name\":\"" + name_ + "\", \"Interface\":" + interfaceType;
-      json += ", \"COMPort\":\"" + COMPort_ + "\"";
+      String json = "{\"Name\":\"" + EscapeJSON(name_) + "\", \"Interface\":" + interfaceType;
+      json += ", \"COMPort\":\"" + EscapeJSON(COMPort_) + "\"";
       json += ", \"CarduinoEnabled\":" + carduinoEnabled_;
-      json += ", \"CarduinoPort\":\"" + carduinoPort_ + "\"";
+      json += ", \"CarduinoPort\":\"" + EscapeJSON(carduinoPort_) + "\"";
       json += "}";
       return json;
     }
