@@ -1,9 +1,7 @@
 /*
  * Prints the Viewbox passed as the command parameter, scaled uniformly so it fits the printer's
  * imageable area. Execute asks the user for a printer, scales and lays out the element for the
- * page, prints it, and then restores the element's earlier transform and on-screen size. It then
- * passes the same element to PrintAspectRatio, which prints it again through a new PrintDialog
- * that is never shown, so that job uses that dialog's default queue and ticket.
+ * page, prints it, and then restores the element's earlier transform and on-screen size.
  */
 using System;
 using System.Windows.Controls;
@@ -52,8 +50,6 @@ namespace RaceCoordinator.Commands {
         // dimensions.
         visual.Measure(size);
         visual.Arrange(new System.Windows.Rect(new System.Windows.Point(0, 0), size));
-
-        PrintAspectRatio(visual);
       }
     }
 
@@ -73,16 +69,21 @@ namespace RaceCoordinator.Commands {
 		  // removed from each side of maxArea.
 		  System.Windows.Point showAt = new System.Windows.Point(pc.PageImageableArea.OriginWidth + boundDpiScale, pc.PageImageableArea.OriginHeight + boundDpiScale); //ShowAt calcualting using BoundDPIScale
         // Apply basic scalling.
+      System.Windows.Media.Transform oldTransform = visual.LayoutTransform;
+      System.Windows.Size oldSize = new System.Windows.Size(visual.ActualWidth, visual.ActualHeight);
       visual.LayoutTransform = new System.Windows.Media.ScaleTransform(scale, scale);
 
       // Mesure and Arrange the Element.
       visual.Measure(newSize);
-      // This method does not restore the earlier transform or layout afterwards, so the element
-      // keeps this print scale and placement.
+      // The earlier transform and layout are restored after printing.
       visual.Arrange(new System.Windows.Rect(showAt, newSize));
 
       // Print Elemnt
       dlg.PrintVisual(visual, "DRC Print Results");
+
+      visual.LayoutTransform = oldTransform;
+      visual.Measure(oldSize);
+      visual.Arrange(new System.Windows.Rect(new System.Windows.Point(0, 0), oldSize));
     }
 
   }
