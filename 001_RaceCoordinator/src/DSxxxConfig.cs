@@ -23,6 +23,7 @@ namespace RaceCoordinator
         {
             name_ = copy.Name;
             COMPort_ = copy.COMPort;
+            type_ = copy.Type;
         }
 
         public string Name
@@ -79,12 +80,18 @@ namespace RaceCoordinator
         }
         public string ToJSON( int interfaceType )
         {
-            string output = "{\"Name\":\"" + name_ + "\", \"Interface\":" + interfaceType;
-            output += ", \"COMPort\":\"" + COMPort_ + "\"";
+            string output = "{\"Name\":\"" + EscapeJSON( name_ ) + "\", \"Interface\":" + interfaceType;
+            output += ", \"COMPort\":\"" + EscapeJSON( COMPort_ ) + "\"";
             output += ", \"Type\":" + (int)type_;
 
             output += "}";
             return output;
+        }
+        private static string EscapeJSON( string value )
+        {
+            if ( value == null )
+                return value;
+            return value.Replace( "\\", "\\\\" ).Replace( "\"", "\\\"" );
         }
         static public DSxxxConfig FromJSON( Hashtable table )
         {
