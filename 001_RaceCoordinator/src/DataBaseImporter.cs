@@ -84,7 +84,7 @@ namespace RaceCoordinator
             {
                 SQLite.SQLiteCommand cmd = sqlite_.CreateCommand();
 
-                cmd.CommandText = "DELETE FROM Drivers WHERE Name LIKE @name";
+                cmd.CommandText = "DELETE FROM Drivers WHERE Name = @name";
 
                 SQLite.SQLiteParameter nameParameter = new SQLite.SQLiteParameter("@name");
                 nameParameter.Value = name;
@@ -234,10 +234,12 @@ namespace RaceCoordinator
                 cmd.CommandText  = "SELECT DriverId FROM Drivers WHERE Name = @name";
                 cmd.Parameters.Add(new SQLite.SQLiteParameter("@name", name));
 
-                SQLite.SQLiteDataReader reader = cmd.ExecuteReader();
-                reader.Read();
-                id = reader.GetInt32(0);
-                reader.Close();
+                using (SQLite.SQLiteDataReader reader = cmd.ExecuteReader())
+                {
+                    reader.Read();
+                    id = reader.GetInt32(0);
+                    reader.Close();
+                }
 
                 return (true);
             }
@@ -257,10 +259,12 @@ namespace RaceCoordinator
                 cmd.CommandText = "SELECT CarId FROM Cars WHERE Name = @name";
                 cmd.Parameters.Add(new SQLite.SQLiteParameter("@name", name));
 
-                SQLite.SQLiteDataReader reader = cmd.ExecuteReader();
-                reader.Read();
-                id = reader.GetInt32(0);
-                reader.Close();
+                using (SQLite.SQLiteDataReader reader = cmd.ExecuteReader())
+                {
+                    reader.Read();
+                    id = reader.GetInt32(0);
+                    reader.Close();
+                }
 
                 return (true);
             }
@@ -277,10 +281,12 @@ namespace RaceCoordinator
                 cmd.CommandText = "SELECT SeasonId FROM Seasons WHERE Name = @name";
                 cmd.Parameters.Add(new SQLite.SQLiteParameter("@name", name));
 
-                SQLite.SQLiteDataReader reader = cmd.ExecuteReader();
-                reader.Read();
-                id = reader.GetInt32(0);
-                reader.Close();
+                using (SQLite.SQLiteDataReader reader = cmd.ExecuteReader())
+                {
+                    reader.Read();
+                    id = reader.GetInt32(0);
+                    reader.Close();
+                }
 
                 return (true);
             }
@@ -299,10 +305,12 @@ namespace RaceCoordinator
                 cmd.CommandText = "SELECT EventId FROM Events WHERE Name = @name";
                 cmd.Parameters.Add(new SQLite.SQLiteParameter("@name", name));
 
-                SQLite.SQLiteDataReader reader = cmd.ExecuteReader();
-                reader.Read();
-                id = reader.GetInt32(0);
-                reader.Close();
+                using (SQLite.SQLiteDataReader reader = cmd.ExecuteReader())
+                {
+                    reader.Read();
+                    id = reader.GetInt32(0);
+                    reader.Close();
+                }
 
                 return (true);
             }
@@ -322,10 +330,12 @@ namespace RaceCoordinator
                 cmd.CommandText = "SELECT TrackId FROM Tracks WHERE Name = @name";
                 cmd.Parameters.Add(new SQLite.SQLiteParameter("@name", name));
 
-                SQLite.SQLiteDataReader reader = cmd.ExecuteReader();
-                reader.Read();
-                id = reader.GetInt32(0);
-                reader.Close();
+                using (SQLite.SQLiteDataReader reader = cmd.ExecuteReader())
+                {
+                    reader.Read();
+                    id = reader.GetInt32(0);
+                    reader.Close();
+                }
 
                 return (true);
             }
@@ -357,10 +367,12 @@ namespace RaceCoordinator
                 cmd.CommandText = "SELECT RaceId FROM Races WHERE Name = @name";
                 cmd.Parameters.Add(new SQLite.SQLiteParameter("@name", name));
 
-                SQLite.SQLiteDataReader reader = cmd.ExecuteReader();
-                reader.Read();
-                id = reader.GetInt32(0);
-                reader.Close();
+                using (SQLite.SQLiteDataReader reader = cmd.ExecuteReader())
+                {
+                    reader.Read();
+                    id = reader.GetInt32(0);
+                    reader.Close();
+                }
 
                 return (true);
             }
@@ -383,7 +395,7 @@ namespace RaceCoordinator
             {
                 SQLite.SQLiteCommand cmd = sqlite_.CreateCommand();
 
-                string s = "UPDATE Races SET BestPerformance='" + best.ToString() +
+                string s = "UPDATE Races SET BestPerformance='" + best.ToString(System.Globalization.CultureInfo.InvariantCulture) +
                            "' WHERE RaceId LIKE " + id.ToString();
 
                 cmd.CommandText = s;
