@@ -50,11 +50,11 @@ namespace RaceCoordinator
                             {
                                 if (kvp.Value > PaceCarLocation.LANE_CHANGER_NONE)
                                 {
-                                    ntypes.Add(kvp.Key, ScorpiusManageTrack.ComboIndexToId(kvp.Key + 3));
+                                    ntypes.Add(kvp.Key, ScorpiusManageTrack.ComboIndexToId(kvp.Value + 3));
                                 }
                                 else
                                 {
-                                    ntypes.Add(kvp.Key, ScorpiusManageTrack.ComboIndexToId(kvp.Key));
+                                    ntypes.Add(kvp.Key, ScorpiusManageTrack.ComboIndexToId(kvp.Value));
                                 }
                             }
                             cfg.LocationToType = ntypes;
