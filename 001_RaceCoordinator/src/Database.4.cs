@@ -38,7 +38,7 @@ namespace RaceCoordinator
                         double callbuttonDelay = RowKeyToDouble(dr, "CallbuttonDelay");
 
                         // update the the column value setting it same as callbutton delay [to provide the same initial behavior]
-                        sqlcmd.CommandText = "UPDATE Races SET BlackFlagDelay='" + callbuttonDelay.ToString() + "' WHERE RaceId LIKE " + key.ToString();
+                        sqlcmd.CommandText = "UPDATE Races SET BlackFlagDelay='" + callbuttonDelay.ToString(System.Globalization.CultureInfo.InvariantCulture) + "' WHERE RaceId LIKE " + key.ToString();
                         sqlcmd.ExecuteNonQuery();
                     }
                 }
@@ -129,14 +129,14 @@ namespace RaceCoordinator
                         double fuelPitStartDelay = RowKeyToDouble(dr, "FuelPitStartDelay");
 
                         // update the the column value setting it same as the fuel pit start delay [to provide the same initial behavior]
-                        sqlcmd.CommandText = "UPDATE Races SET FuelPitStartDelayMax='" + fuelPitStartDelay.ToString() + "' WHERE RaceId LIKE " + key.ToString();
+                        sqlcmd.CommandText = "UPDATE Races SET FuelPitStartDelayMax='" + fuelPitStartDelay.ToString(System.Globalization.CultureInfo.InvariantCulture) + "' WHERE RaceId LIKE " + key.ToString();
                         sqlcmd.ExecuteNonQuery();
 
                         // grab the FuelDigitalPitStartDelay because the new column will inherit it's value [to provide the same initial behavior]
                         double fuelDigitalPitStartDelay = RowKeyToDouble(dr, "FuelDigitalPitStartDelay");
 
                         // update the the column value setting it same as the digital fuel pit start delay [to provide the same initial behavior]
-                        sqlcmd.CommandText = "UPDATE Races SET FuelDigitalPitStartDelayMax='" + fuelDigitalPitStartDelay.ToString() + "' WHERE RaceId LIKE " + key.ToString();
+                        sqlcmd.CommandText = "UPDATE Races SET FuelDigitalPitStartDelayMax='" + fuelDigitalPitStartDelay.ToString(System.Globalization.CultureInfo.InvariantCulture) + "' WHERE RaceId LIKE " + key.ToString();
                         sqlcmd.ExecuteNonQuery();
                     }
                 }
