@@ -182,6 +182,7 @@ namespace RaceCoordinator
                             {
                                 msg = "Uninstall this version of RC, and re-install version 1.4.5.0.  Then export any race stats you wish to preserve before upgrading to this version";
                                 MessageBox.Show(msg, "Instructions", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                db.Dispose();
                                 return null;
                             }
                         }
