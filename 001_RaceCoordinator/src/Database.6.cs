@@ -57,7 +57,8 @@ namespace RaceCoordinator
             try
             {
 
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 cmd.CommandText = "UPDATE Races SET ";
                 AddUpdateParameter(cmd, "", "Name", "@name", name);
@@ -245,6 +246,7 @@ namespace RaceCoordinator
                 cmd.ExecuteNonQuery();
 
                 return true;
+                }
             }
             catch
             {
