@@ -15,7 +15,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // ADD PER RACE PARAMETER
                 // HeatAutoStartTime
@@ -32,6 +33,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 1;
+                }
             }
             catch
             {
@@ -44,7 +46,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // ADD PER RACE PARAMETERS
                 // RankLap
@@ -91,6 +94,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 2;
+                }
             }
             catch
             {
@@ -103,7 +107,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // ADD PER RACE PARAMETERS
                 // NumToStepUp
@@ -132,6 +137,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 3;
+                }
             }
             catch
             {
@@ -144,7 +150,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // ADD PER TRACK PARAMETERS
                 // TrakmateCOMPort
@@ -252,6 +259,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 4;
+                }
             }
             catch
             {
@@ -264,7 +272,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // ADD PER RACE PARAMETER
                 // RotationType
@@ -281,6 +290,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 5;
+                }
             }
             catch
             {
@@ -293,7 +303,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // INCREMENT THE NUMBER OF TICKS OF EACH TRACK
                 //
@@ -328,6 +339,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 6;
+                }
             }
             catch
             {
@@ -340,7 +352,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // ADD PER RACE PARAMETER
                 // GroupUse
@@ -369,6 +382,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 7;
+                }
             }
             catch
             {
@@ -381,7 +395,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
                 // ADD PER RACE PARAMETER
                 // CustomRotationFiles
                 cmd.CommandText = "ALTER TABLE Races ADD CustomRotationFiles Text";
@@ -397,6 +412,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 8;
+                }
             }
             catch
             {
@@ -409,7 +425,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
                 // ADD PER RACE PARAMETER
                 // DropHeats
                 cmd.CommandText = "ALTER TABLE Races ADD DropHeats integer";
@@ -425,6 +442,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 9;
+                }
             }
             catch
             {
@@ -437,7 +455,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
                 // ADD PER Track PARAMETER
                 // Scale
                 cmd.CommandText = "ALTER TABLE Tracks ADD Scale double";
@@ -453,6 +472,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 10;
+                }
             }
             catch
             {
@@ -465,7 +485,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
                 // ADD PER Race PARAMETER
                 cmd.CommandText = "ALTER TABLE Races ADD PerfSelfUpURI Text";
                 cmd.ExecuteNonQuery();
@@ -493,6 +514,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 11;
+                }
             }
             catch
             {
@@ -505,7 +527,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // Add new field.
                 cmd.CommandText = "ALTER TABLE Races ADD MinLapTime double";
@@ -554,6 +577,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 12;
+                }
             }
             catch
             {
@@ -566,7 +590,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // Add new field.
                 cmd.CommandText = "ALTER TABLE Races ADD BestPerformance double";
@@ -579,6 +604,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 13;
+                }
             }
             catch
             {
@@ -591,7 +617,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // Add new field.
                 cmd.CommandText = "ALTER TABLE Races ADD AutoStartCallout text";
@@ -614,6 +641,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 14;
+                }
             }
             catch
             {
@@ -626,7 +654,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // Add new field.
                 cmd.CommandText = "ALTER TABLE Races ADD OverallStepUp integer";
@@ -661,6 +690,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 15;
+                }
             }
             catch
             {
@@ -673,7 +703,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // Add new field.
                 cmd.CommandText = "ALTER TABLE Races ADD GroupEmpty integer";
@@ -689,6 +720,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 16;
+                }
             }
             catch
             {
@@ -701,7 +733,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // Add new field.
                 cmd.CommandText = "ALTER TABLE Races ADD GroupMinAdvance integer";
@@ -717,6 +750,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 17;
+                }
             }
             catch
             {
@@ -729,7 +763,8 @@ namespace RaceCoordinator
         {
             try
             {
-                SQLiteCommand cmd = sqlite_.CreateCommand();
+                using (SQLiteCommand cmd = sqlite_.CreateCommand())
+                {
 
                 // Add new field.
                 cmd.CommandText = "ALTER TABLE Races ADD GroupForceMultiple integer";
@@ -745,6 +780,7 @@ namespace RaceCoordinator
                 // SET VERSION NUMBER
                 major = 1;
                 minor = 18;
+                }
             }
             catch
             {
