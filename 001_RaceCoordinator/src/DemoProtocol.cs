@@ -151,15 +151,16 @@ namespace RaceCoordinator
             {
                 // Each lane adds one value to both lists, with 0.0 in the unused one, so both
                 // lists stay indexed by lane.
-                if (segmentNumber_[i] == 3)
+                times_[i] += raceTimer_[i].Time;
+                if (segmentNumber_[i] <= 0)
                 {
-                    raceTimes[0].Add(raceTimer_[i].Time);
+                    raceTimes[0].Add(times_[i]);
                     raceTimes[1].Add(0.0);
                 }
                 else
                 {
                     raceTimes[0].Add(0.0);
-                    raceTimes[1].Add(raceTimer_[i].Time);
+                    raceTimes[1].Add(lapTimes_[i] + times_[i]);
                 }
                 raceTimer_[i].Stop();
             }
