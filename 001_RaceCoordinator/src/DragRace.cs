@@ -259,7 +259,7 @@ namespace RaceCoordinator
             set 
             { 
                 raceModel_ = value;
-                NotifyPropertyChanged("RaceModel");
+                NotifyPropertyChanged("Model");
             }
         }
 
