@@ -19,9 +19,8 @@ namespace RaceCoordinator
         private List<DataRow> curDriverCars_;
 
         /// <summary>
-        /// Fills the pool with Name, NickName and DriverImageURI taken from each participant and
-        /// adds one null car entry per participant. Clone copies only the schema, so the current
-        /// lineup starts empty.
+        /// Fills the pool with Name, NickName and DriverImageURI taken from each participant. Clone
+        /// copies only the schema, so the current lineup starts empty, and so does the car list.
         /// </summary>
         public DriverModelView( Database db, List<RaceParticpant> drivers )
         {
@@ -38,8 +37,6 @@ namespace RaceCoordinator
             {
                 availableDriverSet_.Tables[0].Rows.Add(
                     new object[] { driver.Driver.Name, driver.Driver.Nickname, driver.Driver.ImageURI } );
-
-                curDriverCars_.Add( null );
             }
 
             curDriverSet_ = availableDriverSet_.Clone();
