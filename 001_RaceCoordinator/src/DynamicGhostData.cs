@@ -654,7 +654,7 @@ namespace RaceCoordinator
                 }
                 DynamicGhostThrottleData neutralData = new DynamicGhostThrottleData(playbackSafeThrottle_,
                     data.location_, data.nextLocation_, data.leftLane_, data.laneChange_, data.brake_, data.lights_,
-                    data.firmware_, data.pearl_, 0, data.dt_, data.location_);
+                    data.firmware_, data.pearl_, 0, data.dt_, sampleIdx);
                 data = neutralData;
             }
 
@@ -728,7 +728,7 @@ namespace RaceCoordinator
                         // A normal-state match means the recording was behind the car. The
                         // deviation is the recorded time that was skipped, so it is reported as
                         // negative.
-                        deviation = dtimeTotal;
+                        deviation = -dtimeTotal;
                         LogMsg(Logger.DATA, "Segment Deviation [" + lapCount_ + ", " + playbackThrottleIdx_ +
                             ", L:" + location + "]" + ": -" + dtimeTotal);
                     }
