@@ -259,6 +259,10 @@ namespace RaceCoordinator
             for (int i = race_.Config.Heats.Count - 1; i >= 0; i--)
             {
                 HeatModel tempHeat = race_.Config.Heats[i];
+                if (tempHeat.Drivers.Length <= lane || tempHeat.Drivers[lane].StatRejectLaps == null)
+                {
+                    continue;
+                }
                 for (int j = tempHeat.Drivers[lane].RawNumLaps - 1; j >= 0; j--)
                 {
                     if (tempHeat.Drivers[lane].StatRejectLaps[j])
