@@ -100,7 +100,7 @@ namespace RaceCoordinator
         /// </summary>
         void SelectTrack()
         {
-            if (model_ == null)
+            if (model_ == null || tracks_ == null)
             { return; }
             for (int idx = 0; idx < tracks_.Count; ++idx)
             {
@@ -235,7 +235,7 @@ namespace RaceCoordinator
                     if(pos >= 0)
                     {
                       textBox.Text = selectedFile.Substring(0, pos + 1);
-                      IAudioCallout.Create(startDir_, selectedFile + ("0.wav"), true);
+                      IAudioCallout.Create(startDir_, selectedFile.Substring(0, pos + 1) + ("0.wav"), true);
                     }
                 }
             }
