@@ -217,6 +217,10 @@ namespace RaceCoordinator
                     {
                         Arduino.IsChecked = true;
                     }
+                    else
+                    {
+                        Arduino.IsChecked = false;
+                    }
 
                     SetupSegmentListbox();
                 }
