@@ -60,21 +60,22 @@ namespace RaceCoordinator
         }
         public double GetUsage(double time, double throttle)
         {
+            double ratio = time_ / time;
             switch (type_)
             {
                 case FuelCurveType.Quadratic:
                     {
-                        time = Math.Pow(time, 2.0);
+                        ratio = Math.Pow(ratio, 2.0);
                         break;
                     }
                 case FuelCurveType.Cubic:
                     {
-                        time = Math.Pow(time, 3.0);
+                        ratio = Math.Pow(ratio, 3.0);
                         break;
                     }
             }
 
-            return (time_ / time) * usage_;
+            return ratio * usage_;
             
         }
 
