@@ -66,7 +66,17 @@ namespace RaceCoordinator {
                     if (!CheckTTSCount(configOption, value, minTTS, maxTTS, parsed.Count)) {
                         return false;
                     }
-                    foreach (String entry in parsed) {
+                    foreach (Object item in parsed) {
+                        String entry = item as String;
+                        if (entry == null) {
+                            string message = Localization.Get("GID_RAudioInvalidJsonError", "GID_RAudioInvalidJsonError");
+                            if (configOption != null) {
+                                message = configOption + "\n" + value + "\n\n" + message;
+                            }
+                            string title = Localization.Get("GID_DialogParameterError", "GID_DialogParameterError");
+                            MessageBox.Show(message, title, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                            return false;
+                        }
                         if (!ValidateString(configOption, entry)) {
                             return false;
                         }
