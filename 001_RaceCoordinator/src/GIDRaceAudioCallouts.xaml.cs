@@ -255,6 +255,9 @@ namespace RaceCoordinator {
             BrowseWav(GID_RCalloutValue);
         }
         private void CalloutAddCB(object sender, RoutedEventArgs e) {
+            if (!GID_RCalloutTimeValue.Value.HasValue) {
+                return;
+            }
             int value = GID_RCalloutTimeValue.Value.Value;
             if (validator_.Validate(null, GID_RCalloutValue.Text)) {
                 calloutSet_.Tables[0].Rows.Add(new Object[] { GID_RCalloutValue.Text, value });
