@@ -166,6 +166,7 @@ namespace RaceCoordinator
 
                         LogMsg("INFO: Found usable device: " + joystick.DeviceInformation.InstanceName);
 						devices.Add(joystick.DeviceInformation.InstanceName);
+						joystick.Dispose();
 					}
 				}
 			}
@@ -309,12 +310,13 @@ namespace RaceCoordinator
                     keepTrying = false;
 					try
 					{
+					    lastState_ = curState_;
+                        lastButtons_ = curButtons_;
+
 						// Poll the device for info.
 						gamePort_.Poll();
-					    lastState_ = curState_;
 				        curState_  = gamePort_.CurrentJoystickState;
 
-                        lastButtons_ = curButtons_;
                         curButtons_  = curState_.GetButtons();
 					}
 					catch(NotAcquiredException e)
