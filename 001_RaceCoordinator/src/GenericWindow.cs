@@ -109,7 +109,7 @@ namespace RaceCoordinator
                 // records all object instances created during loading so it can walk them later and handle all the localization
                 // substitutions
                 Stack<Frame> frameStack = new Stack<Frame>();
-                XmlReader xr = XmlReader.Create(strURI);
+                using XmlReader xr = XmlReader.Create(strURI);
 
                 XamlReader xamlReader = new XamlXmlReader(xr);
                 XamlObjectWriter xamlWriter = new XamlObjectWriter(xamlReader.SchemaContext);
@@ -229,7 +229,8 @@ namespace RaceCoordinator
                     if (mi != null)
                     {
                         string txt = mi.Header as string;
-                        mi.Header = Localization.Get("RD_" + txt);
+                        if (txt != null)
+                            mi.Header = Localization.Get("RD_" + txt);
                         string fontsize = Localization.GetWithDefault("RDFont_" + txt, "");
                         if (fontsize.Length > 0)
                         {
