@@ -189,6 +189,10 @@ namespace RaceCoordinator {
                         host_.Close();
                         host_ = null;
                     } catch { }
+                    heartbeatTimer_.Stop();
+                    foreach (Timer t in refuelTimers_) {
+                        t.Stop();
+                    }
                     DataReceived_ = null;
                 }
             }
