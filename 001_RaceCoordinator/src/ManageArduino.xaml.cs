@@ -111,7 +111,7 @@ namespace RaceCoordinator
         {
             origConfig_ = config;
             initialized_ = false;
-            lanes_ = lanes;
+            lanes_ = lanes ?? new LaneModel[0];
 
             DataTable table = new DataTable("lanes");
             table.Columns.Add("Color");
@@ -169,6 +169,7 @@ namespace RaceCoordinator
                     string portValue = value as string;
                     portListBox_.Items.Add(portValue);
                 }
+                serialCommKey.Close();
             }
             if (config.commPort_ != null)
             {
@@ -1192,7 +1193,7 @@ namespace RaceCoordinator
         {
             if (LaneColor != null && LaneListBox.SelectedIndex >= 0)
             {
-                LaneColor.Text = config_.ledLaneColorOverrides_[LaneListBox.SelectedIndex];
+                LaneColor.Text = (string)laneData_.Tables[0].Rows[LaneListBox.SelectedIndex]["OverrideColor"];
             }
         }
 
@@ -1507,7 +1508,7 @@ namespace RaceCoordinator
                 }
 
                 // spots where pwm concept is broken
-                for (int i = 22; i < 53; ++i)
+                for (int i = 22; i < MAX_DIGITAL_PINS; ++i)
                 {
                     if (i % 2 == 0)
                     {
