@@ -91,6 +91,10 @@ namespace RaceCoordinator {
                 }
             }
 
+            if (ports != null) {
+                ports.Close();
+            }
+
             // selected stays true unless the cached port name matches a listed port. In that case
             // the first port is chosen when the list is not empty.
             bool selected = true;
