@@ -287,6 +287,7 @@ namespace RaceCoordinator
             {
                 System.Windows.Forms.MessageBox.Show("No event selected to update", "Parameter Error",
                         System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                return;
             }
 
             InitCurrentEventList(currIndex, 0);
