@@ -104,6 +104,7 @@ namespace RaceCoordinator
 			this.connection_.AcquireJoystick(null);
 			this.connection_.Open();
 			this.connection_.Start();
+			this.firstTime_ = true;
 			this.DataReceived(null, null);
 		}
 				
