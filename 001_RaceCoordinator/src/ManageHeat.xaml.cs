@@ -119,6 +119,7 @@ namespace RaceCoordinator
         private void CreateRaceHeats(string practicePrefix, string practiceLap, int rotationType, int repeatHeatsCount, bool addGhostCars, int scoringMethod, bool accumulate, bool stepUp, int numStepUp, bool groupUse, int groupAdvancingDrivers, bool groupBalanceSeeds, bool groupEmptyLanes, bool groupForceMultiple, bool groupRotateHeats, bool reverseHeats)
         {
             SetupDrivers();
+            heatConfig_ = null;
 
             List<int> groups;
             int dummy0, dummy1;
@@ -348,7 +349,7 @@ namespace RaceCoordinator
 						{
 							numUp = numToStepUp;
 						}
-						if (numUp <= 0)
+						if ((numUp <= 0) && (numLanes > 1))
 						{
 							numUp = 1;
 						}
@@ -412,12 +413,13 @@ namespace RaceCoordinator
 							int numHeats = (int)Math.Ceiling((double)driverData.Count / numLanes);
 							int numDriversPerHeat = (int)Math.Ceiling((double)driverData.Count / numHeats);
 							int extraDrivers = (numHeats * numDriversPerHeat) % driverData.Count;
+							int heatsBefore = heats.Count;
 
 							int driver = numDriversPerHeat;
 							DriverHeatData[] tmpData = null;
 							for (int driverIndex = 0; driverIndex < driverData.Count; driverIndex++)
 							{
-								if ((driver == numDriversPerHeat) || ((heats.Count > numHeats - extraDrivers) && (driver == numDriversPerHeat - 1)))
+								if ((driver == numDriversPerHeat) || ((heats.Count - heatsBefore > numHeats - extraDrivers) && (driver == numDriversPerHeat - 1)))
 								{
 									tmpData = new DriverHeatData[numLanes];
 									for (int j = 0; j < numLanes; j++)
@@ -661,7 +663,7 @@ namespace RaceCoordinator
 						for (int laneIndex = 0; laneIndex < heat.Drivers.Length; laneIndex++)
 						{
 							int throttleID = heat.Drivers[laneIndex].Driver.Seed - 1;
-							if (throttleID != laneIndex)
+							if ((throttleID >= 0) && (throttleID != laneIndex))
 							{
 								DriverHeatData temp = heat.Drivers[throttleID];
 								heat.Drivers[throttleID] = heat.Drivers[laneIndex];
@@ -796,7 +798,7 @@ namespace RaceCoordinator
 						{
 							numUp = numToStepUp;
 						}
-						if (numUp <= 0)
+						if ((numUp <= 0) && (numLanes > 1))
 						{
 							numUp = 1;
 						}
