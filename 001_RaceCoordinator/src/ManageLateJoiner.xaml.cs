@@ -120,13 +120,19 @@ namespace RaceCoordinator
 
         private void UpdateHeats()
         {
-            if (drivers_.Count > 0)
+            if (drivers_.Count > 0 || heatModel_ == null)
             {
                 HeatView heatView = new HeatView(db_);
                 heatModel_ = heatView.GetModel(config_.Track, heats_, false);
             }
-            heatModel_.Tables[0].Columns.Add("Enabled", typeof(Boolean));
-            heatModel_.Tables[0].Columns.Add("BackgroundColor", typeof(String));
+            if (!heatModel_.Tables[0].Columns.Contains("Enabled"))
+            {
+                heatModel_.Tables[0].Columns.Add("Enabled", typeof(Boolean));
+            }
+            if (!heatModel_.Tables[0].Columns.Contains("BackgroundColor"))
+            {
+                heatModel_.Tables[0].Columns.Add("BackgroundColor", typeof(String));
+            }
             for (int i = 0; i < heatModel_.Tables[0].Rows.Count; i++)
             {
                 if (i > heatNumber_)
@@ -172,6 +178,8 @@ namespace RaceCoordinator
                 if (!found)
                 {
                     driverModelView_.Remove(key);
+                    drivers_.RemoveAll(d => d.Driver.DriverId == key);
+                    dirty_ = true;
                 }
             }
             for (int i = currentAvailableDriverSet.Tables[0].Rows.Count - 1; i >= 0; i--)
@@ -419,6 +427,7 @@ namespace RaceCoordinator
             {
                 config_.Groups.Add(-1);
             }
+            dirty_ = true;
             return true;
         }
 
