@@ -650,7 +650,7 @@ namespace RaceCoordinator
                     invert = true;
                 }
             }
-            else if (config_.globalInvertLights_ != 0)
+            if (config_.globalInvertLights_ != 0)
             {
                 int val = UNUSED;
                 idxToValue.TryGetValue(idx, out val);
@@ -774,15 +774,28 @@ namespace RaceCoordinator
         {
             if (pins[idx] != null)
             {
+                bool invert = false;
+                if (images == dataImages_)
+                {
+                    invert = invertWritePin(writeIdxToValue_, dataCombos_[idx].SelectedIndex);
+                }
+                else if (images == controlImages_)
+                {
+                    invert = invertWritePin(readWriteIdxToValue_, controlCombos_[idx].SelectedIndex);
+                }
+                else if (images == addressImages_)
+                {
+                    invert = invertWritePin(addressIdxToValue_, addressCombos_[idx].SelectedIndex);
+                }
                 if (images[idx].Source == red_)
                 {
                     images[idx].Source = green_;
-                    pins[idx].SetHigh(connection_.Port, true);
+                    pins[idx].SetHigh(connection_.Port, !invert);
                 }
                 else
                 {
                     images[idx].Source = red_;
-                    pins[idx].SetHigh(connection_.Port, false);
+                    pins[idx].SetHigh(connection_.Port, invert);
                 }
             }
         }
@@ -1207,6 +1220,7 @@ namespace RaceCoordinator
             List<ParallelPortPinInterface> list = new List<ParallelPortPinInterface>();
             GetWritePins(list, dataPinIds, RELAY_LANE_BASE, RELAY_LANE_MAX, true);
             GetWritePins(list, controlPinIds, RELAY_LANE_BASE, RELAY_LANE_MAX, false);
+            GetAddressWritePins(list, addressPinIds, demuxAddrBit0LSB, demuxAddrBit1, demuxAddrBit2, demuxAddrBit3, demuxValue, RELAY_LANE_BASE, RELAY_LANE_MAX);
             return list;
         }
 
@@ -1359,6 +1373,7 @@ namespace RaceCoordinator
             List<ParallelPortPinInterface> list = new List<ParallelPortPinInterface>();
             GetWritePins(list, dataPinIds, OFF_LIGHT_BASE, OFF_LIGHT_MAX, true);
             GetWritePins(list, controlPinIds, OFF_LIGHT_BASE, OFF_LIGHT_MAX, false);
+            GetAddressWritePins(list, addressPinIds, demuxAddrBit0LSB, demuxAddrBit1, demuxAddrBit2, demuxAddrBit3, demuxValue, OFF_LIGHT_BASE, OFF_LIGHT_MAX);
             return list;
         }
 
@@ -1368,6 +1383,7 @@ namespace RaceCoordinator
             List<ParallelPortPinInterface> list = new List<ParallelPortPinInterface>();
             GetWritePins(list, dataPinIds, GO_LIGHT_BASE, GO_LIGHT_MAX, true);
             GetWritePins(list, controlPinIds, GO_LIGHT_BASE, GO_LIGHT_MAX, false);
+            GetAddressWritePins(list, addressPinIds, demuxAddrBit0LSB, demuxAddrBit1, demuxAddrBit2, demuxAddrBit3, demuxValue, GO_LIGHT_BASE, GO_LIGHT_MAX);
             return list;
         }
     }
