@@ -75,6 +75,7 @@ namespace RaceCoordinator
                 safetyCar.AutoStartDelay = (double)RacingYellowAutoStartDelay.Value;
                 safetyCar.AutoStartEnabled = RacingYellowAutoRestartEnabled.IsChecked == true;
                 safetyCar.AutoStartSegment = (int)RacingYellowAutoStartSegment.Value;
+                dirty_ = true;
             }
         }
 
@@ -578,7 +579,7 @@ namespace RaceCoordinator
             {
                 HeatCallout.Text = Database.RowKeyToString(heatCalloutSet_.Tables[0].Rows[index], "Uri");
                 HeatCalloutTime.Text = Database.RowKeyToDouble(heatCalloutSet_.Tables[0].Rows[index], "Time").ToString();
-                dirty_ = false;
+                calloutDirty_ = false;
             }
         }
 
