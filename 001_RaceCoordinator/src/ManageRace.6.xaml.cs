@@ -101,7 +101,7 @@ namespace RaceCoordinator
             }
             dirty_ = true;
 
-            if (raceModel_.FuelDigitalUse)
+            if (raceModel_ != null && raceModel_.FuelDigitalUse)
             {
                 PlotDigitalFuelGraphs();
                 DigitalGraphs.Visibility = Visibility.Visible;
@@ -126,7 +126,7 @@ namespace RaceCoordinator
             }
             dirty_ = true;
 
-            if (raceModel_.FuelAnalogUse)
+            if (raceModel_ != null && raceModel_.FuelAnalogUse)
             {
                 PlotAnalogFuelGraphs();
                 FuelAnalogPlotter.Visibility = Visibility.Visible;
