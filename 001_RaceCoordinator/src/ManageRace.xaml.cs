@@ -168,6 +168,7 @@ namespace RaceCoordinator
 
             HideAnalogFuel();
             SetupDigital();
+            SetupAnalog();
 
             SeasonLedGroup.Visibility = Visibility.Hidden;
             SeasonLedGroup.IsEnabled = false;
