@@ -129,6 +129,7 @@ namespace RaceCoordinator
           portListBox_.Items.Add(com);
           portListBoxPL_.Items.Add(com);
         }
+        comRegistry.Close();
       }
 
       // Pick out the com port
@@ -673,6 +674,7 @@ namespace RaceCoordinator
           pitLaneData_.Tables["Stats"].Rows.Add(new object[] { name, comPort, hasExit, lapOnExit });
 
           pitLaneDirty_ = false;
+          dirty_ = true;
           CreateConfig();
         }
         catch
@@ -717,6 +719,7 @@ namespace RaceCoordinator
         pitLaneData_.Tables["Stats"].Rows.RemoveAt(CurrentPitLanes.SelectedIndex);
 
         pitLaneDirty_ = false;
+        dirty_ = true;
         CreateConfig();
       }
       else
