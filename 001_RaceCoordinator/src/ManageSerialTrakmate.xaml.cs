@@ -140,6 +140,7 @@ namespace RaceCoordinator {
                     string strVal = val as string;
                     portListBox_.Items.Add(strVal);
                 }
+                rk.Close();
             }
 
             // Try to select the right port
