@@ -377,7 +377,8 @@ namespace RaceCoordinator
                         LapGoGreen(lapData.id_ - 1);
                         // The lap's lane is also sent as race leader, but leaderImages_ is not
                         // changed here.
-                        protocol_.SetRaceLeader(lapData.id_ - 1);
+                        if (protocol_ != null)
+                            protocol_.SetRaceLeader(lapData.id_ - 1);
                     }
                     break;
                 case (int)ProtocolEvent.CAR:
