@@ -90,6 +90,7 @@ namespace RaceCoordinator
                     String sName = o as String;
                     portListBox_.Items.Add(sName);
                 }
+                rk.Close();
             }
 
             // Annoyingly, the registry cannot be counted on to tell the truth.  We need
@@ -314,6 +315,10 @@ namespace RaceCoordinator
 
         private void ToggleRelay(object sender, RoutedEventArgs e)
         {
+            if (comm_ == null)
+            {
+                return;
+            }
             Button b = sender as Button;
             String id = (String)(b.DataContext);
             Int32 relay = -1;
