@@ -98,6 +98,7 @@ namespace RaceCoordinator
             timer_.Interval = 500;
             timer_.Tick += new EventHandler(AccuracyCb);
             timer_.Start();
+            this.Closed += delegate { timer_.Stop(); timer_.Dispose(); };
 
             accuracyTimer_ = new RaceTimer();
             accuracyTimer_.Start();
@@ -324,6 +325,7 @@ namespace RaceCoordinator
             try
             {
                 model_.NumTicks = Convert.ToInt32(TrackNumTicks.Text);
+                if (model_.NumTicks < 1) throw new FormatException();
             }
             catch
             {
@@ -697,6 +699,7 @@ namespace RaceCoordinator
                 model_.Carrera.Clear();
                 model_.DSxxx.Clear();
                 model_.Phidget.Clear();
+                model_.Scorpius.Clear();
                 model_.Slotmaster.Clear();
                 model_.Titus.Clear();
                 model_.Arduino.Clear();
@@ -1638,6 +1641,7 @@ namespace RaceCoordinator
 
             int index = 0;
             int position = 0;
+            dirty_ = true;
 
             foreach (ParallelPortConfig_v2 config in model_.ParallelPort)
             {
