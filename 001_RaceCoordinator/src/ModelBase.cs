@@ -25,8 +25,7 @@ namespace RaceCoordinator
 
       // Ids start at 1 and rise by one per construction, so the first object gets 1 and the second
       // 2; the ObjectId setter can overwrite this later.
-      objId_ = nextObjId_;
-      nextObjId_++;
+      objId_ = System.Threading.Interlocked.Increment(ref nextObjId_) - 1;
     }
 
     private void OnNotifiedOfPropertyChanged(object sender, PropertyChangedEventArgs e)
