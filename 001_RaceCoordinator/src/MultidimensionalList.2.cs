@@ -109,7 +109,7 @@ namespace RaceCoordinator
             get
             {
                 int index = x + (y * width_) + (z * width_ * height_);
-                if (list_ != null && index < list_.Count)
+                if (list_ != null && x < width_ && y < height_ && index < list_.Count)
                 {
                     return (list_[index]);
                 }
