@@ -66,7 +66,7 @@ namespace RaceCoordinator {
 		public T this[int x, int y, int z ] {
 			get {
 				int index = x+y*width_+z*width_*height_;
-				if( list_ != null && index < list_.Count ) {
+				if( list_ != null && x < width_ && y < height_ && index < list_.Count ) {
 					return( list_[index] );
 				}
 				return( default(T) );
