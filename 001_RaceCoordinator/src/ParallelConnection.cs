@@ -154,9 +154,10 @@ namespace RaceCoordinator
 
                 // The event fires on every tick, even when the value is 0, so subscribers get a
                 // steady stream rather than only changes.
-                if (DataReceived_ != null)
+                DataReceivedEventHandler handler = DataReceived_;
+                if (handler != null)
                 {
-                    DataReceived_(this, new DataReceivedEventArgs(address, null));
+                    handler(this, new DataReceivedEventArgs(address, null));
                 }        
             }
         }
