@@ -160,7 +160,7 @@ namespace RaceCoordinator
 
         public string ToJSON(int interfaceType)
         {
-            string rc = "{" + "\"Name\":\"" + name_ + "\"";
+            string rc = "{" + "\"Name\":\"" + (name_ ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             rc = rc + ", \"Interface\":" + interfaceType.ToString();
             rc = rc + ", \"Port\":" + portAddress_.ToString();
             rc = rc + ", \"InvertLanes\":" + globalInvertLanes_.ToString();
