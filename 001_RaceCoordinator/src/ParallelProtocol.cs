@@ -492,10 +492,10 @@ namespace RaceCoordinator
                 else
                 {
                     // With a dedicated master relay, the lane relay is switched when the lane is
-                    // first-time, remembered as off, or forced.
+                    // first-time, remembered in the other state, or forced.
                     if (relayPin_ != null)
                     {
-                        if ((firstLanePower_[lane] || !lanePower_[lane]) || force)
+                        if ((firstLanePower_[lane] || lanePower_[lane] != on) || force)
                         {
                             LogMsg(5, "Lane Power " + on + ": " + lane);
                             SetRelayHigh(on, laneRelayPins_[lane]);
