@@ -108,6 +108,15 @@ namespace RaceCoordinator
             return ManagePhidget.GetGoLampIndices(DOUTIds_);
         }
 
+        static private string EscapeJSON(string s)
+        {
+            if (s == null)
+            {
+                return s;
+            }
+            return s.Replace("\\", "\\\\").Replace("\"", "\\\"");
+        }
+
         static private int[] ConvertListToArray(List<object> src)
         {
             int[] ret = new int[src.Count];
@@ -148,7 +157,7 @@ namespace RaceCoordinator
 
         public string ToJSON(int interfaceType)
         {
-            string phidgetStr = "{\"Name\":\"" + name_ + "\"" + ", \"Interface\":"
+            string phidgetStr = "{\"Name\":\"" + EscapeJSON(name_) + "\"" + ", \"Interface\":"
                     + interfaceType.ToString();
 
             if (deviceName_ == null || deviceName_.Length == 0)
@@ -157,7 +166,7 @@ namespace RaceCoordinator
             }
             else
             {
-                phidgetStr += ", \"DeviceName\":\"" + deviceName_ + "\"";
+                phidgetStr += ", \"DeviceName\":\"" + EscapeJSON(deviceName_) + "\"";
             }
             phidgetStr += ", \"SerialNumber\":" + serialNumber_.ToString();
             phidgetStr += ", \"InvertLanes\":" + globalInvertLanes_.ToString();
