@@ -344,7 +344,7 @@ namespace RaceCoordinator
                             SetRelayHigh(false, laneRelayIndices_[lane]);
                         }
                     }
-                    else if (firstLanePower_[lane] || !lanePower_[lane] || force)
+                    else if (firstLanePower_[lane] || (lanePower_[lane] != on) || force)
                     {
                         LogMsg(L.COMM_PROTOCOL, "Lane Power " + on.ToString() + ": " + lane.ToString());
                         SetRelayHigh(on, laneRelayIndices_[lane]);
