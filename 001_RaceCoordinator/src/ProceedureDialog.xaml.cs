@@ -92,6 +92,7 @@ namespace RaceCoordinator
                 System.Drawing.Graphics gfx = System.Drawing.Graphics.FromHwnd(hwnd);
                 float dpiX = gfx.DpiX;
                 float dpiY = gfx.DpiY;
+                gfx.Dispose();
 
                 // Define the margins to extend the glass frame into the client area
                 NonClientRegionAPI.MARGINS margins = new NonClientRegionAPI.MARGINS();
@@ -108,7 +109,7 @@ namespace RaceCoordinator
             }
             catch (DllNotFoundException)
             {
-                Application.Current.MainWindow.Background = Brushes.WhiteSmoke;
+                Background = Brushes.WhiteSmoke;
             }
             updateKeyLinks();
         }
@@ -393,6 +394,7 @@ namespace RaceCoordinator
             }
             for (int i = 0;i < masterComponentList_.Count;i++)
             {
+                setExpanderColor(i, Resources["WizardComponentValidColor"] as Brush, Resources["WizardComponentInvalidColor"] as Brush, Resources["WizardComponentDirtyColor"] as Brush);
                 for (int j = 0;j < masterComponentList_[i].Count;j++)
                 {
                     setComponentColor(i, j, false);                    
