@@ -134,6 +134,7 @@ namespace RaceCoordinator.Protocols
 
                     portListBox_.Items.Add(val);
                 }
+                rk.Close();
 			}
 
             if (model_.ComPort != null)
