@@ -109,6 +109,15 @@ namespace RaceCoordinator.Protocols
             catch (Exception xcp) 
             {
                 LogMsg(7, "Open failed: [" + xcp.Message + "]");
+                if (serialPort_ != null)
+                {
+                    try
+                    {
+                        serialPort_.Dispose();
+                    }
+                    catch {}
+                    serialPort_ = null;
+                }
                 return false;
             }
         }
