@@ -447,7 +447,7 @@ namespace RaceCoordinator
       List<Object> tmpList = HCJSON.parseJSONString(calloutStr) as List<Object>;
       autoStartCallouts_ = new List<RaceConfig.RaceCallout>();
 
-      foreach (Object obj in tmpList)
+      foreach (Object obj in tmpList ?? new List<Object>())
       {
         Hashtable value = obj as Hashtable;
         if (value != null)
@@ -466,7 +466,7 @@ namespace RaceCoordinator
       tmpList = HCJSON.parseJSONString(calloutStr) as List<Object>;
       heatCallouts_ = new List<RaceConfig.RaceCallout>();
 
-      foreach (Object obj in tmpList)
+      foreach (Object obj in tmpList ?? new List<Object>())
       {
         Hashtable value = obj as Hashtable;
         if (value != null)
@@ -943,7 +943,7 @@ namespace RaceCoordinator
                   XamlShowImages ? 1 : 0,
                   XamlSortHeats ? 1 : 0,
                   RepeatHeatsCount,
-                  OverallOneBonusPer ? 1 : 0, SeasonLapCarryOverPCT,
+                  OverallOneBonusPer ? 1 : 0, seasonLapCarryOverPCT_,
                       SeasonScoreListStr, SeasonHeatScoreListStr, SeasonScoreLapBonus,
                       SeasonScoreLaneLapBonus, SeasonScoreHeatLapBonus, SeasonOneBonusPer ? 1 : 0,
                       AdjustDriftLap ? 1 : 0,
