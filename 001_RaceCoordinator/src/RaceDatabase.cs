@@ -425,13 +425,17 @@ namespace RaceCoordinator {
         public bool IsSportsman {
             get { return StartType == 0; }
             set {
-                StartType = 0;
+                if (value) {
+                    StartType = 0;
+                }
             }
         }
         public bool IsPro {
             get { return StartType == 1; }
             set {
-                StartType = 1;
+                if (value) {
+                    StartType = 1;
+                }
             }
         }
 
