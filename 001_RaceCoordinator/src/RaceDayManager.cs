@@ -560,7 +560,7 @@ namespace RaceCoordinator
 
             if (context < (fuelLevelPCTs_[idx]).Count)
             {
-                double pct = fuelLevel / fuelCapacity * 100;
+                double pct = (fuelCapacity > 0) ? (fuelLevel / fuelCapacity * 100) : 0.0;
                 ElementUtils.UpdateTextFields(fuelLevelPCTs_[idx][context], pct, ElementUtils.POSITION_FORMAT, false, color, fontColor);
             }
 
@@ -1293,7 +1293,7 @@ namespace RaceCoordinator
             CommandBinding lapEditorCommand = new CommandBinding(this.lapEditorCommand_, this.LapEditorCommandHandler);
             window_.CommandBindings.Add(lapEditorCommand);
 
-            CommandBinding dynamicGhostCommand = new CommandBinding(this.dynamicGhostCommand_, this.PauseCommandHandler);
+            CommandBinding dynamicGhostCommand = new CommandBinding(this.dynamicGhostCommand_, this.SaveDynamicGhostCommandHandler);
             window_.CommandBindings.Add(dynamicGhostCommand);
 
             BindElements("Start", startCommand_);
@@ -1352,6 +1352,25 @@ namespace RaceCoordinator
 
         private void HandleWindowClosed(object sender, EventArgs cArgs)
         {
+            race_.handlers_.TrackChanged_ -= this.TrackChangedHandler;
+            race_.handlers_.EndHeatValueChanged_ -= this.EndHeatValueChangedHandler;
+            race_.handlers_.RaceStatsChanged_ -= this.RaceStatsChangedHandler;
+            race_.handlers_.DriverChanged_ -= this.DriverChangedHandler;
+            race_.handlers_.DriverPositionChanged_ -= this.DriverPositionChangedHandler;
+            race_.handlers_.DriverOverallPositionChanged_ -= this.DriverOverallPositionChangedHandler;
+            race_.handlers_.DriverGroupPositionChanged_ -= this.DriverGroupPositionChangedHandler;
+            race_.handlers_.DriverTeamPositionChanged_ -= this.DriverTeamPositionChangedHandler;
+            race_.handlers_.DriverSeasonRaceLeaderChanged_ -= this.DriverSeasonRaceLeaderChangedHandler;
+            race_.handlers_.DriverSeasonLeaderChanged_ -= this.DriverSeasonLeaderChangedHandler;
+            race_.handlers_.OnDeckDriverChanged_ -= this.OnDeckChangedHandler;
+            race_.handlers_.NextHeatDriverChanged_ -= this.NextHeatChangedHandler;
+            race_.handlers_.RaceTimeChanged_ -= this.RaceTimeChangedHandler;
+            race_.handlers_.RaceLapsChanged_ -= this.RaceLapsChangedHandler;
+            race_.handlers_.RaceFilterChanged_ -= this.RaceFilterChangedHandler;
+            race_.handlers_.RaceNameChanged_ -= this.RaceNameChangedHandler;
+            race_.handlers_.HeatChanged_ -= this.HeatChangedHandler;
+            race_.handlers_.RaceStateChanged_ -= this.RaceStateChangedHandler;
+
             List<string> openWindows = new List<string>();
 
             while (managerWindows_.Count > 0)
@@ -1532,6 +1551,18 @@ namespace RaceCoordinator
 
                     if (e != null) e.Handled = true;
                 }
+            }
+        }
+
+        private void SaveDynamicGhostCommandHandler(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (CanManualPause())
+            {
+                PauseCommandHandler(sender, e);
+            }
+            else
+            {
+                DynamicGhostCommandHandler(sender, e);
             }
         }
 
