@@ -151,7 +151,8 @@ namespace RaceCoordinator
                         availCurDrivers.Tables[0].ImportRow(drAv);
                 }
             }
-            SetupAll();
+            LeftListBox.DataContext = driverModelView_.AvailableDrivers;
+            RightListBox.DataContext = driverModelView_.CurrentDrivers;
         }
 
         private void MenuItem_Click(object sender, RoutedEventArgs e)
@@ -217,17 +218,21 @@ namespace RaceCoordinator
                         if (dragSource == RightListBox) //from old to 'available'
                         {
                             RemoveDriver(i);
+                            dirty_ = true;
                             driverModelView_.UnuseDriverByIndex(i);
                             InitDriverLists();
                             break;
                         }
                         else if (dragSource == LeftListBox) //from available to old
                         {
+                            if (seed < 0)
+                                break;
                             DataSet avDrivers = driverModelView_.AvailableDrivers;
                             DataRow drRow = avDrivers.Tables[0].Rows[i];
                             DriverModel driver = new DriverModel(db_, startDir_,
                                 Database.RowKeyToLong(drRow, "DriverId"), "DriverError");
                             ReplaceDriver(seed, driver);
+                            dirty_ = true;
 
                             driverModelView_.UseDriverByIndex(i, -1);
                             driverModelView_.UnuseDriverByIndex(seed);
