@@ -509,7 +509,11 @@ namespace RaceCoordinator
         {
             if (sortedLapTimes_ == null)
             {
-                sortedLapTimes_ = new List<double>(absLapTimes_);
+                sortedLapTimes_ = new List<double>();
+                for (int i = 0; i < absLapTimes_.Count; i++)
+                {
+                    sortedLapTimes_.Add(i == 0 ? absLapTimes_[0] : absLapTimes_[i] - absLapTimes_[i - 1]);
+                }
                 sortedLapTimes_.Sort();
             }
 
