@@ -47,18 +47,27 @@ namespace RaceCoordinator
 
         public string ToWebServerJSON()
         {
-            return "{\"n\":\"" + holder_.Name + "\",\"nn\":\"" + holder_.Nickname + "\",\"v\":" + HCJSON.ConvertForeignDecimal(holder_.Value) + ",\"d\":\"" + Date + "\"}";
+            return "{\"n\":\"" + EscapeJSON(holder_.Name) + "\",\"nn\":\"" + EscapeJSON(holder_.Nickname) + "\",\"v\":" + HCJSON.ConvertForeignDecimal(holder_.Value) + ",\"d\":\"" + EscapeJSON(Date) + "\"}";
+        }
+
+        private static string EscapeJSON(string s)
+        {
+            if (s == null)
+            {
+                return s;
+            }
+            return s.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
 
         public string ToJSON(string date)
         {
             if (date_ == null)
             {
-                return "{\"Name\":\"" + holder_.Name + "\",\"Nickname\":\"" + holder_.Nickname + "\",\"Score\":" + HCJSON.ConvertForeignDecimal(holder_.Value) + ",\"Date\":\"" + date + "\"}";
+                return "{\"Name\":\"" + EscapeJSON(holder_.Name) + "\",\"Nickname\":\"" + EscapeJSON(holder_.Nickname) + "\",\"Score\":" + HCJSON.ConvertForeignDecimal(holder_.Value) + ",\"Date\":\"" + EscapeJSON(date) + "\"}";
             }
             else
             {
-                return "{\"Name\":\"" + holder_.Name + "\",\"Nickname\":\"" + holder_.Nickname + "\",\"Score\":" + HCJSON.ConvertForeignDecimal(holder_.Value) + ",\"Date\":\"" + date_ + "\"}";
+                return "{\"Name\":\"" + EscapeJSON(holder_.Name) + "\",\"Nickname\":\"" + EscapeJSON(holder_.Nickname) + "\",\"Score\":" + HCJSON.ConvertForeignDecimal(holder_.Value) + ",\"Date\":\"" + EscapeJSON(date_) + "\"}";
             }
         }
 
@@ -83,7 +92,7 @@ namespace RaceCoordinator
 
                 try
                 {
-                    nickname = (string)table["Nickname"];
+                    nickname = (string)table["Nickname"] ?? name;
                 }
                 catch
                 {
@@ -144,7 +153,7 @@ namespace RaceCoordinator
             
             try
             {
-                nickname = (string)table["Nickname"];
+                nickname = (string)table["Nickname"] ?? name;
             }
             catch
             {
