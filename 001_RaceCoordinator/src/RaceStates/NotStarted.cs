@@ -50,8 +50,10 @@ namespace RaceCoordinator.RaceStates {
         race_.SetCountdown(i, false, lane_);
       }
 
-      race_.Heat.Drivers[lane_].Prestaged = false;
-      race_.Heat.Drivers[lane_].Staged = false;
+      if (race_.Heat.Drivers.Count > lane_) {
+        race_.Heat.Drivers[lane_].Prestaged = false;
+        race_.Heat.Drivers[lane_].Staged = false;
+      }
       // Lane 0 does the track-wide reset once per heat, passing -1 as the LED index rather than a
       // lane.
       if (lane_ == 0) {
