@@ -233,19 +233,19 @@ namespace RaceCoordinator.RaceStates
         }
 
         /// <summary>
-        /// Compares the time since entry (clock plus start delay plus breakout delay) with the end
+        /// Compares the lane's clock, which reaches zero when the lights begin, with the end
         /// of this lane's tree; the pro check adds 1.0 to StartInterval.
         /// </summary>
         bool IsStarted()
         {
             if (startType_ == StartType_Sportsman)
             {
-                if (time_ + race_.Model.StartDelay + breakoutDelay_ < race_.Model.StartInterval)
+                if (time_ < race_.Model.StartInterval)
                     return false;
             }
             else
             {
-                if (time_ + race_.Model.StartDelay + breakoutDelay_ < 1.0 + race_.Model.StartInterval)
+                if (time_ < 1.0 + race_.Model.StartInterval)
                     return false;
             }
             return true;
