@@ -57,6 +57,8 @@ namespace RaceCoordinator
 
         public void Pause()
         {
+            if (!started)
+            { return; }
             long end;
             QueryPerformanceCounter(out end);
             curTime += GetDeltaTime(startTime, end);
