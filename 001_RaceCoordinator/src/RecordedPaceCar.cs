@@ -181,7 +181,8 @@ namespace RaceCoordinator
                 }
             }
 
-            result.playbackSafeThrottle_ = (byte)(safeThrottle * 255.0);
+            if (result != null)
+                result.playbackSafeThrottle_ = (byte)(safeThrottle * 255.0);
 
             return result;
         }
