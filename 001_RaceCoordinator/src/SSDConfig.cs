@@ -208,10 +208,15 @@ namespace RaceCoordinator
         /// </summary>
         private List<SSDPitLaneConfig> pitLanes_;
 
+        private static string EscapeJSON(string s)
+        {
+            return s == null ? s : s.Replace("\\", "\\\\").Replace("\"", "\\\"");
+        }
+
         public string ToJSON(int interfaceType)
         {
-            string ret = "{\"Name\":\"" + name_+ "\"" + ", \"Interface\":" + interfaceType.ToString();
-            ret += ", \"COMPort\":\"" + COMPort_ + "\"";
+            string ret = "{\"Name\":\"" + EscapeJSON(name_)+ "\"" + ", \"Interface\":" + interfaceType.ToString();
+            ret += ", \"COMPort\":\"" + EscapeJSON(COMPort_) + "\"";
             ret += ", \"CBlc\":" + cb_laneChange_.ToString();
             ret += ", \"CBbrake\":" + cb_brake_.ToString();
             ret += ", \"CBthrottle\":" + cb_0Throttle_.ToString();
