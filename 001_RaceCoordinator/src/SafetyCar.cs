@@ -548,17 +548,18 @@ namespace RaceCoordinator
                 if (inCarSegment > 1)
                 {
                     // find first loaction in procession I'm not equal to
-                    for (int i = this.procession_[location].Count - 1 - 1; ; i--)
+                    int segment = location;
+                    for (int i = this.procession_[segment].Count - 1 - 1; ; i--)
                     {
-                        if (i >= this.procession_[location].Count || i < 0)
+                        if (i >= this.procession_[segment].Count || i < 0)
                         {
                             // wrap to next segment, the loop decrement lands on its last entry
-                            location = (location + 1) % this.MAX_LOCATIONS;
-                            i = this.procession_[location].Count;
+                            segment = (segment + 1) % this.MAX_LOCATIONS;
+                            i = this.procession_[segment].Count;
                             continue;
                         }
 
-                        driverAheadYellowIndex = this.FindDriverYellowOrder(this.procession_[location][i].driver_) + 1;
+                        driverAheadYellowIndex = this.FindDriverYellowOrder(this.procession_[segment][i].driver_) + 1;
                         break;
                     }
                 }
@@ -798,7 +799,10 @@ namespace RaceCoordinator
                         this.yellowOrder_.Add(this.procession_[this.MAX_LOCATIONS][i].driver_);
                     }
                 }
-                this.yellowOrder_.Add(this.physicalSafetyCar_); // this should result in a highlighted full board
+                if (!this.yellowOrder_.Contains(this.physicalSafetyCar_))
+                {
+                    this.yellowOrder_.Add(this.physicalSafetyCar_); // this should result in a highlighted full board
+                }
             }
             else if (this.racingYellowState_ == YellowState.Yellow) // Wait for a go pushe
             {
