@@ -309,7 +309,7 @@ namespace RaceCoordinator
 
         public string ToJSON(int interfaceType)
         {
-            string s = "{\"Name\":\"" + name_ + "\", \"Interface\":" + interfaceType.ToString();
+            string s = "{\"Name\":\"" + (name_ ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\", \"Interface\":" + interfaceType.ToString();
 
             s += ", \"LapsSFOnly\":" + ( ( lapsSFOnly_ ) ? 1 : 0 ).ToString();
             s += ", \"LapsPitEnter\":" + ( ( lapsPitEnter_ ) ? 1 : 0 ).ToString();
