@@ -228,6 +228,7 @@ namespace RaceCoordinator
           portNames_.Add(portName);
         }
       }
+      rk.Close();
     }
 
     /// <summary>
@@ -259,6 +260,7 @@ namespace RaceCoordinator
       {
         connection_.Dispose();
       }
+      dataIndex_ = 0;
 
       LogMsg(5, portName_, channel_, "Initializing Scorpius connection.");
 
@@ -563,12 +565,11 @@ namespace RaceCoordinator
           }
         }
 
-        // A packet is never carried over into the next chunk: any bytes after the last end byte
-        // are discarded.
+        // A packet may be split across chunks: any bytes after the last end byte are kept and
+        // completed by the next chunk.
         if (dataIndex_ != 0)
         {
-          LogMsg(7, portName_, channel_, "Got data packet with no end byte...");
-          dataIndex_ = 0;
+          LogMsg(7, portName_, channel_, "Got data packet with no end byte, waiting for the rest...");
         }
       }
       else if (args.type_ == SCORPIUS_INIT_TIMEOUT_)
