@@ -363,9 +363,12 @@ namespace RaceCoordinator
         /// </summary>
         public void Connect()
         {
-            identifyTimer_.Stop();
-            identifyTimer_.Dispose();
-            identifyTimer_ = null;
+            if( identifyTimer_ != null )
+            {
+                identifyTimer_.Stop();
+                identifyTimer_.Dispose();
+                identifyTimer_ = null;
+            }
 
             string searchKey = "ScorpiusCOMPort_" + logPrefix_;
             LogMsg( 5, "Dongle save key: " + searchKey + ", value: " + portName_ );
