@@ -124,7 +124,7 @@ namespace RaceCoordinator
                 return;
             }
 
-            if (dataLength > 6 &&
+            if (dataLength > CONTROLLER_PEARL_INDEX &&
                 data[0] == DATA_RECEIVER_ID &&
                 data[1] == DATA_CAR_DATA)
             {
