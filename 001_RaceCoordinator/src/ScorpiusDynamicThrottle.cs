@@ -183,17 +183,23 @@ namespace RaceCoordinator
             int pin = 0;
             LogMsg(Logger.Level.FINEST, "Sending dynamic throttle data: [pin: " + pin + ", t: " + newThrottle + ", lc: " + throttleData_[index].changeLane_ + ", b: " + newBrake);
 
-            CONTROLLER_SEND_DATA[CONTROLLER_PIN_MOD_INDEX] = (byte)(pin % 100);
-            CONTROLLER_SEND_DATA[CONTROLLER_PIN_DIV_INDEX] = (byte)(pin / 100);
-            CONTROLLER_SEND_DATA[CONTROLLER_THROTTLE_INDEX] = newThrottle;
-            CONTROLLER_SEND_DATA[CONTROLLER_BRAKE_INDEX] = newBrake;
-            CONTROLLER_SEND_DATA[CONTROLLER_LC_INDEX] = newLaneChange;
-            CONTROLLER_SEND_DATA[CONTROLLER_LIGHTS_INDEX] = throttleData_[index].lights_;
-            CONTROLLER_SEND_DATA[CONTROLLER_FIRMARE_INDEX] = throttleData_[index].firmware_;
-            CONTROLLER_SEND_DATA[CONTROLLER_PEARL_INDEX] = throttleData_[index].pearl_;
+            lock (CONTROLLER_SEND_DATA)
+            {
+                CONTROLLER_SEND_DATA[CONTROLLER_PIN_MOD_INDEX] = (byte)(pin % 100);
+                CONTROLLER_SEND_DATA[CONTROLLER_PIN_DIV_INDEX] = (byte)(pin / 100);
+                CONTROLLER_SEND_DATA[CONTROLLER_THROTTLE_INDEX] = newThrottle;
+                CONTROLLER_SEND_DATA[CONTROLLER_BRAKE_INDEX] = newBrake;
+                CONTROLLER_SEND_DATA[CONTROLLER_LC_INDEX] = newLaneChange;
+                CONTROLLER_SEND_DATA[CONTROLLER_LIGHTS_INDEX] = throttleData_[index].lights_;
+                CONTROLLER_SEND_DATA[CONTROLLER_FIRMARE_INDEX] = throttleData_[index].firmware_;
+                CONTROLLER_SEND_DATA[CONTROLLER_PEARL_INDEX] = throttleData_[index].pearl_;
 
-            SetChannel((byte)(index + 1));    // Update the receiver channel.
-            Send(CONTROLLER_SEND_DATA);
+                if (!SetChannel((byte)(index + 1)))    // Update the receiver channel.
+                {
+                    return;
+                }
+                Send(CONTROLLER_SEND_DATA);
+            }
         }
 
         private bool SetChannel(byte channel)
@@ -224,9 +230,9 @@ namespace RaceCoordinator
 
                 for (int i = 0; i < throttleData_.Count; ++i)
                 {
-                    if (throttleData_[i] != null)
+                    lock (throttleDataLock_[i])
                     {
-                        lock (throttleDataLock_[i])
+                        if (throttleData_[i] != null)
                         {
                             throttleData_[i].sendTime_ += elapsedTime;
 
@@ -278,20 +284,20 @@ namespace RaceCoordinator
 
         public bool GetThrottleData(byte carId, out byte throttle, out byte brake)
         {
-            if (throttleData_[carId] != null)
+            lock (throttleDataLock_[carId])
             {
-                lock (throttleDataLock_[carId])
+                if (throttleData_[carId] != null)
                 {
                     throttle = throttleData_[carId].throttle_;
                     brake = throttleData_[carId].brake_;
                     return true;
                 }
-            }
-            else
-            {
-                throttle = 0x00;
-                brake = 0x00;
-                return false;
+                else
+                {
+                    throttle = 0x00;
+                    brake = 0x00;
+                    return false;
+                }
             }
         }
     }
