@@ -71,7 +71,7 @@ namespace RaceCoordinator
                 {
                     if (times_[i].Count > 1)
                     {
-                        ExcelWorksheet worksheet = package.Workbook.Worksheets.Add("Graph: " + (i + 1));
+                        ExcelWorksheet worksheet = package.Workbook.Worksheets.Add("Graph " + (i + 1));
 
                         //Set column names
                         worksheet.Cells[1, 1].Value = "Relative Time (s)";
