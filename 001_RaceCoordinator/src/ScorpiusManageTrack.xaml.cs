@@ -613,12 +613,12 @@ namespace RaceCoordinator
             {
                 return;
             }
-            model_.LaneData.Tables[0].Rows.Clear();
             try
             {
                 numLanes_ = MaxDrivers.Value.Value;
                 if (numLanes_ > 0 && numLanes_ <= MaxLanes)
                 {
+                    model_.LaneData.Tables[0].Rows.Clear();
                     for (int lane = 0; lane < numLanes_; ++lane)
                     {
                         model_.LaneData.Tables[0].Rows.Add(new object[] { "Transparent", 0.0 });
@@ -762,6 +762,7 @@ namespace RaceCoordinator
                     {
                         model_.Phidget.RemoveAt(typelessIndex);
                         UpdateInterfaces();
+                        dirty_ = true;
                         return;
                     }
                     ++count;
@@ -775,6 +776,7 @@ namespace RaceCoordinator
                     {
                         model_.Arduino.RemoveAt(typelessIndex);
                         UpdateInterfaces();
+                        dirty_ = true;
                         return;
                     }
                     ++count;
