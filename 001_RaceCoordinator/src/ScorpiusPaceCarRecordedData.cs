@@ -19,7 +19,7 @@ namespace RaceCoordinator
         public override bool CompareTo(PaceCarRecordedData rhs)
         {
             var rhsSc = rhs as ScorpiusPaceCarRecordedData;
-            return base.CompareTo(rhs) &&
+            return base.CompareTo(rhs) && rhsSc != null &&
                 lights_ == rhsSc.lights_ &&
                 firmware_ == rhsSc.firmware_ &&
                 pearl_ == rhsSc.pearl_;
