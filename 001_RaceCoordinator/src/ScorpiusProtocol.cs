@@ -320,6 +320,11 @@ namespace RaceCoordinator
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
+            if (!disposing)
+            {
+                return;
+            }
+
             LogMsg(5, "Stopping heartbeat timer (Dispose)");
             // The heartbeat is stopped before the connections go away, so no further HEARTBEAT
             // events are queued during teardown.
@@ -1193,7 +1198,7 @@ namespace RaceCoordinator
                             // A segment time is posted here only when LocationChanged reports a
                             // change, this report has not already posted one with a pit lap, and
                             // the lane brain is marked for segment timing.
-                            if (!segmentTimeAfterLapTime && config_.GetSegmentTimeLBs[carData.location_])
+                            if (!segmentTimeAfterLapTime && config_.GetSegmentTimeLBs.Count > carData.location_ && config_.GetSegmentTimeLBs[carData.location_])
                             {
                                 double segmentTime = carDataConnection_.GetSegmentTime(carData.lane_);
                                 LapData segmentSendData = new LapData(carData.lane_ + 1, CarLocation.Main, carData.location_, new ScorpiusLocationContext(carData.location_, carData.leftLane_));
@@ -1347,14 +1352,22 @@ namespace RaceCoordinator
         /// </summary>
         bool PaceCarCanRefuel(int carId)
         {
-            if (paceCarPitData_[carId] == null || paceCarPitData_[carId].pitData_ == null)
+            PaceCarPitData pitData = null;
+            lock (paceCarPitData_)
+            {
+                if (paceCarPitData_[carId] != null)
+                {
+                    pitData = paceCarPitData_[carId].pitData_; // async access
+                }
+            }
+            if (pitData == null)
             {
                 return false;
             }
 
             return 
                 (lastLocations_[carId] == CarLocation.PitRow || lastLocations_[carId] >= CarLocation.PitBay) &&
-                (paceCarPitData_[carId].pitData_.shouldPit_ || paceCarPitData_[carId].pitData_.forcePit_);
+                (pitData.shouldPit_ || pitData.forcePit_);
         }
 
         bool PaceCarShouldEnterPits(PaceCarPitData pitData)
