@@ -136,6 +136,8 @@ namespace RaceCoordinator
                         serialPort_.PortName = portName_;
                         serialPort_.BaudRate = baudRate_;
                         serialPort_.Parity = parity_;
+                        // dataBits is not applied: the port keeps its default 8 data bits (the Scorpius
+                        // links pass 1, which SerialPort refuses).
                         serialPort_.StopBits = stopBits_;
 
                         // A failure to raise DTR or RTS is only logged, so Open can still succeed
@@ -172,6 +174,11 @@ namespace RaceCoordinator
             catch (Exception e)
             {
                 LogMsg(7, "Open failed: [" + e.Message + "]");
+                if (serialPort_ != null && !serialPort_.IsOpen)
+                {
+                    serialPort_.Dispose();
+                    serialPort_ = null;
+                }
                 return false;
             }
         }
