@@ -55,7 +55,7 @@ namespace RaceCoordinator {
         /// </summary>
         public void Reset() {
             Hashtable row = (Hashtable)Settings.GetInstance().GetRows()[0];
-            config_ = row;
+            config_ = (Hashtable)row.Clone();
         }
         #endregion
 
