@@ -78,7 +78,7 @@ namespace RaceCoordinator
 
             curTimer_ = new RaceTimer();
             dbTimer_ = new RaceTimer();
-            progressTimer_ = new Timer();
+            progressTimer_ = new Timer(components);
             progressTimer_.Interval = TIMER_INTERVAL;
             progressTimer_.Tick += new EventHandler(ProgressCB);
 
@@ -273,6 +273,7 @@ namespace RaceCoordinator
                     LastRaceSetup.Default.Save();
 
                     m_dblOpacityIncrement = 0;
+                    progressTimer_.Stop();
                     Close();
                 }
             }
