@@ -443,7 +443,7 @@ namespace RaceCoordinator
         else
         {
           RaceParticpant racer = fastestLaneLap_[lane, numLanes - 1, 0];
-          double t1 = racer.BestLaneLapTimes[lane];
+          double t1 = racer != null ? racer.BestLaneLapTimes[lane] : 0;
           double t2 = driver.BestLaneLapTimes[lane];
           if (CompareTime(t1, t2))
           {
@@ -460,9 +460,9 @@ namespace RaceCoordinator
           for (int l2 = 0; l2 < fastestLaneLap_.Count(lane) - 1; l2++)
           {
             RaceParticpant temp = fastestLaneLap_[lane, l2, 0];
-            double t1 = temp.BestLaneLapTimes[lane];
+            double t1 = temp != null ? temp.BestLaneLapTimes[lane] : 0;
             RaceParticpant temp2 = fastestLaneLap_[lane, l2 + 1, 0];
-            double t2 = temp2.BestLaneLapTimes[lane];
+            double t2 = temp2 != null ? temp2.BestLaneLapTimes[lane] : 0;
             if (CompareTime(t1, t2))
             {
               fastestLaneLap_[lane, l2, 0] = temp2;
@@ -1068,6 +1068,10 @@ namespace RaceCoordinator
                     numDropped = lowestValues_.Length - (driver.HeatNumbers.Count - driver.Heats.Count) - dropIndex;
                   }
                 }
+                if (lastStep != driver.Heats[i].StepNumber)
+                {
+                  continue;
+                }
                 if (driver.Heats[i].IsDQ)
                 {
                   totalLapTime += driver.Heats[i].TotalLapTime + (heatPct * driver.Heats[i].TotalLapTime);
@@ -1158,9 +1162,13 @@ namespace RaceCoordinator
                   }
                 }
 
+                if (lastStep != driver.Heats[i].StepNumber)
+                {
+                  continue;
+                }
                 if (driver.Heats[i].IsDQ)
                 {
-                  double tbt = driver.Heats[i].BestHeatLapTime + heatPct * driver.Heats[i].TotalLapTime;
+                  double tbt = driver.Heats[i].BestHeatLapTime + heatPct * driver.Heats[i].BestHeatLapTime;
                   if (tbt > 0)
                   {
                     totalTime += tbt;
