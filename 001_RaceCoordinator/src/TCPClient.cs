@@ -69,10 +69,31 @@ namespace RaceCoordinator
 
     long Read64( byte[] buffer, int offset )
     {
-      return ( buffer[ offset     ] << 24 | buffer[ offset + 1 ] << 16
-             | buffer[ offset + 2 ] <<  8 | buffer[ offset + 3 ]
-             | buffer[ offset + 4 ] << 24 | buffer[ offset + 5 ] << 16
-             | buffer[ offset + 6 ] << 8  | buffer[ offset + 7 ] );
+      return ( ( long ) buffer[ offset     ] << 56 | ( long ) buffer[ offset + 1 ] << 48
+             | ( long ) buffer[ offset + 2 ] << 40 | ( long ) buffer[ offset + 3 ] << 32
+             | ( long ) buffer[ offset + 4 ] << 24 | ( long ) buffer[ offset + 5 ] << 16
+             | ( long ) buffer[ offset + 6 ] << 8  | ( long ) buffer[ offset + 7 ] );
+    }
+
+    int EnsureBytes( NetworkStream stream, byte[] buffer, ref int index, int numRead, int count )
+    {
+      if ( numRead - index >= count )
+      {
+        return numRead;
+      }
+      Array.Copy( buffer, index, buffer, 0, numRead - index );
+      numRead -= index;
+      index = 0;
+      while ( numRead < count )
+      {
+        int n = stream.Read( buffer, numRead, buffer.Length - numRead );
+        if ( n <= 0 )
+        {
+          throw new IOException( "Connection closed" );
+        }
+        numRead += n;
+      }
+      return numRead;
     }
 
     void HandleValue( Object baseObject, String key, Object value )
@@ -294,9 +315,9 @@ namespace RaceCoordinator
     }
     void ReceiveThread( Object parameters )
     {
+      TcpClient client = new TcpClient();
       try
       {
-        TcpClient client = new TcpClient();
         client.Connect( serverIp_, serverPort_ );
         NetworkStream stream = client.GetStream();
         byte[] buffer = new byte[ MAX_MSG_SIZE ];
@@ -318,6 +339,7 @@ namespace RaceCoordinator
             {
               buffer[ 0 ] = 0;
               client.Client.Send( buffer );
+              readKeepAliveTime = 0.0;
             }
             catch ( System.ObjectDisposedException )
             { 
@@ -362,6 +384,7 @@ namespace RaceCoordinator
             {
               if ( readMessage )
               {
+                numRead = EnsureBytes( stream, buffer, ref index, numRead, sizeof( Int64 ) );
                 messageId = Read64( buffer, index );
                 readMessage = false;
                 readSecondInt = true;
@@ -370,6 +393,7 @@ namespace RaceCoordinator
               else
               if ( readSecondInt )
               {
+                numRead = EnsureBytes( stream, buffer, ref index, numRead, sizeof( Int64 ) );
                 parentId = Read64( buffer, index );
                 readSecondInt = false;
                 index += sizeof( Int64 );
@@ -396,9 +420,12 @@ namespace RaceCoordinator
                       Console.WriteLine( "WTF" );
                     }
                     ModelEvent modelEvent = new ModelEvent( messageId, parentId, jsObj );
-                    dispatcher_.BeginInvoke(
-                      new TCPClientThreadDelegate( MainThreadTCPClientDataReceived ),
-                      new Object[] { new ProtocolEventArgs( OBJECT_MODEL, modelEvent ) } );
+                    if ( jsObj != null )
+                    {
+                      dispatcher_.BeginInvoke(
+                        new TCPClientThreadDelegate( MainThreadTCPClientDataReceived ),
+                        new Object[] { new ProtocolEventArgs( OBJECT_MODEL, modelEvent ) } );
+                    }
                     readMessage = true;
                     data = "";
                   }
@@ -418,6 +445,13 @@ namespace RaceCoordinator
       catch ( Exception e )
       {
         Console.WriteLine( "Error..... " + e.StackTrace );
+        dispatcher_.BeginInvoke(
+          new TCPClientThreadDelegate( MainThreadTCPClientDataReceived ),
+          new Object[] { new ProtocolEventArgs( CONNECTION_CLOSED, null ) } );
+      }
+      finally
+      {
+        client.Close();
       }
     }
   }
