@@ -47,6 +47,7 @@ namespace RaceCoordinator
                 Console.WriteLine();
             }
             Console.WriteLine("Finished listing installed voices.");
+            ss.Dispose();
             for (int i = 0; i < synthesizer_.Length; i++)
             {
                  synthesizer_[i] = new SpeechSynthesizer();
@@ -63,6 +64,10 @@ namespace RaceCoordinator
         {
             if (log_.LogLevel(logLevel))
             {
+                for (int i = 0; i < synthesizer_.Length && synthesizer_[commentator_].State == SynthesizerState.Speaking; i++)
+                {
+                    commentator_ = (commentator_ + 1) % synthesizer_.Length;
+                }
                 switch (synthesizer_[commentator_].State)
                 {
                     case SynthesizerState.Ready:
