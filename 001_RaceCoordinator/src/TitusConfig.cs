@@ -84,8 +84,8 @@ namespace RaceCoordinator
 
         public string ToJSON(int interfaceType)
         {
-            string json = "{\"Name\":\"" + name_ + "\", \"Interface\":" + interfaceType.ToString();
-            json = json + ", \"COMPort\":\"" + COMPort_ + "\"";
+            string json = "{\"Name\":\"" + EscapeJSON(name_) + "\", \"Interface\":" + interfaceType.ToString();
+            json = json + ", \"COMPort\":\"" + EscapeJSON(COMPort_) + "\"";
             json = json + ", \"BaudRate\":" + baudRate_.ToString();
             json = json + ", \"InvertRelay\":" + invertRelay_.ToString();
             json = json + ", \"CountPitAsLap\":" + countPitAsLap_.ToString();
@@ -102,6 +102,15 @@ namespace RaceCoordinator
             json = json + "]";
             json = json + "}";
             return json;
+        }
+
+        private static string EscapeJSON(string s)
+        {
+            if (s == null)
+            {
+                return s;
+            }
+            return s.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
 
         private static int[] ConvertListToArray(List<object> src)
