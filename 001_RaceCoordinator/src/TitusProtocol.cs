@@ -262,9 +262,9 @@ namespace RaceCoordinator
 
         public override bool Heartbeat()
         {
-            // True once a heartbeat has been seen, or while the watchdog is still running. The
-            // watchdog stops when HeartBeatLostCB fires.
-            return heartBeatReceived_ || heartbeatTimer_.IsRunning;
+            // True while the watchdog is still running. The watchdog stops when HeartBeatLostCB
+            // fires.
+            return heartbeatTimer_.IsRunning;
         }
 
         #region Helper functions
@@ -892,11 +892,11 @@ namespace RaceCoordinator
 
             // The difference from the lane's previous board timestamp is only logged; the reported
             // time comes from raceTimer_.
-            int timeDiff = currTime - lastLapTimes_[newLane];
-            lastLapTimes_[newLane] = currTime;
-
-            if (newLane < raceTimer_.Length)
+            if (newLane >= 0 && newLane < raceTimer_.Length)
             {
+                int timeDiff = currTime - lastLapTimes_[newLane];
+                lastLapTimes_[newLane] = currTime;
+
                 double myTime = raceTimer_[newLane].Time;
 
                 LapData lapData = new LapData(newLane + 1, CarLocation.Main, 0, null);
@@ -929,7 +929,7 @@ namespace RaceCoordinator
             int newLane = receiveBuffer_[firstByte + 1] - LAP_LANE1;
             bool lapHigh = (receiveBuffer_[firstByte + 2] - PIN_STATE) == 1;
 
-            if (newLane < raceTimer_.Length)
+            if (newLane >= 0 && newLane < raceTimer_.Length)
             {
                 // Takes the lock that RefuelCB holds, so the sensor state and pit timer change
                 // together.
