@@ -543,8 +543,9 @@ namespace RaceCoordinator
                     }
                 }
             }
-            catch (Exception )
+            catch (Exception ex)
             {
+                Logger.GetInstance().LogMsg(Logger.ERROR, "TrackModel", "Failed to load track " + trackId + ": " + ex.Message);
                 return null;
             }
 
