@@ -116,7 +116,7 @@ namespace RaceCoordinator
 
         public string ToJSON(int interfaceType)
         {
-            string text = "{" + "\"Name\":" + "\"" + name_ + "\", \"Interface\":" + interfaceType.ToString();
+            string text = "{" + "\"Name\":" + "\"" + (name_ ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\", \"Interface\":" + interfaceType.ToString();
             text += ", \"COMPort\":" + "\"" + COMPort_ + "\"";
             text += ", \"RelayNO\":" + invertRelay_.ToString();
             text += ", \"IRSensors\":" + irSensors_.ToString();
