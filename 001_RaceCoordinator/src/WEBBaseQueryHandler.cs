@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Globalization;
 
 using System.Net;
 
@@ -119,14 +120,14 @@ namespace RaceCoordinator
                     {
                         ret += ",";
                     }
-                    ret += Math.Round(doubleArray[i], 3).ToString();
+                    ret += Math.Round(doubleArray[i], 3).ToString(CultureInfo.InvariantCulture);
                 }
 
                 ret += "]";
             }
             else
             {
-                ret += value != null ? value.ToString() : null;
+                ret += value != null ? Convert.ToString(value, CultureInfo.InvariantCulture) : null;
             }
             return ret;
         }
