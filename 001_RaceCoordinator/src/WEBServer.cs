@@ -152,7 +152,12 @@ namespace RaceCoordinator
         // different value stops it so the block below can bind the new prefix.
         if (listener_ != null)
         {
-          if (uri.CompareTo(uri_) != 0)
+          String prefix = uri.StartsWith("http") ? uri : "http://+:" + uri + "/";
+          if (!prefix.EndsWith("/"))
+          {
+            prefix += "/";
+          }
+          if (prefix.CompareTo(uri_) != 0)
           {
             FInit();
           }
@@ -182,7 +187,7 @@ namespace RaceCoordinator
 
             // Arms only the first accept; each later one is armed after the previous request has
             // been handled.
-            listener_.BeginGetContext(new AsyncCallback(GetContextCallback), null);
+            listener_.BeginGetContext(new AsyncCallback(GetContextCallback), listener_);
           }
           catch (Exception e)
           {
@@ -273,15 +278,15 @@ namespace RaceCoordinator
               int queryMask = 1 << query;
               if ((queries & queryMask) != 0)
               {
-                if (first == false)
-                {
-                  sb.Append(@",");
-                }
-                first = false;
-
                 WEBBaseQueryHandler handler = queryHandlers_[queryMask] as WEBBaseQueryHandler;
                 if (handler != null) // we might not have one, android app does not send all yet, i.e. driver data
                 {
+                  if (first == false)
+                  {
+                    sb.Append(@",");
+                  }
+                  first = false;
+
                   // ok is the AND of every handler result, so one false leaves the 404 status
                   // while the JSON body is still written.
                   ok &= handler.Handle(currentRace_, sb, request);
@@ -427,10 +432,18 @@ namespace RaceCoordinator
           // Always closes the response so the client is released, whatever the outcome.
           response.Close();
         }
-        // Sits outside the inner try, so a failed request does not stop the accept loop. If
-        // EndGetContext itself throws, the outer catch skips this and no further requests are
-        // accepted.
-        listener_.BeginGetContext(new AsyncCallback(GetContextCallback), null);
+      }
+      catch
+      {
+      }
+      // Sits after both tries, so neither a failed request nor a failed EndGetContext stops the
+      // accept loop. It is skipped when the listener was stopped or replaced since this accept.
+      try
+      {
+        if ((listener_ != null) && (result.AsyncState == listener_))
+        {
+          listener_.BeginGetContext(new AsyncCallback(GetContextCallback), listener_);
+        }
       }
       catch
       {
