@@ -192,7 +192,7 @@ namespace RaceCoordinator
 
         public bool IsValid
         {
-            get { return (model_.Races != null && model_.Races.Tables[0].Rows.Count > 1); }
+            get { return (model_.Races != null && model_.Races.Tables[0].Rows.Count > 0); }
         }
 
         public bool IsDirty
