@@ -55,7 +55,7 @@ namespace RaceCoordinator
                 retVal += "~" + uri + "~";
                 retVal += ",";
                 retVal += "~time~:";
-                retVal += Database.RowKeyToDouble(callouts.Tables[0].Rows[i], "Time").ToString();
+                retVal += Database.RowKeyToDouble(callouts.Tables[0].Rows[i], "Time").ToString(System.Globalization.CultureInfo.InvariantCulture);
                 retVal += "}";
             }
             retVal += "]";
