@@ -221,6 +221,8 @@ namespace RaceCoordinator {
                         break;
                     }
                 }
+                windowToNameTable_.Remove(window);
+                window.Closing -= HandleWindowClosing;
             }
         }
 
