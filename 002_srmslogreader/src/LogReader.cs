@@ -20,8 +20,8 @@ namespace srms_logreader
     {
         /// <summary>
         /// Takes the first two space-separated tokens as date and time and parses them exactly as
-        /// month/day/year and 24-hour time with milliseconds. The provider is null, so the current
-        /// culture applies. A line with another layout throws, and Parse catches that and stops
+        /// month/day/year and 24-hour time with milliseconds. The invariant culture applies, so the
+        /// separators are read literally. A line with another layout throws, and Parse catches that and stops
         /// reading.
         /// </summary>
         private DateTime GetTime(String line)
@@ -29,7 +29,7 @@ namespace srms_logreader
             string[] splitStr = line.Split(' ');
             string date = splitStr[0];
             string time = splitStr[1];
-            DateTime dateTime = DateTime.ParseExact(date + " " + time, "MM/dd/yyyy HH:mm:ss.fff", null);
+            DateTime dateTime = DateTime.ParseExact(date + " " + time, "MM/dd/yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
             return dateTime;
         }
         
@@ -57,9 +57,10 @@ namespace srms_logreader
             // Any exception from opening the file, reading it or a handler stops parsing at that
             // line. Entries collected before it stay in the lists, and nothing is reported to the
             // caller.
+            StreamReader reader = null;
             try
             {
-                StreamReader reader = GetStreamReader(logFile);
+                reader = GetStreamReader(logFile);
                 String line;
                 while ((line = reader.ReadLine()) != null)
                 {
@@ -90,6 +91,13 @@ namespace srms_logreader
             catch (Exception)
             {
 
+            }
+            finally
+            {
+                if (reader != null)
+                {
+                    reader.Close();
+                }
             }
         }
 
