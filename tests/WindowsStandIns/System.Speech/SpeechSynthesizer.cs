@@ -43,5 +43,6 @@ namespace System.Speech.Synthesis
     public sealed class SpeechSynthesizer
     {
         public ReadOnlyCollection<InstalledVoice> GetInstalledVoices() { return new ReadOnlyCollection<InstalledVoice>(new List<InstalledVoice>()); }
+        public void Dispose() { }
     }
 }
