@@ -73,6 +73,49 @@ public class HeatTests
         Assert.Same(empty, standings.GetDriverByHeatPosition(2));
     }
 
+    // In a step-up race the accumulated time and best lap count only the heats of the current step
+    [Fact]
+    public void AccumulatedStandingsCountOnlyTheCurrentStep()
+    {
+        Standings_v2 standings = new Standings_v2();
+        CrashNLearnConfig cnl = new CrashNLearnConfig();
+        cnl.IsEnabled = true;
+        cnl.DQHeatOverallScorPct = 10;
+        standings.SetCnL(cnl, new CrashNLearnManager(cnl, false, false));
+        RaceParticpant driver = Driver(1);
+        DriverHeatModel first = new DriverHeatModel(driver, 0);
+        first.AddLap(5.0);
+        first.AddLap(5.0);
+        DriverHeatModel second = new DriverHeatModel(driver, 1);
+        second.AddLap(4.0);
+        second.AddLap(4.0);
+        driver.Heats.Add(first);
+        driver.Heats.Add(second);
+        double tiebreaker;
+
+        Assert.Equal(8.0, standings.GetOverallValue(driver, Standings_v2.TOTAL_TIME_, true, out tiebreaker));
+        Assert.Equal(4.0, standings.GetOverallValue(driver, Standings_v2.FASTEST_LAP_, true, out tiebreaker));
+        // A disqualified heat's best lap takes the penalty share of that lap, as when not accumulated
+        second.IsDQ = true;
+        Assert.Equal(4.4, standings.GetOverallValue(driver, Standings_v2.FASTEST_LAP_, true, out tiebreaker), 6);
+        Assert.Equal(4.4, standings.GetOverallValue(driver, Standings_v2.FASTEST_LAP_, false, out tiebreaker), 6);
+    }
+
+    // Lane lists grow as laps come in; a lane not seen yet must read empty, not another lane's driver
+    [Fact]
+    public void LaneListsReadEmptyOutsideTheirSize()
+    {
+        MultidimensionalList<RaceParticpant> lanes = new MultidimensionalList<RaceParticpant>();
+        RaceParticpant first = Driver(1);
+        RaceParticpant second = Driver(2);
+        lanes[0, 0, 0] = first;
+        lanes[0, 1, 0] = second;
+
+        Assert.Same(second, lanes[0, 1, 0]);
+        Assert.Null(lanes[1, 0, 0]);
+        Assert.Equal(0, lanes.Count(1));
+    }
+
     [Fact]
     public void SeasonDropsEachDriversWorstRaces()
     {
