@@ -134,12 +134,12 @@ namespace RaceCoordinator.Protocols
     public bool IsUno
     {
       get { return HardwareType == Uno; }
-      set { HardwareType = Uno; }
+      set { if (value) HardwareType = Uno; }
     }
     public bool IsMega
     {
       get { return HardwareType == Mega; }
-      set { HardwareType = Mega; }
+      set { if (value) HardwareType = Mega; }
     }
 
     public bool InvertLeds
