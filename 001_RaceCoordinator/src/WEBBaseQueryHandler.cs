@@ -94,7 +94,7 @@ namespace RaceCoordinator
                 }
                 else
                 {
-                    ret += "\"" + value.ToString() + "\"";
+                    ret += "\"" + sValue.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                 }
             }
             else if(value is bool)
