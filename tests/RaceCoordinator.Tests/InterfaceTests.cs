@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.Text;
@@ -198,6 +199,35 @@ namespace RaceCoordinator.Tests
             int length = read(board, sent, sent.Length);
             close(board);
             Assert.Equal("RESET;GI;B20;B21;", Encoding.ASCII.GetString(sent, 0, Math.Max(length, 0)));
+        }
+
+        // A Titus board's lap message for a lane past its eighth (lane digit '9') is skipped, and the next lap still counts
+        [Fact]
+        public void TitusLapForALanePastTheEighthIsSkippedAndTheNextLapCounts()
+        {
+            TitusProtocol protocol = new TitusProtocol(Path.GetTempPath(), Dispatcher.CurrentDispatcher,
+                new TitusConfig("titus", "none", 0, 0, new int[8], 0));
+            List<int> laps = new List<int>();
+            protocol.EventCB_ += (o, e) =>
+            {
+                if (e.type_ == (int)DataType.LAP)
+                {
+                    laps.Add(((LapData)e.context_).id_);
+                }
+                return 0.0;
+            };
+            byte[] frames = Encoding.ASCII.GetBytes("H000000000;S9000003E8;S1000007D0;");
+            try
+            {
+                typeof(TitusProtocol).GetMethod("DataReceived", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(protocol, new object[] { null, new DataReceivedEventArgs(frames.Length, frames) });
+            }
+            finally
+            {
+                protocol.Dispose();
+            }
+            Dispatcher.CurrentDispatcher.RunQueued();
+            Assert.Equal(new List<int> { 1 }, laps);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -183,6 +184,42 @@ namespace RaceCoordinator.Tests
                 Assert.Equal(1.0, (double)answer["r"][0]["d"][0]["l"]);
                 Assert.Equal(0.0, (double)answer["r"][0]["d"][1]["l"]);
                 Assert.Equal(HttpStatusCode.NotImplemented, Get(http, prefix + "api?q=x", dispatcher).StatusCode);
+            }
+        }
+
+        // q=192 asks for bit 0x40, which has no handler, and the race config (0x80): the answer holds the config alone
+        [Fact]
+        public void WebServerSkipsAQueryBitWithoutAHandlerInTheResultArray()
+        {
+            string prefix = "http://127.0.0.1:" + FreePort() + "/";
+            Hashtable config = new Hashtable { { "WebServerEnabled", true }, { "WebServerStaticBase", Path.GetTempPath() }, { "WebServerListener", prefix } };
+            Type type = typeof(WEBBaseQueryHandler).Assembly.GetType("RaceCoordinator.WEBServer");
+            Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
+            Race race = RaceTests.NewRace(new RaceTests.LapProtocol());
+            using (IDisposable server = (IDisposable)Activator.CreateInstance(type, dispatcher, Build(typeof(Settings), "config_", config)))
+            using (HttpClient http = new HttpClient())
+            {
+                type.GetMethod("SetCurrentRace").Invoke(server, new object[] { race });
+                string body = Get(http, prefix + "api?q=192", dispatcher).Content.ReadAsStringAsync().Result;
+                Assert.StartsWith("{\"r\":[{", body);
+                Assert.Equal(128, (int)Assert.Single(JObject.Parse(body)["r"])["q"]);
+            }
+        }
+
+        // Lap times on a comma-decimal locale still go out as JSON numbers
+        [Fact]
+        public void WebJsonNumbersUseAPointOnACommaDecimalLocale()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("\"lt\":4.568", WEBBaseQueryHandler.GetJSONKeyValuePair("lt", Math.Round(4.5678, 3)));
+                Assert.Equal("\"sts\":[1.5,2.25]", WEBBaseQueryHandler.GetJSONKeyValuePair("sts", new List<double> { 1.5, 2.25 }));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
             }
         }
     }
