@@ -556,7 +556,7 @@ namespace RaceCoordinator
                 PaceCarRecordedData prd = result.recordedData_.Copy(playbackSafeThrottle_, result.recordedData_.brake_, result.recordedData_.laneChange_);
 
                 // The only thing we can really affect here is the throttle.
-                PaceCarThrottleData replacement = new PaceCarThrottleData(prd, result.location_, result.nextLocation_, result.leftLane_, 0.0, result.dt_, result.location_);
+                PaceCarThrottleData replacement = new PaceCarThrottleData(prd, result.location_, result.nextLocation_, result.leftLane_, 0.0, result.dt_, sampleIdx);
 
                 result = replacement;
             }
@@ -618,7 +618,7 @@ namespace RaceCoordinator
 
                     if (playbackState_ == PB_STATE_NORMAL)
                     {
-                        deviation = deviationTotal;
+                        deviation = -deviationTotal;
                         LogMsg(5, "Segment Deviation [" + lapCount_.ToString() + ", " + playbackThrottleIdx_.ToString() + ", L:" + location.ToString() + "]: -" + deviationTotal.ToString());
                     }
                     else if (playbackState_ == PB_STATE_DESLOT)
