@@ -160,6 +160,19 @@ public class CoreTests
     }
 
     [Fact]
+    public void QuadraticAndCubicFuelCurvesGiveTheReferenceUsageAtTheReferenceLapTime()
+    {
+        Assert.Equal(2.0, new FuelManager(FuelCurveType.Quadratic, 10.0, 2.0, 100.0, 0.0, true, false, 1.0, 0.0, 0.0).GetUsage(10.0, 1.0), 6);
+        Assert.Equal(16.0, new FuelManager(FuelCurveType.Cubic, 10.0, 2.0, 100.0, 0.0, true, false, 1.0, 0.0, 0.0).GetUsage(5.0, 1.0), 6);
+    }
+
+    [Fact]
+    public void AnEmptyPaceCarRecordingLoadsAsNoRecording()
+    {
+        Assert.Null(RecordedPaceCar.FromJSON("", 0.5, GhostCarData.GHOST_CAR_TYPE_RECORDED_LEFT));
+    }
+
+    [Fact]
     public void JsonFormatterCopiesAnObjectsFields()
     {
         CrashNLearnConfig config = new CrashNLearnConfig();

@@ -39,6 +39,16 @@ namespace RaceCoordinator.Tests
             Assert.Equal("", read.CarduinoPort);
         }
 
+        [Fact]
+        public void ScorpiusSettingsWithAQuoteInTheNameAreStoredAndReadBack()
+        {
+            ScorpiusConfig config = new ScorpiusConfig("Club \"A\" track");
+
+            Hashtable table = (Hashtable)HCJSON.parseJSONString(config.ToJSON(TrackModel.ScorpiusInterface));
+
+            Assert.Equal("Club \"A\" track", ScorpiusConfig.FromJSON(table).Name);
+        }
+
         // A serial line the test writes frames into
         private class FakeConnection : IConnection
         {
@@ -55,6 +65,32 @@ namespace RaceCoordinator.Tests
             {
                 byte[] data = Encoding.ASCII.GetBytes(frames);
                 DataReceived_(this, new DataReceivedEventArgs(data.Length, data));
+            }
+        }
+
+        private class FakeScorpiusPorts : IScorpiusConnectionFactory
+        {
+            public List<string> GetPortNames(string forcedPort, List<string> portsToIngore) { return new List<string> { "COM3" }; }
+            public IConnection Create(string portName) { return new FakeConnection(); }
+        }
+
+        // A dongle that answers the identify query again after its heartbeat was lost is connected again
+        [Fact]
+        public void AScorpiusDongleThatAnswersAgainIsConnectedAgain()
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid().ToString());
+            System.IO.Directory.CreateDirectory(dir);
+            Settings.GetInstance(Database.InitDb(dir));
+            ScorpiusController controller = new ScorpiusController(1, new FakeScorpiusPorts(), new List<string>(), null, 4);
+            try
+            {
+                controller.Connect();
+                controller.Connect();
+                Assert.True(controller.IsConnected);
+            }
+            finally
+            {
+                controller.Dispose();
             }
         }
 
