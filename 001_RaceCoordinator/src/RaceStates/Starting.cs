@@ -89,8 +89,8 @@ namespace RaceCoordinator.RaceStates
         {
             race_.SendDriverState(lane_, (int)DragRace.StateNumbers.Starting);
             entered_ = true;
-            // A finished heat, or an invalid driver on any lane but 0, moves on at once; lane 0 is
-            // exempt, so it still restarts the shared timers and power.
+            // A finished heat, a lane with no driver entry, or an invalid driver on any lane but 0,
+            // moves on at once; lane 0 is exempt, so it still restarts the shared timers and power.
             if (!CheckExit())
             {
                 double maxBreakoutTime = 0.0;
@@ -119,7 +119,7 @@ namespace RaceCoordinator.RaceStates
 
         bool CheckExit()
         {
-            if (race_.IsHeatOver() || 
+            if (race_.IsHeatOver() || race_.Heat.Drivers.Count <= lane_ ||
                 (!race_.Heat.Drivers[lane_].Driver.Driver.IsValid && lane_ != 0 ))
             {
                 race_.ChangeState(nextState_, lane_, false);
