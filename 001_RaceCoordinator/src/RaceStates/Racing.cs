@@ -79,8 +79,10 @@ namespace RaceCoordinator.RaceStates {
     public void Enter() {
       entered_ = true;
       // Clearing both flags and LEDs on entry means the next heat starts from an unstaged lane.
-      race_.Heat.Drivers[lane_].Prestaged = false;
-      race_.Heat.Drivers[lane_].Staged = false;
+      if (race_.Heat.Drivers.Count > lane_) {
+        race_.Heat.Drivers[lane_].Prestaged = false;
+        race_.Heat.Drivers[lane_].Staged = false;
+      }
       race_.TrackImpl.Comm.SetPrestagedLed(lane_, false);
       race_.TrackImpl.Comm.SetStagedLed(lane_, false);
 
