@@ -177,7 +177,7 @@ namespace RaceCoordinator.RaceStates {
 
       // When the countdown reaches zero, a lane still not prestaged is disqualified, and HandleDQ
       // skips invalid drivers.
-      if (time_ <= 0 && !race_.Heat.Drivers[lane_].Prestaged) {
+      if (time_ <= 0 && race_.Heat.Drivers.Count > lane_ && !race_.Heat.Drivers[lane_].Prestaged) {
         HandleDQ();
       }
     }
