@@ -184,7 +184,7 @@ namespace RaceCoordinator.RaceStates
             {
                 race_.Time = time_;
             }
-            if (time_ <= 0 && !race_.Heat.Drivers[lane_].Staged)
+            if (time_ <= 0 && race_.Heat.Drivers.Count > lane_ && !race_.Heat.Drivers[lane_].Staged)
             {
                 HandleDQ();
             }
