@@ -122,6 +122,53 @@ public class DragRaceTests
         Assert.Same(drivers[0], bracket.Rounds[1][0].Drivers[0].Driver);
     }
 
+    // A race with the given model and heat whose other members do nothing
+    public class StateRace : System.Reflection.DispatchProxy
+    {
+        public RaceModel Model;
+        public HeatModel Heat;
+
+        protected override object Invoke(System.Reflection.MethodInfo method, object[] args)
+        {
+            if (method.Name == "get_Model") return Model;
+            if (method.Name == "get_Heat") return Heat;
+            return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? System.Activator.CreateInstance(method.ReturnType) : null;
+        }
+    }
+
+    private static IRace StateRaceFor(RaceModel model)
+    {
+        IRace race = System.Reflection.DispatchProxy.Create<IRace, StateRace>();
+        ((StateRace)(object)race).Model = model;
+        ((StateRace)(object)race).Heat = HeatManager.Create(model, Drivers(2)).NextMatchup(null).Heat;
+        return race;
+    }
+
+    [Fact]
+    public void BracketOnAFourLaneTrackLetsTheEmptyLanesEnterSetup()
+    {
+        RaceModel model = Race(4, 1);
+        model.Type = RaceModel.RACE_TYPE_BRACKET;
+        IRace race = StateRaceFor(model);
+
+        Assert.Equal(2, race.Heat.Drivers.Count);
+        Assert.Null(Record.Exception(() => new RaceCoordinator.RaceStates.NotStarted(race, null, 2).Enter()));
+    }
+
+    [Fact]
+    public void StartIsNotReportedDuringTheStartDelay()
+    {
+        RaceModel model = Race(2, 1);
+        model.StartDelay = 2.0;
+        model.StartInterval = 0.5;
+        RaceCoordinator.RaceStates.Starting starting = new RaceCoordinator.RaceStates.Starting(StateRaceFor(model), null, 1, RaceCoordinator.RaceStates.Starting.StartType_Sportsman);
+
+        starting.Enter();
+        starting.RaceTimerCB(1.0);
+
+        Assert.Equal("Starting", starting.GetInfo());
+    }
+
     private static RaceModel RaceWithType(int type)
     {
         RaceModel race = Race(2, 1);

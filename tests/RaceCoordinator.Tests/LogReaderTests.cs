@@ -70,6 +70,21 @@ public class LogReaderTests
     }
 
     [Fact]
+    public void TimesAreReadWhateverTheMachinesCulture()
+    {
+        System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("ar-SA");
+        try
+        {
+            Assert.Equal(T(1200), Read(Log).GetLapData().Single().Single());
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void MissingFileLeavesReaderEmpty()
     {
         LogReader r = new LogReader();

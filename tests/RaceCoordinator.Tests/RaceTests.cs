@@ -29,6 +29,15 @@ namespace RaceCoordinator.Tests
         }
 
         [Fact]
+        public void RaceTimerPausedBeforeStartCountsFromZero()
+        {
+            RaceTimer timer = new RaceTimer();
+            timer.Pause();
+            timer.Start();
+            Assert.InRange(timer.Time, 0.0, 1.0);
+        }
+
+        [Fact]
         public void TireWearRecoversAfterRecoveryTimeInPits()
         {
             TireWearConfig config = new TireWearConfig();
