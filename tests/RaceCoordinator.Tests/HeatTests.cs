@@ -33,6 +33,33 @@ public class HeatTests
         Assert.Null(HeatModel.GetModel(null, "", 3, drivers, config, false));
     }
 
+    // A step-up race on a one-lane track seats one driver a step, and ends
+    [Fact]
+    public void StepUpOnOneLaneSeatsADriverEachStep()
+    {
+        List<RaceParticpant> drivers = new List<RaceParticpant> { Driver(1), Driver(2), Driver(3) };
+        List<HeatModel> heats = null;
+
+        Assert.True(System.Threading.Tasks.Task.Run(() => heats = ManageHeat.SingleLaneByLaneCount(null, "", 1, drivers, null,
+            new Standings_v2(), 1, 0, false, true, 1, false, false, false)).Wait(5000));
+        Assert.Equal(3, heats.Count);
+    }
+
+    // A quick race puts each driver on the lane of its seed, past an empty lane
+    [Fact]
+    public void QuickRaceSeatsDriversBySeedBesideAnEmptyLane()
+    {
+        List<RaceParticpant> drivers = new List<RaceParticpant> { Driver(2), Driver(1), Driver(3) };
+
+        List<HeatModel> heats = ManageHeat.SingleLaneByLaneCount(null, "", 4, drivers, null, new Standings_v2(), 1, 0, false, false, 0, false, false, true);
+
+        Assert.Single(heats);
+        Assert.Same(drivers[1], heats[0].Drivers[0].Driver);
+        Assert.Same(drivers[0], heats[0].Drivers[1].Driver);
+        Assert.Same(drivers[2], heats[0].Drivers[2].Driver);
+        Assert.Equal(-1, heats[0].Drivers[3].Driver.Seed);
+    }
+
     [Fact]
     public void LapStatisticsFollowTheLapsInOrder()
     {
