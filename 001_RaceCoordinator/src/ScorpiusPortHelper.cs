@@ -62,6 +62,7 @@ namespace RaceCoordinator
             }
           }
         }
+        rk.Close();
       }
       return portNames;
     }
