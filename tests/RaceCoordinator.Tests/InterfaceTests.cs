@@ -229,5 +229,24 @@ namespace RaceCoordinator.Tests
             Dispatcher.CurrentDispatcher.RunQueued();
             Assert.Equal(new List<int> { 1 }, laps);
         }
+
+        // A parallel port whose lane 1 relay, off lamp and go lamp sit on demux addresses 1 to 3 (address bits and value on
+        // data pins 0 to 4): each is found, so the race drives them
+        [Fact]
+        public void ParallelPortRelayAndLampsOnDemuxAddressesAreFound()
+        {
+            int[] dataPinIds = { ManageParellelPort_v2.DEMUX_ADDRESS_BIT_0_LSB, ManageParellelPort_v2.DEMUX_ADDRESS_BIT_1,
+                ManageParellelPort_v2.DEMUX_ADDRESS_BIT_2, ManageParellelPort_v2.DEMUX_ADDRESS_BIT_3, ManageParellelPort_v2.DEMUX_VALUE, 0, 0, 0 };
+            int[] addressIds = new int[15];
+            addressIds[0] = ManageParellelPort_v2.RELAY_LANE_BASE;
+            addressIds[1] = ManageParellelPort_v2.OFF_LIGHT_BASE;
+            addressIds[2] = ManageParellelPort_v2.GO_LIGHT_BASE;
+            ParallelPortConfig_v2 config = new ParallelPortConfig_v2("Parallel 1", 888, 0, 0, 0, 0, 0,
+                new int[5], dataPinIds, new int[4], addressIds);
+
+            Assert.NotNull(Assert.Single(config.GetLaneRelayPins()));
+            Assert.NotNull(Assert.Single(config.GetOffLampPins()));
+            Assert.NotNull(Assert.Single(config.GetGoLampPins()));
+        }
     }
 }
