@@ -335,7 +335,7 @@ namespace RaceCoordinator
         {
             string result = "{\"Name\":\"" + EscapeJson(name_) + "\", \"Interface\":" + interfaceType.ToString();
 
-            result += ", \"COMPort\":\"" + commPort_ + "\"";
+            result += ", \"COMPort\":\"" + EscapeJson(commPort_) + "\"";
 
             result += ", \"BaudRate\":" + baudRate_.ToString();
 
