@@ -35,8 +35,8 @@ namespace RaceCoordinator
         public string ToJSON()
         {
             string strVal = "{" +
-               "\"Name\":\"" + name_ + "\"";
-            strVal = strVal + ", \"COMPort\":\"" + COMPort_ + "\"";
+               "\"Name\":\"" + (name_ ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            strVal = strVal + ", \"COMPort\":\"" + (COMPort_ ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             strVal = strVal + ", \"BaudRate\":" + baudRate_;
             strVal = strVal + ", \"HasExit\":" + hasExit_;
             strVal = strVal + ", \"LapOnExit\":" + lapOnExit_;
