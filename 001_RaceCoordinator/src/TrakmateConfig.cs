@@ -117,7 +117,7 @@ namespace RaceCoordinator
         public string ToJSON(int interfaceType)
         {
             string text = "{" + "\"Name\":" + "\"" + (name_ ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\", \"Interface\":" + interfaceType.ToString();
-            text += ", \"COMPort\":" + "\"" + COMPort_ + "\"";
+            text += ", \"COMPort\":" + "\"" + (COMPort_ ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             text += ", \"RelayNO\":" + invertRelay_.ToString();
             text += ", \"IRSensors\":" + irSensors_.ToString();
             text += ", \"Debounce\":" + debounce_.ToString();
