@@ -78,7 +78,7 @@ namespace RaceCoordinator
         public string ToJSON(int interfaceType)
         {
             string str = "{" +
-                        "\"Name\":\"" + name_ + "\", " +
+                        "\"Name\":\"" + (name_ ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\", " +
                         "\"Interface\":" + interfaceType.ToString() + ", " +
                         "\"Callbutton\":" + callbuttonButton_.ToString() + ", " +
                         "\"InvertLanes\":" + globalInvertLanes_.ToString();
