@@ -166,7 +166,7 @@ namespace RaceCoordinator
 
         public string ToJSON(int interfaceType)
         {
-            string text = "{" + "\"Name\":" + "\"" + name_ + "\", \"Interface\":" + interfaceType.ToString();
+            string text = "{" + "\"Name\":" + "\"" + (name_ ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\", \"Interface\":" + interfaceType.ToString();
             text += ", \"InvertRelay\":" + "\"" + invertRelay_.ToString() + "\"";
             text += ", \"Voltage\":" + "\"" + voltage_.ToString() + "\"";
             text += "}";
