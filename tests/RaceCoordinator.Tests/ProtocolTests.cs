@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Windows.Threading;
 using RaceCoordinator;
@@ -47,6 +48,46 @@ namespace RaceCoordinator.Tests
             Hashtable table = (Hashtable)HCJSON.parseJSONString(config.ToJSON(TrackModel.ScorpiusInterface));
 
             Assert.Equal("Club \"A\" track", ScorpiusConfig.FromJSON(table).Name);
+        }
+
+        [Fact]
+        public void SsdSettingsWithADevicePathPortAreStoredAndReadBack()
+        {
+            SSDConfig config = new SSDConfig("ssd");
+            config.COMPort = @"\\.\COM10";
+
+            Hashtable table = (Hashtable)HCJSON.parseJSONString(config.ToJSON(TrackModel.SSDInterface));
+
+            Assert.Equal(@"\\.\COM10", SSDConfig.FromJSON(table).COMPort);
+        }
+
+        [Fact]
+        public void ArduinoFlashRateIsReadBackWhenSavedUnderACommaDecimalCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                ArduinoConfig config = new ArduinoConfig("board");
+                config.ledStrings_[0] = new ArduinoConfig.LedString(0, new int[1], 255, 0.5);
+
+                Hashtable table = (Hashtable)HCJSON.parseJSONString(config.ToJSON(TrackModel.ArduinoInterface));
+
+                Assert.Equal(0.5, ArduinoConfig.FromJSON(table).ledStrings_[0].yellowFlagFlashRate_);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void DsxxxCopyTakesTheTypeAndSoItsBaudRate()
+        {
+            DSxxxConfig config = new DSxxxConfig("ds");
+            config.Copy(new DSxxxConfig("ds", "COM4", DSxxxConfig.DSType.DS200));
+
+            Assert.Equal(4800, config.BaudRate);
         }
 
         // A serial line the test writes frames into
