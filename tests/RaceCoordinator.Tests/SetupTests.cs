@@ -129,6 +129,31 @@ public class SetupTests
     }
 
     [Fact]
+    public void SeasonLapCarryOverPercentKeepsItsValueThroughSaveAndLoad()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        Directory.CreateDirectory(dir);
+        Database db = Database.InitDb(dir);
+        TrackModel track = new TrackModel(db, dir);
+        track.Name = "Oval";
+        track.LaneData.Tables[0].Rows.Add("Red", "White", 12.5);
+        Assert.True(track.Create());
+        System.Data.DataSet tracks;
+        db.GetTracks(out tracks);
+        RaceConfig model = new RaceConfig(db, dir + "\\");
+        model.Track = TrackModel.GetTrack(db, dir, Database.RowKeyToLong(tracks.Tables[0].Rows[0], "TrackId"));
+        model.RaceName = "Season";
+        model.OverallScoreListStr = model.SeasonScoreListStr = model.SeasonHeatScoreListStr = "[2, 1]";
+        model.SeasonLapCarryOverPCT = 50;
+
+        Assert.True(model.Create());
+
+        long raceId;
+        Assert.True(db.GetRaceId("Season", out raceId));
+        Assert.Equal(0.5, new RaceConfig(db, dir + "\\", raceId).SeasonLapCarryOverPCT);
+    }
+
+    [Fact]
     public void GuidedDriverAndEventWizardCreateReachTheMainLists()
     {
         string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
