@@ -823,7 +823,7 @@ namespace RaceCoordinator
         callouts[i].Uri +
         "~," +
         "~time~:" +
-        callouts[i].Time.ToString() +
+        callouts[i].Time.ToString(System.Globalization.CultureInfo.InvariantCulture) +
         "}";
       }
       ret += "]";
