@@ -10,7 +10,7 @@ using System.Windows.Input;
 namespace RaceCoordinator
 {
     /// <summary>
-    /// Interaction logic for Window3.xaml
+    /// Interaction logic for ManageRace.xaml
     /// </summary>
     /// 
     public partial class ManageRace : Window
