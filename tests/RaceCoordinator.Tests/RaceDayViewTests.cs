@@ -16,11 +16,11 @@ namespace RaceCoordinator.Tests
         public void EveryOptionCombinationHasAViewWithTheElementsRaceDayManagerFills()
         {
             string dir = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "001_RaceCoordinator")))
+            while (!Directory.Exists(Path.Combine(dir, "RaceCoordinator")))
             {
                 dir = Path.GetDirectoryName(dir);
             }
-            dir = Path.Combine(dir, "001_RaceCoordinator");
+            dir = Path.Combine(dir, "RaceCoordinator");
             string manager = File.ReadAllText(Path.Combine(dir, "src", "RaceDayManager.cs"));
             // A view's names start with a literal RaceDayManager looks up; the options fill these per-lane/standing observers
             HashSet<string> literals = new HashSet<string>(Regex.Matches(manager, "\"(\\w+)\"").Select(m => m.Groups[1].Value));
