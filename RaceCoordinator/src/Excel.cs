@@ -2185,7 +2185,7 @@ namespace RaceCoordinator
                                 {
                                     if (model.Drivers[driver].NumLaps > max)
                                     {
-                                        max = (double)model.Drivers[driver].NumLaps;
+                                        max = model.Drivers[driver].NumLaps;
                                     }
                                 }
 

@@ -32,8 +32,8 @@ namespace RaceCoordinator {
         public void SetDefaults() {
             DValue.Value = 0;
             DValue2.Value = 0;
-            model_.GhostCarStartDelayMin = (double)DValue.Value.Value;
-            model_.GhostCarStartDelayMax = (double)DValue2.Value.Value;
+            model_.GhostCarStartDelayMin = DValue.Value.Value;
+            model_.GhostCarStartDelayMax = DValue2.Value.Value;
         }
         #endregion
         #region GIDIQuestion
@@ -45,8 +45,8 @@ namespace RaceCoordinator {
         }
         public void Deactivate(bool yesSelected) {
             if (yesSelected) {
-                model_.GhostCarStartDelayMin = (double)DValue.Value.Value;
-                model_.GhostCarStartDelayMax = (double)DValue2.Value.Value;
+                model_.GhostCarStartDelayMin = DValue.Value.Value;
+                model_.GhostCarStartDelayMax = DValue2.Value.Value;
             }
         }
         public void HandleYes() {

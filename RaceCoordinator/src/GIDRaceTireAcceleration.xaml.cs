@@ -40,8 +40,8 @@ namespace RaceCoordinator
             DValue.Value = 75; // Percent
             DValue2.Value = 20; // Percent
 
-            model_.TireWear.MaxBrakeLoss = (double)DValue.Value.Value;
-            model_.TireWear.MaxBrakePct = (double)DValue2.Value.Value;
+            model_.TireWear.MaxBrakeLoss = DValue.Value.Value;
+            model_.TireWear.MaxBrakePct = DValue2.Value.Value;
         }
 
         public void Active(Hashtable actionButtons, GIDIQuestionResponseHandler handler, bool opaque)
@@ -56,8 +56,8 @@ namespace RaceCoordinator
         {
             if (yesSelected)
             {
-                model_.TireWear.MaxBrakeLoss = (double)DValue.Value.Value;
-                model_.TireWear.MaxBrakePct = (double)DValue2.Value.Value;
+                model_.TireWear.MaxBrakeLoss = DValue.Value.Value;
+                model_.TireWear.MaxBrakePct = DValue2.Value.Value;
             }
         }
 
@@ -118,8 +118,8 @@ namespace RaceCoordinator
             for (int i = 0; i <= 100; ++i)
             {
                 xaxis[i] = i;
-                double maxPct = (double)DValue2.Value.Value;
-                analogFuelUsage[i] = Simulation.LinearInterpolation(FuelCurveType.Linear, i / 100.0, maxPct / 100.0, (double)DValue.Value.Value / 100.0) * 100.0;
+                double maxPct = DValue2.Value.Value;
+                analogFuelUsage[i] = Simulation.LinearInterpolation(FuelCurveType.Linear, i / 100.0, maxPct / 100.0, DValue.Value.Value / 100.0) * 100.0;
             }
 
             lineGraph1_ = DoPlot(plotter, lineGraph1_, xaxis, analogFuelUsage);
