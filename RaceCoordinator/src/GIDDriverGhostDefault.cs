@@ -33,7 +33,7 @@ namespace RaceCoordinator {
 
         public void Deactivate(bool yesSelected) {
             if(!yesSelected) {
-                model_.GhostCarType = model_.GhostCarType = 0;
+                model_.GhostCarType = model_.GhostCarType = GhostCarTypes.NONE;
             }
         }
 

@@ -43,7 +43,7 @@ namespace RaceCoordinator {
 
             // Be being 1 we will skip the next couple of question in HandleYes logic (in 
             // GroupIntelligentDeploy).
-            if(model_.GhostCarType == 1)
+            if(model_.GhostCarType == GhostCarTypes.CONSTANT_SPEED)
                 responseHandler_.NextQuestion(true, true, 4);
             else
                 responseHandler_.NextQuestion(true, true, 1);

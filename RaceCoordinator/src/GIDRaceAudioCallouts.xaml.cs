@@ -116,8 +116,8 @@ namespace RaceCoordinator {
                     }
                 }
                 SetModel();
-            } else if ((!forPractice_ && model_.RotationType != 0) ||
-                (forPractice_  && model_.RotationType == 0)) {
+            } else if ((!forPractice_ && model_.RotationType != (int)eRotationTypes.ROTATION_NONE) ||
+                (forPractice_  && model_.RotationType == (int)eRotationTypes.ROTATION_NONE)) {
                 calloutSet_.Tables[0].Rows.Clear();
                 if (model_.MaxLaps != 0) {
                     int half = model_.MaxLaps / 2 + 1;
@@ -223,7 +223,7 @@ namespace RaceCoordinator {
         /// <returns></returns>
         public bool NeedsAsking() {
             if (forPractice_) {
-                return needsAsking_ && (model_.RotationType == 0);
+                return needsAsking_ && (model_.RotationType == (int)eRotationTypes.ROTATION_NONE);
             } else if (forAutoStart_) {
                 return needsAsking_ && (model_.HeatAutoStartTime > 0);
             } else {

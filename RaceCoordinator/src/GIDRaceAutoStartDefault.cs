@@ -9,7 +9,7 @@ namespace RaceCoordinator {
             model_ = model;
         }
         public int GetDefault() {
-            if (model_.RotationType == 10) {
+            if (model_.RotationType == (int)eRotationTypes.ROTATION_G) {
                 return 10;
             }
             return 0;

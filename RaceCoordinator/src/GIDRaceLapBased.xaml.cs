@@ -117,8 +117,8 @@ namespace RaceCoordinator {
         /// </summary>
         /// <returns></returns>
         public bool NeedsAsking() {
-            return needsAsking_ && (model_.RotationType != 0 &&
-                model_.RotationType != 10);
+            return needsAsking_ && (model_.RotationType != (int)eRotationTypes.ROTATION_NONE &&
+                model_.RotationType != (int)eRotationTypes.ROTATION_G);
         }
         #endregion
     }

@@ -13,7 +13,7 @@ namespace RaceCoordinator
 
     public override bool NeedsAsking()
     {
-      return needsAsking_ && model_.RotationType == 0;
+      return needsAsking_ && model_.RotationType == (int)eRotationTypes.ROTATION_NONE;
     }
   }
 }

@@ -13,7 +13,7 @@ namespace RaceCoordinator
 
     public bool NeedsAsking()
     {
-      return needsAsking_ && model_.RotationType != 0 && !model_.StepUp;
+      return needsAsking_ && model_.RotationType != (int)eRotationTypes.ROTATION_NONE && !model_.StepUp;
     }
   }
 }

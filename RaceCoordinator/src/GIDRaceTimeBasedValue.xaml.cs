@@ -32,7 +32,7 @@ namespace RaceCoordinator
 
     public void SetDefaults()
     {
-      if (model_.RotationType == 10)
+      if (model_.RotationType == (int)eRotationTypes.ROTATION_G)
       {
         GID_RValue.Value = 0;
         model_.MaxTime = 0;
@@ -61,7 +61,7 @@ namespace RaceCoordinator
 
     public void HandleYes()
     {
-      if (model_.RotationType == 10)
+      if (model_.RotationType == (int)eRotationTypes.ROTATION_G)
         responseHandler_.LastQuestionaire(true, 1);
       else
         responseHandler_.NextQuestion(true, true, 1);

@@ -36,7 +36,7 @@ namespace RaceCoordinator
 
         public string GetDefault()
         {
-            return model_.RotationType == 0 ? practiceDefault_ : raceDefault_;
+            return model_.RotationType == (int)eRotationTypes.ROTATION_NONE ? practiceDefault_ : raceDefault_;
         }
     }
 }

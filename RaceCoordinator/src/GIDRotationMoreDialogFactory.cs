@@ -25,7 +25,7 @@ namespace RaceCoordinator
     {
       RaceConfig localModel = new RaceConfig(null, null);
       localModel.CustomSequenceStr = text;
-      UserControl uc = new GIDRaceMoreRotations(db_, startDir_, model_, 8, null, localModel.CustomSequence,
+      UserControl uc = new GIDRaceMoreRotations(db_, startDir_, model_, (int)eRotationTypes.ROTATION_CRR, null, localModel.CustomSequence,
         "GID_RHeatCustomRRMoreTitle", "GID_RHeatCustomRRMore", "GID_RHeatCustomRRMoreLabel");
       GIDMoreDialog rotationsDlg = new GIDMoreDialog(windowTitle_, uc);
       return rotationsDlg;
