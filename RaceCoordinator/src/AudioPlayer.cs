@@ -155,8 +155,7 @@ namespace RaceCoordinator
             // Simple waveform play.
             if (dSound_ != null)
             {
-                SecondaryBuffer buffer = new SecondaryBuffer(file, desc_, dSound_);
-                return buffer;
+                return new SecondaryBuffer(file, desc_, dSound_);
             }
 
             return null;

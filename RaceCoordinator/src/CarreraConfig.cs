@@ -121,8 +121,7 @@ namespace RaceCoordinator
         // Ignore
       }
 
-      CarreraConfig config = new CarreraConfig(name, COMPort, carduinoEnabled, carduinoPort);
-      return config;
+      return new CarreraConfig(name, COMPort, carduinoEnabled, carduinoPort);
     }
   }
 }

@@ -27,8 +27,7 @@ namespace RaceCoordinator
       localModel.CustomSequenceStr = text;
       UserControl uc = new GIDRaceMoreRotations(db_, startDir_, model_, (int)eRotationTypes.ROTATION_CRR, null, localModel.CustomSequence,
         "GID_RHeatCustomRRMoreTitle", "GID_RHeatCustomRRMore", "GID_RHeatCustomRRMoreLabel");
-      GIDMoreDialog rotationsDlg = new GIDMoreDialog(windowTitle_, uc);
-      return rotationsDlg;
+      return new GIDMoreDialog(windowTitle_, uc);
     }
   }
 }
