@@ -192,7 +192,7 @@ namespace RaceCoordinator
                         // again, force the change in the race and it's statistics.  If we were in a group 
                         // configuration, this will kick off hooks that move the driver where they belong if 
                         // there was an inter-group exchange made (which this will create.... 
-                        race_.AdjustLaps((int)heatNumber);
+                        race_.AdjustLaps(heatNumber);
                         race_.NotifyAllDriversChanged(); // force the changes
                         race_.UpdateRaceStats();
 

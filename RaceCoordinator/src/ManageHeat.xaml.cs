@@ -165,11 +165,11 @@ namespace RaceCoordinator
 			// See what heat the selected lane belongs to.
 			DataRowView drv = (DataRowView)heatLaneSelected_.DataContext;
 			DataSet laneDataSet = (DataSet)drv.Row["HeatData"];
-			DataRow laneRow = (DataRow)(laneDataSet.Tables[0].Rows[selectedLane]);
+			DataRow laneRow = laneDataSet.Tables[0].Rows[selectedLane];
 			DataSet heatListSet = (DataSet)this.HeatListBox.DataContext;
 			for (int heatIndex = 0; heatIndex < heatListSet.Tables[0].Rows.Count; heatIndex++)
 			{
-				DataRow heatRow = (DataRow)(heatListSet.Tables[0].Rows[heatIndex]);
+				DataRow heatRow = heatListSet.Tables[0].Rows[heatIndex];
 				DataSet heatDataSet = (DataSet)heatRow["HeatData"];
 				if (heatDataSet == laneDataSet)
 				{
@@ -199,11 +199,11 @@ namespace RaceCoordinator
             // See what heat the selected lane belongs to.
 		    DataRowView drv = (DataRowView)heatLaneSelected_.DataContext;
 		    DataSet laneDataSet = (DataSet) drv.Row["HeatData"];
-		    DataRow laneRow = (DataRow) (laneDataSet.Tables[0].Rows[selectedLane]);
+		    DataRow laneRow = laneDataSet.Tables[0].Rows[selectedLane];
 			DataSet heatListSet = (DataSet)this.HeatListBox.DataContext;
 			for (int heatIndex = 0; heatIndex < heatListSet.Tables[0].Rows.Count; heatIndex++)
 			{
-				DataRow heatRow = (DataRow)(heatListSet.Tables[0].Rows[heatIndex]);
+				DataRow heatRow = heatListSet.Tables[0].Rows[heatIndex];
 				DataSet heatDataSet = (DataSet)heatRow["HeatData"];
 				if (heatDataSet == laneDataSet)
 				{

@@ -118,7 +118,7 @@ namespace RaceCoordinator
                 cnl.IsMultipleDeslots = CrashMultipleDeslots.IsChecked == true;
                 cnl.IsYellowOnDeslot = YellowOnDeslot.IsChecked == true;
                 cnl.DeslotTime = (double)CrashTime.Value;
-                cnl.MaxDeslots = ((int?) MaxCrashes.Value).Value;
+                cnl.MaxDeslots = MaxCrashes.Value.Value;
                 cnl.LapPenalty = (int)CnLLapPenalty.Value;
                 cnl.TimePenalty = (double) CnLTimePenalty.Value;
                 cnl.DQHeatScorPct = (double)CnLDQHeatScorePCT.Value;

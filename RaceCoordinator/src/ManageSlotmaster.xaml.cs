@@ -368,7 +368,7 @@ namespace RaceCoordinator
         /// </summary>
         void MainThreadManageSlotmasterDataReceived(ProtocolEventArgs args)
         {
-            int type = (int)args.type_;
+            int type = args.type_;
 
             switch (type) {
                 case (int)ProtocolEvent.LAP:
@@ -389,7 +389,7 @@ namespace RaceCoordinator
                             // 12.0 gives 6.0 volts. Car events from anywhere other than the track
                             // flash the fuel light instead.
                             double level = carData.carThrottlePCT_ * config_.voltage_;
-                            voltageLevels_[(int)(carData.lane_ - 1)] = level;
+                            voltageLevels_[carData.lane_ - 1] = level;
                         }
                         else {
                             FuelGoGreen(carData.lane_ - 1);

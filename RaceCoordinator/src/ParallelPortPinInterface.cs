@@ -75,11 +75,11 @@ namespace RaceCoordinator
                     // setup basic fields for this write access
                     if (high == true)
                     {
-                        setbits |= ((uint)(0xFFFFFFFF)) & value_.Mask;
+                        setbits |= 0xFFFFFFFF & value_.Mask;
                     }
                     else
                     {
-                        setbits &= ~(((uint)(0xFFFFFFFF)) & value_.Mask);
+                        setbits &= ~(0xFFFFFFFF & value_.Mask);
                     }
                     uint resetbits = setbits;
 
@@ -105,21 +105,21 @@ namespace RaceCoordinator
                         if (pin.Inverted)
                         {
                             addressDriven = !addressDriven;
-                            setbits |= ((uint)(0xFFFFFFFF)) & pin.Mask;
+                            setbits |= 0xFFFFFFFF & pin.Mask;
                         }
                         else
                         {
-                            setbits &= ~(((uint)(0xFFFFFFFF)) & pin.Mask);
+                            setbits &= ~(0xFFFFFFFF & pin.Mask);
                         }
 
                         // now we can do some logic
                         if (addressDriven == true)
                         {
-                            resetbits |= ((uint)(0xFFFFFFFF)) & pin.Mask;
+                            resetbits |= 0xFFFFFFFF & pin.Mask;
                         }
                         else
                         {
-                            resetbits &= ~(((uint)(0xFFFFFFFF)) & pin.Mask);
+                            resetbits &= ~(0xFFFFFFFF & pin.Mask);
                         }
                         idx++;
                     }

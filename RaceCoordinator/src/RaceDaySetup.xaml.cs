@@ -2160,7 +2160,7 @@ namespace RaceCoordinator
                         
                         if(destinationIndex == -1)
                         {
-                            destinationIndex = (int)Destination.Items.Count - 1;
+                            destinationIndex = Destination.Items.Count - 1;
                         }
                         driverModelView_.Swap(count, destinationIndex);
                         LastRaceSetup.SaveDriverList(driverModelView_.CurrentDrivers, driverModelView_.CurrentCars);

@@ -456,7 +456,7 @@ namespace RaceCoordinator
             SendWithValue( RETRIES, 0 );	// No retries
             SendWithValue( AUTO_ACK, 0 );	// No ACK
             SendWithValue( MSG_SIZE, dataSize_ );
-            SendWithValue( CHANNEL, (byte)((byte)BASE_CHANNEL_ + channel_) );	// Send on channel
+            SendWithValue( CHANNEL, (byte)(BASE_CHANNEL_ + channel_) );	// Send on channel
         }
 
         private System.Timers.Timer heartbeatTimer_;

@@ -248,34 +248,34 @@ namespace RaceCoordinator
                 // Besides logging each configured lane brain, this pass records whether any
                 // PIT_ROW_EXIT or pit bay exists. hasPitExit_ later decides whether a lap or a
                 // start/finish report may reset a car to Main.
-                if (item.Value == (int)PaceCarLocation.PIT_ROW_ENTER)
+                if (item.Value == PaceCarLocation.PIT_ROW_ENTER)
                 {
                     prevPitRowEntranceSegment_ = prevLb;
                     pitRowEntranceSegment_ = item.Key;
                     LogMsg(5, "   " + item.Key.ToString() + ") " + item.Value.ToString() + " ***PRB***" + segmentTimeText);
                 }
-                else if (item.Value == (int)PaceCarLocation.PIT_ROW_EXIT)
+                else if (item.Value == PaceCarLocation.PIT_ROW_EXIT)
                 {
                     LogMsg(5, "   " + item.Key.ToString() + ") " + item.Value.ToString() + " ***PRE***" + segmentTimeText);
                     hasPitExit_ = true;
                 }
-                else if (item.Value == (int)PaceCarLocation.LANE_CHANGER_NONE)
+                else if (item.Value == PaceCarLocation.LANE_CHANGER_NONE)
                 {
                     LogMsg(5, "   " + item.Key.ToString() + ") " + item.Value.ToString() + " ***LC NONE***" + segmentTimeText);
                 }
-                else if (item.Value == (int)PaceCarLocation.LANE_CHANGER_L2R)
+                else if (item.Value == PaceCarLocation.LANE_CHANGER_L2R)
                 {
                     LogMsg(5, "   " + item.Key.ToString() + ") " + item.Value.ToString() + " ***LC Left to Right***" + segmentTimeText);
                 }
-                else if (item.Value == (int)PaceCarLocation.LANE_CHANGER_R2L)
+                else if (item.Value == PaceCarLocation.LANE_CHANGER_R2L)
                 {
                     LogMsg(5, "   " + item.Key.ToString() + ") " + item.Value.ToString() + " ***LC Right to Left***" + segmentTimeText);
                 }
-                else if (item.Value == (int)PaceCarLocation.LANE_CHANGER_L2R_R2L)
+                else if (item.Value == PaceCarLocation.LANE_CHANGER_L2R_R2L)
                 {
                     LogMsg(5, "   " + item.Key.ToString() + ") " + item.Value.ToString() + " ***LC Both Directions***" + segmentTimeText);
                 }
-                else if (item.Value >= (int)PaceCarLocation.PIT_BAY_1 && item.Value <= (int)PaceCarLocation.PIT_BAY_MAX)
+                else if (item.Value >= PaceCarLocation.PIT_BAY_1 && item.Value <= PaceCarLocation.PIT_BAY_MAX)
                 {
                     LogMsg(5, "   " + item.Key.ToString() + ") " + item.Value.ToString() + " ***PB***" + segmentTimeText);
                     hasPitBay_ = true;
@@ -285,7 +285,7 @@ namespace RaceCoordinator
                     LogMsg(5, "   " + item.Key.ToString() + ") " + item.Value.ToString() + segmentTimeText);
                 }
 
-                if (item.Value != (int)PaceCarLocation.UNUSED)
+                if (item.Value != PaceCarLocation.UNUSED)
                 {
                     prevLb = item.Key;
                 }
@@ -662,11 +662,11 @@ namespace RaceCoordinator
         /// </summary>
         CarLocation ConvertLaneBrainToLocation(int carId, int laneBrain, bool leftLane, bool laneChange)
         {
-            if (laneBrain != (int)PaceCarLocation.UNKNOWN_ID)
+            if (laneBrain != PaceCarLocation.UNKNOWN_ID)
             {
-                int lbType = (int)PaceCarLocation.UNUSED;
+                int lbType = PaceCarLocation.UNUSED;
                 config_.LocationToType.TryGetValue(laneBrain, out lbType);
-                if (lbType == (int)PaceCarLocation.PIT_ROW_ENTER)
+                if (lbType == PaceCarLocation.PIT_ROW_ENTER)
                 {
                     LogMsg(5, "ConvertLBToLocation: PR ENTER?");
                     if (laneChange || IsPaceCarEnteringPit(carId))
@@ -675,12 +675,12 @@ namespace RaceCoordinator
                         return CarLocation.PitRow;
                     }
                 }
-                else if (lbType == (int)PaceCarLocation.PIT_ROW_EXIT)
+                else if (lbType == PaceCarLocation.PIT_ROW_EXIT)
                 {
                     LogMsg(5, "ConvertLBToLocation: PR EXIT YES: " + carId.ToString());
                     return CarLocation.Main;
                 }
-                else if (lbType >= (int)PaceCarLocation.PIT_BAY_1 && lbType <= (int)PaceCarLocation.PIT_BAY_MAX)
+                else if (lbType >= PaceCarLocation.PIT_BAY_1 && lbType <= PaceCarLocation.PIT_BAY_MAX)
                 {
                     LogMsg(5, "ConvertLBToLocation: PB ENTER?");
                     if (laneChange || IsPaceCarEnteringPit(carId))
@@ -688,12 +688,12 @@ namespace RaceCoordinator
                         LogMsg(5, "ConvertLBToLocation: PB ENTER YES: " + carId.ToString());
                         // Pit bays are numbered from PitBay: a lane brain of type PIT_BAY_1 + 2
                         // maps to CarLocation.PitBay + 2.
-                        return (CarLocation)(CarLocation.PitBay + (lbType - (int)PaceCarLocation.PIT_BAY_1));
+                        return (CarLocation)(CarLocation.PitBay + (lbType - PaceCarLocation.PIT_BAY_1));
                     }
                 }
                 else if (!HasPitExit)
                 {
-                    if (lbType == (int)PaceCarLocation.START_FINISH_LINE)
+                    if (lbType == PaceCarLocation.START_FINISH_LINE)
                     {
                         LogMsg(5, "ConvertLBToLocation: S/F LINE REPORTED AS MAIN: " + carId.ToString());
                         return CarLocation.Main;
@@ -795,7 +795,7 @@ namespace RaceCoordinator
         /// </summary>
         CarLocation HandleLBChanged(CarLocation curLocation, PaceCarLaneData carData)
         {
-            if (carData.location_ != (int)PaceCarLocation.UNKNOWN_ID)
+            if (carData.location_ != PaceCarLocation.UNKNOWN_ID)
             {
                 if (carData.lane_ >= lastLBs_.Length)
                 {
@@ -810,10 +810,10 @@ namespace RaceCoordinator
                 }
 
                 int lb = carData.location_;
-                int lbType = (int)PaceCarLocation.UNUSED;
+                int lbType = PaceCarLocation.UNUSED;
                 config_.LocationToType.TryGetValue(lb, out lbType);
 
-                if (lbType == (int)PaceCarLocation.UNUSED)
+                if (lbType == PaceCarLocation.UNUSED)
                 {
                     // An unconfigured lane brain is announced again on every report, because
                     // lastLBs_ is never updated for it.
@@ -851,7 +851,7 @@ namespace RaceCoordinator
         /// </summary>
         public static int GetPin(byte pinLow, byte pinHigh)
         {
-            int pin = (int)((pinHigh * 100) + pinLow);
+            int pin = (pinHigh * 100) + pinLow;
 
             return pin;
         }
@@ -1193,7 +1193,7 @@ namespace RaceCoordinator
                         uiDispatcher_.BeginInvoke(new ScorpiusProtocolThreadDelegate(MainThreadScorpiusProtocolDataReceived), new ProtocolEventArgs((int)DataType.CAR, carData.time_, sendData));
 
                         // And, send along segment times we may need...
-                        if (carData.location_ != (int)PaceCarLocation.UNKNOWN_ID && LocationChanged(carData))
+                        if (carData.location_ != PaceCarLocation.UNKNOWN_ID && LocationChanged(carData))
                         {
                             // A segment time is posted here only when LocationChanged reports a
                             // change, this report has not already posted one with a pit lap, and
@@ -1265,7 +1265,7 @@ namespace RaceCoordinator
         {
             if (EventCB_ != null)
             {
-                double resp = EventCB_((int)0, args);
+                double resp = EventCB_(0, args);
                 if (args.type_ == (int)DataType.LAP && resp > 0.0)
                 {
                     LapData data = (LapData)args.context_;

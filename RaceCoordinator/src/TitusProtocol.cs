@@ -746,7 +746,7 @@ namespace RaceCoordinator
         {
             if (asccii > (byte)'9')
             {
-                return (byte)(10 + ((byte)asccii - (byte)'A'));
+                return (byte)(10 + (asccii - (byte)'A'));
             }
             return (byte)(asccii - (byte)'0');
         }
@@ -904,7 +904,7 @@ namespace RaceCoordinator
                 uiDispatcher_.BeginInvoke(
                                     new TitusProtocolThreadDelegate(MainThreadTitusProtocolDataReceived),
                                     new Object[] { new ProtocolEventArgs(ProtocolEventArgs.EventType.LAP, myTime, lapData) });
-                LogMsg(5 /* Info */, "Lap on " + (newLane + 1) + " -- my Time: " + myTime + ", their time: " + ((double)(timeDiff / 1000.0)));
+                LogMsg(5 /* Info */, "Lap on " + (newLane + 1) + " -- my Time: " + myTime + ", their time: " + (timeDiff / 1000.0));
             }
             else
             {

@@ -84,10 +84,10 @@ namespace RaceCoordinator {
                 bool sizeOk = IsBizarreSize(width, height);
                 if(boundsOk) {
                     if(sizeOk != false) {
-                        window.Left = (int)left;
-                        window.Top = (int)top;
-                        window.Width = (int)width;
-                        window.Height = (int)height;
+                        window.Left = left;
+                        window.Top = top;
+                        window.Width = width;
+                        window.Height = height;
                         window.WindowStartupLocation = System.Windows.WindowStartupLocation.Manual;
                         if(changeWindowState) {
                             window.WindowState = System.Windows.WindowState.Normal;
@@ -96,8 +96,8 @@ namespace RaceCoordinator {
                 }
                 else {
                     if(sizeOk) {
-                        window.Width = (int)width;
-                        window.Height = (int)height;
+                        window.Width = width;
+                        window.Height = height;
                     }
                 }
             }

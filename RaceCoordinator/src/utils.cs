@@ -88,8 +88,8 @@ namespace RaceCoordinator
             if (sortedTimes.Count % 2 == 0)
             {
                 // There is no middle index.  Return average of 2 middle values.
-                int iA = (int)(sortedTimes.Count / 2);
-                int iB = (int)iA - 1;
+                int iA = sortedTimes.Count / 2;
+                int iB = iA - 1;
                 double A = sortedTimes[iB];
                 double B = sortedTimes[iA];
                 double avg = (A + B) / 2;
