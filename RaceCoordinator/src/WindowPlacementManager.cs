@@ -59,13 +59,13 @@ namespace RaceCoordinator {
             SetWindowPlacement(window, changeWindowState);
         }
 
-        static bool IsBizarreSize(int w, int h) {
+        static bool IsSizeOk(int w, int h) {
             if (w <= 0 || h <= 0)
                 return false;
             return true;
         }
 
-        static bool IsBizarreLocation(int x, int y, int w, int h) {
+        static bool IsLocationOk(int x, int y, int w, int h) {
             return true;
         }
 
@@ -80,8 +80,8 @@ namespace RaceCoordinator {
                 int top = (int)(double)placement["Top"];
                 int width = (int)(double)placement["Width"];
                 int height = (int)(double)placement["Height"];
-                bool boundsOk = IsBizarreLocation(left, top, width, height);
-                bool sizeOk = IsBizarreSize(width, height);
+                bool boundsOk = IsLocationOk(left, top, width, height);
+                bool sizeOk = IsSizeOk(width, height);
                 if(boundsOk) {
                     if(sizeOk != false) {
                         window.Left = left;
