@@ -1020,7 +1020,7 @@ namespace RaceCoordinator
                 config_.CustomSequence, drivers_, standings_, config_.GroupUse,
                 config_.GroupMaxGroups, config_.GroupBalanceSeeds, config_.GroupEmptyLanes, config_.GroupForceMultiple, config_.GroupRotateHeats,
                 out divisionArray, out actualGroupMax, out actualGroupsInRace, config_.ReverseHeats, false);
-            if (config_.RotationType == 6 || config_.RotationType == 5)
+            if (config_.RotationType == ManageHeat.SOLO_ANY_LANE_ || config_.RotationType == ManageHeat.SOLO_)
             {
                 List<HeatModel> leavers = new List<HeatModel>();
                 for (int i = 0; i < heats.Count; i++)

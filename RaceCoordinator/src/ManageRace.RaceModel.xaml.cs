@@ -150,34 +150,34 @@ namespace RaceCoordinator
             CustomSequenceText.Text = raceModel_.GetCustomSequenceString();
             switch (rotationType)
             {
-                case 0:
+                case ManageHeat.PRACTICE_:
                     Practice.IsChecked = true;
                     break;
-                case 10:
+                case ManageHeat.GHOST_CAR_RECORDING:
                     GhostCarRecording.IsChecked = true;
                     break;
-                case 1:
+                case ManageHeat.ROUND_ROBIN_:
                     RoundRobin.IsChecked = true;
                     break;
-                case 7:
+                case ManageHeat.ROUND_ROBIN_EURO:
                     RoundRobinEuro.IsChecked= true;
                     break;
-                case 9:
+                case ManageHeat.ROUND_ROBIN_FRIENDLY:
                     RoundRobinFriendly.IsChecked = true;
                     break;
-                case 8:
+                case ManageHeat.ROUND_ROBIN_CUSTOM:
                     CustomSequence.IsChecked = true;
                     break;
-                case 4:
+                case ManageHeat.SINGLE_LANE_:
                     SingleLane.IsChecked = true;
                     break;
-                case 5:
+                case ManageHeat.SOLO_:
                     SingleLaneSolo.IsChecked = true;
                     break;
-                case 6:
+                case ManageHeat.SOLO_ANY_LANE_:
                     SingleLaneSoloAnyLane.IsChecked = true;
                     break;
-                case 3:
+                case ManageHeat.CUSTOM_:
                     Custom.IsChecked = true;
                     break;
             }
@@ -530,44 +530,44 @@ namespace RaceCoordinator
         {
             if (Practice.IsChecked.Value)
             {
-                return 0;
+                return ManageHeat.PRACTICE_;
             }
             else if (GhostCarRecording.IsChecked.Value)
             {
-                return 10;
+                return ManageHeat.GHOST_CAR_RECORDING;
             }
             else if (RoundRobin.IsChecked.Value)
             {
-                return 1;
+                return ManageHeat.ROUND_ROBIN_;
             }
             else if (RoundRobinEuro.IsChecked.Value)
             {
-                return 7;
+                return ManageHeat.ROUND_ROBIN_EURO;
             }
             else if (RoundRobinFriendly.IsChecked.Value)
             {
-                return 9;
+                return ManageHeat.ROUND_ROBIN_FRIENDLY;
             }
             else if (CustomSequence.IsChecked.Value)
             {
-                return 8;
+                return ManageHeat.ROUND_ROBIN_CUSTOM;
             }
             else if (SingleLane.IsChecked.Value)
             {
-                return 4;
+                return ManageHeat.SINGLE_LANE_;
             }
             else if (SingleLaneSolo.IsChecked.Value)
             {
-                return 5;
+                return ManageHeat.SOLO_;
             }
             else if (SingleLaneSoloAnyLane.IsChecked.Value)
             {
-                return 6;
+                return ManageHeat.SOLO_ANY_LANE_;
             }
             else 
             {
                 // Custom            
-                return 3;
+                return ManageHeat.CUSTOM_;
             }
         }
 
@@ -618,44 +618,44 @@ namespace RaceCoordinator
                 //
                 if (Practice.IsChecked.Value)
                 {
-                    raceModel_.RotationType = 0;
+                    raceModel_.RotationType = ManageHeat.PRACTICE_;
                 }
                 else if (GhostCarRecording.IsChecked.Value)
                 {
-                    raceModel_.RotationType = 10;
+                    raceModel_.RotationType = ManageHeat.GHOST_CAR_RECORDING;
                 }
                 else if (RoundRobin.IsChecked.Value)
                 {
-                    raceModel_.RotationType = 1;
+                    raceModel_.RotationType = ManageHeat.ROUND_ROBIN_;
                 }
                 else if (RoundRobinEuro.IsChecked.Value)
                 {
-                    raceModel_.RotationType = 7;
+                    raceModel_.RotationType = ManageHeat.ROUND_ROBIN_EURO;
                 }
                 else if (RoundRobinFriendly.IsChecked.Value)
                 {
-                    raceModel_.RotationType = 9;
+                    raceModel_.RotationType = ManageHeat.ROUND_ROBIN_FRIENDLY;
                 }
                 else if (CustomSequence.IsChecked.Value)
                 {
-                    raceModel_.RotationType = 8;
+                    raceModel_.RotationType = ManageHeat.ROUND_ROBIN_CUSTOM;
                 }
                 else if (SingleLane.IsChecked.Value)
                 {
-                    raceModel_.RotationType = 4;
+                    raceModel_.RotationType = ManageHeat.SINGLE_LANE_;
                 }
                 else if (SingleLaneSolo.IsChecked.Value)
                 {
-                    raceModel_.RotationType = 5;
+                    raceModel_.RotationType = ManageHeat.SOLO_;
                 }
                 else if (SingleLaneSoloAnyLane.IsChecked.Value)
                 {
-                    raceModel_.RotationType = 6;
+                    raceModel_.RotationType = ManageHeat.SOLO_ANY_LANE_;
                 }
                 else
                 {
                     // Custom            
-                    raceModel_.RotationType = 3;
+                    raceModel_.RotationType = ManageHeat.CUSTOM_;
                 }
 
                 raceModel_.CustomSequenceStr = CustomSequenceText.Text;

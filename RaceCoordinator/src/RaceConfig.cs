@@ -980,8 +980,8 @@ namespace RaceCoordinator
 
       if (allowGhosts_)
       {
-        if (rotationType_ == 4 ||
-            rotationType_ == 6)
+        if (rotationType_ == ManageHeat.SINGLE_LANE_ ||
+            rotationType_ == ManageHeat.SOLO_ANY_LANE_)
         {
           // As each ghost car is found, unavailable it from the list of ghost cars
           DriverModelView cars = new DriverModelView(db_);

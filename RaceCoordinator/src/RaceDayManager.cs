@@ -93,7 +93,7 @@ namespace RaceCoordinator
 
         private bool CanSaveGhostData()
         {
-            return race_.IsPaused && race_.Config.RotationType == 10;
+            return race_.IsPaused && race_.Config.RotationType == ManageHeat.GHOST_CAR_RECORDING;
         }
 
         private bool CanSave()

@@ -508,13 +508,13 @@ namespace RaceCoordinator
         [System.Diagnostics.Conditional("WITH_DIGITAL")]
         private void FindMaxDriversDigital(RaceConfig config, TrackModel track)
         {
-            if (config.RotationType == 0)
+            if (config.RotationType == ManageHeat.PRACTICE_)
             {
                 maxDrivers_ = track.Lanes.Length;
                 return;
             }
 
-            if (config.RotationType == 10)
+            if (config.RotationType == ManageHeat.GHOST_CAR_RECORDING)
             {
                 maxDrivers_ = 1;
                 return;
@@ -618,7 +618,7 @@ namespace RaceCoordinator
 
             bool isPace = false;
 
-            if(config.RotationType == 10)
+            if(config.RotationType == ManageHeat.GHOST_CAR_RECORDING)
             {
                 isPace = true;
             }
@@ -724,7 +724,7 @@ namespace RaceCoordinator
                 xamlName_
                 );
 
-            if (config.RotationType == 10)
+            if (config.RotationType == ManageHeat.GHOST_CAR_RECORDING)
             {
                 if (!manager_.CanRecord)
                 {
@@ -929,7 +929,7 @@ namespace RaceCoordinator
             LastRaceSetup.Default.Save();
 
             RaceConfig c = new RaceConfig(db_, startDir_, raceId);
-            if (c.RotationType == 0 && quickRace_)
+            if (c.RotationType == ManageHeat.PRACTICE_ && quickRace_)
             {
                 System.Windows.Forms.MessageBox.Show("Cannot start a Practace race as a quick race.  Please change the race profile or use 'Start Race'.", "Setup Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
                 return;
