@@ -9,28 +9,28 @@ namespace RaceCoordinator {
         /// Loads the combo boxes that show the available tiebreaker options.
         /// </summary>
         private void InitTiebreakers() {
-            AddToDictionary(indexToValue_, HeatTiebreaker.Items.Count, 0);
-            AddToDictionary(valueToIndex_, 0, HeatTiebreaker.Items.Count);
+            AddToDictionary(indexToValue_, HeatTiebreaker.Items.Count, TIEBREAKER_NONE);
+            AddToDictionary(valueToIndex_, TIEBREAKER_NONE, HeatTiebreaker.Items.Count);
             HeatTiebreaker.Items.Add("None");
             OverallTiebreaker.Items.Add("None");
 
-            AddToDictionary(indexToValue_, HeatTiebreaker.Items.Count, 3);
-            AddToDictionary(valueToIndex_, 3, HeatTiebreaker.Items.Count);
+            AddToDictionary(indexToValue_, HeatTiebreaker.Items.Count, TIEBREAKER_FASTEST_LAP);
+            AddToDictionary(valueToIndex_, TIEBREAKER_FASTEST_LAP, HeatTiebreaker.Items.Count);
             HeatTiebreaker.Items.Add("Fastest Lap");
             OverallTiebreaker.Items.Add("Fastest Lap");
 
-            AddToDictionary(indexToValue_, HeatTiebreaker.Items.Count, 1);
-            AddToDictionary(valueToIndex_, 1, HeatTiebreaker.Items.Count);
+            AddToDictionary(indexToValue_, HeatTiebreaker.Items.Count, TIEBREAKER_AVG_LAP);
+            AddToDictionary(valueToIndex_, TIEBREAKER_AVG_LAP, HeatTiebreaker.Items.Count);
             HeatTiebreaker.Items.Add("Average Lap");
             OverallTiebreaker.Items.Add("Average Lap");
 
-            AddToDictionary(indexToValue_, HeatTiebreaker.Items.Count, 2);
-            AddToDictionary(valueToIndex_, 2, HeatTiebreaker.Items.Count);
+            AddToDictionary(indexToValue_, HeatTiebreaker.Items.Count, TIEBREAKER_MEDIAN_LAP);
+            AddToDictionary(valueToIndex_, TIEBREAKER_MEDIAN_LAP, HeatTiebreaker.Items.Count);
             HeatTiebreaker.Items.Add("Median Lap");
             OverallTiebreaker.Items.Add("Median Lap");
 
-            AddToDictionary(indexToValue_, HeatTiebreaker.Items.Count, 4);
-            AddToDictionary(valueToIndex_, 4, HeatTiebreaker.Items.Count);
+            AddToDictionary(indexToValue_, HeatTiebreaker.Items.Count, TIEBREAKER_TOTAL_TIME);
+            AddToDictionary(valueToIndex_, TIEBREAKER_TOTAL_TIME, HeatTiebreaker.Items.Count);
             HeatTiebreaker.Items.Add("Total Lap Time");
             OverallTiebreaker.Items.Add("Total Lap Time");
         }
