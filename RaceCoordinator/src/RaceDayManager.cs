@@ -1722,8 +1722,7 @@ namespace RaceCoordinator
         {
             string newString = "{" + cmdParams + "}";
             newString = newString.Replace("'", "\"");
-            Hashtable ht = (Hashtable)HCJSON.parseJSONString(newString);
-            return ht;
+            return (Hashtable)HCJSON.parseJSONString(newString);
         }
 
         private void AdjustDeslotLCommandHandler(object sender, ExecutedRoutedEventArgs e)

@@ -440,15 +440,13 @@ namespace RaceCoordinator
         public static int ComboIndexToId(int index)
         {
             BuildComboToTypeMap();
-            int result = comboToLBTypeMap_[index];
-            return result;
+            return comboToLBTypeMap_[index];
         }
 
         public static int IdToComboIndex(int id)
         {
             BuildComboToTypeMap();
-            int result = lbTpyeToComboMap_[id];
-            return result;
+            return lbTpyeToComboMap_[id];
         }
 
         void SetDefaultTrack()

@@ -167,8 +167,7 @@ namespace RaceCoordinator
                     lapIds[x] = ManageTitus.LAP_LANE_BASE + x;
                 }
             }
-            TitusConfig titusConfig = new TitusConfig(name, COMPort, invertRelay, baudRate, lapIds, countPitAsLap);
-            return titusConfig;
+            return new TitusConfig(name, COMPort, invertRelay, baudRate, lapIds, countPitAsLap);
         }
     }
 }

@@ -477,8 +477,7 @@ namespace RaceCoordinator
     private String DecodeFrom64(string encodedData)
     {
       byte[] encodedDataAsBytes = System.Convert.FromBase64String(encodedData);
-      string returnValue = System.Text.Encoding.UTF8.GetString(encodedDataAsBytes);
-      return returnValue;
+      return System.Text.Encoding.UTF8.GetString(encodedDataAsBytes);
     }
 
     /// <summary>

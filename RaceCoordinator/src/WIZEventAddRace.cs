@@ -60,8 +60,7 @@ namespace RaceCoordinator
         {
             try
             {
-                int n = Convert.ToInt32(NumDrivers.Text);
-                return n;
+                return Convert.ToInt32(NumDrivers.Text);
             }
             catch
             {

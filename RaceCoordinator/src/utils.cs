@@ -99,8 +99,7 @@ namespace RaceCoordinator
             {
                 // There is a middle index.  Return it.
                 int i = sortedTimes.Count / 2;
-                double m = sortedTimes[i];
-                return m;
+                return sortedTimes[i];
             }
         }
     }

@@ -29,8 +29,7 @@ namespace srms_logreader
             string[] splitStr = line.Split(' ');
             string date = splitStr[0];
             string time = splitStr[1];
-            DateTime dateTime = DateTime.ParseExact(date + " " + time, "MM/dd/yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
-            return dateTime;
+            return DateTime.ParseExact(date + " " + time, "MM/dd/yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
         }
         
         /// <summary>
