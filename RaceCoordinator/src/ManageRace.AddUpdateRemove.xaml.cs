@@ -73,54 +73,54 @@ namespace RaceCoordinator
                 return;
             }
 
-            int lapCount;
-            int time;
+            int finishLaps;
+            int finishTime;
 
-            double qualifyPenaltySeconds;
-            double qualifyPenaltyLaps;
+            double driftTime;
+            double callbuttonDelay;
 
-            double finishPenaltySeconds;
-            double finishPenaltyLaps;
+            double falseStartLapPenalty;
+            double falseStartTimePenalty;
 
-            double maxThrottleLoss;
-            double fuelEmptyMilliliters;
+            double minLapTime;
+            double fuelPitDelay;
 
-            int partialBreakout;
+            int heatAutoAdvanceTime;
             
-            int finish_after_leader_laps;
-            long track_id;
+            int heatAutoStartTime;
+            long trackId;
 
-            int min_rest_mins;
-            int soft_min_rest_mins;
+            int startDelay;
+            int restartDelay;
 
-            double drift_lap_weight;
+            double startRaceRandomDelay;
 
-            double enter_weight;
-            double corner_speed;
+            double overallCarryOverPCT;
+            double restartRaceRandomDelay;
 
-            if (!ValidateParameters(out lapCount, out time, 
-                out qualifyPenaltySeconds, out qualifyPenaltyLaps, out finishPenaltySeconds, out finishPenaltyLaps,
-                out partialBreakout, out finish_after_leader_laps, out track_id, out min_rest_mins, out soft_min_rest_mins, 
-                out drift_lap_weight, out corner_speed, out enter_weight,
-                out int heatLapCount, out int groupMaxGroups, out int groupMinSize, out int groupMaxSize,
-                out maxThrottleLoss,
-                out int stepUpCount, out int qualifyTopCount, out int qualifyMinLaps, out int teamSize,
-                out double analogPcntShutoff, out double analogOffset, out fuelEmptyMilliliters, out double analogMinSeconds,
-                out double analogFuelCapacity, out double analogRefuelRate, out double analogExponent, out double forceResyncGapPercent,
-                out int hideHeatResults, out int hideAllPoints, out int speedyMerge,
-                out double digitalEmptyMilliliters, out double digitalFuelUsage, out double digitalFuelExponent, out double digitalFuelCapacity,
-                out double digitalRefuelRate, out double digitalFuelOffset, out double blackFlagPitSeconds, out double falseStartPitSeconds,
-                out int cautionLapsStay, out int cautionLapsGo,
-                out double throttleBlackFlagSeconds, out double throttleBlackFlagOffset, out double throttleBlackFlagPct,
-                out double blackFlagPartialRace, out double speedyPcntOfMax, out double speedyFormationSeconds, out double speedyDurationLimit,
-                out int speedyEnableBehavior, out int speedyHardFails, out int speedyDurationEnabled, out int speedyDurationGrace,
-                out int speedyLeaderMovingWindow, out int speedyLeaderMovingWindowGrace, out int speedyResetWindowsAfterCrossing,
-                out int speedyMinWindowPct))            
+            if (!ValidateParameters(out finishLaps, out finishTime, 
+                out driftTime, out callbuttonDelay, out falseStartLapPenalty, out falseStartTimePenalty,
+                out heatAutoAdvanceTime, out heatAutoStartTime, out trackId, out startDelay, out restartDelay, 
+                out startRaceRandomDelay, out restartRaceRandomDelay, out overallCarryOverPCT,
+                out int numToStepUp, out int groupAdvancing, out int minAdvancing, out int dropHeats,
+                out minLapTime,
+                out int bonusLap, out int bonusLaneLap, out int bonusHeatLap, out int numTeams,
+                out double fuelMaxTime, out double fuelMaxPerLap, out fuelPitDelay, out double fuelPitDelayMax,
+                out double fuelCapacity, out double fuelRate, out double fuelStartLevel, out double seasonOverallCarryOverPCT,
+                out int seasonBonusLap, out int seasonBonusLaneLap, out int seasonBonusHeatLap,
+                out double fuelDigitalUsage, out double fuelDigitalPitDelay, out double fuelDigitalPitDelayMax, out double fuelDigitalCapacity,
+                out double fuelDigitalRate, out double fuelDigitalStartLevel, out double blackFlagTimeStop, out double fsBlackFlagTimeStop,
+                out int blackFlagTolerance, out int fsBlackFlagTolerance,
+                out double blackFlagDQLapPenalty, out double blackFlagDQTimePenalty, out double blackFlagPitPCT,
+                out double blackFlagYellowFlagPCT, out double blackFlagDelay, out double pitLaneThrottlePCT, out double falseStartThrottlePCT,
+                out int bonusLedOverallLaps, out int bonusMostOverallLed, out int bonusLedHeatLaps, out int bonusMostHeatLed,
+                out int seasonBonusLedOverallLaps, out int seasonBonusMostOverallLed, out int seasonBonusLedHeatLaps,
+                out int seasonBonusMostHeatLed))            
             {
                 return;
             }
 
-            if (Database.RowKeyToLong(availableRacesSet_.Tables[0].Rows[idx], "TrackId") != track_id)
+            if (Database.RowKeyToLong(availableRacesSet_.Tables[0].Rows[idx], "TrackId") != trackId)
             {
                 System.Windows.Forms.MessageBox.Show("Unable to change the track a race uses", "Parameter Error",
                     System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
@@ -196,11 +196,11 @@ namespace RaceCoordinator
             if (TimeLimit.IsChecked == true)
             {
                 qualifyLaps = 0;
-                qualifyTime = time;
+                qualifyTime = finishTime;
             }
             else
             {
-                qualifyLaps = lapCount;
+                qualifyLaps = finishLaps;
                 qualifyTime = 0;
             }
 
@@ -302,50 +302,50 @@ namespace RaceCoordinator
             Cursor = System.Windows.Input.Cursors.Wait;
             if (!db_.UpdateRace(raceId, RaceName.Text, GetRotationType(),
                 GetCustomHeatsString(), CustomSequenceText.Text,
-                heatLapCount, RaceFilter.Items[RaceFilter.SelectedIndex] as string,
+                numToStepUp, RaceFilter.Items[RaceFilter.SelectedIndex] as string,
                 AnyTies, SplitTies, SpeedyTies,
-                accumulate, usePoints, enter_weight, stepUp, Points.Text,
-                stepUpCount, qualifyTopCount, qualifyMinLaps,
+                accumulate, usePoints, overallCarryOverPCT, stepUp, Points.Text,
+                bonusLap, bonusLaneLap, bonusHeatLap,
                 qualifyLaps, qualifyTime,
                 AnyOutstading, AllOutstanding, LeaderComplete, TrackComplete,
-                qualifyPenaltySeconds, qualifyPenaltyLaps, partialBreakout, finish_after_leader_laps,
+                driftTime, callbuttonDelay, heatAutoAdvanceTime, heatAutoStartTime,
                 AutoAdvanceWarmup.Value ?? 0, AutoStartWarmup.Value ?? 0,
-                RaceDayXAMLPath.Text, RaceStartXAMLPath.Text, min_rest_mins, drift_lap_weight, RaceRestartXAMLPath.Text, soft_min_rest_mins, corner_speed,
+                RaceDayXAMLPath.Text, RaceStartXAMLPath.Text, startDelay, startRaceRandomDelay, RaceRestartXAMLPath.Text, restartDelay, restartRaceRandomDelay,
                 hotStart, FalseStartRestart.IsChecked == true? 1:0, startBehind, startCurrent,
-                finishPenaltySeconds, finishPenaltyLaps,
-                groupUseGroups, groupMaxGroups, groupMinSize,
+                falseStartLapPenalty, falseStartTimePenalty,
+                groupUseGroups, groupAdvancing, minAdvancing,
                 groupBalance, groupEmpty, 
                 groupForceMultiple, groupRotateHeats,
-                groupMaxSize, 
+                dropHeats, 
                 raceModel_.PerfSelfUpURI, raceModel_.PerfSelfEvenURI, raceModel_.PerfSelfDownURI,
                 raceModel_.PerfHeatUpURI, raceModel_.PerfHeatEvenURI, raceModel_.PerfHeatDownURI,
                 raceModel_.PerfTrackUpURI, raceModel_.PerfTrackEvenURI, raceModel_.PerfTrackDownURI,
                 raceModel_.DriftLapURI,
-                maxThrottleLoss, autoStartCalloutsString, heatCalloutsString, 
+                minLapTime, autoStartCalloutsString, heatCalloutsString, 
                 raceModel_.RedStartFlagImage, raceModel_.YellowStartFlagImage, raceModel_.GreenStartFlagImage,
                 raceModel_.RedFlagImage, raceModel_.BlackFlagImage, raceModel_.YellowFlagImage, raceModel_.GreenFlagImage,
                 raceModel_.AutoRestartFlagImage, raceModel_.WhiteFlagImage, raceModel_.CheckeredFlagImage,
                 PracticeBestLapAudioPrefix.Text, PracticeLapAudio.Text, TrackAudioStartPrefix.Text,
                 TrackHeatOverAudioPath.Text, TrackRaceOverAudioPath.Text, TrackYellowFlagAudioPath.Text,
-                useTeams, teamSize, teamScoring,
+                useTeams, numTeams, teamScoring,
                 fuelingUseAnalog, fuelingAnalogType,
-                fuelingAnalogTranferExcess, analogFuelCapacity, analogRefuelRate, fuelingAnalogEndRace,
-                fuelEmptyMilliliters, analogMinSeconds, analogExponent, analogPcntShutoff, analogOffset,
+                fuelingAnalogTranferExcess, fuelCapacity, fuelRate, fuelingAnalogEndRace,
+                fuelPitDelay, fuelPitDelayMax, fuelStartLevel, fuelMaxTime, fuelMaxPerLap,
                 raceModel_.FuelIndicatorPrefixURI, raceModel_.XamlShowImages? 1:0, raceModel_.XamlSortHeats? 1:0,
                 RepeatHeatCount.Value ?? 0,
                 onePointPerDriver,
-                forceResyncGapPercent,
-                SeasonPoints.Text, SeasonHeatPoints.Text, hideHeatResults, hideAllPoints,
-                speedyMerge, seasonOnePointPerDriver, adjustDriftLaps,
-                fuelingUseDigital, fuelingDigitalType, fuelingDigitalTranferExcess, digitalFuelCapacity, digitalRefuelRate,
-                fuelingDigitalEndRace, digitalFuelUsage, digitalFuelExponent, digitalFuelOffset, digitalEmptyMilliliters,
+                seasonOverallCarryOverPCT,
+                SeasonPoints.Text, SeasonHeatPoints.Text, seasonBonusLap, seasonBonusLaneLap,
+                seasonBonusHeatLap, seasonOnePointPerDriver, adjustDriftLaps,
+                fuelingUseDigital, fuelingDigitalType, fuelingDigitalTranferExcess, fuelDigitalCapacity, fuelDigitalRate,
+                fuelingDigitalEndRace, fuelDigitalPitDelay, fuelDigitalPitDelayMax, fuelDigitalStartLevel, fuelDigitalUsage,
                 FuelDigtalMinFuel.Value ?? 0, FuelDigtalMaxThrottleLoss.Value ?? 0, FuelOofThrottlePct.Value ?? 0,
-                customBlackFlagType, blackFlagPitSeconds, customFalseStartBlackFlagType, falseStartPitSeconds,
-                cautionLapsStay, cautionLapsGo, throttleBlackFlagSeconds, throttleBlackFlagOffset, throttleBlackFlagPct,
-                raceModel_.BlackFlagIndicatorPrefixURI, blackFlagPartialRace, BlackFlagRacingYellow,
-                speedyPcntOfMax, speedyFormationSeconds, speedyDurationLimit, addGhostCars,
-                speedyEnableBehavior, speedyHardFails, speedyDurationEnabled, speedyDurationGrace,
-                speedyLeaderMovingWindow, speedyLeaderMovingWindowGrace, speedyResetWindowsAfterCrossing, speedyMinWindowPct,
+                customBlackFlagType, blackFlagTimeStop, customFalseStartBlackFlagType, fsBlackFlagTimeStop,
+                blackFlagTolerance, fsBlackFlagTolerance, blackFlagDQLapPenalty, blackFlagDQTimePenalty, blackFlagPitPCT,
+                raceModel_.BlackFlagIndicatorPrefixURI, blackFlagYellowFlagPCT, BlackFlagRacingYellow,
+                blackFlagDelay, pitLaneThrottlePCT, falseStartThrottlePCT, addGhostCars,
+                bonusLedOverallLaps, bonusMostOverallLed, bonusLedHeatLaps, bonusMostHeatLed,
+                seasonBonusLedOverallLaps, seasonBonusMostOverallLed, seasonBonusLedHeatLaps, seasonBonusMostHeatLed,
                 BreakoutTime.Value ?? 0, BreakoutPartial.Value ?? 0,
                 raceModel_.CnL, raceModel_.TireWear, raceModel_.SafetyCar,
                 reverseHeats, GetTiebreakerValue(HeatTiebreaker.SelectedIndex, indexToValue_), GetTiebreakerValue(OverallTiebreaker.SelectedIndex, indexToValue_), pitAnywhere))
@@ -366,47 +366,47 @@ namespace RaceCoordinator
 
         private void AddCB(object sender, RoutedEventArgs e)
         {
-            int lapCount;
-            int time;
+            int finishLaps;
+            int finishTime;
 
-            double qualifyPenaltySeconds;
-            double qualifyPenaltyLaps;
+            double driftTime;
+            double callbuttonDelay;
 
-            double finishPenaltySeconds;
-            double finishPenaltyLaps;
-            double maxThrottleLoss;
-            double fuelEmptyMilliliters;
+            double falseStartLapPenalty;
+            double falseStartTimePenalty;
+            double minLapTime;
+            double fuelPitDelay;
 
-            int partialBreakout;
+            int heatAutoAdvanceTime;
             
-            int finish_after_leader_laps;
-            long track_id;
+            int heatAutoStartTime;
+            long trackId;
 
-            int min_rest_mins;
-            int soft_min_rest_mins;
+            int startDelay;
+            int restartDelay;
 
-            double drift_lap_weight;
-            double enter_weight;
-            double corner_speed;
+            double startRaceRandomDelay;
+            double overallCarryOverPCT;
+            double restartRaceRandomDelay;
 
-            if (ValidateParameters(out lapCount, out time,
-                out qualifyPenaltySeconds, out qualifyPenaltyLaps, out finishPenaltySeconds, out finishPenaltyLaps,
-                out partialBreakout, out finish_after_leader_laps, out track_id, out min_rest_mins, out soft_min_rest_mins,
-                out drift_lap_weight, out corner_speed, out enter_weight,
-                out int heatLapCount, out int groupMaxGroups, out int groupMinSize, out int groupMaxSize,
-                out maxThrottleLoss,
-                out int stepUpCount, out int qualifyTopCount, out int qualifyMinLaps, out int teamSize,
-                out double analogPcntShutoff, out double analogOffset, out fuelEmptyMilliliters, out double analogMinSeconds,
-                out double analogFuelCapacity, out double analogRefuelRate, out double analogExponent, out double forceResyncGapPercent,
-                out int hideHeatResults, out int hideAllPoints, out int speedyMerge,
-                out double digitalEmptyMilliliters, out double digitalFuelUsage, out double digitalFuelExponent, out double digitalFuelCapacity,
-                out double digitalRefuelRate, out double digitalFuelOffset, out double blackFlagPitSeconds, out double falseStartPitSeconds,
-                out int cautionLapsStay, out int cautionLapsGo,
-                out double throttleBlackFlagSeconds, out double throttleBlackFlagOffset, out double throttleBlackFlagPct,
-                out double blackFlagPartialRace, out double speedyPcntOfMax, out double speedyFormationSeconds, out double speedyDurationLimit,
-                out int speedyEnableBehavior, out int speedyHardFails, out int speedyDurationEnabled, out int speedyDurationGrace,
-                out int speedyLeaderMovingWindow, out int speedyLeaderMovingWindowGrace, out int speedyResetWindowsAfterCrossing,
-                out int speedyMinWindowPct))
+            if (ValidateParameters(out finishLaps, out finishTime,
+                out driftTime, out callbuttonDelay, out falseStartLapPenalty, out falseStartTimePenalty,
+                out heatAutoAdvanceTime, out heatAutoStartTime, out trackId, out startDelay, out restartDelay,
+                out startRaceRandomDelay, out restartRaceRandomDelay, out overallCarryOverPCT,
+                out int numToStepUp, out int groupAdvancing, out int minAdvancing, out int dropHeats,
+                out minLapTime,
+                out int bonusLap, out int bonusLaneLap, out int bonusHeatLap, out int numTeams,
+                out double fuelMaxTime, out double fuelMaxPerLap, out fuelPitDelay, out double fuelPitDelayMax,
+                out double fuelCapacity, out double fuelRate, out double fuelStartLevel, out double seasonOverallCarryOverPCT,
+                out int seasonBonusLap, out int seasonBonusLaneLap, out int seasonBonusHeatLap,
+                out double fuelDigitalUsage, out double fuelDigitalPitDelay, out double fuelDigitalPitDelayMax, out double fuelDigitalCapacity,
+                out double fuelDigitalRate, out double fuelDigitalStartLevel, out double blackFlagTimeStop, out double fsBlackFlagTimeStop,
+                out int blackFlagTolerance, out int fsBlackFlagTolerance,
+                out double blackFlagDQLapPenalty, out double blackFlagDQTimePenalty, out double blackFlagPitPCT,
+                out double blackFlagYellowFlagPCT, out double blackFlagDelay, out double pitLaneThrottlePCT, out double falseStartThrottlePCT,
+                out int bonusLedOverallLaps, out int bonusMostOverallLed, out int bonusLedHeatLaps, out int bonusMostHeatLed,
+                out int seasonBonusLedOverallLaps, out int seasonBonusMostOverallLed, out int seasonBonusLedHeatLaps,
+                out int seasonBonusMostHeatLed))
             {
 
                 int AnyOutstading = 0;
@@ -438,11 +438,11 @@ namespace RaceCoordinator
                 if (TimeLimit.IsChecked == true)
                 {
                     qualifyLaps = 0;
-                    qualifyTime = time;
+                    qualifyTime = finishTime;
                 }
                 else
                 {
-                    qualifyLaps = lapCount;
+                    qualifyLaps = finishLaps;
                     qualifyTime = 0;
                 }
 
@@ -570,53 +570,53 @@ namespace RaceCoordinator
                 int BlackFlagRacingYellow = BlackFlagAutoControlRacingYellow.IsChecked == true ? 1 : 0;
 
                 Cursor = System.Windows.Input.Cursors.Wait;
-                if (!db_.AddRace(RaceName.Text, track_id,
-                    GetRotationType(), GetCustomHeatsString(), CustomSequenceText.Text, heatLapCount,
+                if (!db_.AddRace(RaceName.Text, trackId,
+                    GetRotationType(), GetCustomHeatsString(), CustomSequenceText.Text, numToStepUp,
                     RaceFilter.Items[RaceFilter.SelectedIndex] as string,
-                    AnyTies, SplitTies, SpeedyTies, accumulate, usePoints, enter_weight, stepUp, Points.Text,
-                    stepUpCount, qualifyTopCount, qualifyMinLaps,
+                    AnyTies, SplitTies, SpeedyTies, accumulate, usePoints, overallCarryOverPCT, stepUp, Points.Text,
+                    bonusLap, bonusLaneLap, bonusHeatLap,
                     qualifyLaps, qualifyTime,
                     AnyOutstading, AllOutstanding, LeaderComplete, TrackComplete,
-                    qualifyPenaltySeconds, qualifyPenaltyLaps, partialBreakout, finish_after_leader_laps,
+                    driftTime, callbuttonDelay, heatAutoAdvanceTime, heatAutoStartTime,
                     AutoAdvanceWarmup.Value ?? 0, AutoStartWarmup.Value ?? 0,
-                    RaceDayXAMLPath.Text, RaceStartXAMLPath.Text, min_rest_mins, drift_lap_weight, RaceRestartXAMLPath.Text, soft_min_rest_mins, corner_speed,
+                    RaceDayXAMLPath.Text, RaceStartXAMLPath.Text, startDelay, startRaceRandomDelay, RaceRestartXAMLPath.Text, restartDelay, restartRaceRandomDelay,
                     hotStart, FalseStartRestart.IsChecked == true ? 1 : 0,
                     startBehind, startCurrent,
-                    finishPenaltySeconds, finishPenaltyLaps,
-                    groupUseGroups, groupMaxGroups, groupMinSize,
+                    falseStartLapPenalty, falseStartTimePenalty,
+                    groupUseGroups, groupAdvancing, minAdvancing,
                     groupBalance, groupEmpty, groupForceMultiple,
-                    groupRotateHeats, groupMaxSize,
+                    groupRotateHeats, dropHeats,
                     raceModel_.PerfSelfUpURI, raceModel_.PerfSelfEvenURI, raceModel_.PerfSelfDownURI,
                     raceModel_.PerfHeatUpURI, raceModel_.PerfHeatEvenURI, raceModel_.PerfHeatDownURI,
                     raceModel_.PerfTrackUpURI, raceModel_.PerfTrackEvenURI, raceModel_.PerfTrackDownURI,
                     raceModel_.DriftLapURI,
-                    maxThrottleLoss, autoStartCalloutsString, heatCalloutsString,
+                    minLapTime, autoStartCalloutsString, heatCalloutsString,
                     raceModel_.RedStartFlagImage, raceModel_.YellowStartFlagImage, raceModel_.GreenStartFlagImage,
                     raceModel_.RedFlagImage, raceModel_.BlackFlagImage, raceModel_.YellowFlagImage, raceModel_.GreenFlagImage,
                     raceModel_.AutoRestartFlagImage, raceModel_.WhiteFlagImage, raceModel_.CheckeredFlagImage,
                     PracticeBestLapAudioPrefix.Text, PracticeLapAudio.Text, TrackAudioStartPrefix.Text,
                     TrackHeatOverAudioPath.Text, TrackRaceOverAudioPath.Text, TrackYellowFlagAudioPath.Text,
-                    useTeams, teamSize, teamScoring,
+                    useTeams, numTeams, teamScoring,
                     fuelingUseAnalog, fuelingAnalogType,
-                    fuelingAnalogTranferExcess, analogFuelCapacity, analogRefuelRate,
-                    fuelingAnalogEndRace, fuelEmptyMilliliters,
-                    analogMinSeconds, analogExponent, analogPcntShutoff, analogOffset,
+                    fuelingAnalogTranferExcess, fuelCapacity, fuelRate,
+                    fuelingAnalogEndRace, fuelPitDelay,
+                    fuelPitDelayMax, fuelStartLevel, fuelMaxTime, fuelMaxPerLap,
                     raceModel_.FuelIndicatorPrefixURI,
                     raceModel_.XamlShowImages ? 1 : 0, raceModel_.XamlSortHeats ? 1 : 0,
                     RepeatHeatCount.Value ?? 0,
                     onePointPerDriver,
-                    forceResyncGapPercent,
-                    SeasonPoints.Text, SeasonHeatPoints.Text, hideHeatResults, hideAllPoints,
-                    speedyMerge, seasonOnePointPerDriver, adjustDriftLaps,
-                    fuelingUseDigital, fuelingDigitalType, fuelingDigitalTranferExcess, digitalFuelCapacity, digitalRefuelRate,
-                    fuelingDigitalEndRace, digitalFuelUsage, digitalFuelExponent, digitalFuelOffset, digitalEmptyMilliliters,
+                    seasonOverallCarryOverPCT,
+                    SeasonPoints.Text, SeasonHeatPoints.Text, seasonBonusLap, seasonBonusLaneLap,
+                    seasonBonusHeatLap, seasonOnePointPerDriver, adjustDriftLaps,
+                    fuelingUseDigital, fuelingDigitalType, fuelingDigitalTranferExcess, fuelDigitalCapacity, fuelDigitalRate,
+                    fuelingDigitalEndRace, fuelDigitalPitDelay, fuelDigitalPitDelayMax, fuelDigitalStartLevel, fuelDigitalUsage,
                     FuelDigtalMinFuel.Value ?? 0, FuelDigtalMaxThrottleLoss.Value ?? 0, FuelOofThrottlePct.Value ?? 0,
-                    customBlackFlagType, blackFlagPitSeconds, customFalseStartBlackFlagType, falseStartPitSeconds,
-                    cautionLapsStay, cautionLapsGo, throttleBlackFlagSeconds, throttleBlackFlagOffset, throttleBlackFlagPct,
-                    raceModel_.BlackFlagIndicatorPrefixURI, blackFlagPartialRace, BlackFlagRacingYellow,
-                    speedyPcntOfMax, speedyFormationSeconds, speedyDurationLimit, addGhostCars,
-                    speedyEnableBehavior, speedyHardFails, speedyDurationEnabled, speedyDurationGrace,
-                    speedyLeaderMovingWindow, speedyLeaderMovingWindowGrace, speedyResetWindowsAfterCrossing, speedyMinWindowPct,
+                    customBlackFlagType, blackFlagTimeStop, customFalseStartBlackFlagType, fsBlackFlagTimeStop,
+                    blackFlagTolerance, fsBlackFlagTolerance, blackFlagDQLapPenalty, blackFlagDQTimePenalty, blackFlagPitPCT,
+                    raceModel_.BlackFlagIndicatorPrefixURI, blackFlagYellowFlagPCT, BlackFlagRacingYellow,
+                    blackFlagDelay, pitLaneThrottlePCT, falseStartThrottlePCT, addGhostCars,
+                    bonusLedOverallLaps, bonusMostOverallLed, bonusLedHeatLaps, bonusMostHeatLed,
+                    seasonBonusLedOverallLaps, seasonBonusMostOverallLed, seasonBonusLedHeatLaps, seasonBonusMostHeatLed,
                     BreakoutTime.Value ?? 0, BreakoutPartial.Value ?? 0, raceModel_.CnL,
                     raceModel_.TireWear, raceModel_.SafetyCar,
                     reverseHeats, GetTiebreakerValue(HeatTiebreaker.SelectedIndex, indexToValue_), GetTiebreakerValue(OverallTiebreaker.SelectedIndex, indexToValue_), pitAnywhere))
