@@ -126,27 +126,27 @@ namespace RaceCoordinator
                     System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
             }
 
-            int AnyOutstading = 0;
-            int AllOutstanding = 0;
-            int TrackComplete = 0;
-            int LeaderComplete = 0;
+            int allowFinish = 0;
+            int allowLapFinish = 0;
+            int noFinishAutoSegment = 0;
+            int allowLapFinishAutoSegment = 0;
             if (AllowFinish.SelectedIndex == 1)
             {
-                AnyOutstading = 1;
+                allowFinish = 1;
             }
             else if (AllowFinish.SelectedIndex == 2)
             {
-                AnyOutstading = 1;
-                LeaderComplete = 1;
+                allowFinish = 1;
+                allowLapFinishAutoSegment = 1;
             }
             else if (AllowFinish.SelectedIndex == 3)
             {
-                AnyOutstading = 1;
-                AllOutstanding = 1;
+                allowFinish = 1;
+                allowLapFinish = 1;
             }
             else if (AllowFinish.SelectedIndex == 4)
             {
-                TrackComplete = 1;
+                noFinishAutoSegment = 1;
             }
 
             int hotStart = 0;
@@ -165,15 +165,15 @@ namespace RaceCoordinator
             if (AddGhostCars.IsChecked == true)
                 addGhostCars = 1;
 
-            int AnyTies = 0;
-            int SplitTies = 0;
-            int SpeedyTies = 0;
+            int rankLap = 0;
+            int rankFastestLap = 0;
+            int rankTotalTime = 0;
             if (HeatRanking.SelectedIndex == 0)
-                AnyTies = 1;
+                rankLap = 1;
             else if (HeatRanking.SelectedIndex == 1)
-                SplitTies = 1;
+                rankFastestLap = 1;
             else
-                SpeedyTies = 1;
+                rankTotalTime = 1;
 
             int usePoints = 0;
             if (UsePoints.IsChecked == true)
@@ -191,17 +191,17 @@ namespace RaceCoordinator
             if (ReverseHeats.IsChecked == true)
                 reverseHeats = 1;
 
-            int qualifyLaps = 0;
-            int qualifyTime = 0;
+            int maxLaps = 0;
+            int maxTime = 0;
             if (TimeLimit.IsChecked == true)
             {
-                qualifyLaps = 0;
-                qualifyTime = finishTime;
+                maxLaps = 0;
+                maxTime = finishTime;
             }
             else
             {
-                qualifyLaps = finishLaps;
-                qualifyTime = 0;
+                maxLaps = finishLaps;
+                maxTime = 0;
             }
 
             int groupUseGroups = 0;
@@ -303,11 +303,11 @@ namespace RaceCoordinator
             if (!db_.UpdateRace(raceId, RaceName.Text, GetRotationType(),
                 GetCustomHeatsString(), CustomSequenceText.Text,
                 numToStepUp, RaceFilter.Items[RaceFilter.SelectedIndex] as string,
-                AnyTies, SplitTies, SpeedyTies,
+                rankLap, rankFastestLap, rankTotalTime,
                 accumulate, usePoints, overallCarryOverPCT, stepUp, Points.Text,
                 bonusLap, bonusLaneLap, bonusHeatLap,
-                qualifyLaps, qualifyTime,
-                AnyOutstading, AllOutstanding, LeaderComplete, TrackComplete,
+                maxLaps, maxTime,
+                allowFinish, allowLapFinish, allowLapFinishAutoSegment, noFinishAutoSegment,
                 driftTime, callbuttonDelay, heatAutoAdvanceTime, heatAutoStartTime,
                 AutoAdvanceWarmup.Value ?? 0, AutoStartWarmup.Value ?? 0,
                 RaceDayXAMLPath.Text, RaceStartXAMLPath.Text, startDelay, startRaceRandomDelay, RaceRestartXAMLPath.Text, restartDelay, restartRaceRandomDelay,
@@ -409,41 +409,41 @@ namespace RaceCoordinator
                 out int seasonBonusMostHeatLed))
             {
 
-                int AnyOutstading = 0;
-                int AllOutstanding = 0;
-                int TrackComplete = 0;
-                int LeaderComplete = 0;
+                int allowFinish = 0;
+                int allowLapFinish = 0;
+                int noFinishAutoSegment = 0;
+                int allowLapFinishAutoSegment = 0;
                 if (AllowFinish.SelectedIndex == 1)
                 {
-                    AnyOutstading = 1;
+                    allowFinish = 1;
                 }
                 else if (AllowFinish.SelectedIndex == 2)
                 {
-                    AnyOutstading = 1;
-                    LeaderComplete = 1;
+                    allowFinish = 1;
+                    allowLapFinishAutoSegment = 1;
                 }
                 else if (AllowFinish.SelectedIndex == 3)
                 {
-                    AnyOutstading = 1;
-                    AllOutstanding = 1;
+                    allowFinish = 1;
+                    allowLapFinish = 1;
                 }
                 else if (AllowFinish.SelectedIndex == 4)
                 {
-                    TrackComplete = 1;
+                    noFinishAutoSegment = 1;
                 }
 
 
-                int qualifyLaps = 0;
-                int qualifyTime = 0;
+                int maxLaps = 0;
+                int maxTime = 0;
                 if (TimeLimit.IsChecked == true)
                 {
-                    qualifyLaps = 0;
-                    qualifyTime = finishTime;
+                    maxLaps = 0;
+                    maxTime = finishTime;
                 }
                 else
                 {
-                    qualifyLaps = finishLaps;
-                    qualifyTime = 0;
+                    maxLaps = finishLaps;
+                    maxTime = 0;
                 }
 
                 int hotStart = 0;
@@ -462,15 +462,15 @@ namespace RaceCoordinator
                 if (AddGhostCars.IsChecked == true)
                     addGhostCars = 1;
 
-                int AnyTies = 0;
-                int SplitTies = 0;
-                int SpeedyTies = 0;
+                int rankLap = 0;
+                int rankFastestLap = 0;
+                int rankTotalTime = 0;
                 if (HeatRanking.SelectedIndex == 0)
-                    AnyTies = 1;
+                    rankLap = 1;
                 else if (HeatRanking.SelectedIndex == 1)
-                    SplitTies = 1;
+                    rankFastestLap = 1;
                 else
-                    SpeedyTies = 1;
+                    rankTotalTime = 1;
 
                 int usePoints = 0;
                 if (UsePoints.IsChecked == true)
@@ -573,10 +573,10 @@ namespace RaceCoordinator
                 if (!db_.AddRace(RaceName.Text, trackId,
                     GetRotationType(), GetCustomHeatsString(), CustomSequenceText.Text, numToStepUp,
                     RaceFilter.Items[RaceFilter.SelectedIndex] as string,
-                    AnyTies, SplitTies, SpeedyTies, accumulate, usePoints, overallCarryOverPCT, stepUp, Points.Text,
+                    rankLap, rankFastestLap, rankTotalTime, accumulate, usePoints, overallCarryOverPCT, stepUp, Points.Text,
                     bonusLap, bonusLaneLap, bonusHeatLap,
-                    qualifyLaps, qualifyTime,
-                    AnyOutstading, AllOutstanding, LeaderComplete, TrackComplete,
+                    maxLaps, maxTime,
+                    allowFinish, allowLapFinish, allowLapFinishAutoSegment, noFinishAutoSegment,
                     driftTime, callbuttonDelay, heatAutoAdvanceTime, heatAutoStartTime,
                     AutoAdvanceWarmup.Value ?? 0, AutoStartWarmup.Value ?? 0,
                     RaceDayXAMLPath.Text, RaceStartXAMLPath.Text, startDelay, startRaceRandomDelay, RaceRestartXAMLPath.Text, restartDelay, restartRaceRandomDelay,
