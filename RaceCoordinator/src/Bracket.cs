@@ -249,8 +249,8 @@ namespace RaceCoordinator
                 models.Add(tmp);
             }
 
-            heatNumber_++;
             HeatModel heat = new HeatModel(heatNumber_);
+            heatNumber_++;
             heat.Drivers = models;
 
             model.Heat = heat;

@@ -107,6 +107,23 @@ public class DragRaceTests
         Assert.Null(bracket.NextMatchup(final));
     }
 
+    // Without rotation an undecided series is rerun at once under the next heat number, and the next matchup takes the one after
+    [Fact]
+    public void BracketRerunOfABestOfSeriesTakesTheNextHeatNumber()
+    {
+        RaceModel race = RaceWithType(RaceModel.RACE_TYPE_BRACKET);
+        race.BestOf = 3;
+        Bracket bracket = new Bracket(race, Drivers(4));
+
+        MatchupModel semi1 = bracket.NextMatchup(null);
+        Win(semi1, 0);
+        MatchupModel rerun = bracket.NextMatchup(semi1);
+        Assert.Same(semi1, rerun);
+        Assert.Equal(2, rerun.Heat.Number);
+        Win(rerun, 0);
+        Assert.Equal(3, bracket.NextMatchup(rerun).Heat.Number);
+    }
+
     [Fact]
     public void BracketByeIsSkippedAndItsDriverAdvances()
     {
