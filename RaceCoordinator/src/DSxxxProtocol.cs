@@ -55,6 +55,11 @@ namespace RaceCoordinator
         /// complete packet.
         /// </summary>
         int dataCount_;
+        /// <summary>
+        /// Set when a 21-byte packet did not end on 0xEB: a byte was lost or added, so DataReceived
+        /// skips to the next end byte.
+        /// </summary>
+        private bool seekEndByte_;
         int incomingSize_; //Generic data packet to make it work with the 30 and now able to do 20/200
         /// <summary>
         /// -1 while a DS30 waits for a lane or function byte; 1 to 4 after a lane byte, meaning the
@@ -406,23 +411,26 @@ namespace RaceCoordinator
                 sum += inDataBuffer_[frontBuffer_, i];
             }
             sum += inDataBuffer_[frontBuffer_,(incomingSize_ - 2)];
-            // Checksum, length and end-byte mismatches are only logged; the packet is still
-            // handled below.
+            // A checksum, length or end-byte mismatch drops the packet; frontBuffer_ stays, so the
+            // next packet overwrites it.
             if ((sum & 0xff) != inDataBuffer_[frontBuffer_, (incomingSize_ - 3)])
             {
                 LogMsg(7, "Checksum failure.  Was " + sum + " not " + inDataBuffer_[frontBuffer_, (incomingSize_ - 3)]);
+                return;
             }
 
             // check packet length
             if (inDataBuffer_[frontBuffer_, 2] != incomingSize_)
             {
                 LogMsg(7, "Word length incorrect.  Was " + inDataBuffer_[frontBuffer_, 2] + " not " + incomingSize_);
+                return;
             }
 
             //check end byte
             if (inDataBuffer_[frontBuffer_, incomingSize_ - 1] != (byte)0xeb)
             {
                 LogMsg(7, "End byte incorrect.  Was " + inDataBuffer_[frontBuffer_, incomingSize_ - 1] + " instead of 0xEB");
+                return;
             }
 
             //copy to back buffer and check for redundancy
@@ -736,14 +744,19 @@ namespace RaceCoordinator
         }
 
         /// <summary>
-        /// Called with each chunk from the serial connection. Packets are framed only by counting
-        /// bytes, with no search for a start byte, so one chunk may finish one packet and begin the
-        /// next.
+        /// Called with each chunk from the serial connection. Packets are framed by counting
+        /// bytes, so one chunk may finish one packet and begin the next; after a packet that does
+        /// not end on 0xEB, bytes up to the next 0xEB are skipped to get back in step.
         /// </summary>
         private void DataReceived(object sender, DataReceivedEventArgs e)
         {
             for (int i = 0; i < e.length_; ++i)
             {
+                if (seekEndByte_)
+                {
+                    seekEndByte_ = e.dataBuffer_[i] != (byte)0xeb;
+                    continue;
+                }
                 inDataBuffer_[frontBuffer_, dataCount_] = e.dataBuffer_[i];
                 ++dataCount_;
 
@@ -755,7 +768,10 @@ namespace RaceCoordinator
                     if (config_.Type == DSxxxConfig.DSType.DS030)
                         HandlePacketDS30();
                     else
-                    HandlePacket();
+                    {
+                        seekEndByte_ = inDataBuffer_[frontBuffer_, incomingSize_ - 1] != (byte)0xeb;
+                        HandlePacket();
+                    }
                     // Reset after the handler has toggled frontBuffer_ (unless a repeat was
                     // dropped), so the next packet fills from index 0 of whichever row is now
                     // front.

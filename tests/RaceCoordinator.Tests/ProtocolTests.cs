@@ -90,6 +90,42 @@ namespace RaceCoordinator.Tests
             Assert.Equal(4800, config.BaudRate);
         }
 
+        private static byte[] DsPacket(byte function)
+        {
+            byte[] packet = new byte[21];
+            packet[0] = 1;
+            packet[2] = 21;
+            packet[3] = 2;
+            packet[8] = function;
+            packet[18] = (byte)(21 + 2 + function);
+            packet[20] = 0xeb;
+            return packet;
+        }
+
+        // A packet with a bad checksum is dropped, and after a lost byte the stream gets back in step at the next end byte
+        [Fact]
+        public void DsxxxDropsABadPacketAndResynchronisesAfterALostByte()
+        {
+            DSxxxProtocol protocol = new DSxxxProtocol(Dispatcher.CurrentDispatcher, new DSxxxConfig("ds", "COM41", DSxxxConfig.DSType.DS200));
+            List<int> events = new List<int>();
+            protocol.EventCB_ += (o, e) => { events.Add(e.type_); return 0.0; };
+            List<byte> stream = new List<byte>();
+            byte[] badChecksum = DsPacket(0xa4);
+            badChecksum[18]++;
+            stream.AddRange(badChecksum);
+            List<byte> lostByte = new List<byte>(DsPacket(0xa5));
+            lostByte.RemoveAt(5);
+            stream.AddRange(lostByte);
+            stream.AddRange(DsPacket(0xa1));
+            stream.AddRange(DsPacket(0xa7));
+
+            typeof(DSxxxProtocol).GetMethod("DataReceived", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(protocol, new object[] { null, new DataReceivedEventArgs(stream.Count, stream.ToArray()) });
+            Dispatcher.CurrentDispatcher.RunQueued();
+
+            Assert.Equal(new List<int> { ProtocolEventArgs.ABORT_RACE }, events);
+        }
+
         // A serial line the test writes frames into
         private class FakeConnection : IConnection
         {
