@@ -2460,7 +2460,7 @@ namespace RaceCoordinator
                                         {
                                             newSheet.Cells[row + offset[srcColumn], column + colOffset + lcColumn].Value = null;
                                         }
-                                        newSheet.Column(row + offset[srcColumn]).Width = sheet.Column(row).Width;
+                                        newSheet.Column(column + colOffset + lcColumn).Width = sheet.Column(column).Width;
 
                                     }
 

@@ -37,5 +37,29 @@ namespace RaceCoordinator.Tests
                 }
             }
         }
+
+        // A tag that expands into data cells passes its column's width on to the export's same column
+        [Fact]
+        public void ExpandedTagKeepsItsColumnsWidth()
+        {
+            RaceTests.LapProtocol protocol = new RaceTests.LapProtocol();
+            Race race = RaceTests.NewRace(protocol);
+            RaceTests.RunHeat(race, protocol);
+            string template = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+            using (ExcelPackage package = new ExcelPackage(new FileInfo(template)))
+            {
+                ExcelWorksheet sheet = package.Workbook.Worksheets.Add("Results");
+                sheet.Cells[2, 3].Value = "$Name";
+                sheet.Column(3).Width = 30;
+                package.Save();
+            }
+            Excel.ExportSingleRaceStats(null, AppContext.BaseDirectory, template, race.Config.Track, race, file);
+
+            using (ExcelPackage export = new ExcelPackage(new FileInfo(file)))
+            {
+                Assert.Equal(30, export.Workbook.Worksheets["Results"].Column(3).Width, 1);
+            }
+        }
     }
 }
