@@ -105,6 +105,9 @@ namespace RaceCoordinator
             // Put the current value of the ain sensitivity slider into the label underneath.
             AINSensitivityValue.Content = AINSensitivity.Value.ToString();
             
+			// Get the dispatcher for the UI thread so asynchronous events can update the UI.
+            uiDispatcher_ = Dispatcher.CurrentDispatcher;
+            
             // Get the Phidgets manager to set up event handlers for when devices are found and lost.
             phidgetManager_ = new Manager();
             phidgetManager_.Attach += new AttachEventHandler(PhidgetManagerAttach);
@@ -114,9 +117,6 @@ namespace RaceCoordinator
 			
     		PhidgetVersion.Content = Phidget.LibraryVersion;
 
-			// Get the dispatcher for the UI thread so asynchronous events can update the UI.
-            uiDispatcher_ = Dispatcher.CurrentDispatcher;
-            
             Closing += new System.ComponentModel.CancelEventHandler(HandleWindowClosing);
 			startDir_ = startDir;
 			config_ = config;
