@@ -453,9 +453,13 @@ namespace RaceCoordinator
 
         private void CarRemoveAllButton_Click(object sender, RoutedEventArgs e)
         {
-            while (RemoveCar(0)) ;
             InitCarList();
             InitDriverLists();
+            DataSet ds = driverModelView_.CurrentDrivers;
+            for (int dex = 0; dex < ds.Tables[0].Rows.Count; dex++)
+            {
+                RemoveCar(dex);
+            }
         }
 
         private void CarRemoveButton_Click(object sender, RoutedEventArgs e)
