@@ -123,11 +123,12 @@ namespace RaceCoordinator
                     String   tcpServerAddress = settings_.GetString("TCPServerAddress");
                     Int32    tcpServerPort = settings_.GetInt("TCPServerPort");
 
-                    // An address that does not parse or a port out of range throws here; the catch
-                    // logs it and Open returns false without starting the thread.
+                    // An address that does not parse, a port out of range or a port already in use
+                    // throws here; the catch logs it and Open returns false without starting the thread.
                     listener_ = new TcpListener(
                             IPAddress.Parse(tcpServerAddress),
                             tcpServerPort);
+                    listener_.Start();
 
                     LogMsg(5,
                            "The server is running at port on " + tcpServerAddress + ":" +
@@ -179,7 +180,6 @@ namespace RaceCoordinator
         /// </summary>
         private void ConnectionThread(Object parameters)
         {
-            listener_.Start();
             LogMsg(5,"Connection Thread Started");
             while (isRunning_)
             {
@@ -217,9 +217,10 @@ namespace RaceCoordinator
         /// </summary>
         private void SendTo(int clientIdx, String data)
         {
+            Socket socket = null;
             try
             {
-                Socket socket = clients_[clientIdx];
+                socket = clients_[clientIdx];
                 // ASCIIEncoding turns any character above 127 into '?'.
                 ASCIIEncoding asen = new ASCIIEncoding();
                 socket.Send(asen.GetBytes(data));
@@ -228,7 +229,9 @@ namespace RaceCoordinator
             {
                 LogMsg(6,
                        "Send client exception: " + e.StackTrace);
-                clients_.RemoveAt(clientIdx);
+                // Removed by reference: after a removal, a later send to the same index finds no
+                // socket and removes nothing.
+                clients_.Remove(socket);
             }
         }
 

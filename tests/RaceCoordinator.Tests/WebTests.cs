@@ -58,20 +58,8 @@ namespace RaceCoordinator.Tests
             TCPServer server = (TCPServer)Build(typeof(TCPServer), "settings_", settings, "log_", Logger.GetInstance(), "clients_", clients);
             Assert.True(server.Open());
 
-            // The listener starts on the server's thread, so the first connects may come too early.
-            TcpClient client = null;
-            for (int i = 0; client == null; ++i)
-            {
-                try
-                {
-                    client = new TcpClient("127.0.0.1", port);
-                }
-                catch (SocketException) when (i < 50)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-            using (client)
+            // The listener is listening once Open returns.
+            using (TcpClient client = new TcpClient("127.0.0.1", port))
             {
                 client.ReceiveTimeout = 5000;
                 for (int i = 0; i < 50 && clients.Count == 0; ++i)
@@ -98,6 +86,34 @@ namespace RaceCoordinator.Tests
                 server.Close();
                 Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
             }
+        }
+
+        // A port already in use makes Open fail, and a client whose first send fails is dropped without the rest of the
+        // connect messages (sent to its old index) throwing on the accept thread
+        [Fact]
+        public void TcpServerReportsAPortInUseAndDropsAClientWhoseFirstSendFails()
+        {
+            TcpListener busy = new TcpListener(IPAddress.Loopback, 0);
+            busy.Start();
+            int port = ((IPEndPoint)busy.LocalEndpoint).Port;
+            Hashtable config = new Hashtable { { "TCPServerEnabled", true }, { "TCPServerAddress", "127.0.0.1" }, { "TCPServerPort", port } };
+            Socket closed = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            closed.Close();
+            List<Socket> clients = new List<Socket> { closed };
+            RaceTests.LapProtocol protocol = new RaceTests.LapProtocol();
+            TCPServer server = (TCPServer)Build(typeof(TCPServer), "settings_", (Settings)Build(typeof(Settings), "config_", config), "log_", Logger.GetInstance(),
+                                                "clients_", clients, "race_", RaceTests.NewRace(protocol));
+            try
+            {
+                Assert.False(server.Open());
+            }
+            finally
+            {
+                busy.Stop();
+            }
+
+            typeof(TCPServer).GetMethod("SendConnectionData", Private).Invoke(server, new object[] { 0 });
+            Assert.Empty(clients);
         }
 
         [Fact]
