@@ -21,8 +21,8 @@ namespace srms_logreader
         /// <summary>
         /// Takes the first two space-separated tokens as date and time and parses them exactly as
         /// month/day/year and 24-hour time with milliseconds. The invariant culture applies, so the
-        /// separators are read literally. A line with another layout throws, and Parse catches that and stops
-        /// reading.
+        /// separators are read literally. A line with another layout throws, and Parse catches that and skips
+        /// the line.
         /// </summary>
         private DateTime GetTime(String line)
         {
@@ -53,9 +53,8 @@ namespace srms_logreader
         /// <param name="logFile">The file to parse</param>
         public void Parse(string logFile)
         {
-            // Any exception from opening the file, reading it or a handler stops parsing at that
-            // line. Entries collected before it stay in the lists, and nothing is reported to the
-            // caller.
+            // An exception from opening or reading the file stops parsing; entries collected before
+            // it stay in the lists, and nothing is reported to the caller.
             StreamReader reader = null;
             try
             {
@@ -63,25 +62,32 @@ namespace srms_logreader
                 String line;
                 while ((line = reader.ReadLine()) != null)
                 {
-                    if (line.Contains(CAR_DATA_RECEIVED))
+                    try
                     {
-                        HandleCarData(line);
+                        if (line.Contains(CAR_DATA_RECEIVED))
+                        {
+                            HandleCarData(line);
+                        }
+                        else if (line.Contains(CONTROLLER_DATA_RECEIVED))
+                        {
+                            HandleControllerData(line);
+                        }
+                        else if (line.Contains(DYNAMIC_DATA_SENT))
+                        {
+                            HandleDynamicDataSent(line);
+                        }
+                        else if (line.Contains(RACE_LAP))
+                        {
+                            HandleLap(line);
+                        }
+                        else if (line.Contains(PROTOCOL_MISSED_LAP))
+                        {
+                            HandleMissedLap(line);
+                        }
                     }
-                    else if (line.Contains(CONTROLLER_DATA_RECEIVED))
+                    catch (Exception)
                     {
-                        HandleControllerData(line);
-                    }
-                    else if (line.Contains(DYNAMIC_DATA_SENT))
-                    {
-                        HandleDynamicDataSent(line);
-                    }
-                    else if (line.Contains(RACE_LAP))
-                    {
-                        HandleLap(line);
-                    }
-                    else if (line.Contains(PROTOCOL_MISSED_LAP))
-                    {
-                        HandleMissedLap(line);
+                        // A line that does not parse is skipped; the rest of the log is still read.
                     }
                 }
                 reader.Close();

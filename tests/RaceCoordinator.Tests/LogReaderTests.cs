@@ -93,10 +93,10 @@ public class LogReaderTests
     }
 
     [Fact]
-    public void UnreadableLineStopsParsingAndKeepsEarlierEntries()
+    public void UnreadableLineIsSkippedAndTheLinesAroundItAreRead()
     {
         LogReader r = Read(Log[0], "2020-01-02 10:00:00 Received throttle data", Log[1]);
         Assert.Single(r.GetCarData().Single());
-        Assert.Empty(r.GetControllerData());
+        Assert.Single(r.GetControllerData().Single());
     }
 }
