@@ -34,7 +34,8 @@ namespace RaceCoordinator
         DataSet heatModel_;
         bool dirty_;
 
-        //For 'heatNumber' - presently running heat => -1, heat just finished => 0, one heat ago => 1...
+        //For 'heatNumber' - relative to the race's heat: heat about to run => -1, heat just finished => 0; heats up to
+        //the race's heat number plus this value have been run and stay as they are
         public ManageLateJoiner(Database db, string startDir, WindowPlacementManager placementManager, Race race, RaceConfig config, Standings_v2 standings, int heatNumber)
         {
             InitializeComponent();
@@ -46,7 +47,7 @@ namespace RaceCoordinator
             race_ = race;
             config_ = config;
             standings_ = standings;
-            heatNumber_ = heatNumber;
+            heatNumber_ = race.HeatNumber + heatNumber;
 
             drivers_ = new List<RaceParticpant>();
             foreach (RaceParticpant driver in config_.Drivers)
