@@ -723,7 +723,10 @@ namespace RaceCoordinator
                         lapCountTable.Add(heatDriver.Driver.Driver.DriverId, 1);
                     }
 
-                    namedList[lane] = new List<CellData>();
+                    if (namedList[lane] == null)
+                    {
+                        namedList[lane] = new List<CellData>();
+                    }
 
                     if (heatLapNumber)
                     {
@@ -873,7 +876,10 @@ namespace RaceCoordinator
                         nameTable.Add(heatDriver.Driver.Driver.DriverId, namedList);
                     }
 
-                    namedList[lane] = new List<CellData>();
+                    if (namedList[lane] == null)
+                    {
+                        namedList[lane] = new List<CellData>();
+                    }
                     
                     // Build in our segments
                     System.Type measureType = heatDriver.GetType();
@@ -981,7 +987,10 @@ namespace RaceCoordinator
                         lapCountTable.Add(heatDriver.Driver.Driver.DriverId, 1);
                     }
 
-                    namedList[lane] = new List<CellData>();
+                    if (namedList[lane] == null)
+                    {
+                        namedList[lane] = new List<CellData>();
+                    }
 
                     for (int lap = 0; lap < heatDriver.RawNumLaps; ++lap)
                     {
@@ -2157,7 +2166,10 @@ namespace RaceCoordinator
                                         nameTable.Add(heatDriver.Driver.Driver.DriverId, namedList);
                                     }
 
-                                    namedList[lane] = new List<CellData>();
+                                    if (namedList[lane] == null)
+                    {
+                        namedList[lane] = new List<CellData>();
+                    }
 
                                     for (int lap = 0; lap < heatDriver.RawNumLaps; ++lap)
                                     {

@@ -38,6 +38,39 @@ namespace RaceCoordinator.Tests
             }
         }
 
+        // The whole-race lap list of a driver who runs a lane twice keeps both heats' laps on that lane
+        [Fact]
+        public void RaceLapNumbersKeepEveryHeatOnALaneRunTwice()
+        {
+            RaceTests.LapProtocol protocol = new RaceTests.LapProtocol();
+            Race race = RaceTests.NewRace(protocol, c => c.Heats.Add(new HeatModel(0, 0, new DriverHeatModel[] {
+                new DriverHeatModel(c.Heats[0].Drivers[0].Driver, 0), new DriverHeatModel(c.Heats[0].Drivers[1].Driver, 0) })));
+            for (int heat = 0; heat < 3; heat++)
+            {
+                RaceTests.RunHeat(race, protocol);
+                race.NextHeat();
+            }
+            string template = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+            using (ExcelPackage package = new ExcelPackage(new FileInfo(template)))
+            {
+                package.Workbook.Worksheets.Add("Results").Cells[1, 1].Value = "$HeatRaceLapNumber";
+                package.Save();
+            }
+            Excel.ExportSingleRaceStats(null, AppContext.BaseDirectory, template, race.Config.Track, race, file);
+
+            using (ExcelPackage export = new ExcelPackage(new FileInfo(file)))
+            {
+                // Driver 1 runs two laps a heat (race laps 1 to 6), driver 2 one (1 to 3)
+                int numbers = 0;
+                foreach (var cell in export.Workbook.Worksheets["Results"].Cells)
+                {
+                    numbers += cell.Value is double ? 1 : 0;
+                }
+                Assert.Equal(9, numbers);
+            }
+        }
+
         // A tag that expands into data cells passes its column's width on to the export's same column
         [Fact]
         public void ExpandedTagKeepsItsColumnsWidth()
