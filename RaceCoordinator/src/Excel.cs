@@ -2167,9 +2167,9 @@ namespace RaceCoordinator
                                     }
 
                                     if (namedList[lane] == null)
-                    {
-                        namedList[lane] = new List<CellData>();
-                    }
+                                    {
+                                        namedList[lane] = new List<CellData>();
+                                    }
 
                                     for (int lap = 0; lap < heatDriver.RawNumLaps; ++lap)
                                     {
